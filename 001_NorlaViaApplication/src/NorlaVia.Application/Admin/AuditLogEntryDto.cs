@@ -1,0 +1,17 @@
+namespace NorlaVia.Application.Admin;
+
+/// <summary>
+/// Wpis rejestru zdarzeń audytowych widoczny w UI administracyjnym.
+/// Wymagania: FR-ADM-04 (M).
+/// </summary>
+public sealed record AuditLogEntryDto(
+    long Id,
+    int UserId,
+    string Username,
+    string Action,
+    string EventType,
+    string SourceModule,
+    string Result,
+    string? Details,
+    string? IpAddress,
+    DateTime CreatedAt);

@@ -1,0 +1,3 @@
+namespace NorlaVia.Application.Assets;
+
+public sealed record AssetCurrencyOption(string Code, string CurrencyName);

@@ -1,0 +1,19 @@
+using Microsoft.Extensions.DependencyInjection;
+using NorlaVia.Application.Foundation;
+using NorlaVia.Application.Finance;
+using NorlaVia.Application.Security;
+
+namespace NorlaVia.Application;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection AddApplication(this IServiceCollection services)
+    {
+        services.AddSingleton<IStartupHealthService, StartupHealthService>();
+        services.AddSingleton<IUserSession, UserSession>();
+        services.AddSingleton<IAccountScope, AccountScope>();
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<ITransactionService, TransactionService>();
+        return services;
+    }
+}

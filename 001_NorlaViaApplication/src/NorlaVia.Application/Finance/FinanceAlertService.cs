@@ -1,0 +1,19 @@
+namespace NorlaVia.Application.Finance;
+
+/// <summary>
+/// D-AL-01: DTO dla ustawien alertow finansowych uzytkownika.
+/// </summary>
+public sealed record FinanceAlertSettingsDto(
+    decimal? MinBalance,
+    decimal? LargeTxThreshold,
+    decimal? MinRunwayMonths);
+
+/// <summary>
+/// D-AL-02: Pojedynczy alert finansowy.
+/// </summary>
+public sealed record FinanceAlertItem(
+    string Code,
+    string Title,
+    string Severity,
+    string Message,
+    long? TransactionId = null);

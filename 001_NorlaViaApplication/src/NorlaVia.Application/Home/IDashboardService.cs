@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Home;
+
+public interface IDashboardService
+{
+    Task<DashboardSnapshot> BuildAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,10 @@
+namespace NorlaVia.Application.Rentals;
+
+public sealed record RentalTenantDetail(
+    long Id,
+    string TenantType,
+    string Name,
+    string? Email,
+    string? Phone,
+    string? Address,
+    string? Note);

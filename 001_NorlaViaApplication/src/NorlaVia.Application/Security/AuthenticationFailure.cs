@@ -1,0 +1,11 @@
+namespace NorlaVia.Application.Security;
+
+public enum AuthenticationFailure
+{
+    None,
+    InvalidCredentials,
+    InactiveUser,
+    Locked,
+    RequiresTwoFactor,
+    InvalidTwoFactorCode
+}

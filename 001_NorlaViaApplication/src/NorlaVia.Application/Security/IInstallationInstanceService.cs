@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Security;
+
+public interface IInstallationInstanceService
+{
+    string GetOrCreateInstanceId();
+}

@@ -1,0 +1,8 @@
+namespace NorlaVia.Application.Security;
+
+public interface ISavedLoginCredentialsStore
+{
+    SavedLoginCredentials Load();
+    void Save(string username, string password);
+    void Clear();
+}

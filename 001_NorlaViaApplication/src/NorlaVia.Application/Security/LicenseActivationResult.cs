@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Security;
+
+public sealed record LicenseActivationResult(
+    bool Success,
+    string Message,
+    LicenseStatus Status);

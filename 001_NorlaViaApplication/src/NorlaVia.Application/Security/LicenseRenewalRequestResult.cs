@@ -1,0 +1,7 @@
+namespace NorlaVia.Application.Security;
+
+public sealed record LicenseRenewalRequestResult(
+    bool Success,
+    string Message,
+    DateTimeOffset? LastRequestedAt,
+    DateTimeOffset? NextAllowedAt);

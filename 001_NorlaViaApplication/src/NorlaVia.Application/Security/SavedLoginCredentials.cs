@@ -1,0 +1,5 @@
+namespace NorlaVia.Application.Security;
+
+public sealed record SavedLoginCredentials(
+    string Username,
+    string Password);

@@ -1,0 +1,5 @@
+namespace NorlaVia.Application.Security;
+
+public sealed record TwoFactorSetup(
+    string Secret,
+    string OtpAuthUri);

@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Updates;
+
+public interface IUpdateFeedClient
+{
+    Task<UpdateFeedPackageOffer?> FindNextPackageAsync(string currentVersion, CancellationToken cancellationToken = default);
+}

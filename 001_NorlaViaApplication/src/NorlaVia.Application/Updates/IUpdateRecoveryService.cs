@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Updates;
+
+public interface IUpdateRecoveryService
+{
+    Task<bool> RecoverInterruptedUpdateAsync(CancellationToken cancellationToken = default);
+}

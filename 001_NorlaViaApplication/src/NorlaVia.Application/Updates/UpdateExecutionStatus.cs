@@ -1,0 +1,10 @@
+namespace NorlaVia.Application.Updates;
+
+public enum UpdateExecutionStatus
+{
+    Success,
+    SuccessWithWarnings,
+    DryRunSuccess,
+    FailedRollbackCompleted,
+    FailedManualActionRequired
+}

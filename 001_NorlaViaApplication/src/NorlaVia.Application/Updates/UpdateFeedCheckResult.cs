@@ -1,0 +1,11 @@
+namespace NorlaVia.Application.Updates;
+
+public enum UpdateFeedCheckResult
+{
+    Skipped,
+    FeedNotConfigured,
+    UpToDate,
+    Declined,
+    Failed,
+    Launched
+}

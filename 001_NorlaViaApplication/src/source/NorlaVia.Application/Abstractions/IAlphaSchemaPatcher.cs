@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Abstractions;
+
+public interface IAlphaSchemaPatcher
+{
+    Task ApplyAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Abstractions;
+
+public interface ILocalSchemaPatcher
+{
+    Task ApplyAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,7 @@
+namespace NorlaVia.Application.Admin;
+
+public sealed record BackupDownloadResult(
+    string Filename,
+    string OutputPath,
+    bool Encrypted,
+    string Format);

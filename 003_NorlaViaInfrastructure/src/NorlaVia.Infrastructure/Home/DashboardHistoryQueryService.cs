@@ -1,0 +1,18 @@
+using NorlaVia.Application.Analytics;
+using NorlaVia.Application.Home;
+using NorlaVia.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace NorlaVia.Infrastructure.Home;
+
+internal sealed record NetWorthComponentSnapshot(
+    decimal Cash,
+    decimal Investments,
+    decimal Bonds,
+    decimal RealEstate,
+    decimal Other);
+
+internal sealed record NetWorthHistoryResult(
+    DashboardHistorySeries History,
+    NetWorthComponentSnapshot Start,
+    decimal LastBonds);

@@ -1,0 +1,3 @@
+namespace NorlaVia.Desktop.ViewModels;
+
+public sealed record InsuranceLinkedTxnVm(string Date, string Type, string Category, string AmountText);

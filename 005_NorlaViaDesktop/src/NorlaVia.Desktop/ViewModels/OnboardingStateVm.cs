@@ -1,0 +1,3 @@
+namespace NorlaVia.Desktop.ViewModels;
+
+public sealed record OnboardingStepRowVm(string StepKey, string Label, bool IsCompleted, bool IsCurrent);
