@@ -1,7 +1,4 @@
-using NorlaVia.Application.Money;
 using NorlaVia.Domain;
-using NorlaVia.Domain.Enums;
-using NorlaVia.Domain.Models;
 
 namespace NorlaVia.Application.Finance;
 

@@ -1,11 +1,5 @@
 namespace NorlaVia.Application.Planner;
 
-using NorlaVia.Contracts.Common;
-using NorlaVia.Contracts.Planner;
-using NorlaVia.Domain.Goals;
-using NorlaVia.Domain.Invest;
-using NorlaVia.Domain.Planner.Entities;
-using NorlaVia.Domain.Projects;
 
 /// <summary>Opcje słownikowe formularza planisty.</summary>
 public sealed record PlannerFormOptions(

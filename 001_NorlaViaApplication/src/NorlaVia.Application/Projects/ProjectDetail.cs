@@ -1,4 +1,3 @@
-using NorlaVia.Application.Common;
 using NorlaVia.Domain.Entities;
 
 namespace NorlaVia.Application.Projects;
