@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using NorlaVia.Application.Foundation;
 using NorlaVia.Application.Finance;
+using NorlaVia.Application.Navigation;
 using NorlaVia.Application.Security;
 
 namespace NorlaVia.Application;
@@ -14,6 +15,8 @@ public static class DependencyInjection
         services.AddSingleton<IAccountScope, AccountScope>();
         services.AddSingleton(TimeProvider.System);
         services.AddSingleton<ITransactionService, TransactionService>();
+        services.AddSingleton<IAuthorizationService, AuthorizationService>();
+        services.AddSingleton<IAppNavigationService, AppNavigationService>();
         return services;
     }
 }

@@ -47,15 +47,15 @@ internal sealed class AdminDiagnosticsService : IAdminDiagnosticsService
 
         return Task.FromResult(new DiagnosticsSnapshot(
             AppVersion: _updateOptions.Value.CurrentVersion,
-            DotNetVersion: Environment.Version.ToString(),
-            OperatingSystem: RuntimeInformation.OSDescription,
+            RuntimeVersion: Environment.Version.ToString(),
+            OsDescription: RuntimeInformation.OSDescription,
             EnvironmentName: _options.Value.EnvironmentName,
-            IsDebuggerAttached: System.Diagnostics.Debugger.IsAttached,
+            IsDebug: System.Diagnostics.Debugger.IsAttached,
             DatabasePath: _appPaths.DatabasePath,
-            DatabaseProvider: databaseProvider,
+            DatabaseDriver: databaseProvider,
             DatabaseVersion: databaseVersion,
             DatabaseSizeBytes: databaseSize,
-            DatabaseSizeDisplay: databaseSize.HasValue ? FormatBytes(databaseSize.Value) : null));
+            DatabaseSizeHuman: databaseSize.HasValue ? FormatBytes(databaseSize.Value) : null));
     }
 
     private static string FormatBytes(long bytes)

@@ -62,7 +62,7 @@ internal sealed class AuthenticationService : IAuthenticationService
         if (user.AccountLockedUntil is { } lockedUntil && lockedUntil > now)
         {
             await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", "locked", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
-            return AuthenticationResult.Failed(AuthenticationFailure.AccountLocked);
+            return AuthenticationResult.Failed(AuthenticationFailure.Locked);
         }
 
         if (!VerifyPassword(password, user.PasswordHash))
@@ -81,7 +81,7 @@ internal sealed class AuthenticationService : IAuthenticationService
 
         if (!string.Equals(user.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase))
         {
-            return AuthenticationResult.Failed(AuthenticationFailure.AccountNotActive);
+            return AuthenticationResult.Failed(AuthenticationFailure.InactiveUser);
         }
 
         AuthenticatedUser authenticatedUser = ToAuthenticatedUser(user);
@@ -107,13 +107,13 @@ internal sealed class AuthenticationService : IAuthenticationService
     {
         if (_pendingChallenge is null)
         {
-            return AuthenticationResult.Failed(AuthenticationFailure.TwoFactorFailed);
+            return AuthenticationResult.Failed(AuthenticationFailure.InvalidTwoFactorCode);
         }
 
         if (!this.wspolnaUsluga.VerifyCode(_pendingChallenge.Secret, code, 2))
         {
             await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", "invalid_totp", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
-            return AuthenticationResult.Failed(AuthenticationFailure.TwoFactorFailed);
+            return AuthenticationResult.Failed(AuthenticationFailure.InvalidTwoFactorCode);
         }
 
         await using BranotoDbContext context = await contextaFabryka.CreateDbContextAsync(cancellationToken);

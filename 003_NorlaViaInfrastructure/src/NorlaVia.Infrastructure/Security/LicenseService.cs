@@ -236,7 +236,7 @@ internal sealed class LicenseService : ILicenseService
                     MaxUsers: maxUsers,
                     MaxOrgs: maxOrgs,
                     ExpiresAt: expiresAt,
-                    Modules: modules,
+                    ExplicitModules: modules,
                     InstanceId: instanceId.Length == 0 ? null : instanceId);
             }
 
@@ -254,7 +254,7 @@ internal sealed class LicenseService : ILicenseService
                         MaxUsers: maxUsers,
                         MaxOrgs: maxOrgs,
                         ExpiresAt: expiresAt,
-                        Modules: modules,
+                        ExplicitModules: modules,
                         InstanceId: instanceId);
                 }
             }
@@ -275,7 +275,7 @@ internal sealed class LicenseService : ILicenseService
                             MaxUsers: maxUsers,
                             MaxOrgs: maxOrgs,
                             ExpiresAt: expiresAt,
-                            Modules: modules,
+                            ExplicitModules: modules,
                             InstanceId: instanceId.Length == 0 ? null : instanceId);
                     }
 
@@ -288,7 +288,7 @@ internal sealed class LicenseService : ILicenseService
                         MaxUsers: maxUsers,
                         MaxOrgs: maxOrgs,
                         ExpiresAt: expiresAt,
-                        Modules: modules,
+                        ExplicitModules: modules,
                         InstanceId: instanceId.Length == 0 ? null : instanceId);
                 }
 
@@ -304,7 +304,7 @@ internal sealed class LicenseService : ILicenseService
                         MaxUsers: maxUsers,
                         MaxOrgs: maxOrgs,
                         ExpiresAt: expiresAt,
-                        Modules: modules,
+                        ExplicitModules: modules,
                         InstanceId: instanceId.Length == 0 ? null : instanceId);
                 }
             }
@@ -318,7 +318,7 @@ internal sealed class LicenseService : ILicenseService
                 MaxUsers: maxUsers,
                 MaxOrgs: maxOrgs,
                 ExpiresAt: expiresAt,
-                Modules: modules,
+                ExplicitModules: modules,
                 InstanceId: instanceId.Length == 0 ? null : instanceId);
         }
     }
@@ -519,7 +519,7 @@ internal sealed class LicenseService : ILicenseService
             MaxUsers: maxUsers,
             MaxOrgs: maxOrgs,
             ExpiresAt: null,
-            Modules: modules,
+            ExplicitModules: modules,
             InstanceId: instanceId);
 
     private static string FormatActivationFailure(string? reason)

@@ -383,8 +383,8 @@ public sealed class LoginViewModel : ObservableObject
             {
                 Error = result.Failure switch
                 {
-                    AuthenticationFailure.UserDisabled => "Konto użytkownika jest nieaktywne.",
-                    AuthenticationFailure.UserLocked => "Konto zostało tymczasowo zablokowane. Spróbuj ponownie za kilka minut.",
+                    AuthenticationFailure.InactiveUser => "Konto użytkownika jest nieaktywne.",
+                    AuthenticationFailure.Locked => "Konto zostało tymczasowo zablokowane. Spróbuj ponownie za kilka minut.",
                     _ => "Nieprawidłowy login lub hasło."
                 };
                 return;

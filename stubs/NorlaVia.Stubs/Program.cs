@@ -1,0 +1,29 @@
+// Program zaślepek serwerów zewnętrznych NorlaVia (do prób i testów, tylko 127.0.0.1).
+// Użycie: dotnet run --project stubs/NorlaVia.Stubs -- [--smtp-port 2525] [--smtp-user norlavia]
+//         [--smtp-password norlavia-stub] [--mail-dir <katalog>]
+namespace NorlaVia.Stubs;
+
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var options = StubOptions.Parse(args);
+        using var stop = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            stop.Cancel();
+        };
+
+        await using var host = await StubHost.StartAsync(options, Console.Out);
+        Console.WriteLine($"SMTP: 127.0.0.1:{host.Smtp.Port} (użytkownik {options.SmtpUser}), poczta w {host.Smtp.MailDirectory}");
+        Console.WriteLine("Ctrl+C kończy pracę.");
+        try
+        {
+            await Task.Delay(Timeout.Infinite, stop.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+}
