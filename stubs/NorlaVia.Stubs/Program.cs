@@ -1,6 +1,6 @@
 // Program zaślepek serwerów zewnętrznych NorlaVia (do prób i testów, tylko 127.0.0.1).
 // Użycie: dotnet run --project stubs/NorlaVia.Stubs -- [--smtp-port 2525] [--smtp-user norlavia]
-//         [--smtp-password norlavia-stub] [--mail-dir <katalog>]
+//         [--smtp-password norlavia-stub] [--mail-dir <katalog>] [--http-port 5080] [--data-dir stubs/data]
 namespace NorlaVia.Stubs;
 
 public static class Program
@@ -17,6 +17,7 @@ public static class Program
 
         await using var host = await StubHost.StartAsync(options, Console.Out);
         Console.WriteLine($"SMTP: 127.0.0.1:{host.Smtp.Port} (użytkownik {options.SmtpUser}), poczta w {host.Smtp.MailDirectory}");
+        Console.WriteLine($"HTTP: {host.HttpBaseAddress} (dane z {options.ResolvedDataDirectory})");
         Console.WriteLine("Ctrl+C kończy pracę.");
         try
         {

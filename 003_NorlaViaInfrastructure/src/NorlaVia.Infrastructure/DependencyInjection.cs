@@ -12,7 +12,7 @@ using NorlaVia.Infrastructure.Security;
 
 namespace NorlaVia.Infrastructure;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection AddInfrastructure(this IServiceCollection services, IConfiguration configuration)
     {
@@ -57,6 +57,26 @@ public static class DependencyInjection
         services.AddSingleton<IOnboardingService, OnboardingService>();
         services.AddSingleton<INotificationPreferenceService, NotificationPreferenceService>();
         services.AddSingleton<IFreshInstallBootstrapService, FreshInstallBootstrapService>();
+
+        // Moduły: każdy rejestruje swoje klasy w DependencyInjection.<Moduł>.cs.
+        AddFinance(services, configuration);
+        AddInvest(services, configuration);
+        AddAssetsAndInsurance(services, configuration);
+        AddGoalsProjectsPlannerRentals(services, configuration);
+        AddAlpha(services, configuration);
+        AddUpdates(services, configuration);
         return services;
     }
+
+    static partial void AddFinance(IServiceCollection services, IConfiguration configuration);
+
+    static partial void AddInvest(IServiceCollection services, IConfiguration configuration);
+
+    static partial void AddAssetsAndInsurance(IServiceCollection services, IConfiguration configuration);
+
+    static partial void AddGoalsProjectsPlannerRentals(IServiceCollection services, IConfiguration configuration);
+
+    static partial void AddAlpha(IServiceCollection services, IConfiguration configuration);
+
+    static partial void AddUpdates(IServiceCollection services, IConfiguration configuration);
 }
