@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorlaVia.Infrastructure.Persistence;
@@ -11,6 +10,12 @@ internal static class SeedData
 {
     public static async Task ApplyAsync(BranotoDbContext context, CancellationToken cancellationToken = default)
     {
+        var connection = context.Database.GetDbConnection();
+        if (connection.State != System.Data.ConnectionState.Open)
+        {
+            await connection.OpenAsync(cancellationToken);
+        }
+
         var assembly = typeof(SeedData).Assembly;
         foreach (var name in assembly.GetManifestResourceNames()
                      .Where(name => name.Contains(".Seed.", StringComparison.Ordinal) && name.EndsWith(".sql", StringComparison.Ordinal))
@@ -18,8 +23,9 @@ internal static class SeedData
         {
             await using var stream = assembly.GetManifestResourceStream(name)!;
             using var reader = new StreamReader(stream);
-            var sql = await reader.ReadToEndAsync(cancellationToken);
-            await context.Database.ExecuteSqlRawAsync(sql, cancellationToken);
+            await using var command = connection.CreateCommand();
+            command.CommandText = await reader.ReadToEndAsync(cancellationToken);
+            await command.ExecuteNonQueryAsync(cancellationToken);
         }
     }
 }
