@@ -1,7 +1,5 @@
 using NorlaVia.Application.Alpha;
-using NorlaVia.Application.UseCases;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Domain.Enums;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

@@ -148,10 +148,10 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
             Accepted: true,
             RejectReason: null,
             FillId: fill.Id,
-            Qty: qty,
+            ExecutedQty: qty,
             Fee: fee,
-            Cash: afterSnapshot.Cash,
-            Nav: afterSnapshot.Nav);
+            CashAfter: afterSnapshot.Cash,
+            NavAfter: afterSnapshot.Nav);
     }
 
     public async Task<long?> FindCompanyIdByTickerAsync(string ticker, CancellationToken cancellationToken = default)
@@ -271,7 +271,7 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
                 Sector: c.Sector,
                 Qty: p.Qty,
                 AvgPrice: p.AvgPrice,
-                Mark: mark,
+                MarkPrice: mark,
                 MarketValue: mv,
                 Weight: 0));
         }
@@ -299,10 +299,10 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
             MaxPositionSize: experiment.MaxPositionSize,
             MaxSectorExposure: experiment.MaxSectorExposure,
             MaxAcceptableDrawdown: experiment.MaxAcceptableDrawdown,
-            Peak: peak,
+            PeakNav: peak,
             Drawdown: drawdown,
             Positions: weightedRows,
-            Notes: notes);
+            Message: notes);
     }
 
     private static async Task<(AlphaPaperPortfolio portfolio, AlphaExperiment experiment)> RequireActiveAsync(
@@ -471,10 +471,10 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
             Accepted: false,
             RejectReason: reason,
             FillId: null,
-            Qty: null,
+            ExecutedQty: null,
             Fee: 0,
-            Cash: 0,
-            Nav: 0);
+            CashAfter: 0,
+            NavAfter: 0);
     }
 
     private static double RoundMoney(double value)

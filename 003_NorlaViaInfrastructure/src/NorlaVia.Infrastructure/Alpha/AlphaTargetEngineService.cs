@@ -54,11 +54,11 @@ internal static class AlphaTargetMath
             TargetValue: targetValue,
             ProgressPct: progress * 100d,
             DaysLeft: daysLeft,
-            RequiredReturnPeriod: requiredPeriod,
-            RequiredReturnPerMonth: monthlyReq,
-            RequiredReturnPerWeek: weeklyReq,
-            RequiredReturnLabel: "Required return nie oznacza osiągalności — patrz Monte Carlo P(target) i P(ruin).",
-            Line: string.Create(CultureInfo.InvariantCulture,
+            RequiredTotalReturn: requiredPeriod,
+            RequiredMonthlyCompounded: monthlyReq,
+            RequiredWeeklyCompounded: weeklyReq,
+            RiskWarning: "Required return nie oznacza osiągalności — patrz Monte Carlo P(target) i P(ruin).",
+            Message: string.Create(CultureInfo.InvariantCulture,
                 $"CURRENT={currentNav:N2} TARGET={targetValue:N2} PROGRESS={progress:P1} DAYS LEFT={daysLeft}."));
     }
 }

@@ -164,16 +164,16 @@ internal sealed class EodhdMarketDataFeed : IMarketDataFeed
                 var ingestedAt = AlphaMarketDataService.ToSessionEodUtc(barDate);
                 var turnover = row.Volume.HasValue ? row.Close.Value * row.Volume.Value : (double?)null;
                 var bar = new AlphaDailyBar(
-                    Ticker: symbol,
+                    Symbol: symbol,
                     BarDate: barDate,
                     Open: row.Open.Value,
                     High: row.High.Value,
                     Low: row.Low.Value,
                     Close: row.Close.Value,
-                    AdjustedClose: row.AdjustedClose,
+                    AdjClose: row.AdjustedClose,
                     Volume: row.Volume,
                     Turnover: turnover,
-                    IngestedAt: ingestedAt,
+                    AvailableAtUtc: ingestedAt,
                     Meta: _qualityGate.Ok(SourceName, 1.0));
                 bars.Add(bar with { Meta = _qualityGate.EvaluateDailyBar(bar, SourceName) });
             }
@@ -242,9 +242,9 @@ internal sealed class EodhdMarketDataFeed : IMarketDataFeed
                 Isin: string.IsNullOrWhiteSpace(row.Isin) ? null : row.Isin.Trim(),
                 Name: row.Name.Trim(),
                 EodhdSymbol: eodhd,
-                ExchangeSymbol: "GPW_MAIN",
+                Exchange: "GPW_MAIN",
                 Currency: string.IsNullOrWhiteSpace(row.Currency) ? "PLN" : row.Currency.Trim().ToUpperInvariant(),
-                Status: status,
+                ListingStatus: status,
                 Meta: _qualityGate.Ok(SourceName, 1.0));
             list.Add(symbol with { Meta = _qualityGate.EvaluateMarketSymbol(symbol, SourceName) });
         }

@@ -65,16 +65,16 @@ internal sealed class StubMarketDataFeed : IMarketDataFeed
             var l = baseClose - 0.4;
             var ingestedAt = DateTime.SpecifyKind(d.ToDateTime(AlphaMarketDataService.SessionEodUtc), DateTimeKind.Utc);
             var bar = new AlphaDailyBar(
-                Ticker: eodhdSymbol,
+                Symbol: eodhdSymbol,
                 BarDate: d,
                 Open: o,
                 High: h,
                 Low: l,
                 Close: c,
-                AdjustedClose: c,
+                AdjClose: c,
                 Volume: 1_000_000,
                 Turnover: c * 1_000_000,
-                IngestedAt: ingestedAt,
+                AvailableAtUtc: ingestedAt,
                 Meta: _qualityGate.Ok(SourceName, 1.0));
             var meta = _qualityGate.EvaluateDailyBar(bar, SourceName);
             bars.Add(bar with { Meta = meta });
@@ -100,9 +100,9 @@ internal sealed class StubMarketDataFeed : IMarketDataFeed
             Isin: isin,
             Name: name,
             EodhdSymbol: eodhd,
-            ExchangeSymbol: exchange,
+            Exchange: exchange,
             Currency: "PLN",
-            Status: "ACTIVE",
+            ListingStatus: "ACTIVE",
             Meta: _qualityGate.Ok(SourceName, 1.0));
 
         var meta = _qualityGate.EvaluateMarketSymbol(symbol, SourceName);

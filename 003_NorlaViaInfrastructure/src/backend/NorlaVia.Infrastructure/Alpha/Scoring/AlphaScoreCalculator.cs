@@ -8,7 +8,7 @@ internal static class AlphaScoreCalculator
     public const string ScoreType = "alpha";
     public const string ModelName = "alpha_score";
 
-    public static (bool Available, double Score, string Labels, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
+    public static (bool Ok, double Value, string Explain, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
         string parametersJson,
         double? momentum,
         double? fundamental,

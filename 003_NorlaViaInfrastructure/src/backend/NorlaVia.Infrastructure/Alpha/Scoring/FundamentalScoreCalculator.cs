@@ -11,7 +11,7 @@ internal static class FundamentalScoreCalculator
     // Fundamentals stay soft only until the point-in-time spike passes.
     public static bool PitSpikePassed => false;
 
-    public static (bool Available, double Score, string Labels, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
+    public static (bool Ok, double Value, string Explain, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
         double? revenueGrowthYoY,
         double? revenueGrowthYoYPrev,
         double? roe,
@@ -26,7 +26,7 @@ internal static class FundamentalScoreCalculator
         return ComputeCore(revenueGrowthYoY, revenueGrowthYoYPrev, roe, netMargin, debtToEquity);
     }
 
-    internal static (bool Available, double Score, string Labels, IReadOnlyList<AlphaScoreContribution> Contributions) ComputeCore(
+    internal static (bool Ok, double Value, string Explain, IReadOnlyList<AlphaScoreContribution> Contributions) ComputeCore(
         double? revenueGrowthYoY,
         double? revenueGrowthYoYPrev,
         double? roe,

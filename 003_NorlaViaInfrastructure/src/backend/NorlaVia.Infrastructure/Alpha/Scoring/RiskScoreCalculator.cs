@@ -8,7 +8,7 @@ internal static class RiskScoreCalculator
     public const string ScoreType = "risk";
     public const string ModelName = "risk_score";
 
-    public static (bool Available, double Score, string Labels, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
+    public static (bool Ok, double Value, string Explain, IReadOnlyList<AlphaScoreContribution> Contributions) Compute(
         double? vol20d,
         double? avgTurnover20d,
         double? leverage)
