@@ -278,7 +278,7 @@ public sealed class AlphaDashboardViewModel : ObservableObject
 
         try
         {
-            var request = new AlphaMonteCarloRequest(NumberOfPaths: 10_000, Seed: 42);
+            var request = new AlphaMonteCarloRequest(NPaths: 10_000, Seed: 42);
             try
             {
                 var result = await _monteCarloService.RunAsync(request);
