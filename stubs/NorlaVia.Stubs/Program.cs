@@ -8,23 +8,10 @@ public static class Program
     public static async Task Main(string[] args)
     {
         var options = StubOptions.Parse(args);
-        using var stop = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) =>
-        {
-            e.Cancel = true;
-            stop.Cancel();
-        };
-
         await using var host = await StubHost.StartAsync(options, Console.Out);
         Console.WriteLine($"SMTP: 127.0.0.1:{host.Smtp.Port} (użytkownik {options.SmtpUser}), poczta w {host.Smtp.MailDirectory}");
         Console.WriteLine($"HTTP: {host.HttpBaseAddress} (dane z {options.ResolvedDataDirectory})");
-        Console.WriteLine("Ctrl+C kończy pracę.");
-        try
-        {
-            await Task.Delay(Timeout.Infinite, stop.Token);
-        }
-        catch (OperationCanceledException)
-        {
-        }
+        Console.WriteLine("Ctrl+C (lub SIGTERM) kończy pracę.");
+        await host.Http.WaitForShutdownAsync();
     }
 }
