@@ -37,7 +37,7 @@ internal sealed class UpdateExecutor : IUpdateExecutor
         "verify"
     ];
 
-    private static readonly JsonSerializerOptions ReportJsonOptions = new()
+    internal static readonly JsonSerializerOptions ReportJsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
@@ -78,7 +78,7 @@ internal sealed class UpdateExecutor : IUpdateExecutor
         var report = new UpdateExecutionReport
         {
             RunId = runId,
-            Status = UpdateExecutionStatus.Failed,
+            Status = UpdateExecutionStatus.FailedManualActionRequired,
             VersionBefore = request.ExpectedFromVersion,
             PackagePath = Path.GetFullPath(request.PackagePath),
             ApplicationDirectory = Path.GetFullPath(request.ApplicationDirectory),
@@ -145,7 +145,7 @@ internal sealed class UpdateExecutor : IUpdateExecutor
                     await AssertDatabaseIntegrityAsync(databaseBackupPath, cancellationToken);
                     return "Migracje poprawnie wykonano na kopii bazy.";
                 }, cancellationToken);
-                report.Status = UpdateExecutionStatus.DryRunSucceeded;
+                report.Status = UpdateExecutionStatus.DryRunSuccess;
                 report.VersionAfter = request.ExpectedFromVersion;
                 return await CompleteAsync(report, progressTracker, true, cancellationToken);
             }
@@ -187,8 +187,8 @@ internal sealed class UpdateExecutor : IUpdateExecutor
             }, cancellationToken);
 
             report.Status = report.Warnings.Count == 0
-                ? UpdateExecutionStatus.Succeeded
-                : UpdateExecutionStatus.PartiallySucceeded;
+                ? UpdateExecutionStatus.Success
+                : UpdateExecutionStatus.SuccessWithWarnings;
             report.VersionAfter = inspection!.Manifest!.ToVersion;
             return await CompleteAsync(report, progressTracker, true, cancellationToken);
         }
@@ -204,12 +204,12 @@ internal sealed class UpdateExecutor : IUpdateExecutor
                     progressTracker.ReportRollback();
                     await RollbackAsync(request, databaseBackupPath, filesBackupDirectory, deployedRelativePaths, cancellationToken);
                     report.RollbackExecuted = true;
-                    report.Status = UpdateExecutionStatus.RolledBack;
+                    report.Status = UpdateExecutionStatus.FailedRollbackCompleted;
                 }
                 catch (Exception rollbackException) when (rollbackException is not StackOverflowException and not OutOfMemoryException)
                 {
                     report.Warnings.Add("Rollback nie powiódł się: " + rollbackException.Message);
-                    report.Status = UpdateExecutionStatus.Failed;
+                    report.Status = UpdateExecutionStatus.FailedManualActionRequired;
                 }
             }
 
@@ -530,6 +530,9 @@ internal sealed class UpdateExecutor : IUpdateExecutor
         }
 
         SqliteConnection.ClearAllPools();
+        // Baza programu pracuje w trybie WAL: stary -wal nałożyłby zmiany migracji na przywróconą kopię.
+        File.Delete(request.DatabasePath + "-wal");
+        File.Delete(request.DatabasePath + "-shm");
         await CopyFileAsync(databaseBackupPath, request.DatabasePath, overwrite: true, cancellationToken);
         await AssertDatabaseIntegrityAsync(request.DatabasePath, cancellationToken);
     }

@@ -59,11 +59,13 @@ internal sealed class UpdateRecoveryService(IAppPaths appPaths, TimeProvider tim
         if (File.Exists(databaseBackup))
         {
             SqliteConnection.ClearAllPools();
+            File.Delete(report.DatabasePath + "-wal");
+            File.Delete(report.DatabasePath + "-shm");
             await CopyFileAsync(databaseBackup, report.DatabasePath, cancellationToken);
             await AssertIntegrityAsync(report.DatabasePath, cancellationToken);
         }
 
-        report.Status = UpdateExecutionStatus.RolledBack;
+        report.Status = UpdateExecutionStatus.FailedRollbackCompleted;
         report.RollbackExecuted = true;
         report.FailureStep = state.Step;
         report.FailureMessage = "Automatyczny rollback po przerwaniu procesu aktualizacji.";

@@ -312,7 +312,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
     {
         if ((!isManual && !_options.CheckOnStartup) || IsBusy || IsInstallingUpdate)
         {
-            return UpdateFeedCheckResult.NotChecked;
+            return UpdateFeedCheckResult.Skipped;
         }
 
         if (string.IsNullOrWhiteSpace(_options.FeedUrl))
@@ -327,7 +327,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
                 Status = "Brak skonfigurowanego źródła aktualizacji.";
             }
 
-            return UpdateFeedCheckResult.NotConfigured;
+            return UpdateFeedCheckResult.FeedNotConfigured;
         }
 
         UpdateFeedPackageOffer? offer;
@@ -354,7 +354,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
             && !await ConfirmAutoUpdateAsync(offer.Package.FromVersion, offer.Package.ToVersion))
         {
             Status = $"Aktualizacja {offer.Package.FromVersion} → {offer.Package.ToVersion} została pominięta.";
-            return UpdateFeedCheckResult.Skipped;
+            return UpdateFeedCheckResult.Declined;
         }
 
         var launched = false;
@@ -384,7 +384,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
 
             var dryRunProgress = new Progress<UpdateProgress>(ApplyProgress);
             var dryRun = await _updateExecutor.ExecuteAsync(CreateRequest(true), dryRunProgress, cancellationToken);
-            if (dryRun.Status != UpdateExecutionStatus.DryRunSucceeded)
+            if (dryRun.Status != UpdateExecutionStatus.DryRunSuccess)
             {
                 IsDryRunSuccessful = false;
                 Status = "Dry-run nie powiódł się: " + dryRun.FailureMessage;
@@ -416,7 +416,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
         });
 
         return launched
-            ? UpdateFeedCheckResult.UpdateLaunched
+            ? UpdateFeedCheckResult.Launched
             : UpdateFeedCheckResult.Failed;
     }
 
@@ -517,7 +517,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
             Status = "Trwa dry-run na kopii bazy...";
             var progress = new Progress<UpdateProgress>(ApplyProgress);
             var result = await _updateExecutor.ExecuteAsync(CreateRequest(true), progress);
-            if (result.Status == UpdateExecutionStatus.DryRunSucceeded)
+            if (result.Status == UpdateExecutionStatus.DryRunSuccess)
             {
                 IsDryRunSuccessful = true;
                 Status = "Dry-run zakończony poprawnie. Oryginalna baza i pliki nie zostały zmienione.";
@@ -587,7 +587,7 @@ public sealed class UpdatePanelViewModel : ObservableObject
             _options.CurrentVersion,
             dryRun ? 0 : Environment.ProcessId,
             dryRun,
-            createOnlineBackupBeforeApply: true);
+            AutomaticRollback: true);
 
     private async Task RunBusyAsync(Func<Task> operation)
     {
@@ -657,11 +657,11 @@ public sealed class UpdatePanelViewModel : ObservableObject
 
     private static (string Label, string Tone) FormatStatus(UpdateExecutionStatus status) => status switch
     {
-        UpdateExecutionStatus.Succeeded => ("Sukces", "success"),
-        UpdateExecutionStatus.SucceededWithWarnings => ("Z ostrzeżeniami", "warning"),
-        UpdateExecutionStatus.DryRunSucceeded => ("Dry-run OK", "info"),
-        UpdateExecutionStatus.RolledBack => ("Rollback", "danger"),
-        UpdateExecutionStatus.ManualInterventionRequired => ("Wymaga interwencji", "danger"),
+        UpdateExecutionStatus.Success => ("Sukces", "success"),
+        UpdateExecutionStatus.SuccessWithWarnings => ("Z ostrzeżeniami", "warning"),
+        UpdateExecutionStatus.DryRunSuccess => ("Dry-run OK", "info"),
+        UpdateExecutionStatus.FailedRollbackCompleted => ("Rollback", "danger"),
+        UpdateExecutionStatus.FailedManualActionRequired => ("Wymaga interwencji", "danger"),
         _ => (status.ToString(), "neutral"),
     };
 }
