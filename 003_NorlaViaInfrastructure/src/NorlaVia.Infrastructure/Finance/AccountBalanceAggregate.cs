@@ -117,6 +117,24 @@ internal static partial class AccountBalanceAggregate
         return rows;
     }
 
+    private static IQueryable<FinancialAccount> ApplyTypeFilter(
+        IQueryable<FinancialAccount> accounts,
+        HashSet<string>? include,
+        HashSet<string>? exclude)
+    {
+        if (include is not null)
+        {
+            accounts = accounts.Where(account => include.Contains(account.Type.ToUpper()));
+        }
+
+        if (exclude is not null)
+        {
+            accounts = accounts.Where(account => !exclude.Contains(account.Type.ToUpper()));
+        }
+
+        return accounts;
+    }
+
     private static HashSet<string>? NormalizeTypes(IReadOnlyCollection<string>? types)
     {
         if (types == null || types.Count == 0)

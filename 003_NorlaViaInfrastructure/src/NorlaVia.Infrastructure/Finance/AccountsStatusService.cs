@@ -107,7 +107,7 @@ public sealed class AccountsStatusService(
         }
 
         var result = await _transactionService.ListAsync(
-            new TransactionListFilters(DateFrom: from, DateTo: to, AccountId: financialAccountId),
+            new TransactionListFilters(DateFrom: from, DateTo: to, FinancialAccountId: financialAccountId),
             cancellationToken);
 
         var items = result.Items.Select(item => new AccountsStatusHistoryItem(

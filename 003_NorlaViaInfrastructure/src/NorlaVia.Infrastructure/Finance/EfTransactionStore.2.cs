@@ -10,7 +10,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
     private async Task<TransactionFormOptions?> LoadFormOptionsCoreAsync(CancellationToken cancellationToken)
     {
         EnsureSession();
-        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         await PfAccountsSchema.EnsureIsDefaultColumnAsync(db, cancellationToken);
         var accounts = await db.FinancialAccounts
             .AsNoTracking()

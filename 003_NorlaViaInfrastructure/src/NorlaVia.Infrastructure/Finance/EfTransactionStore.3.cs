@@ -1,11 +1,6 @@
-using NorlaVia.Application.Common.Security;
 using NorlaVia.Application.Finance;
-using NorlaVia.Application.Services;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Domain.Enums;
-using NorlaVia.Infrastructure.Objectives;
 using NorlaVia.Infrastructure.Persistence;
-using NorlaVia.Infrastructure.Persistence.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorlaVia.Infrastructure.Finance;
@@ -65,7 +60,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             {
                 assets = await context.Assets.AsNoTracking()
                     .Where(asset => assetIds.Contains(asset.Id))
-                    .ToDictionaryAsync(asset => asset.Id, asset => asset.Symbol, cancellationToken);
+                    .ToDictionaryAsync(asset => asset.Id, asset => asset.Name, cancellationToken);
             }
             catch { assets = new Dictionary<long, string>(); }
         }
@@ -85,7 +80,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
         return (projects, goals, assets, insurances);
     }
 
-    private async Task<Dictionary<int, string>> LoadPortfolioGoalMapAsync(BranotoDbContext context, CancellationToken cancellationToken)
+    private async Task<Dictionary<int, string>> LoadPortfolioNamesAsync(BranotoDbContext context, CancellationToken cancellationToken)
     {
         try
         {

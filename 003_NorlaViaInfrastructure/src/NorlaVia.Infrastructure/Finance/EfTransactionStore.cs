@@ -11,8 +11,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
     // Walidacje FK: pomijają innych klientów, nawet gdy żądane ID istnieje.
     private async Task AssertPortfolioAsync(int portfolioId, CancellationToken cancellationToken)
     {
-        await using var context = await cez.CreateDbContextAsync(cancellationToken);
-        var accountId = cfa.CurrentAccountId
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var accountId = _accountScope.CurrentAccountId
             ?? throw new InvalidOperationException("Brak wybranego konta organizacyjnego.");
         var exists = await context.InvestPortfolios
             .AnyAsync(portfolio => portfolio.Id == portfolioId && portfolio.OrganizationAccountId == accountId, cancellationToken);
@@ -24,8 +24,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
     private async Task AssertProjectAsync(long projectId, CancellationToken cancellationToken)
     {
-        await using var context = await cez.CreateDbContextAsync(cancellationToken);
-        var accountId = cfa.CurrentAccountId
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var accountId = _accountScope.CurrentAccountId
             ?? throw new InvalidOperationException("Brak wybranego konta organizacyjnego.");
         try
         {
@@ -49,8 +49,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
     private async Task AssertAssetAsync(long assetId, CancellationToken cancellationToken)
     {
-        await using var context = await cez.CreateDbContextAsync(cancellationToken);
-        var accountId = cfa.CurrentAccountId
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var accountId = _accountScope.CurrentAccountId
             ?? throw new InvalidOperationException("Brak wybranego konta organizacyjnego.");
         try
         {
@@ -74,8 +74,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
     private async Task AssertInsuranceAsync(long insuranceId, CancellationToken cancellationToken)
     {
-        await using var context = await cez.CreateDbContextAsync(cancellationToken);
-        var accountId = cfa.CurrentAccountId
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var accountId = _accountScope.CurrentAccountId
             ?? throw new InvalidOperationException("Brak wybranego konta organizacyjnego.");
         try
         {
@@ -116,7 +116,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
     private async Task AssertCategoryKindAsync(int categoryId, string type, CancellationToken cancellationToken)
     {
-        await using var context = await cez.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var kind = await context.FinancialCategories
             .Where(category => category.Id == categoryId)
             .Select(category => category.Kind)
@@ -217,7 +217,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             return filters;
         }
 
-        var now = cfd.GetLocalNow();
+        var now = _timeProvider.GetLocalNow();
         return filters with
         {
             Year = filters.Year ?? now.Year,
@@ -227,16 +227,16 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
     private AuthenticatedUser EnsureSession()
     {
-        if (cfc.CurrentUser is null)
+        if (_userSession.CurrentUser is null)
         {
             throw new InvalidOperationException("Wymagane zalogowanie.");
         }
 
-        if (cfa.CurrentAccountId is null)
+        if (_accountScope.CurrentAccountId is null)
         {
-            if (cfb.Current is not null)
+            if (_accountContext.Current is not null)
             {
-                cfa.SetCurrent(cfb.Current.AccountId);
+                _accountScope.SetCurrent(_accountContext.Current.AccountId);
             }
             else
             {
@@ -244,7 +244,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             }
         }
 
-        return cfc.CurrentUser;
+        return _userSession.CurrentUser;
     }
 
     private static void ApplyPayload(FinancialTransaction entity, TransactionValidatedDraft payload)

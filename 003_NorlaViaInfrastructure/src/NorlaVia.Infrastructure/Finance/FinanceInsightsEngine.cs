@@ -30,7 +30,7 @@ public sealed class FinanceInsightsEngine : IFinanceInsightsEngine
 
         await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var today = DateOnly.FromDateTime(timeProvider.GetLocalNow().DateTime);
-        var accounts = await AccountBalanceAggregate.ListAsync(context, cancellationToken: cancellationToken);
+        var accounts = await AccountBalanceAggregate.ListAsync(context, null, null, null, cancellationToken);
         var rows = accounts.Select(row => new FxAmountRow<int>(
             0,
             row.Currency,

@@ -103,7 +103,7 @@ public sealed class FinanceSummaryService : IFinanceSummaryService
                 balance - expenseVariance),
             executions,
             baseCurrency,
-            UsedFallbackRate: usedFallbackStart || usedFallbackEnd || usedFallbackExecution || flowSum.UsedFallbackRate);
+            FxApproximate: usedFallbackStart || usedFallbackEnd || usedFallbackExecution || flowSum.UsedFallbackRate);
     }
 
     private async Task<(decimal Balance, bool UsedFallbackRate)> AggregateBalanceAsync(

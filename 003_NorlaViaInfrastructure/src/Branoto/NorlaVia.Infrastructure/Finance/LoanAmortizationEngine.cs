@@ -180,15 +180,15 @@ public sealed partial class LoanAmortizationEngine
             totalPrincipal += principal;
             totalOverpaid += overpayment;
             rows.Add(new LoanScheduleRow(
-                Sequence: iteration,
+                N: iteration,
                 DueDate: due,
-                OpeningBalance: Round2(outstanding),
-                InterestPart: Round2(interest),
-                PrincipalPart: Round2(principal),
+                Opening: Round2(outstanding),
+                Interest: Round2(interest),
+                Principal: Round2(principal),
                 Installment: Round2(installment),
-                OverpaymentApplied: Round2(overpayment),
-                ClosingBalance: Round2(closing),
-                InterestRate: rate));
+                Overpayment: Round2(overpayment),
+                Closing: Round2(closing),
+                Rate: rate));
 
             outstanding = closing;
             previous = due;

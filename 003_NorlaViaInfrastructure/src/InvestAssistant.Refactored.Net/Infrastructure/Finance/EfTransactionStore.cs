@@ -36,217 +36,6 @@ public sealed partial class EfTransactionStore : ITransactionStore
         _timeProvider = timeProvider;
     }
 
-    public async Task<TransactionListResult> ListAsync(
-        TransactionListFilters filters,
-        CancellationToken cancellationToken = default)
-    {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-
-        var scoped = FinanceAccountScope.ApplyFinancialTransactions(
-            context.FinancialTransactions.AsNoTracking(),
-            _accountContext,
-            _userSession);
-
-        if (filters.Type is not null && TransactionTypes.All.Contains(filters.Type))
-        {
-            scoped = scoped.Where(t => t.Type == filters.Type);
-        }
-
-        if (filters.DateFrom is not null)
-        {
-            var from = DateTime.SpecifyKind(filters.DateFrom.Value.ToDateTime(TimeOnly.MinValue), DateTimeKind.Unspecified);
-            scoped = scoped.Where(t => t.TransactionDate >= from.Date);
-        }
-
-        if (filters.DateTo is not null)
-        {
-            var to = DateTime.SpecifyKind(
-                filters.DateTo.Value.ToDateTime(TimeOnly.MaxValue),
-                DateTimeKind.Unspecified);
-            scoped = scoped.Where(t => t.TransactionDate <= to.Date);
-        }
-
-        if (filters.CategoryId is > 0)
-        {
-            scoped = scoped.Where(t => t.CategoryId == filters.CategoryId.Value);
-        }
-
-        if (filters.FinancialAccountId is > 0)
-        {
-            var accountId = filters.FinancialAccountId.Value;
-            scoped = scoped.Where(t =>
-                t.FinancialAccountId == accountId || t.DestinationFinancialAccountId == accountId);
-        }
-
-        var rows = await TransactionListProjection
-            .Project(scoped)
-            .OrderByDescending(row => row.TransactionDate)
-            .ThenByDescending(row => row.Id)
-            .Take(filters.EffectiveLimit)
-            .ToListAsync(cancellationToken);
-
-        // Loan repayment rows, linked by fin_transaction_id.
-        var loanIds = rows
-            .Where(row => row.SourceKind == TransactionSourceKinds.LoanRepayment)
-            .Select(row => (long)row.SourceRowId!.Value)
-            .ToList();
-
-        if (loanIds.Count > 0)
-        {
-            var repayments = await context.LoanRepayments
-                .AsNoTracking()
-                .Where(row => row.FinTransactionId != null
-                              && loanIds.Contains(row.FinTransactionId.Value))
-                .Select(row => new
-                {
-                    row.Id,
-                    row.Number,
-                    FinTransactionId = row.FinTransactionId!.Value,
-                    LoanName = (string?)row.Loan.Name,
-                })
-                .ToListAsync(cancellationToken);
-
-            var byTxId = repayments.ToDictionary(row => row.FinTransactionId);
-            rows = rows
-                .Select(row =>
-                {
-                    if (row.SourceKind != TransactionSourceKinds.LoanRepayment
-                        || row.SourceRowId is not { } sourceId
-                        || !byTxId.TryGetValue(sourceId, out var repayment))
-                    {
-                        return row;
-                    }
-
-                    return row with
-                    {
-                        LoanRepaymentId = repayment.Id,
-                        LoanRepaymentNumber = repayment.Number,
-                        LoanName = repayment.LoanName,
-                    };
-                })
-                .ToList();
-        }
-
-        return new TransactionListResult(rows);
-    }
-
-    public async Task<TransactionFormOptions> GetFormOptionsAsync(CancellationToken cancellationToken = default)
-    {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-
-        var accountsQuery = FinanceAccountScope.ApplyFinancialAccounts(
-                context.FinancialAccounts.AsNoTracking(),
-                _accountContext,
-                _userSession)
-            .OrderBy(account => account.Name);
-
-        var accounts = await accountsQuery
-            .Select(account => new
-            {
-                account.Id,
-                account.Name,
-                OwnerLastName = account.OwnerEnvelopeUser != null ? account.OwnerEnvelopeUser.User.LastName : null,
-                OwnerUserName = account.OwnerEnvelopeUser != null ? account.OwnerEnvelopeUser.User.UserName : null,
-            })
-            .ToListAsync(cancellationToken);
-
-        var portfoliosQuery = FinanceAccountScope.ApplyInvestPortfolios(
-                context.InvestPortfolios.AsNoTracking(),
-                _accountContext,
-                _userSession)
-            .OrderBy(portfolio => portfolio.Name);
-
-        var portfolios = await portfoliosQuery
-            .Select(portfolio => new
-            {
-                portfolio.Id,
-                portfolio.Name,
-                portfolio.CapitalMethod,
-                portfolio.TargetAmount,
-                portfolio.CurrentAmount,
-                portfolio.DepositCount,
-                OwnerLastName = portfolio.OwnerEnvelopeUser != null ? portfolio.OwnerEnvelopeUser.User.LastName : null,
-                OwnerUserName = portfolio.OwnerEnvelopeUser != null ? portfolio.OwnerEnvelopeUser.User.UserName : null,
-            })
-            .ToListAsync(cancellationToken);
-
-        var forExpense = await context.FinanceCategories
-            .AsNoTracking()
-            .Where(category => category.Kind == "EXPENSE")
-            .OrderBy(category => category.Name)
-            .Select(category => new { category.Id, category.Name })
-            .ToListAsync(cancellationToken);
-
-        var forIncome = await context.FinanceCategories
-            .AsNoTracking()
-            .Where(category => category.Kind == "INCOME")
-            .OrderBy(category => category.Name)
-            .Select(category => new { category.Id, category.Name })
-            .ToListAsync(cancellationToken);
-
-        return new TransactionFormOptions(
-            accounts.Select(account => new TransactionFormAccount(
-                    account.Id,
-                    FinanceScopeLabels.AccountLabel(
-                        account.Name,
-                        account.OwnerLastName,
-                        account.OwnerUserName))!)
-                .ToList(),
-            portfolios.Select(portfolio => new TransactionFormPortfolio(
-                    portfolio.Id,
-                    InvestPortfolioLabel(portfolio))!)
-                .ToList(),
-            forExpense.Select(category => new TransactionFormCategory(category.Id, category.Name)).ToList(),
-            forIncome.Select(category => new TransactionFormCategory(category.Id, category.Name)).ToList(),
-            Today: _timeProvider.GetUtcNow().UtcDateTime.Date);
-    }
-
-    public async Task<TransactionListItem?> GetAsync(long id, CancellationToken cancellationToken = default)
-    {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-
-        var scoped = FinanceAccountScope.ApplyFinancialTransactions(
-            context.FinancialTransactions.AsNoTracking().Where(t => t.Id == id),
-            _accountContext,
-            _userSession);
-
-        var row = await TransactionListProjection
-            .Project(scoped)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        if (row is null)
-        {
-            return null;
-        }
-
-        if (row.SourceKind == TransactionSourceKinds.LoanRepayment && row.SourceRowId is not null)
-        {
-            var repaymentId = (long)row.SourceRowId.Value;
-            var linkedRepayment = await context.LoanRepayments
-                .AsNoTracking()
-                .Where(repayment => repayment.Id == repaymentId)
-                .Select(repayment => new
-                {
-                    repayment.Id,
-                    repayment.Number,
-                    LoanName = (string?)repayment.Loan.Name,
-                })
-                .FirstOrDefaultAsync(cancellationToken);
-
-            if (linkedRepayment is not null)
-            {
-                return row with
-                {
-                    LoanRepaymentId = linkedRepayment.Id,
-                    LoanRepaymentNumber = linkedRepayment.Number,
-                    LoanName = linkedRepayment.LoanName,
-                };
-            }
-        }
-
-        return row;
-    }
-
     public async Task<long> SaveAtomicAsync(
         TransactionSaveCommand command,
         CancellationToken cancellationToken = default)
@@ -611,7 +400,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
     {
         var opening = await context.FinancialAccounts
             .Where(account => account.Id == financialAccountId)
-            .Select(account => account.OpeningBalance)
+            .Select(account => (decimal?)account.OpeningBalance)
             .FirstOrDefaultAsync(cancellationToken) ?? 0m;
 
         var income = await context.FinancialTransactions
@@ -648,7 +437,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
         long excludeId,
         CancellationToken cancellationToken)
     {
-        var date = payload.TransactionDate.Date;
+        var date = payload.TransactionDate;
         var windowStart = date.AddDays(-1);
         var windowEnd = date.AddDays(1);
 
@@ -670,9 +459,9 @@ public sealed partial class EfTransactionStore : ITransactionStore
                 AccountId = txn.FinancialAccountId,
                 txn.DestinationFinancialAccountId,
                 txn.DestinationPortfolioId,
-                txn.InvestPortfolioId,
+                InvestPortfolioId = txn.DestinationPortfolioId,
                 txn.InsuranceId,
-                CategoryKind = txn.Category != null ? txn.Category.Kind : null,
+                CategoryKind = context.FinancialCategories.Where(category => category.Id == txn.CategoryId).Select(category => category.Kind).FirstOrDefault(),
                 txn.Tags,
             })
             .ToListAsync(cancellationToken);
@@ -716,6 +505,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
             .Select(row => new FinancialTransaction
             {
                 Id = row.Id,
+                Type = row.Type,
+                Currency = string.Empty,
                 TransactionDate = row.TransactionDate,
                 Amount = row.Amount,
                 FinancialAccountId = row.AccountId,
@@ -738,7 +529,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
                 var score = column * 3.0;
                 if (Math.Abs(row.Amount - payload.Amount) < 0.0001m) score += 2;
                 if (row.AccountId == payload.FinancialAccountId) score += 2;
-                if (row.TransactionDate.Date == payload.TransactionDate.Date) score += 1;
+                if (row.TransactionDate == payload.TransactionDate) score += 1;
 
                 return score;
             })
@@ -755,7 +546,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
         var result = new HashSet<long>();
         foreach (var tx in scopedRows)
         {
-            var similarity = CalculateSimilarity(tx);
+            var similarity = CalculateSimilarity(tx, scopedRows);
             if (similarity >= 0.8)
             {
                 result.Add(tx.Id);

@@ -121,7 +121,7 @@ public sealed class BankImportService : IBankImportService
                 match.Confidence,
                 match.Reason,
                 match.TransactionId,
-                Selected: rowStatus == "new"));
+                SelectedByDefault: rowStatus == "new"));
         }
 
         return new BankImportPreview(
@@ -183,7 +183,7 @@ public sealed class BankImportService : IBankImportService
             .AsNoTracking()
             .Where(account => account.IsActive)
             .ToDictionaryAsync(
-                account => account.Id,
+                account => (long)account.Id,
                 account => string.IsNullOrWhiteSpace(account.Currency)
                     ? "PLN"
                     : account.Currency.Trim().ToUpperInvariant(),

@@ -6,13 +6,13 @@ namespace NorlaVia.Infrastructure.Finance;
 
 public sealed partial class EfTransactionStore : ITransactionStore
 {
-    private async Task ValidateGoalAsync(
+    private async Task AssertGoalAsync(
         int goalId,
         string goalScope,
         CancellationToken cancellationToken)
     {
-        await using var scopedDb = await _dbFactory.CreateDbContextAsync(cancellationToken);
-        var userId = (_userContext.CurrentUser
+        await using var scopedDb = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var userId = (_userSession.CurrentUser
             ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.")).Id;
 
         try

@@ -20,7 +20,7 @@ internal static class PortfolioMetricsEngine
             return false;
         }
 
-        var pos = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolio.Id, true, cancellationToken, includeClosedForVisibility: true);
+        var pos = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolio.Id, true, cancellationToken);
         List<PortfolioPositionSnapshot> snapshots = await context.PortfolioPositionSnapshots.Where(x => x.PortfolioId == portfolio.Id).ToListAsync(cancellationToken);
         context.PortfolioPositionSnapshots.RemoveRange(snapshots);
 

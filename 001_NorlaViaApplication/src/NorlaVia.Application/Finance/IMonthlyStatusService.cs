@@ -1,0 +1,6 @@
+namespace NorlaVia.Application.Finance;
+
+public interface IMonthlyStatusService
+{
+    Task<MonthlyStatusReport> GetReportAsync(MonthlyStatusQuery query, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,25 @@
+-- Szablony kategorii (kopiowane przez "Wypełnij kategorie domyślne" i "Dodaj z szablonów").
+-- Kategorie główne mają parent_id NULL; transakcje przypisuje się do podkategorii.
+INSERT INTO pf_category_templates (id, kind, parent_id, name, sort_order, is_fixed_monthly_cost, created_at, updated_at) VALUES
+    (1, 'EXPENSE', NULL, 'Dom', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (2, 'EXPENSE', 1, 'Czynsz', 10, 1, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (3, 'EXPENSE', 1, 'Prąd i gaz', 20, 1, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (4, 'EXPENSE', 1, 'Internet i telefon', 30, 1, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (5, 'EXPENSE', NULL, 'Jedzenie', 20, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (6, 'EXPENSE', 5, 'Zakupy spożywcze', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (7, 'EXPENSE', 5, 'Restauracje', 20, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (8, 'EXPENSE', NULL, 'Transport', 30, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (9, 'EXPENSE', 8, 'Paliwo', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (10, 'EXPENSE', 8, 'Komunikacja miejska', 20, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (11, 'EXPENSE', NULL, 'Zdrowie', 40, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (12, 'EXPENSE', 11, 'Lekarz i leki', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (13, 'EXPENSE', NULL, 'Kredyty', 50, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (14, 'EXPENSE', 13, 'Rata kapitałowa', 10, 1, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (15, 'EXPENSE', 13, 'Odsetki', 20, 1, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (16, 'EXPENSE', NULL, 'Inne wydatki', 60, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (17, 'EXPENSE', 16, 'Różne', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (18, 'INCOME', NULL, 'Wynagrodzenie', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (19, 'INCOME', 18, 'Pensja', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (20, 'INCOME', 18, 'Premia', 20, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (21, 'INCOME', NULL, 'Inne przychody', 20, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP),
+    (22, 'INCOME', 21, 'Odsetki i zwroty', 10, 0, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP);
