@@ -395,7 +395,7 @@ public sealed class HelpCenterViewModel : ObservableObject, IDisposable
         IsHome = false;
         OnPropertyChanged(nameof(IsArticleVisible));
 
-        var results = _helpService.Search(query, _allowedModules, take: 12);
+        var results = _helpService.Search(query, _allowedModules, maxResults: 12);
         foreach (var result in results)
         {
             SearchResults.Add(new HelpSearchResultItem(result));

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows;
-using NorlaVia.Application.Common;
 using NorlaVia.Desktop.Views;
 
 namespace NorlaVia.Desktop.Ui;

@@ -688,7 +688,7 @@ public sealed partial class AccountsViewModel : ObservableObject
             ClearFieldErrors();
             FocusField = null;
             NotifyCommands();
-        }, 680d, 800d, persistPlacementKey: "accounts.editor");
+        }, 680d, 800d, helpContextId: "accounts.editor");
         _editorSession.SetTitle(EditorTitle);
         NotifyCommands();
     }
@@ -703,7 +703,7 @@ public sealed partial class AccountsViewModel : ObservableObject
             CardEditorError = null;
             FocusField = null;
             NotifyCommands();
-        }, 600d, 610d, persistPlacementKey: "accounts.card-editor");
+        }, 600d, 610d, helpContextId: "accounts.card-editor");
         _cardEditorSession.SetTitle(CardEditorTitle);
         NotifyCommands();
     }

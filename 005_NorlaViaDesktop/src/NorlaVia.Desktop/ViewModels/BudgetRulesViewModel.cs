@@ -421,9 +421,7 @@ public sealed partial class BudgetRulesViewModel : ObservableObject
             },
             width: 680,
             height: 760,
-            shareShellCommandBar: true,
-            sidePanel: false,
-            desktopArea: "budget.rule-editor");
+            helpContextId: "budget.rule-editor");
 
         _editorSession.SetTitle(RuleEditorTitle);
         NotifyCommands();

@@ -775,9 +775,7 @@ public sealed class BudgetsViewModel : ObservableObject
                 },
                 width: 560,
                 height: 520,
-                preventClose: true,
-                persist: true,
-                windowKey: "budget.item-editor");
+                helpContextId: "budget.item-editor");
             _editorSession.SetTitle(EditorWindowTitle);
         }
 

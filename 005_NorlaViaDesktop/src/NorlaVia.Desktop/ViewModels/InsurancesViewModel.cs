@@ -687,8 +687,8 @@ public sealed class InsurancesViewModel : ObservableObject
         NotifyCommands();
 
         _editorSession.Show(
-            owner: this,
-            viewFactory: () => new InsuranceEditorView(),
+            dataContext: this,
+            contentFactory: () => new InsuranceEditorView(),
             title: EditorTitle,
             onClosed: () =>
             {

@@ -548,9 +548,7 @@ public sealed partial class InvestViewModel : ObservableObject
             title: "Konfiguracja alertów strat",
             width: 480,
             height: 420,
-            resizable: true,
-            centerOnOwner: true,
-            contextKey: "investments.overview");
+            helpContextId: "investments.overview");
     }
 
     private async Task SaveAlertSettingsAsync()

@@ -31,7 +31,6 @@ public sealed partial class InvestViewModel : ObservableObject
         public string PlAccessibilityName => $"Zysk lub strata {PlText}";
     }
 
-    [RelayCommand]
     private async Task MigrateBelkaAsync()
     {
         if (SelectedPortfolio is null) return;
@@ -55,7 +54,6 @@ public sealed partial class InvestViewModel : ObservableObject
             IsBusy = false;
         }
     }
-    [RelayCommand]
     private async Task RunWithdrawalSimAsync()
     {
         if (SelectedPortfolio is null) return;
@@ -219,7 +217,6 @@ public sealed partial class InvestViewModel : ObservableObject
     private bool CanClearPortfolioFilters() => HasPortfolioFilters;
     private bool CanClearInstrumentFilters() => HasInstrumentFilters;
 
-    [RelayCommand(CanExecute = nameof(CanExecuteInstrumentPreviousPage))]
     private void InstrumentPreviousPage()
     {
         InstrumentPageIndex--;
@@ -227,7 +224,6 @@ public sealed partial class InvestViewModel : ObservableObject
 
     private bool CanExecuteInstrumentPreviousPage() => CanGoInstrumentPreviousPage;
 
-    [RelayCommand(CanExecute = nameof(CanExecuteInstrumentNextPage))]
     private void InstrumentNextPage()
     {
         InstrumentPageIndex++;

@@ -1,10 +1,8 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorlaVia.Application.Common;
 using NorlaVia.Application.Invest;
 using NorlaVia.Desktop.Ui;
-using NorlaVia.Infrastructure.Reports;
 
 namespace NorlaVia.Desktop.ViewModels;
 
@@ -121,7 +119,6 @@ public sealed partial class InvestViewModel : ObservableObject
     }
     public sealed partial class PositionRowVm : ObservableObject
     {
-        [ObservableProperty]
         private bool _isSelected;
 
         public string AlertBadgeText { get; private set; } = string.Empty;

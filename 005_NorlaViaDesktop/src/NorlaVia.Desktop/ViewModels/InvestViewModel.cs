@@ -8,8 +8,6 @@ using NorlaVia.Application.Finance;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorlaVia.Application.Invest;
-using NorlaVia.Desktop.Services;
-using NorlaVia.Desktop.Services.Investments;
 using Microsoft.Win32;
 using NorlaVia.Desktop.Ui;
 
@@ -18,10 +16,6 @@ namespace NorlaVia.Desktop.ViewModels;
 /// <summary>Zakładka Inwestycje (master–detail portfolio → szczegóły).</summary>
 public sealed partial class InvestViewModel : ObservableObject
 {
-    private readonly IInvestService _investService;
-    private readonly IPortfolioTaxWrapperService _taxWrapperService;
-    private readonly NorlaVia.Application.Finance.INbpRatesService _nbpRatesService;
-    private readonly NorlaVia.Desktop.Ui.EditorWindowSession _editorSession;
 
     private int _selectedTabIndex;
     private string _status = "Zakładka Inwestycje — brak załadowanych danych.";
@@ -53,11 +47,11 @@ public sealed partial class InvestViewModel : ObservableObject
     private string _accountPortfoliosCountKpi = "0";
     private string _accountNavKpi = "—";
     private string _navKpi = "—";
-    private InvestPortfolioStatusFilter _portfolioStatusFilter = InvestPortfolioStatusFilter.Open;
+    private InvestPortfolioStatusFilter _portfolioStatusFilter = InvestPortfolioStatusFilter.Active;
     private string _instrumentSearchText = "";
     private string _instrumentMarketFilter = InvestInstrumentListOptions.AllSelection;
     private string _instrumentCurrencyFilter = InvestInstrumentListOptions.AllSelection;
-    private InvestInstrumentActivityFilter _instrumentActivityFilter = InvestInstrumentActivityFilter.ActiveOnly;
+    private InvestInstrumentActivityFilter _instrumentActivityFilter = InvestInstrumentActivityFilter.Active;
     private int _instrumentPageIndex;
     private int _instrumentFilteredCount;
     private int _instrumentFilterVersion;
@@ -90,8 +84,8 @@ public sealed partial class InvestViewModel : ObservableObject
     private string _wPit = "0";
     private string _wExitTax = "0";
     private string _withdrawalSummary = "Podgląd obliczeń po uzupełnieniu pól.";
-    private RangeOptionVm _selectedTimeseriesRange = new("Od początku", "all");
-    private TimeseriesScopeOptionVm _selectedTimeseriesScope = new("Cały portfel", null);
+    private RangeOptionVm _selectedTimeseriesRange = new("all", "Od początku");
+    private TimeseriesScopeOptionVm _selectedTimeseriesScope = new(null, "Cały portfel");
     private string _timeseriesSummary = "Wybierz zakres i portfel, aby wyświetlić timeline.";
     private IList<double> _navSeries = Array.Empty<double>();
     private IList<double> _plSeries = Array.Empty<double>();
@@ -209,7 +203,6 @@ public sealed partial class InvestViewModel : ObservableObject
 
     public const int LossAlertsTabIndex = 2;
 
-    private readonly IPositionLossAlertService _positionLossAlertService;
     private readonly NorlaVia.Desktop.Ui.EditorWindowSession _alertSettingsSession;
     private bool _alertSettingsEnabled;
     private string _alertDefaultDropPctText;

@@ -336,9 +336,9 @@ public sealed class LicensePanelViewModel : ObservableObject
             "Wniosek o odnowienie",
             "Wysłać wniosek o odnowienie licencji do Licencjodawcy?",
             "Wniosek zawiera Twój e-mail, dane bieżącej licencji oraz identyfikator tej instalacji.",
-            primaryText: "Wyślij wniosek",
+            confirmText: "Wyślij wniosek",
             cancelText: "Anuluj",
-            detail2Label: "Portfel: ");
+            contextLabel: "Portfel: ");
 
         if (!confirmed)
         {

@@ -2045,8 +2045,7 @@ public sealed partial class LoansViewModel : ObservableObject
             },
             width: 700,
             height: 780,
-            resizable: true,
-            sessionKey: "loans.editor");
+            helpContextId: "loans.editor");
         _editorSession.SetTitle(EditorTitle);
     }
 
@@ -2070,8 +2069,7 @@ public sealed partial class LoansViewModel : ObservableObject
             },
             width: 620,
             height: 720,
-            resizable: true,
-            sessionKey: "loans.payment");
+            helpContextId: "loans.payment");
     }
 
     private void ShowHistoryWindow()
@@ -2092,8 +2090,7 @@ public sealed partial class LoansViewModel : ObservableObject
             },
             width: 480,
             height: 640,
-            resizable: false,
-            sessionKey: "loans.history");
+            helpContextId: "loans.history");
     }
 
     private void ShowSimulationWindow()
@@ -2114,8 +2111,7 @@ public sealed partial class LoansViewModel : ObservableObject
             },
             width: 920,
             height: 780,
-            resizable: true,
-            sessionKey: "loans.simulation");
+            helpContextId: "loans.simulation");
     }
 
     private void CloseEditor()

@@ -517,7 +517,7 @@ public sealed class LoginViewModel : ObservableObject
         try
         {
             var result = await _passwordResetService.RequestResetAsync(Username.Trim());
-            if (result.Status == PasswordResetRequestStatus.CodeSent)
+            if (result.Status == PasswordResetRequestStatus.Accepted)
             {
                 Info = result.Message;
                 PasswordResetCodeSent = true;

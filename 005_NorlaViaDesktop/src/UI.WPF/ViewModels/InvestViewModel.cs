@@ -1,9 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using NorlaVia.Application.Bankier;
-using NorlaVia.Application.CashProjections;
 using NorlaVia.Application.Invest;
-using NorlaVia.Application.Invest.Bonds;
-using NorlaVia.Domain.Invest;
 
 namespace NorlaVia.Desktop.ViewModels;
 

@@ -6,19 +6,19 @@ internal static class WindowOwner
 {
     public static Window? Resolve()
     {
-        if (Application.Current is null)
+        if (System.Windows.Application.Current is null)
         {
             return null;
         }
 
-        return Application.Current.Windows
+        return System.Windows.Application.Current.Windows
                    .OfType<Window>()
                    .FirstOrDefault(static window => window.IsActive)
-               ?? Application.Current.MainWindow;
+               ?? System.Windows.Application.Current.MainWindow;
     }
 
     public static Window? ResolveMain()
-        => Application.Current?.MainWindow;
+        => System.Windows.Application.Current?.MainWindow;
 
     public static void Activate(Window? window)
     {
@@ -49,7 +49,7 @@ internal static class WindowOwner
             return preferred;
         }
 
-        var main = Application.Current?.MainWindow;
+        var main = System.Windows.Application.Current?.MainWindow;
         if (main is null or not { IsVisible: true })
         {
             return null;

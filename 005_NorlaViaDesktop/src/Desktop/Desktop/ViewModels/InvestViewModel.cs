@@ -14,68 +14,6 @@ public sealed partial class InvestViewModel : ObservableObject
     private readonly IPositionLossAlertService _positionLossAlertService;
     private readonly INbpRatesService _nbpRatesService;
     private readonly EditorWindowSession _editorSession = new();
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(EditCommand)), NotifyCanExecuteChangedFor(nameof(DeleteCommand))] private bool _isBusy;
-    [ObservableProperty] private string _status = string.Empty;
-    [ObservableProperty] private string _summaryText = string.Empty;
-    [ObservableProperty] private string _cashKpi = "—";
-    [ObservableProperty] private string _plKpi = "—";
-    [ObservableProperty] private string _instrumentsNetKpi = "—";
-    [ObservableProperty] private string _bondNominalKpi = "—";
-    [ObservableProperty] private string _bondCurrentKpi = "—";
-    [ObservableProperty] private string _plTone = "neutral";
-
-    [ObservableProperty] private string _portfoliosCountKpi = "—";
-    [ObservableProperty] private string _accountSummaryText = string.Empty;
-    [ObservableProperty] private string _accountCashKpi = "—";
-    [ObservableProperty] private string _accountCashTone = "neutral";
-    [ObservableProperty] private string _accountCashHint = string.Empty;
-    [ObservableProperty] private string _accountPlKpi = "—";
-    [ObservableProperty] private string _accountPlTone = "neutral";
-    [ObservableProperty] private string _accountPlHint = string.Empty;
-    [ObservableProperty] private string _accountPortfoliosCountKpi = "—";
-    [ObservableProperty] private string _accountPortfoliosHint = string.Empty;
-    [ObservableProperty] private string _accountNavKpi = "—";
-    [ObservableProperty] private string _navKpi = "—";
-    [ObservableProperty] private string _cashHint = string.Empty;
-    [ObservableProperty] private string _plHint = string.Empty;
-    [ObservableProperty] private string _instrumentsNetHint = string.Empty;
-    [ObservableProperty] private string _bondCurrentHint = string.Empty;
-    [ObservableProperty] private string _portfoliosHint = string.Empty;
-    [ObservableProperty] private string _cashTone = "neutral";
-    [ObservableProperty] private string _portfolioSearchText = string.Empty;
-    [ObservableProperty] private string _detailSubtitle = string.Empty;
-    [ObservableProperty] private string _positionsSummary = string.Empty;
-    [ObservableProperty] private string _instrumentSearchText = string.Empty;
-    [ObservableProperty] private string _instrumentMarketFilter = string.Empty;
-    [ObservableProperty] private string _instrumentCurrencyFilter = string.Empty;
-    [ObservableProperty] private DateTime? _instrumentDateFrom;
-    [ObservableProperty] private DateTime? _instrumentDateTo;
-    [ObservableProperty] private List<InstrumentRowVm> _filteredInstruments = [];
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ClearPortfolioFiltersCommand))]
-    private bool _hasPortfolioFilters;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ClearInstrumentFiltersCommand))]
-    private bool _hasInstrumentFilters;
-
-    [ObservableProperty] private string _wrapperStatus = string.Empty;
-    [ObservableProperty] private string _wYears = "20";
-    [ObservableProperty] private string _wUsePct = "100";
-    [ObservableProperty] private string _wLimitBase = string.Empty;
-    [ObservableProperty] private string _wLimitIndex = "5";
-    [ObservableProperty] private string _wReturn = "5";
-    [ObservableProperty] private string _wBelka = "19";
-    [ObservableProperty] private string _wPit = "12";
-    [ObservableProperty] private string _wExitTax = "10";
-    [ObservableProperty] private string _withdrawalSummary = string.Empty;
-    [ObservableProperty] private RangeOptionVm _selectedTimeseriesRange = new("365", "1 rok");
-    [ObservableProperty] private TimeseriesScopeOptionVm _selectedTimeseriesScope = new("account", "Całe konto");
-    [ObservableProperty] private string _timeseriesSummary = string.Empty;
-    [ObservableProperty] private double[] _navSeries = [];
-    [ObservableProperty] private double[] _plSeries = [];
-    [ObservableProperty] private string[] _timeseriesLabels = [];
 
     // select lists
     public ObservableCollection<PortfolioRowVm> Portfolios { get; } = [];
@@ -110,21 +48,6 @@ public sealed partial class InvestViewModel : ObservableObject
     public ObservableCollection<WithdrawalYearRowVm> WithdrawalRows { get; } = [];
     public ObservableCollection<RangeOptionVm> TimeseriesRangeOptions { get; } = [];
     public ObservableCollection<TimeseriesScopeOptionVm> TimeseriesScopeOptions { get; } = [];
-    public IReadOnlyList<CodeLabelVm> PortfolioStatusOptions { get; } =
-    [
-        new("all", "Wszystkie statusy"),
-        new("active", "Aktywne"),
-        new("inactive", "Nieaktywne")
-    ];
-
-    public IReadOnlyList<CodeLabelVm> InstrumentActivityOptions { get; } =
-    [
-        new("active", "Aktywne"),
-        new("all", "Wszystkie"),
-        new("inactive", "Nieaktywne")
-    ];
-
-    public int InstrumentPageSize { get; } = 50;
 
     // commands
     public IAsyncRelayCommand LoadCommand { get; }

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using NorlaVia.Application.Common;
 using NorlaVia.Application.Goals;
 using NorlaVia.Desktop.Ui;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using NorlaVia.Application.Invest;
 using NorlaVia.Desktop;
 using NorlaVia.Desktop.Controls;
-using NorlaVia.Desktop.Services;
 using Microsoft.Data.Sqlite;
 
 namespace NorlaVia.Desktop.ViewModels

@@ -783,7 +783,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
             this,
             () => new CategoryEditorView(),
             EditorTitle,
-            onClosing: () =>
+            onClosed: () =>
             {
                 IsEditorOpen = false;
                 EditorError = null;
@@ -808,7 +808,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
             this,
             () => new CategoryTemplatesEditorView(),
             "Szablony kategorii",
-            onClosing: () =>
+            onClosed: () =>
             {
                 IsTemplatePickerOpen = false;
                 NotifyCommands();

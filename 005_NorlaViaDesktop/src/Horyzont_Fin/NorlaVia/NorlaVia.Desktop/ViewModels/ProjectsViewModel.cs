@@ -994,9 +994,7 @@ public sealed partial class ProjectsViewModel : ObservableObject
             },
             width: 680,
             height: 780,
-            minimizable: true,
-            maximizable: false,
-            placementKey: "projects.editor");
+            helpContextId: "projects.editor");
         _editorSession.SetTitle(EditorTitle);
         NotifyCommands();
     }

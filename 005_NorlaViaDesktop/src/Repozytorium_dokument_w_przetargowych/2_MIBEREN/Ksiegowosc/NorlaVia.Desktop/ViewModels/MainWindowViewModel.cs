@@ -440,7 +440,7 @@ public sealed class MainWindowViewModel : ObservableObject
             Status = result.IsReady ? "Środowisko gotowe — zaloguj się, aby kontynuować." : result.Status;
             await Updates.InitializeAsync(cancellationToken);
             var feedResult = await Updates.CheckAndApplyFromFeedAsync(false, cancellationToken);
-            if (feedResult == UpdateFeedCheckResult.Applied)
+            if (feedResult == UpdateFeedCheckResult.Launched)
             {
                 return;
             }

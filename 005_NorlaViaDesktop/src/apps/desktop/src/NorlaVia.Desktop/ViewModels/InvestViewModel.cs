@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using NorlaVia.Application.Invest;
-using NorlaVia.Desktop.Invest.Models;
-using NorlaVia.Desktop.Invest.Services;
 using NorlaVia.Desktop.Ui;
 using NorlaVia.Desktop.Views;
 
@@ -303,9 +301,8 @@ public sealed partial class InvestViewModel : ObservableObject
             ResetEditorState,
             width: portfolio ? 560 : 520,
             height: portfolio ? 640 : 720,
-            sizeToContent: true,
-            limitMaxHeight: portfolio,
-            helpContext: ResolveInvestHelpContext());
+            sizeToContentHeight: true,
+            helpContextId: ResolveInvestHelpContext());
         _editorSession.SetTitle(EditorTitle);
     }
 
