@@ -173,6 +173,7 @@ public sealed partial class AccountsViewModel : ObservableObject
 
     public bool IsEditorOpen { get => _isEditorOpen; private set => SetProperty(ref _isEditorOpen, value); }
     public bool IsCardEditorOpen { get => _isCardEditorOpen; private set => SetProperty(ref _isCardEditorOpen, value); }
+    public bool IsEditingExisting => _editingId is not null;
     public string EditorTitle => !IsEditingExisting ? "Dodaj konto" : "Edytuj konto";
     public string PrimaryActionLabel => !IsEditingExisting ? "Dodaj konto" : "Zapisz zmiany";
     public string TypeLabel => FinanceLabels.AccountType(Type);
@@ -205,6 +206,7 @@ public sealed partial class AccountsViewModel : ObservableObject
     public bool HasOpeningBalanceFieldError => !string.IsNullOrWhiteSpace(OpeningBalanceFieldError);
     public bool HasCreditLimitFieldError => !string.IsNullOrWhiteSpace(CreditLimitFieldError);
     public string? CardEditorError { get => _cardEditorError; private set => SetProperty(ref _cardEditorError, value); }
+    public bool IsEditingExistingCard => _editingCardId is not null;
     public string CardEditorTitle => !IsEditingExistingCard ? "Dodaj kartę" : "Edytuj kartę";
     public string CardPrimaryActionLabel => !IsEditingExistingCard ? "Dodaj kartę" : "Zapisz zmiany";
     public string CardTypeLabel => FinanceLabels.AccountCardType(CardType);

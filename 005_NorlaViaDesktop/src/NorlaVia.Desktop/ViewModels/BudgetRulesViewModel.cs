@@ -85,6 +85,8 @@ public sealed partial class BudgetRulesViewModel : ObservableObject
         set { if (SetProperty(ref _selectedItem, value)) NotifyCommands(); }
     }
 
+    public bool IsEditingExistingRule => _editingId is not null;
+
     public string RuleEditorTitle => IsEditingExistingRule
         ? "Edytuj regułę budżetową"
         : "Dodaj regułę budżetową";
@@ -197,14 +199,14 @@ public sealed partial class BudgetRulesViewModel : ObservableObject
             var cats = await _categoryService.ListAsync();
             Categories.Clear();
             var categoryById = new Dictionary<int, CategoryLookup>();
-            foreach (var c in cats.Where(c => !c.IsSystem && !c.IsArchived))
+            foreach (var c in cats.Where(c => c.IsActive))
             {
                 var lookup = new CategoryLookup(c.Id, c.Name, c.Kind, c.DefaultAccountName, c.DefaultAccountCurrency);
                 Categories.Add(lookup);
                 categoryById[c.Id] = lookup;
             }
 
-            var rules = await _ruleService.ListAsync(includeInactive: false);
+            var rules = await _ruleService.ListAsync(activeOnly: true);
             Items.Clear();
             foreach (var r in rules)
             {

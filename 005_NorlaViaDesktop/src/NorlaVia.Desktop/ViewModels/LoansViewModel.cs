@@ -1364,7 +1364,8 @@ public sealed partial class LoansViewModel : ObservableObject
                 IsActive,
                 Note,
                 commission,
-                RepaymentAccount?.Id);
+                RepaymentAccount?.Id,
+                null, null, null, null);
             var wasNew = _editingLoanId is null;
             var saved = await _loanService.SaveAsync(draft);
             _editingLoanId = saved.Id;
@@ -1374,7 +1375,7 @@ public sealed partial class LoansViewModel : ObservableObject
                 {
                     var rateFrom = ParseDate(FirstDueText)
                         ?? DateOnly.FromDateTime(_timeProvider.GetLocalNow().DateTime);
-                    await _loanService.AddRateAsync(saved.Id, new LoanRateDraft(rateFrom, initialRate));
+                    await _loanService.AddRateAsync(saved.Id, new LoanRateDraft(rateFrom, initialRate, string.Empty));
                     saved = await _loanService.GetAsync(saved.Id) ?? saved;
                 }
             }
@@ -2440,6 +2441,19 @@ public sealed partial class LoansViewModel : ObservableObject
         OnPropertyChanged(nameof(PaymentTotalText));
         CanSavePayment = valid;
         return valid;
+    }
+
+    private void RecalculatePaymentAmounts()
+    {
+        // Podgląd sumy przy wpisywaniu; komunikaty pól ustawia dopiero ValidatePaymentForm.
+        var principalValid = TryParsePaymentAmount(PaymentPrincipalText, out var principal, allowEmpty: true) && principal >= 0;
+        var interestValid = TryParsePaymentAmount(PaymentInterestText, out var interest, allowEmpty: true) && interest >= 0;
+        PaymentPrincipal = principalValid ? principal : 0;
+        PaymentInterest = interestValid ? interest : 0;
+        PaymentTotal = PaymentPrincipal + PaymentInterest;
+        OnPropertyChanged(nameof(PaymentTotalText));
+        CanSavePayment = SelectedItem is not null && PaymentAccount is not null && PaymentDate is not null
+            && principalValid && interestValid && PaymentTotal > 0;
     }
 
     private void ClearPaymentFieldErrors()

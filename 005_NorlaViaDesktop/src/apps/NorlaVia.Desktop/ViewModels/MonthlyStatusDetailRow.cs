@@ -24,8 +24,8 @@ public sealed record MonthlyStatusDetailRow(
             Name: source.Name,
             TypeLabel: source.TypeLabel,
             ValueText: AccountPresentation.FormatMoney(source.Value, currency),
-            Tone: liabilityTone ? AccountTones.Negative : AccountTones.Neutral,
-            HasBreakdown: source.HasBreakdown,
-            PositionsText: AccountPresentation.FormatMoney(source.PositionsValue, currency),
-            CashText: AccountPresentation.FormatMoney(source.CashValue, currency));
+            Tone: liabilityTone ? UiTone.Danger : UiTone.Neutral,
+            HasBreakdown: source.Positions is not null || source.Cash is not null,
+            PositionsText: AccountPresentation.FormatMoney(source.Positions ?? 0m, currency),
+            CashText: AccountPresentation.FormatMoney(source.Cash ?? 0m, currency));
 }

@@ -157,6 +157,8 @@ public sealed partial class CategoriesViewModel : ObservableObject
         }
     }
 
+    public bool IsEditingExistingCategory => _editingId is not null;
+
     public string EditorTitle => IsEditingExistingCategory ? "Edytuj kategorię" : "Dodaj kategorię";
     public string EditorDescription { get; }
     public string PrimaryActionLabel => IsEditingExistingCategory ? "Zapisz zmiany" : "Dodaj kategorię";
@@ -433,6 +435,33 @@ public sealed partial class CategoriesViewModel : ObservableObject
         SummaryText = $"{FormatCategoryCount(totalCount)} • {activeCount} aktywnych";
         Status = $"Załadowano {Items.Count} kategorii";
         NotifyListState();
+    }
+
+    private static CategoryRow CreateRow(CategoryListItem category, bool hasChildren, bool isExpanded)
+    {
+        var isChild = category.ParentId.HasValue;
+        var hasDefaultAccount = !string.IsNullOrWhiteSpace(category.DefaultAccountName);
+        return new CategoryRow(
+            category,
+            isChild ? "    " + category.Name : category.Name,
+            category.Name,
+            FinanceLabels.CategoryKind(category.Kind),
+            category.ParentName ?? "—",
+            hasDefaultAccount ? category.DefaultAccountName! : "—",
+            "Aktywna",
+            "Nieaktywna",
+            "Koszt stały",
+            category.SortOrder.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            isChild,
+            hasChildren,
+            isExpanded,
+            category.IsActive,
+            !category.IsActive,
+            category.IsFixedMonthlyCost,
+            hasDefaultAccount,
+            category.IsActive ? "success" : "neutral",
+            "info",
+            (isExpanded ? "Zwiń podkategorie: " : "Rozwiń podkategorie: ") + category.Name);
     }
 
     private IEnumerable<CategoryListItem> ApplyLocalFilters(

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace NorlaVia.Desktop.Views;
+
+/// <summary>GPW Alpha → Karta spółki.</summary>
+public partial class AlphaCompanyView : UserControl
+{
+    public AlphaCompanyView()
+    {
+        InitializeComponent();
+    }
+}
