@@ -311,6 +311,9 @@ public sealed partial class PlanerViewModel : ObservableObject
         }
     }
 
+    public bool HasTaskSearch =>
+        !string.IsNullOrWhiteSpace(TaskSearchText) || TaskSearchDateFrom is not null || TaskSearchDateTo is not null;
+
     public bool HasActiveFilters => HasTaskSearch || _selectedPriorities.Count > 0;
 
     public bool IsBusy
@@ -355,6 +358,8 @@ public sealed partial class PlanerViewModel : ObservableObject
             NotifyCommands();
         }
     }
+
+    public bool CanDeleteTask => _editingTaskId is not null;
 
     public bool IsDetailPanelOpen
     {
@@ -1401,6 +1406,8 @@ public sealed partial class PlanerViewModel : ObservableObject
                 Note: null,
                 RecurrenceKind: "NONE",
                 RecurrenceInterval: 1,
+                RecurrenceWeekdaysMask: null,
+                ReminderEnabled: false,
                 ReminderDaysBefore: null);
 
             await _plannerService.SaveTaskAsync(draft).ConfigureAwait(true);

@@ -614,7 +614,7 @@ public sealed class InsurancesViewModel : ObservableObject
                 "Polisa zniknie z listy aktywnych. Możesz ją później ponownie aktywować.",
                 "Dezaktywuj",
                 "Anuluj",
-                moduleLabel: "Portfel: "))
+                contextLabel: "Portfel: "))
         {
             return;
         }

@@ -36,3 +36,15 @@ public enum InvestPerformanceStatusFilter
     Open,
     Closed
 }
+
+/// <summary>Klucz opcji „wszystkie” filtrów okresu (transakcje, dywidendy, gotówka).</summary>
+internal static class InvestPeriodOptions
+{
+    public const string AllKey = "all";
+}
+
+/// <summary>Pozycja „wszystkie” list rynków i walut filtra instrumentów (pusty ciąg).</summary>
+internal static class InvestInstrumentListOptions
+{
+    public const string AllSelection = "";
+}

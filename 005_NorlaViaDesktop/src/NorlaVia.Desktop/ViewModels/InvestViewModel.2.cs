@@ -292,28 +292,23 @@ public sealed partial class InvestViewModel : ObservableObject
             : SelectedPortfolio.NavText;
 
         if (!ConfirmDialog.Delete(
-                sectionTitle: "Sprawdź portfel przed trwałym usunięciem.",
-                title: "Usuwanie portfela",
-                message: "Usunąć ten portfel?",
-                confirmButtonText: "Usuń portfel",
-                summaryEyebrow: null,
-                summaryTitle: null,
-                hint: "Portfel można usunąć tylko wtedy, gdy nie zawiera operacji, dywidend ani przepływów gotówkowych. Tej operacji nie można cofnąć.",
+                "Sprawdź portfel przed trwałym usunięciem.",
+                caption: "Usuwanie portfela",
+                heading: "Usunąć ten portfel?",
+                confirmText: "Usuń portfel",
+                warningText: "Portfel można usunąć tylko wtedy, gdy nie zawiera operacji, dywidend ani przepływów gotówkowych. Tej operacji nie można cofnąć.",
                 summary: new ConfirmationDialogSummary(
-                    Eyebrow: string.Empty,
-                    Title: SelectedPortfolio.Name,
-                    Subtitle: navText,
-                    Footnote: null,
-                    LabeledValue: "Wartość netto",
-                    Badge: typeBadge,
-                    BadgeMuted: false,
+                    PrimaryLabel: string.Empty,
+                    PrimaryValue: SelectedPortfolio.Name,
+                    AmountText: navText,
+                    DetailText: null,
+                    AmountLabel: "Wartość netto",
+                    BadgeText: typeBadge,
+                    AmountIsDanger: false,
                     BadgeTone: ConfirmationBadgeTone.Success,
-                    null,
-                    ConfirmationSummaryLayout.StackedDetail),
-                "Portfel: ",
-                true,
-                null,
-                false))
+                    Metrics: null,
+                    Layout: ConfirmationSummaryLayout.StackedDetail),
+                contextLabel: "Portfel: "))
         {
             return;
         }

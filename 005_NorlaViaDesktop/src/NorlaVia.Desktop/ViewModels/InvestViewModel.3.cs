@@ -672,11 +672,11 @@ public sealed partial class InvestViewModel : ObservableObject
 
             ConfirmDialog.Show(
                 title: "Alert strat pozycji",
-                header: reminder.Message,
+                headline: reminder.Message,
                 message: "Sprawdź zakładkę Alerty strat w module Inwestycje. Próg możesz zmienić w oknie konfiguracji lub dla pojedynczej pozycji.",
-                okText: "OK",
+                confirmText: "OK",
                 cancelText: "Później",
-                okSubText: "Spadek względem średniej ceny zakupu.");
+                warningText: "Spadek względem średniej ceny zakupu.");
 
             await _positionLossAlertService.MarkDialogShownAsync();
             SelectLossAlertsTab();

@@ -10,6 +10,8 @@ public sealed partial class InvestViewModel : ObservableObject
 {
     public sealed partial record DivRowVm
     {
+        private string csc = Currency;
+
         public string Currency
         {
             get => csc;

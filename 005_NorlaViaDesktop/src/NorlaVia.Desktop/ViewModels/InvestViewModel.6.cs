@@ -67,6 +67,24 @@ public sealed partial class InvestViewModel : ObservableObject
         string UnrealizedTone,
         string FeesTone)
     {
+        public PerformanceRowVm(InvestPerformanceRow r) : this(
+            r.Symbol,
+            r.InstrumentName,
+            r.IsClosed,
+            r.IsClosed ? "Zamknięta" : "Otwarta",
+            r.Quantity.ToString("N0", Pl),
+            r.RealizedPl.ToString("N2", Pl),
+            r.UnrealizedPl?.ToString("N2", Pl) ?? "—",
+            r.DividendsNet.ToString("N2", Pl),
+            r.FeesTotal.ToString("N2", Pl),
+            r.TotalPl.ToString("N2", Pl),
+            r.PlPct is { } pct ? pct.ToString("N2", Pl) + " %" : "—",
+            Ui.UiTone.FromSigned(r.TotalPl),
+            Ui.UiTone.FromSigned(r.RealizedPl),
+            Ui.UiTone.FromSigned(r.UnrealizedPl ?? 0m),
+            r.FeesTotal > 0m ? Ui.UiTone.Danger : Ui.UiTone.Neutral)
+        { }
+
         /// <summary>Nazwa dla czytnika ekranu — etykieta statusu
         /// (<paramref name="StatusText"/>).</summary>
         public string StatusAccessibilityName => StatusText;

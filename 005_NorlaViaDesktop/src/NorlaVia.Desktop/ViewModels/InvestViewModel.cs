@@ -159,8 +159,8 @@ public sealed partial class InvestViewModel : ObservableObject
 
     private PortfolioPickVm? _bPortfolio;
     private BondInstrumentPickVm? _bInstrument;
-    private string _bType = BondEventTypes.InterestPaid;
-    private string _bStatus = BondEventStatuses.Settled;
+    private string _bType = BondEventTypes.Interest;
+    private string _bStatus = BondEventStatuses.Realized;
     private string _bDate = "";
     private string _bQty = "1";
     private string _bAmount = "0";
@@ -245,7 +245,7 @@ public sealed partial class InvestViewModel : ObservableObject
                 portfolio.Id,
                 dialog.FileName,
                 System.IO.Path.GetFileName(dialog.FileName));
-            await LoadCoreAsync(CancellationToken.None);
+            await LoadCoreAsync();
 
             SelectedPortfolio = Portfolios.FirstOrDefault(x => x.Id == portfolio.Id);
             Status =
@@ -289,7 +289,7 @@ public sealed partial class InvestViewModel : ObservableObject
         try
         {
             var result = await _investService.ResetBondPortfolioAsync(portfolio.Id);
-            await LoadCoreAsync(CancellationToken.None);
+            await LoadCoreAsync();
             SelectedPortfolio = Portfolios.FirstOrDefault(x => x.Id == portfolio.Id);
             Status =
                 $"Reset obligacji: usunięto {result.EventsDeleted} zdarzeń, {result.BatchesDeleted} batchy.";
@@ -330,8 +330,8 @@ public sealed partial class InvestViewModel : ObservableObject
             "Z portfela zostaną trwale usunięte zaznaczone instrumenty inwestycyjne.",
             "Usuń zaznaczone",
             "Anuluj",
-            footerNote: "Usunięte zostaną również wszystkie powiązane zdarzenia obligacji. Tej operacji nie można cofnąć.",
-            contextName: portfolio.Name))
+            warningText: "Usunięte zostaną również wszystkie powiązane zdarzenia obligacji. Tej operacji nie można cofnąć.",
+            contextText: portfolio.Name))
         {
             return;
         }
@@ -360,8 +360,8 @@ public sealed partial class InvestViewModel : ObservableObject
             "Z portfela zostaną trwale usunięte wszystkie instrumenty inwestycyjne.",
             "Usuń wszystkie",
             "Anuluj",
-            footerNote: "Usunięte zostaną również wszystkie powiązane zdarzenia obligacji. Tej operacji nie można cofnąć.",
-            contextName: portfolio.Name))
+            warningText: "Usunięte zostaną również wszystkie powiązane zdarzenia obligacji. Tej operacji nie można cofnąć.",
+            contextText: portfolio.Name))
         {
             return;
         }
@@ -399,7 +399,7 @@ public sealed partial class InvestViewModel : ObservableObject
         try
         {
             var result = await _investService.DeleteBondInstrumentsAsync(portfolio.Id, instrumentIds);
-            await LoadCoreAsync(CancellationToken.None);
+            await LoadCoreAsync();
             SelectedPortfolio = Portfolios.FirstOrDefault(x => x.Id == portfolio.Id);
             Status =
                 $"Usunięto instrumenty: {result.InstrumentsDeleted} z katalogu, zdarzeń: {result.EventsDeleted} (wybrane: {result.InstrumentsRequested}).";
@@ -458,7 +458,7 @@ public sealed partial class InvestViewModel : ObservableObject
             var refreshStatus =
                 $"Wyceny: zaktualizowano {result.Updated}, błędy {result.Errors}."
                 + (result.Messages.Count > 0 ? " " + string.Join("; ", result.Messages.Take(3)) : "");
-            await LoadCoreAsync(CancellationToken.None);
+            await LoadCoreAsync();
             if (targetPortfolioId is int focusPortfolioId)
             {
                 SelectedPortfolio = Portfolios.FirstOrDefault(x => x.Id == focusPortfolioId);
@@ -498,7 +498,7 @@ public sealed partial class InvestViewModel : ObservableObject
             var refreshStatus =
                 $"Odsetki: zaktualizowano {result.Updated}, pominięto {result.Skipped}, błędy {result.Errors}."
                 + (result.Messages.Count > 0 ? " " + string.Join("; ", result.Messages.Take(3)) : "");
-            await LoadCoreAsync(CancellationToken.None);
+            await LoadCoreAsync();
             SelectedPortfolio = Portfolios.FirstOrDefault(x => x.Id == portfolio.Id);
             Status = refreshStatus;
         }

@@ -9,6 +9,34 @@ public sealed class ProjectRowVm
 {
     private static readonly CultureInfo Pl = CultureInfo.GetCultureInfo("pl-PL");
 
+    public ProjectRowVm(ProjectListItem source)
+    {
+        Source = source;
+        StatusTone = ProjectLabels.ProjectStatusTone(source.Status);
+        HasPlannedBudget = source.PlannedBudget > 0m;
+        var budgetShare = HasPlannedBudget ? source.SpentTotal / source.PlannedBudget : 0m;
+        BudgetProgressRatio = Math.Min((double)budgetShare, 1d);
+        BudgetProgressText = HasPlannedBudget ? budgetShare.ToString("P0", Pl) : "—";
+        BudgetUsageText = HasPlannedBudget ? $"Wydano {SpentText} z {PlannedText}" : $"Wydano {SpentText}";
+        SpentTone = HasPlannedBudget && source.SpentTotal > source.PlannedBudget ? UiTone.Danger : UiTone.Neutral;
+        ProgressRatio = Math.Clamp((double)source.ProgressPercent / 100d, 0d, 1d);
+        ProgressText = $"{source.ProgressPercent.ToString("0", Pl)}%";
+        ProgressTone = source.ProgressPercent >= 100m ? UiTone.Success : UiTone.Neutral;
+        HasPlanItems = source.ItemsCount > 0;
+        PlanProgressSummary = HasPlanItems
+            ? $"{source.ItemsCompletedCount} z {source.ItemsCount} pozycji ukończonych"
+            : "Brak pozycji planu";
+        RemainingItemsText = RemainingLabel(Math.Max(0, source.ItemsCount - source.ItemsCompletedCount));
+        HasStartDate = source.DateStart is not null;
+        HasEndDate = source.DateEnd is not null;
+        StartDateText = source.DateStart?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "—";
+        EndDateText = source.DateEnd?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "—";
+        DateRangeHint = HasStartDate && HasEndDate ? $"{StartDateText} – {EndDateText}"
+            : HasStartDate ? $"od {StartDateText}"
+            : HasEndDate ? $"do {EndDateText}"
+            : "Brak terminu";
+    }
+
     public ProjectListItem Source { get; }
 
     public string DisplayName => Source.Name;
@@ -71,6 +99,15 @@ public sealed class ProjectItemRowVm
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly CultureInfo Pl = CultureInfo.GetCultureInfo("pl-PL");
+
+    public ProjectItemRowVm(ProjectItemDetail source)
+    {
+        Source = source;
+        TypeLabel = ProjectLabels.ProjectItemType(source.Type);
+        IsCompleted = source.CompletedAt is not null;
+        CompletedText = source.CompletedAt is { } completed ? "Ukończono " + completed.ToString("yyyy-MM-dd", Inv) : "Do zrobienia";
+        CompletedTone = IsCompleted ? UiTone.Success : UiTone.Neutral;
+    }
 
     public ProjectItemDetail Source { get; }
 

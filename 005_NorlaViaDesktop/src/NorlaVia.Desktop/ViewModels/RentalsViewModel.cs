@@ -506,6 +506,8 @@ public sealed class RentalsViewModel : ObservableObject
         }
     }
 
+    public bool IsEditingExisting => _editingId.HasValue;
+
     public bool IsNewProperty
     {
         get => _isNewProperty;
@@ -2184,18 +2186,16 @@ public sealed class RentalsViewModel : ObservableObject
                                 "Usunąć ten lokal?",
                                 "Usuń lokal",
                                 "Anuluj",
-                                message: "Lokal z powiązanymi umowami nie może zostać usunięty. Powiązanie ze składnikiem majątku zostanie odłączone. Tej operacji nie można cofnąć.",
+                                warningText: "Lokal z powiązanymi umowami nie może zostać usunięty. Powiązanie ze składnikiem majątku zostanie odłączone. Tej operacji nie można cofnąć.",
                                 summary: new ConfirmationDialogSummary(
-                                    HeadingLabel: "Lokal",
-                                    PrimaryText: item.DisplayName,
-                                    SecondaryText: item.AreaText,
+                                    PrimaryLabel: "Lokal",
+                                    PrimaryValue: item.DisplayName,
+                                    AmountText: item.AreaText,
                                     DetailText: $"{item.Address} · {item.ContractsSummaryText}",
-                                    MetricLabel: "Metraż",
-                                    MetricText: item.ActiveText),
-                                footerText: "Portfel: ",
-                                footerStrong: !inUse,
-                                cancelLabel: "Zamknij",
-                                destructiveFocusDefault: true))
+                                    AmountLabel: "Metraż",
+                                    BadgeText: item.ActiveText),
+                                canConfirm: !inUse,
+                                closeText: "Zamknij"))
                         {
                             break;
                         }
@@ -2215,18 +2215,16 @@ public sealed class RentalsViewModel : ObservableObject
                                 "Usunąć tego najemcę?",
                                 "Usuń najemcę",
                                 "Anuluj",
-                                message: "Najemcy z powiązanymi umowami nie można usunąć. Tej operacji nie można cofnąć.",
+                                warningText: "Najemcy z powiązanymi umowami nie można usunąć. Tej operacji nie można cofnąć.",
                                 summary: new ConfirmationDialogSummary(
-                                    HeadingLabel: "Najemca",
-                                    PrimaryText: item.DisplayName,
-                                    SecondaryText: item.ContractsSummaryText,
+                                    PrimaryLabel: "Najemca",
+                                    PrimaryValue: item.DisplayName,
+                                    AmountText: item.ContractsSummaryText,
                                     DetailText: $"{item.Email} · {item.Phone}",
-                                    MetricLabel: "Umowy",
-                                    MetricText: item.TypeLabel),
-                                footerText: "Portfel: ",
-                                footerStrong: !inUse,
-                                cancelLabel: "Zamknij",
-                                destructiveFocusDefault: true))
+                                    AmountLabel: "Umowy",
+                                    BadgeText: item.TypeLabel),
+                                canConfirm: !inUse,
+                                closeText: "Zamknij"))
                         {
                             break;
                         }
@@ -2245,17 +2243,14 @@ public sealed class RentalsViewModel : ObservableObject
                                 "Usunąć tę umowę?",
                                 "Usuń umowę",
                                 "Anuluj",
-                                message: "Umowy z powiązanymi rozliczeniami nie można usunąć. Konfiguracja kosztów zostanie usunięta razem z umową. Tej operacji nie można cofnąć.",
+                                warningText: "Umowy z powiązanymi rozliczeniami nie można usunąć. Konfiguracja kosztów zostanie usunięta razem z umową. Tej operacji nie można cofnąć.",
                                 summary: new ConfirmationDialogSummary(
-                                    HeadingLabel: "Umowa",
-                                    PrimaryText: item.DisplayName,
-                                    SecondaryText: item.RentText,
+                                    PrimaryLabel: "Umowa",
+                                    PrimaryValue: item.DisplayName,
+                                    AmountText: item.RentText,
                                     DetailText: $"{item.PropertyName} · {item.TenantName} · {item.DatesText}",
-                                    MetricLabel: "Czynsz",
-                                    MetricText: item.StatusText),
-                                footerText: "Portfel: ",
-                                footerStrong: true,
-                                destructiveFocusDefault: true))
+                                    AmountLabel: "Czynsz",
+                                    BadgeText: item.StatusText)))
                         {
                             break;
                         }
@@ -2274,17 +2269,14 @@ public sealed class RentalsViewModel : ObservableObject
                                 "Usunąć ten szkic rozliczenia?",
                                 "Usuń szkic",
                                 "Anuluj",
-                                message: "Usunięte zostaną również wszystkie pozycje tego rozliczenia. Usuwać można wyłącznie szkice. Tej operacji nie można cofnąć.",
+                                warningText: "Usunięte zostaną również wszystkie pozycje tego rozliczenia. Usuwać można wyłącznie szkice. Tej operacji nie można cofnąć.",
                                 summary: new ConfirmationDialogSummary(
-                                    HeadingLabel: "Rozliczenie",
-                                    PrimaryText: $"Rozliczenie za {item.PeriodLabel}",
-                                    SecondaryText: item.TotalText,
+                                    PrimaryLabel: "Rozliczenie",
+                                    PrimaryValue: $"Rozliczenie za {item.PeriodLabel}",
+                                    AmountText: item.TotalText,
                                     DetailText: $"{item.ContractLabel} · {item.PropertyName} / {item.TenantName}",
-                                    MetricLabel: "Razem",
-                                    MetricText: item.StatusText),
-                                footerText: "Portfel: ",
-                                footerStrong: true,
-                                destructiveFocusDefault: true))
+                                    AmountLabel: "Razem",
+                                    BadgeText: item.StatusText)))
                         {
                             break;
                         }
@@ -2304,18 +2296,16 @@ public sealed class RentalsViewModel : ObservableObject
                                 "Usunąć tę pozycję kosztu?",
                                 "Usuń pozycję",
                                 "Anuluj",
-                                message: "Pozycji używanej w umowach nie można usunąć. W takim przypadku wyłącz ją zamiast usuwać. Tej operacji nie można cofnąć.",
+                                warningText: "Pozycji używanej w umowach nie można usunąć. W takim przypadku wyłącz ją zamiast usuwać. Tej operacji nie można cofnąć.",
                                 summary: new ConfirmationDialogSummary(
-                                    HeadingLabel: "Typ kosztu",
-                                    PrimaryText: item.DisplayName,
-                                    SecondaryText: item.UsageText,
+                                    PrimaryLabel: "Typ kosztu",
+                                    PrimaryValue: item.DisplayName,
+                                    AmountText: item.UsageText,
                                     DetailText: $"{item.KindLabel} · {item.Unit}",
-                                    MetricLabel: "Wykorzystanie",
-                                    MetricText: item.EnabledText),
-                                footerText: "Portfel: ",
-                                footerStrong: !inUse,
-                                cancelLabel: "Zamknij",
-                                destructiveFocusDefault: true))
+                                    AmountLabel: "Wykorzystanie",
+                                    BadgeText: item.EnabledText),
+                                canConfirm: !inUse,
+                                closeText: "Zamknij"))
                         {
                             break;
                         }
@@ -3001,9 +2991,7 @@ public sealed class RentalsViewModel : ObservableObject
     private static bool Confirm(string message, string caption)
         => ConfirmDialog.Delete(
             message,
-            caption: caption,
-            footerText: "Portfel: ",
-            footerStrong: true);
+            caption: caption);
 
     private static string Money(decimal amount, string currency)
         => $"{amount.ToString("N2", Pl)} {currency}";

@@ -289,6 +289,8 @@ public sealed partial class ProjectsViewModel : ObservableObject
 
     public string ProjectStatusTone => ProjectLabels.ProjectStatusTone(StatusValue);
 
+    public bool CanManageProjectPlan => _editingId.HasValue;
+
     public bool ShowProjectPlanLockedHint => !CanManageProjectPlan;
 
     public bool ShowProjectTabs => !IsNewProject;
@@ -823,6 +825,26 @@ public sealed partial class ProjectsViewModel : ObservableObject
     private void BeginNewItem()
     {
         ResetItemFormFields();
+        ItemError = null;
+        IsPlanItemEditorOpen = true;
+        OnPropertyChanged(nameof(PlanItemPrimaryActionLabel));
+        RequestFocus(nameof(ItemName));
+    }
+
+    private void BeginEditItem()
+    {
+        if (SelectedPlanItem?.Source is not { } item)
+            return;
+
+        _editingItemId = item.Id;
+        ItemName = item.Name;
+        ItemType = item.Type;
+        ItemAmountText = item.PlannedAmount?.ToString(Inv) ?? string.Empty;
+        ItemDateValue = ToDateTime(item.PlannedDate);
+        SelectedCategory = CategoryOptions.FirstOrDefault(c => c.Id == item.CategoryId) ?? CategoryOptions.FirstOrDefault();
+        ItemNote = item.Note ?? string.Empty;
+        ItemSortOrderText = item.SortOrder.ToString(Inv);
+        ItemCompleted = item.CompletedAt is not null;
         ItemError = null;
         IsPlanItemEditorOpen = true;
         OnPropertyChanged(nameof(PlanItemPrimaryActionLabel));

@@ -866,7 +866,7 @@ public sealed class AssetsViewModel : ObservableObject
                 "Usuwanie składnika majątku",
                 "Usunąć ten składnik majątku?",
                 "Usuń składnik",
-                info: "Składnik można usunąć tylko wtedy, gdy nie ma powiązanych transakcji. Tej operacji nie można cofnąć.",
+                warningText: "Składnik można usunąć tylko wtedy, gdy nie ma powiązanych transakcji. Tej operacji nie można cofnąć.",
                 summary: new ConfirmationDialogSummary(
                     string.Empty,
                     SelectedItem.Source.Name,
@@ -877,7 +877,7 @@ public sealed class AssetsViewModel : ObservableObject
                     false,
                     Metrics: deleteSummaryMetrics,
                     Layout: ConfirmationSummaryLayout.StackedDetail),
-                notePrefix: "Portfel: "))
+                contextLabel: "Portfel: "))
         {
             return;
         }
