@@ -3,19 +3,15 @@ using System.Data.Common;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using NorlaVia.Application.Finance;
-using NorlaVia.Application.Payroll;
-using NorlaVia.Application.Payroll.Pit11;
 using System.Threading;
 using System.Net.Http.Json;
 using System.Text.Json;
+using NorlaVia.Application.Goals;
 using NorlaVia.Application.Planner;
 using NorlaVia.Application.Security;
 using NorlaVia.Domain.Entities;
 using NorlaVia.Infrastructure.Finance;
-using NorlaVia.Infrastructure.Mail;
-using NorlaVia.Infrastructure.Periodics;
 using NorlaVia.Infrastructure.Persistence;
-using NorlaVia.Infrastructure.Source;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using MailKit.Net.Smtp;
@@ -43,13 +39,13 @@ public sealed partial class PlannerService : IPlannerService
                 .FirstOrDefaultAsync(cancellationToken);
         }
 
-        var links = await context.PlannerTransactionLinks.AsNoTracking()
+        var links = await context.PlannerTaskTransactions.AsNoTracking()
             .Where(link => link.TaskId == task.Id).ToListAsync(cancellationToken);
         var txnIds = links.Select(link => link.TransactionId).ToList();
         var txnRows = txnIds.Count == 0
             ? new List<FinancialTransaction>()
             : await context.FinancialTransactions.AsNoTracking()
-                .Where(txn => txnIds.Contains(txn.Id) && txn.DocumentDeletedAt == null)
+                .Where(txn => txnIds.Contains(txn.Id))
                 .ToListAsync(cancellationToken);
         var txnCategoryIds = txnRows.Where(txn => txn.CategoryId != null).Select(txn => txn.CategoryId!.Value)
             .Distinct().ToList();
@@ -59,50 +55,64 @@ public sealed partial class PlannerService : IPlannerService
                 .ToDictionaryAsync(category => category.Id, category => category.Name, cancellationToken);
         var linkedTransactions = txnRows.Select(txn => new PlannerLinkedTransaction(
                 txn.Id, txn.TransactionDate, Round(txn.Amount), txn.Currency, txn.Payee, txn.Description,
-                txn.CategoryId is { } cid
-                    ? txnCategoryNames.GetValueOrDefault(cid)
+                txn.CategoryId is { } txnCategoryId
+                    ? txnCategoryNames.GetValueOrDefault(txnCategoryId)
                     : null))
-            .OrderByDescending(item => item.TransactionDate).ThenByDescending(item => item.TransactionId).ToList();
+            .OrderByDescending(item => item.TransactionDate).ThenByDescending(item => item.Id).ToList();
+        var baseCurrency = fxConverter.BaseCurrency();
+        var linkedTotal = (await fxConverter.SumToBaseAsync(
+            txnRows.Select(txn => new FxAmountRow<long>(txn.Id, txn.Currency, txn.TransactionDate, txn.Amount)).ToList(),
+            cancellationToken)).Total;
 
-        var linkedPit11FormIds = links.Where(link => link.Pit11FormId is not null).Select(link => link.Pit11FormId!.Value)
-            .Distinct().ToList();
-        var linkedPit11Forms = linkedPit11FormIds.Count == 0
-            ? new List<PlannerLinkedPit11Form>()
-            : await context.Pit11Forms.AsNoTracking().Where(form => linkedPit11FormIds.Contains(form.Id))
-                .Join(context.Pit11Declarations.AsNoTracking(), form => form.DeclarationId, decl => decl.Id,
-                    (form, decl) => new { Form = form, Decl = decl })
-                .OrderByDescending(item => item.Decl.TaxYear).ThenBy(item => item.Form.WorkplaceSortOrder)
-                .Select(item => new PlannerLinkedPit11Form(
-                    item.Form.Id, item.Decl.TaxYear, item.Form.WorkplaceName, item.Form.PositionOrder,
-                    item.Form.GrossRevenue, item.Form.TaxWithheld, item.Form.PayerNin))
-                .ToListAsync(cancellationToken);
+        string? financialCategoryName = null;
+        decimal? budgetPlanned = null, budgetActual = null;
+        string? budgetCurrency = null;
+        if (task.FinancialCategoryId is { } financialCategoryId)
+        {
+            financialCategoryName = await context.FinancialCategories.AsNoTracking()
+                .Where(category => category.Id == financialCategoryId).Select(category => category.Name)
+                .FirstOrDefaultAsync(cancellationToken);
+            var month = task.DueDate ?? DateOnly.FromDateTime(timeProvider.GetLocalNow().DateTime);
+            try
+            {
+                var view = await budgetService.GetMonthViewAsync(month.Year, month.Month, cancellationToken);
+                if (view.Grid.FirstOrDefault(row => row.CategoryId == financialCategoryId) is { } budgetRow)
+                {
+                    (budgetPlanned, budgetActual, budgetCurrency) = (budgetRow.Planned, budgetRow.Actual, view.Currency);
+                }
+            }
+            catch
+            {
+                // Budżet jest tylko informacją przy sprawie: jego błąd nie blokuje odczytu sprawy.
+            }
+        }
 
-        IReadOnlyList<PlannerLinkOption> projectOptions = task.ProjectId is not null
-            ? [await context.Projects.AsNoTracking().Where(project => project.Id == task.ProjectId)
-                .Select(project => new PlannerLinkOption(project.Name, project.Color)).FirstAsync(cancellationToken)]
-            : [];
-        IReadOnlyList<PlannerLinkOption> goalOptions = task.GoalId is { } goalId
-            ? [await context.PortfolioGoals.AsNoTracking().Where(goal => goal.Id == goalId)
-                .Select(goal => new PlannerLinkOption(goal.Name, goal.Color)).FirstAsync(cancellationToken)]
-            : [];
-        IReadOnlyList<PlannerLinkOption> assetOptions = task.AssetId is { } assetId
-            ? [await context.Assets.AsNoTracking().Where(asset => asset.Id == assetId)
-                .Select(asset => new PlannerLinkOption(asset.Name, asset.AssetType)).FirstAsync(cancellationToken)]
-            : [];
+        var projectName = task.ProjectId is { } projectId
+            ? await context.Projects.AsNoTracking().Where(project => project.Id == projectId)
+                .Select(project => project.Name).FirstOrDefaultAsync(cancellationToken)
+            : null;
+        var goalName = task.GoalId is { } goalId
+            ? await context.PortfolioGoals.AsNoTracking().Where(goal => goal.Id == goalId)
+                .Select(goal => goal.Name).FirstOrDefaultAsync(cancellationToken)
+            : null;
+        var assetName = task.AssetId is { } assetId
+            ? await context.Assets.AsNoTracking().Where(asset => asset.Id == assetId)
+                .Select(asset => asset.Name).FirstOrDefaultAsync(cancellationToken)
+            : null;
 
         return new PlannerTaskDetail(
-            task.Id, task.ListId, listName ?? string.Empty, task.CategoryId, categoryName, task.Title,
-            task.Description, FormatDue(task.DueDate, task.DueTime), task.Status, task.Priority,
-            task.FinancialEventId, task.FinancialCategoryId, task.AssetId, task.Recurrence,
-            task.RecurrenceEveryN, task.RecurrenceUntil, task.CalendarExported, task.CalendarSequence,
-            task.CalendarLastExportedAt, task.RemindDaysBefore, task.LastReminderSentAt, linkedTransactions,
-            linkedPit11Forms, projectOptions, goalOptions, assetOptions, task.CreatedAt, task.UpdatedAt);
+            task.Id, task.Title, task.ListId, listName ?? string.Empty, task.CategoryId, categoryName,
+            task.FinancialCategoryId, financialCategoryName, task.Priority, task.DueDate, task.Note, task.CompletedAt,
+            task.RecurrenceKind, task.RecurrenceInterval, task.RecurrenceWeekdaysMask, task.SeriesId, task.SpawnedFromTaskId,
+            task.ReminderEnabled, task.ReminderDaysBefore, linkedTransactions, linkedTotal, budgetPlanned, budgetActual,
+            budgetCurrency, task.DueTime, task.RecurrenceEndDate, task.ProjectId, projectName, task.GoalId, goalName,
+            task.AssetId, assetName, baseCurrency);
     }
 
     private async Task<IReadOnlyList<PlannerFinancialCategoryOption>> ListFinancialCategoriesAsync(
         CancellationToken cancellationToken)
     {
-        await using var context = new BranotoDbContext();
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var rows = await context.FinancialCategories.AsNoTracking()
             .Where(category => category.Kind == "EXPENSE")
             .OrderBy(category => category.SortOrder)
@@ -114,28 +124,28 @@ public sealed partial class PlannerService : IPlannerService
 
     private async Task<IReadOnlyList<PlannerLinkOption>> ListProjectOptionsAsync(CancellationToken cancellationToken)
     {
-        var context = new BranotoDbContext();
+        var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         await using var contextDisposable = context.ConfigureAwait(false);
         return await context.Projects.AsNoTracking().OrderByDescending(project => project.Status == "ACTIVE")
-            .ThenBy(project => project.Name).Select(project => new PlannerLinkOption(project.Name, project.Color))
+            .ThenBy(project => project.Name).Select(project => new PlannerLinkOption(project.Id, project.Name))
             .ToListAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<IReadOnlyList<PlannerLinkOption>> ListGoalOptionsAsync(CancellationToken cancellationToken)
     {
-        var context = new BranotoDbContext();
+        var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         await using var contextDisposable = context.ConfigureAwait(false);
         return await context.PortfolioGoals.AsNoTracking().OrderBy(goal => goal.Status == GoalStatuses.Active ? 0 : 1)
-            .ThenBy(goal => goal.SortOrder).ThenBy(goal => goal.Name)
-            .Select(goal => new PlannerLinkOption(goal.Name, goal.Color)).ToListAsync(cancellationToken)
+            .ThenBy(goal => goal.Name)
+            .Select(goal => new PlannerLinkOption(goal.Id, goal.Name)).ToListAsync(cancellationToken)
             .ConfigureAwait(false);
     }
 
     private async Task<IReadOnlyList<PlannerLinkOption>> ListAssetOptionsAsync(CancellationToken cancellationToken)
     {
-        await using var context = await OpenContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await context.Assets.AsNoTracking().OrderBy(asset => asset.Name)
-            .Select(asset => new PlannerLinkOption(asset.Name, asset.AssetType)).ToListAsync(cancellationToken);
+            .Select(asset => new PlannerLinkOption(asset.Id, asset.Name)).ToListAsync(cancellationToken);
     }
 
     private static async Task ValidateRefsAsync(
@@ -187,15 +197,15 @@ public sealed partial class PlannerService : IPlannerService
         LogLevel.Warning, new EventId(5101, nameof(PlannerService)),
         "Nie udało się wysłać wiadomości Planera SMTP.");
 
-    private static void EnsureSchemaReady()
+    private void EnsureSchemaReady()
     {
     }
 
     private AuthenticatedUser EnsureSession() =>
-        _users.CurrentUser ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.");
+        userSession.CurrentUser ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.");
 
     private long RequireAccountId() =>
-        _accounts.CurrentAccountId ?? throw new InvalidOperationException("Brak wybranego konta organizacji.");
+        accountScope.CurrentAccountId ?? throw new InvalidOperationException("Brak wybranego konta organizacji.");
 
     private static string RequireName(string? value, string field)
     {

@@ -7,7 +7,7 @@ public sealed partial class PlannerService : IPlannerService
 {
     public async Task<int> ProcessDueRemindersAsync(CancellationToken cancellationToken = default)
     {
-        if (userSession.CurrentUser is not null && accountContext.CurrentAccountId.HasValue && await IsSchemaReadyAsync(cancellationToken))
+        if (userSession.CurrentUser is not null && accountScope.CurrentAccountId.HasValue && await IsSchemaReadyAsync(cancellationToken))
         {
             await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken);
             var settings = await db.PlannerMailSettings.FirstOrDefaultAsync(row => row.UserId == userSession.CurrentUser.Id && row.IsEnabled, cancellationToken);

@@ -19,11 +19,11 @@ public sealed partial class PlannerService
         long id,
         CancellationToken cancellationToken = default)
     {
-        var editor = _authorization.RequireEdit();
+        var editor = authorization.RequireEdit();
         EnsureSchemaReady();
 
-        var now = _clock.GetUtcNow().UtcDateTime;
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        var now = timeProvider.GetUtcNow().UtcDateTime;
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var entity = await context.PlannerTasks
             .FirstOrDefaultAsync(task => task.Id == id, cancellationToken)
@@ -103,11 +103,11 @@ public sealed partial class PlannerService
         long id,
         CancellationToken cancellationToken = default)
     {
-        _authorization.RequireEdit();
+        authorization.RequireEdit();
         EnsureSchemaReady();
 
-        var now = _clock.GetUtcNow().UtcDateTime;
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        var now = timeProvider.GetUtcNow().UtcDateTime;
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var entity = await context.PlannerTasks
             .FirstOrDefaultAsync(task => task.Id == id, cancellationToken)
@@ -173,11 +173,11 @@ public sealed partial class PlannerService
         long transactionId,
         CancellationToken cancellationToken = default)
     {
-        _authorization.RequireEdit();
+        authorization.RequireEdit();
         EnsureSchemaReady();
         var accountId = RequireAccountId();
 
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var task = await context.PlannerTasks
             .FirstOrDefaultAsync(row => row.Id == taskId, cancellationToken);
         if (task is null)
@@ -212,7 +212,7 @@ public sealed partial class PlannerService
             TaskId = taskId,
             TransactionId = transactionId,
             OrganizationAccountId = accountId,
-            CreatedAt = _clock.GetUtcNow().UtcDateTime
+            CreatedAt = timeProvider.GetUtcNow().UtcDateTime
         });
         await context.SaveChangesAsync(cancellationToken);
     }
@@ -222,10 +222,10 @@ public sealed partial class PlannerService
         long transactionId,
         CancellationToken cancellationToken = default)
     {
-        _authorization.RequireEdit();
+        authorization.RequireEdit();
         EnsureSchemaReady();
 
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var existing = await context.PlannerTaskTransactions
             .FirstOrDefaultAsync(
                 row => row.TaskId == taskId && row.TransactionId == transactionId,
@@ -245,7 +245,7 @@ public sealed partial class PlannerService
         var user = EnsureSession();
         EnsureSchemaReady();
 
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var settings = await context.PlannerMailSettings
             .AsNoTracking()
             .FirstOrDefaultAsync(row => row.UserId == user.Id, cancellationToken);
@@ -263,10 +263,10 @@ public sealed partial class PlannerService
         PlannerMailSettingsDraft draft,
         CancellationToken cancellationToken = default)
     {
-        var editor = _authorization.RequireEdit();
+        var editor = authorization.RequireEdit();
         EnsureSchemaReady();
         var accountId = RequireAccountId();
-        var now = _clock.GetUtcNow().UtcDateTime;
+        var now = timeProvider.GetUtcNow().UtcDateTime;
 
         var security = NormalizeMailSecurity(draft.Security);
         var host = draft.Host?.Trim() ?? string.Empty;
@@ -282,7 +282,7 @@ public sealed partial class PlannerService
 
         security = CoerceMailSecurityForPort(draft.Port, security);
 
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entity = await context.PlannerMailSettings
             .FirstOrDefaultAsync(row => row.UserId == editor.User.Id, cancellationToken);
         if (entity is null)
@@ -321,7 +321,7 @@ public sealed partial class PlannerService
         return MapMailView(entity);
     }
 
-    public async System.Threading.Tasks.Task<(bool Ok, string? Message)> SendTestMailAsync(
+    public async System.Threading.Tasks.Task<(bool Success, string Message)> SendTestMailAsync(
         CancellationToken cancellationToken = default)
     {
         EnsureSession();
@@ -401,7 +401,7 @@ public sealed partial class PlannerService
             Kind = kind,
             UserId = settings.UserId,
             OrganizationAccountId = settings.OrganizationAccountId,
-            SentAt = _clock.GetUtcNow().UtcDateTime
+            SentAt = timeProvider.GetUtcNow().UtcDateTime
         });
         await context.SaveChangesAsync(cancellationToken);
         return true;
@@ -410,7 +410,7 @@ public sealed partial class PlannerService
     private async System.Threading.Tasks.Task<PlannerMailSettings?> LoadMailSettingsEntityAsync(CancellationToken cancellationToken)
     {
         var user = EnsureSession();
-        await using var context = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await context.PlannerMailSettings
             .FirstOrDefaultAsync(row => row.UserId == user.Id, cancellationToken);
     }
@@ -432,7 +432,7 @@ public sealed partial class PlannerService
             }
             catch (Exception exception)
             {
-                LogMailFailure(_logger, exception);
+                LogMailFailure(logger, exception);
                 return (false, "Nie udało się odszyfrować hasła SMTP (DPAPI). Wpisz hasło ponownie i zapisz.");
             }
 
@@ -475,7 +475,7 @@ public sealed partial class PlannerService
         }
         catch (Exception exception)
         {
-            LogMailFailure(_logger, exception);
+            LogMailFailure(logger, exception);
             return (false, DescribeSmtpFailure(settings, exception));
         }
     }

@@ -107,8 +107,8 @@ public sealed partial class PlannerService : IPlannerService
             long[] ids = [.. rows.Select(static list => list.Id)];
             Dictionary<long, int> counts = await context.PlannerTasks
                 .AsNoTracking()
-                .Where(task => ids.Contains(task.ListId) && task.CompletedAt == null)
-                .GroupBy(static task => task.ListId)
+                .Where(task => task.ListId != null && ids.Contains(task.ListId.Value) && task.CompletedAt == null)
+                .GroupBy(static task => task.ListId!.Value)
                 .Select(static group => new { group.Key, Count = group.Count() })
                 .ToDictionaryAsync(static row => row.Key, static row => row.Count,
                     cancellationToken);
@@ -444,13 +444,13 @@ public sealed partial class PlannerService : IPlannerService
             }
 
             List<PlannerTask> candidates = await query
-                .OrderBy(static task => task.SortOrder)
+                .OrderBy(static task => task.Id)
                 .ToListAsync(cancellationToken);
             List<PlannerTask> filtered = [.. candidates
                 .Where(task => PlannerFilters.Matches(
                     filter, task.CompletedAt, task.DueDate, referenceDate))
                 .Where(task => listIds is null || listIds.Count == 0
-                    || listIds.Contains(task.ListId))
+                    || (task.ListId is { } listId && listIds.Contains(listId)))
                 .Where(task => categoryIds is null || categoryIds.Count == 0
                     || (task.CategoryId is { } categoryId
                         && categoryIds.Contains(categoryId)))
@@ -461,22 +461,34 @@ public sealed partial class PlannerService : IPlannerService
                 .ThenByDescending(task => PlannerPriorities.Rank(task.Priority))
                 .ThenBy(task => task.Title)];
 
+            Dictionary<long, string> listNames = await context.PlannerLists.AsNoTracking()
+                .ToDictionaryAsync(static list => list.Id, static list => list.Name, cancellationToken);
+            Dictionary<long, string> categoryNames = await context.PlannerCategories.AsNoTracking()
+                .ToDictionaryAsync(static category => category.Id, static category => category.Name, cancellationToken);
+            long[] taskIds = [.. filtered.Select(static task => task.Id)];
+            Dictionary<long, int> linkCounts = await context.PlannerTaskTransactions.AsNoTracking()
+                .Where(link => taskIds.Contains(link.TaskId))
+                .GroupBy(static link => link.TaskId)
+                .Select(static group => new { group.Key, Count = group.Count() })
+                .ToDictionaryAsync(static row => row.Key, static row => row.Count, cancellationToken);
             return [.. filtered.Select(task => new PlannerTaskListItem(
                 task.Id,
                 task.Title,
                 task.ListId,
+                task.ListId is { } listId ? listNames.GetValueOrDefault(listId) : null,
                 task.CategoryId,
-                task.FinancialCategoryId,
-                task.ProjectId,
-                task.GoalId,
-                task.AssetId,
+                task.CategoryId is { } categoryId ? categoryNames.GetValueOrDefault(categoryId) : null,
                 task.Priority,
+                PlannerPriorities.Label(task.Priority),
                 task.DueDate,
                 task.CompletedAt is not null,
-                task.Note,
+                task.CompletedAt,
                 task.RecurrenceKind,
-                task.ReminderEnabled,
-                task.ReminderDaysBefore))];
+                linkCounts.GetValueOrDefault(task.Id),
+                task.DueTime,
+                task.ProjectId,
+                task.GoalId,
+                task.AssetId))];
         }
         finally
         {
@@ -543,7 +555,7 @@ public sealed partial class PlannerService : IPlannerService
 
         try
         {
-            await this.ValidateRefsAsync(
+            await ValidateRefsAsync(
                 context, draft.ListId, draft.CategoryId, draft.FinancialCategoryId,
                 draft.ProjectId, draft.GoalId, draft.AssetId, cancellationToken);
             PlannerTask entity;

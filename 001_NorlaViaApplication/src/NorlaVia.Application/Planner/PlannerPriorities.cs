@@ -1,0 +1,20 @@
+namespace NorlaVia.Application.Planner;
+
+/// <summary>Priorytety spraw planisty (kody zapisywane w planner_tasks.priority).</summary>
+public static class PlannerPriorities
+{
+    public static IReadOnlyList<string> All { get; } = ["NONE", "LOW", "MEDIUM", "HIGH"];
+
+    public static string Label(string? priority) => Normalize(priority) switch
+    {
+        "LOW" => "Niski",
+        "MEDIUM" => "Średni",
+        "HIGH" => "Wysoki",
+        _ => "Bez priorytetu",
+    };
+
+    /// <summary>Waga do sortowania: wyższy priorytet — większa liczba.</summary>
+    public static int Rank(string? priority) => Math.Max(0, ((IList<string>)All).IndexOf(Normalize(priority)));
+
+    private static string Normalize(string? priority) => (priority ?? "NONE").Trim().ToUpperInvariant();
+}
