@@ -1,7 +1,6 @@
 using NorlaVia.Application.Rentals;
 using NorlaVia.Application.Security;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Domain.Enums;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,7 @@ public sealed partial class RentalService : IRentalService
     public async Task<RentalContractDetail?> GetContractAsync(long id, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         RentalLease? entity = await context.RentalLeases
             .AsNoTracking()
             .FirstOrDefaultAsync(c => c.Id == id, cancellationToken);
@@ -29,13 +28,13 @@ public sealed partial class RentalService : IRentalService
 
     public async Task<RentalContractDetail> SaveContractAsync(RentalContractDraft draft, CancellationToken cancellationToken = default)
     {
-        AuthorizedEditor editor = byo.RequireEdit();
+        AuthorizedEditor editor = _authorization.RequireEdit();
         AuthenticatedUser user = editor.User;
         long accountId = RequireAccountId();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         RentalContractDraft validated = await ValidateContractAsync(context, draft, cancellationToken);
 
-        DateTime now = byn.GetUtcNow().UtcDateTime;
+        DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
         RentalLease entity;
 
         if (validated.Id is { } existingId)
@@ -73,8 +72,8 @@ public sealed partial class RentalService : IRentalService
 
     public async Task DeleteContractAsync(long id, CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         RentalLease? entity = await context.RentalLeases
             .FirstOrDefaultAsync(c => c.Id == id, cancellationToken);
 
@@ -109,8 +108,8 @@ public sealed partial class RentalService : IRentalService
         RentalContractCostDraft draft,
         CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsContractCostSchemaReadyAsync(context, cancellationToken))
         {
@@ -124,7 +123,7 @@ public sealed partial class RentalService : IRentalService
 
         RentalContractCostDraft validated = await ValidateContractCostAsync(context, draft, cancellationToken);
 
-        DateTime now = byn.GetUtcNow().UtcDateTime;
+        DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
         RentalContractCost entity;
 
         if (validated.Id is { } existingId)
@@ -160,8 +159,8 @@ public sealed partial class RentalService : IRentalService
 
     public async Task DeleteContractCostAsync(long contractId, long costId, CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalContractCost entity = await context.RentalContractCosts
             .FirstOrDefaultAsync(c => c.Id == costId && c.ContractId == contractId, cancellationToken)
@@ -179,14 +178,18 @@ public sealed partial class RentalService : IRentalService
     public async Task<IReadOnlyList<RentalCostTypeListItem>> ListCostTypesAsync(CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsCostTypeSchemaReadyAsync(context, cancellationToken))
         {
             return [];
         }
 
-        List<RentalCostTypeRow> rows = await ReadCostTypesAsync(context, activeOnly: false, cancellationToken);
+        List<RentalCostType> rows = await context.RentalCostTypes
+            .AsNoTracking()
+            .OrderBy(ct => ct.SortOrder)
+            .ThenBy(ct => ct.Name)
+            .ToListAsync(cancellationToken);
 
         // Licznik użyć (BACKLOG §1.6): ile kosztów umów używa danej pozycji.
         // Te same `rental_contract_costs`, ale liczone przez `CostTypeId`.
@@ -205,10 +208,11 @@ public sealed partial class RentalService : IRentalService
         return rows.Select(row => new RentalCostTypeListItem(
                 row.Id,
                 row.Name,
-                row.Kind,
-                row.IsActive,
-                row.DefaultAmount,
-                row.DefaultFormula,
+                row.Kind.ToUpperInvariant(),
+                CostKindLabel(row.Kind),
+                row.Unit ?? string.Empty,
+                row.IsEnabled,
+                row.SortOrder,
                 usageCounts.GetValueOrDefault(row.Id)))
             .ToList();
     }
@@ -216,7 +220,7 @@ public sealed partial class RentalService : IRentalService
     public async Task<RentalCostTypeDetail?> GetCostTypeAsync(long id, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalCostType? entity = await context.RentalCostTypes
             .AsNoTracking()
@@ -227,9 +231,9 @@ public sealed partial class RentalService : IRentalService
 
     public async Task<RentalCostTypeDetail> SaveCostTypeAsync(RentalCostTypeDraft draft, CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
+        _authorization.RequireEdit();
         long accountId = RequireAccountId();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsCostTypeSchemaReadyAsync(context, cancellationToken))
         {
@@ -238,7 +242,7 @@ public sealed partial class RentalService : IRentalService
 
         RentalCostTypeDraft validated = await ValidateCostTypeAsync(context, draft, cancellationToken);
 
-        DateTime now = byn.GetUtcNow().UtcDateTime;
+        DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
         RentalCostType entity;
 
         if (validated.Id is { } existingId)
@@ -270,8 +274,8 @@ public sealed partial class RentalService : IRentalService
 
     public async Task DeleteCostTypeAsync(long id, CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalCostType entity = await context.RentalCostTypes
             .FirstOrDefaultAsync(ct => ct.Id == id, cancellationToken)
@@ -297,9 +301,9 @@ public sealed partial class RentalService : IRentalService
     /// </summary>
     public async Task<int> SeedDefaultCostTypesAsync(CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
+        _authorization.RequireEdit();
         long accountId = RequireAccountId();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsCostTypeSchemaReadyAsync(context, cancellationToken))
         {
@@ -310,7 +314,7 @@ public sealed partial class RentalService : IRentalService
             await context.RentalCostTypes.AsNoTracking().Select(ct => ct.Name).ToListAsync(cancellationToken),
             StringComparer.OrdinalIgnoreCase);
 
-        DateTime now = byn.GetUtcNow().UtcDateTime;
+        DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
         int added = 0;
 
         foreach (RentalCostTypeDefinition definition in RentalCostTypeDefaults.Both())
@@ -325,17 +329,11 @@ public sealed partial class RentalService : IRentalService
                 OrganizationAccountId = accountId,
                 Name = definition.Name,
                 Kind = definition.Kind,
-                IsActive = true,
-                DefaultAmount = definition.DefaultAmount,
-                DefaultFormula = definition.DefaultFormula,
                 CreatedAt = now,
                 UpdatedAt = now
             };
 
-            ApplyCostType(entity, new RentalCostTypeDraft(null, definition.Name, definition.Kind), now);
-            entity.IsActive = true;
-            entity.DefaultAmount = definition.DefaultAmount;
-            entity.DefaultFormula = definition.DefaultFormula;
+            ApplyCostType(entity, new RentalCostTypeDraft(null, definition.Name, definition.Kind, definition.Unit, true, definition.SortOrder), now);
             context.RentalCostTypes.Add(entity);
             existingNames.Add(definition.Name);
             added++;
@@ -348,41 +346,36 @@ public sealed partial class RentalService : IRentalService
     public async Task<IReadOnlyList<RentalSettlementListItem>> ListSettlementsAsync(CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
-        List<RentalSettlement> settlements = await context.RentalSettlements
-            .AsNoTracking()
-            .OrderByDescending(s => s.PeriodYear)
-            .ThenByDescending(s => s.PeriodMonth)
-            .ThenByDescending(s => s.Id)
+        var settlements = await (from s in context.RentalSettlements.AsNoTracking()
+                                 join c in context.RentalLeases.AsNoTracking() on s.ContractId equals c.Id
+                                 join p in context.RentalProperties.AsNoTracking() on c.PropertyId equals p.Id
+                                 join t in context.RentalTenants.AsNoTracking() on c.TenantId equals t.Id
+                                 orderby s.PeriodYear descending, s.PeriodMonth descending, s.Id descending
+                                 select new { s, c.ContractNo, PropertyName = p.Name, TenantName = t.Name })
             .ToListAsync(cancellationToken);
 
-        Dictionary<long, string> names = await LoadPropertyNameMapAsync(
-            context,
-            settlements.Select(s => s.PropertyId).Distinct(),
-            cancellationToken);
-
         return settlements
-            .Select(s => new RentalSettlementListItem(
-                s.Id,
-                s.ContractId,
-                s.PeriodYear,
-                s.PeriodMonth,
-                s.PeriodFrom,
-                s.PeriodTo,
-                s.Status,
-                Round(s.Total),
-                s.InvoiceNumber,
-                s.GeneratedAt,
-                names.GetValueOrDefault(s.PropertyId), // null: nieruchomość usunięta
-                null))
+            .Select(row => new RentalSettlementListItem(
+                row.s.Id,
+                row.s.ContractId,
+                row.ContractNo ?? string.Empty,
+                row.PropertyName,
+                row.TenantName,
+                row.s.PeriodYear,
+                row.s.PeriodMonth,
+                $"{row.s.PeriodYear}-{row.s.PeriodMonth:D2}",
+                row.s.Status.ToUpperInvariant(),
+                SettlementStatusLabel(row.s.Status),
+                Round(row.s.TotalAmount)))
             .ToList();
     }
 
     public async Task<RentalSettlementDetail?> GetSettlementAsync(long id, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalSettlement? settlement = await context.RentalSettlements
             .AsNoTracking()
@@ -415,7 +408,7 @@ public sealed partial class RentalService : IRentalService
             throw new RentalValidationException("period_month", "Miesiąc poza zakresem 1..12.");
         }
 
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsContractCostSchemaReadyAsync(context, cancellationToken))
         {
@@ -429,43 +422,54 @@ public sealed partial class RentalService : IRentalService
             return [];
         }
 
-        List<RentalContractCost> costs = await context.RentalContractCosts
+        DateOnly periodStart = new(year, month, 1);
+        DateOnly periodEnd = periodStart.AddMonths(1).AddDays(-1);
+        var costs = await context.RentalContractCosts
             .AsNoTracking()
-            .Where(c => c.ContractId == contractId)
+            .Join(context.RentalCostTypes.AsNoTracking(), c => c.CostTypeId, ct => ct.Id, (c, ct) => new { Cost = c, Type = ct })
+            .Where(x => x.Cost.ContractId == contractId
+                && x.Cost.AppliesFrom <= periodEnd
+                && (x.Cost.AppliesTo == null || x.Cost.AppliesTo >= periodStart))
+            .OrderBy(x => x.Type.SortOrder)
+            .ThenBy(x => x.Type.Name)
             .ToListAsync(cancellationToken);
 
-        // Tylko `METERED` (BACKLOG §1.6): to wyłączna ścieżka ilościowa
-        // kalkulatora. Innym metodom wkład ilościowy nie istnieje.
-        List<RentalContractCost> measured = RentalCalculator
-            .FilterCostsForPeriod(costs, year, month)
-            .Where(c => string.Equals(c.Method, RentalCostMethods.Metered, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        // Ilości podaje użytkownik tylko dla metod PERSON, METER i INVOICE; wartość bieżąca
+        // pochodzi z rozliczenia tego okresu, jeśli już je wygenerowano.
+        List<RentalSettlementItem> existing = await context.RentalSettlements
+            .AsNoTracking()
+            .Where(s => s.ContractId == contractId && s.PeriodYear == year && s.PeriodMonth == month)
+            .Join(context.RentalSettlementItems.AsNoTracking(), s => s.Id, i => i.SettlementId, (s, i) => i)
+            .ToListAsync(cancellationToken);
 
-        if (measured.Count == 0)
+        List<RentalSettlementQuantityInput> result = [];
+        foreach (var row in costs)
         {
-            return [];
+            string method = row.Cost.Method.ToUpperInvariant();
+            if (method is not (RentalCostKinds.Person or RentalCostKinds.Meter or RentalCostKinds.Invoice))
+            {
+                continue;
+            }
+
+            RentalSettlementItem? item = existing.FirstOrDefault(i => i.CostTypeId == row.Cost.CostTypeId);
+            decimal? previous = null;
+            decimal? current = method switch
+            {
+                RentalCostKinds.Person => item?.Quantity,
+                RentalCostKinds.Invoice => item?.Amount,
+                _ => TryReadMeterReading(item?.ParamsJson),
+            };
+            if (method == RentalCostKinds.Meter)
+            {
+                previous = await PreviousMeterReadingAsync(context, contractId, row.Cost.CostTypeId, year, month, cancellationToken)
+                    ?? row.Cost.MeterInitialReading;
+            }
+
+            result.Add(new RentalSettlementQuantityInput(
+                row.Cost.CostTypeId, row.Type.Name, method, row.Type.Unit ?? string.Empty, row.Cost.Rate, previous, current));
         }
 
-        // Bieżąca wartość za bieżący okres (już przemnożona przez udział).
-        RentalSettlementCalculation preview = RentalCalculator.Calculate(
-            costs,
-            new RentalSettlementPeriod(year, month));
-
-        Dictionary<long, decimal> freshAmounts = preview.Lines
-            .Where(l => l.SourceCostId is not null)
-            .ToDictionary(
-                l => l.SourceCostId!.Value,
-                l => Round(l.Amount));
-
-        return measured
-            .Select(c => new RentalSettlementQuantityInput(
-                c.Id,
-                c.CostType!.Name,
-                c.Quantity,
-                c.QuantityPeriod,
-                string.IsNullOrWhiteSpace(c.QuantityUnit) ? "jedn." : c.QuantityUnit!,
-                freshAmounts.GetValueOrDefault(c.Id)))
-            .ToList();
+        return result;
     }
 
     /// <summary>
@@ -480,106 +484,150 @@ public sealed partial class RentalService : IRentalService
         IReadOnlyDictionary<long, decimal?>? quantities,
         CancellationToken cancellationToken = default)
     {
-        AuthorizedEditor editor = byo.RequireEdit();
-        AuthenticatedUser user = editor.User;
-        long accountId = RequireAccountId();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        if (year < 2000 || month is < 1 or > 12)
+        {
+            throw new RentalValidationException("period", "Niepoprawny okres rozliczenia.");
+        }
+
+        quantities ??= new Dictionary<long, decimal?>();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         if (!await IsSettlementSchemaReadyAsync(context, cancellationToken))
         {
-            throw new RentalValidationException("schema", "Brak tabel rozliczeń m2m.");
+            throw new RentalValidationException("schema", "Brak tabel rozliczeń.");
         }
 
-        RentalLease? contract = await context.RentalLeases
+        var contract = await context.RentalLeases
             .AsNoTracking()
-            .FirstOrDefaultAsync(c => c.Id == contractId, cancellationToken);
+            .Join(context.RentalProperties.AsNoTracking(), c => c.PropertyId, p => p.Id, (c, p) => new { Contract = c, p.AreaM2 })
+            .FirstOrDefaultAsync(x => x.Contract.Id == contractId, cancellationToken);
 
         if (contract is null)
         {
-            throw new RentalValidationException(nameof(contractId), "Nie znaleziono umowy.");
+            throw new RentalValidationException("contract_id", "Umowa nie należy do bieżącego konta.");
         }
 
-        List<RentalSettlement> existing = await context.RentalSettlements
-            .Where(s => s.ContractId == contractId && s.PeriodYear == year && s.PeriodMonth == month)
-            .ToListAsync(cancellationToken);
+        DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
+        RentalSettlement? settlement = await context.RentalSettlements
+            .FirstOrDefaultAsync(s => s.ContractId == contractId && s.PeriodYear == year && s.PeriodMonth == month, cancellationToken);
 
-        if (existing.Count > 0)
+        if (settlement is null)
         {
-            List<RentalSettlementItem> existingItems = await context.RentalSettlementItems
-                .Where(i => existing.Select(s => s.Id).Contains(i.SettlementId))
-                .ToListAsync(cancellationToken);
-
-            context.RentalSettlementItems.RemoveRange(existingItems);
-            context.RentalSettlements.RemoveRange(existing);
-        }
-
-        IReadOnlyDictionary<long, RentalApartmentArea> apartmentAreas = await LoadApartmentAreasAsync(
-            context,
-            contract.PropertyId,
-            cancellationToken);
-
-        IReadOnlyList<RentalContractCost> costs = await LoadRawContractCostsAsync(
-            context,
-            contractId,
-            cancellationToken);
-
-        RentalSettlementCalculation calculation = RentalCalculator.Calculate(
-            costs,
-            new RentalSettlementPeriod(year, month),
-            quantities ?? new Dictionary<long, decimal?>(),
-            apartmentAreas);
-
-        void PersistCurrentDraft()
-        {
-            DateTime now = byn.GetUtcNow().UtcDateTime;
-            RentalSettlement settlement = new()
+            settlement = new RentalSettlement
             {
-                OrganizationAccountId = accountId,
-                UserId = user.Id,
-                StatusUpdatedAt = now,
                 ContractId = contractId,
-                PropertyId = contract.PropertyId,
                 PeriodYear = year,
                 PeriodMonth = month,
-                PeriodFrom = DateOnly.FromDateTime(calculation.Period.From),
-                PeriodTo = DateOnly.FromDateTime(calculation.Period.To),
                 Status = "DRAFT",
-                Total = Round(calculation.Total),
-                GeneratedAt = now,
                 CreatedAt = now,
                 UpdatedAt = now
             };
-
             context.RentalSettlements.Add(settlement);
-            context.SaveChanges();
+            await context.SaveChangesAsync(cancellationToken);
+        }
+        else if (!string.Equals(settlement.Status, "DRAFT", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new RentalValidationException("status", "Ponowne generowanie możliwe tylko dla szkiców (DRAFT).");
+        }
 
-            foreach (RentalSettlementLine line in calculation.Lines)
+        // Korekty (ADJUST) zostają; pozostałe pozycje są liczone od nowa.
+        List<RentalSettlementItem> staleItems = await context.RentalSettlementItems
+            .Where(i => i.SettlementId == settlement.Id && i.MethodSnapshot != "ADJUST")
+            .ToListAsync(cancellationToken);
+        context.RentalSettlementItems.RemoveRange(staleItems);
+
+        decimal rentAmount = contract.Contract.RentAmount;
+        decimal total = Round(rentAmount - Round(rentAmount * RentTaxRate));
+        DateOnly periodStart = new(year, month, 1);
+        DateOnly periodEnd = periodStart.AddMonths(1).AddDays(-1);
+
+        if (await IsContractCostSchemaReadyAsync(context, cancellationToken))
+        {
+            var contractCosts = await context.RentalContractCosts
+                .AsNoTracking()
+                .Join(context.RentalCostTypes.AsNoTracking(), rcc => rcc.CostTypeId, rct => rct.Id, (rcc, rct) => new { Cost = rcc, Type = rct })
+                .Where(x => x.Cost.ContractId == contractId
+                    && x.Cost.AppliesFrom <= periodEnd
+                    && (x.Cost.AppliesTo == null || x.Cost.AppliesTo >= periodStart))
+                .OrderBy(x => x.Type.SortOrder)
+                .ThenBy(x => x.Type.Name)
+                .ToListAsync(cancellationToken);
+
+            foreach (var row in contractCosts)
             {
+                string method = row.Cost.Method.ToUpperInvariant();
+                quantities.TryGetValue(row.Cost.CostTypeId, out decimal? userQuantity);
+
+                decimal amount = 0m;
+                decimal? quantity = null;
+                Dictionary<string, object?> parameters = new()
+                {
+                    ["unit"] = row.Type.Unit,
+                    ["source"] = "contract",
+                    ["contract_cost_id"] = row.Cost.Id
+                };
+
+                switch (method)
+                {
+                    case RentalCostKinds.Fixed:
+                        amount = row.Cost.FixedFee ?? row.Cost.Rate ?? 0m;
+                        quantity = 1m;
+                        break;
+                    case RentalCostKinds.Area:
+                        quantity = contract.AreaM2 ?? 0m;
+                        amount = (row.Cost.FixedFee ?? 0m) + quantity.Value * (row.Cost.Rate ?? 0m);
+                        break;
+                    case RentalCostKinds.Person:
+                        quantity = userQuantity ?? 1m;
+                        amount = quantity.Value * (row.Cost.Rate ?? 0m);
+                        break;
+                    case RentalCostKinds.Meter:
+                        decimal? current = userQuantity;
+                        decimal? baseline = await PreviousMeterReadingAsync(context, contractId, row.Cost.CostTypeId, year, month, cancellationToken)
+                            ?? row.Cost.MeterInitialReading;
+                        decimal consumption = ComputeMeterConsumption(current, baseline);
+                        amount = consumption * (row.Cost.Rate ?? 0m);
+                        quantity = consumption;
+                        parameters["meter_reading"] = current;
+                        if (current.HasValue && baseline.HasValue && current.Value < baseline.Value)
+                        {
+                            parameters["meter_reset"] = true;
+                        }
+
+                        break;
+                    case RentalCostKinds.Invoice:
+                        amount = userQuantity ?? 0m;
+                        break;
+                }
+
+                amount = Round(amount);
                 context.RentalSettlementItems.Add(new RentalSettlementItem
                 {
                     SettlementId = settlement.Id,
-                    Label = line.Label,
-                    MethodSnapshot = line.Method,
-                    Amount = Round(line.Amount),
-                    Quantity = line.Quantity,
-                    QuantityUnit = line.QuantityUnit,
-                    Status = (int)line.Status,
-                    Note = line.Note
+                    CostTypeId = row.Cost.CostTypeId,
+                    Label = row.Type.Name,
+                    MethodSnapshot = method,
+                    RateSnapshot = row.Cost.Rate,
+                    Quantity = quantity,
+                    Amount = amount,
+                    ParamsJson = System.Text.Json.JsonSerializer.Serialize(parameters)
                 });
+                total += amount;
             }
-
-            context.SaveChanges();
         }
 
-        PersistCurrentDraft();
-
-        RentalSettlement saved = await context.RentalSettlements
+        List<decimal> adjustments = await context.RentalSettlementItems
             .AsNoTracking()
-            .FirstAsync(s =>
-                s.ContractId == contractId && s.PeriodYear == year && s.PeriodMonth == month,
-                cancellationToken);
+            .Where(i => i.SettlementId == settlement.Id && i.MethodSnapshot == "ADJUST")
+            .Select(i => i.Amount)
+            .ToListAsync(cancellationToken);
+        settlement.TotalAmount = Round(total + adjustments.Sum());
+        settlement.Status = "DRAFT";
+        settlement.UpdatedAt = now;
+        await context.SaveChangesAsync(cancellationToken);
 
-        return await BuildSettlementDetailAsync(context, saved, cancellationToken);
+        return await BuildSettlementDetailAsync(context, settlement, cancellationToken);
     }
 
     public async Task<RentalSettlementDetail> UpdateSettlementStatusAsync(
@@ -587,7 +635,7 @@ public sealed partial class RentalService : IRentalService
         string status,
         CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
+        _authorization.RequireEdit();
         string normalized = status.Trim().ToUpperInvariant();
 
         if (!RentalSettlementStatuses.All.Contains(normalized, StringComparer.OrdinalIgnoreCase))
@@ -595,14 +643,14 @@ public sealed partial class RentalService : IRentalService
             throw new RentalValidationException(nameof(status), "Nieprawidłowy status.");
         }
 
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalSettlement settlement = await context.RentalSettlements
             .FirstOrDefaultAsync(s => s.Id == id, cancellationToken)
             ?? throw new RentalValidationException(nameof(id), "Nie znaleziono rozliczenia.");
 
         settlement.Status = normalized;
-        settlement.UpdatedAt = byn.GetUtcNow().UtcDateTime;
+        settlement.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
         await context.SaveChangesAsync(cancellationToken);
 
         return (await GetSettlementAsync(id, cancellationToken))!;
@@ -614,8 +662,8 @@ public sealed partial class RentalService : IRentalService
     /// </summary>
     public async Task DeleteSettlementAsync(long id, CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalSettlement settlement = await context.RentalSettlements
             .FirstOrDefaultAsync(s => s.Id == id, cancellationToken)
@@ -647,8 +695,8 @@ public sealed partial class RentalService : IRentalService
         string? note,
         CancellationToken cancellationToken = default)
     {
-        byo.RequireEdit();
-        await using BranotoDbContext context = await byk.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         RentalSettlement settlement = await context.RentalSettlements
             .FirstOrDefaultAsync(s => s.Id == settlementId, cancellationToken)

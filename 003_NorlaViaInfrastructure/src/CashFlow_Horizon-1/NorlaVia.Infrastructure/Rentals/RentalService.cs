@@ -61,28 +61,59 @@ public sealed partial class RentalService : IRentalService
 
         return new RentalOverview(
             new RentalSummary(
-                Properties: properties.Count,
+                PropertiesCount: properties.Count,
                 ActiveProperties: properties.Count(p => p.IsActive),
-                Tenants: tenants,
-                Contracts: contracts.Count,
+                TenantsCount: tenants,
+                ContractsCount: contracts.Count,
                 ActiveContracts: activeContracts.Count,
-                MonthlyRent: Round(activeContracts.Sum(c => c.RentAmount)),
-                Settlements: settlements.Count,
-                OpenSettlements: settlements.Count(s => s.Status == "DRAFT"),
-                OpenSettlementsAmount: Round(settlements.Where(s => s.Status == "DRAFT").Sum(s => s.TotalAmount))));
+                ActiveRentTotal: Round(activeContracts.Sum(c => c.RentAmount)),
+                SettlementsCount: settlements.Count,
+                DraftSettlements: settlements.Count(s => s.Status == "DRAFT"),
+                SettlementsTotal: Round(settlements.Where(s => s.Status == "DRAFT").Sum(s => s.TotalAmount))));
     }
 
     public async Task<RentalFormOptions> GetFormOptionsAsync(CancellationToken cancellationToken = default)
     {
         var properties = (await ListPropertiesAsync(cancellationToken))
             .Where(p => p.IsActive)
-            .Select(p => new RentalPropertyOption(p.Id, p.Name))
+            .Select(p => new RentalNamedOption(p.Id, p.Name))
             .ToList();
         var tenants = (await ListTenantsAsync(cancellationToken))
-            .Select(t => new RentalTenantOption(t.Id, t.Kind, t.Name))
+            .Select(t => new RentalNamedOption(t.Id, t.Name))
+            .ToList();
+        var activeContracts = (await ListContractsAsync(cancellationToken))
+            .Where(c => c.Status == RentalContractStatuses.Active)
+            .Select(c => new RentalContractOption(c.Id, $"{c.ContractNo} · {c.PropertyName} · {c.TenantName}"))
             .ToList();
 
-        return new RentalFormOptions(properties, tenants);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var costTypes = await context.RentalCostTypes.AsNoTracking()
+            .Where(ct => ct.IsEnabled)
+            .OrderBy(ct => ct.SortOrder).ThenBy(ct => ct.Name)
+            .Select(ct => new RentalCostTypeOption(ct.Id, ct.Name, ct.Kind))
+            .ToListAsync(cancellationToken);
+        var unlinkedAssets = await context.Assets.AsNoTracking()
+            .Where(a => a.AssetType == "REAL_ESTATE" && a.RentalPropertyId == null)
+            .OrderBy(a => a.Name)
+            .Select(a => new RentalAssetOption(a.Id, a.Name))
+            .ToListAsync(cancellationToken);
+        var currency = await context.OrganizationAccounts.AsNoTracking()
+            .Where(a => a.Id == RequireAccountId())
+            .Select(a => a.BaseCurrency)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        return new RentalFormOptions(
+            RentalContractStatuses.All,
+            RentalTenantTypes.All,
+            RentalCostKinds.All,
+            RentalCostKinds.All,
+            RentalSettlementStatuses.All,
+            properties,
+            tenants,
+            activeContracts,
+            costTypes,
+            unlinkedAssets,
+            NormalizeCurrency(currency));
     }
 
     public async Task<IReadOnlyList<RentalPropertyListItem>> ListPropertiesAsync(CancellationToken cancellationToken = default)
@@ -200,8 +231,8 @@ public sealed partial class RentalService : IRentalService
                 t.Name,
                 t.Email,
                 t.Phone,
-                TotalContracts: tenantContracts.Count,
-                ActiveContracts: tenantContracts.Count(c => c.Status == "ACTIVE"));
+                ContractsCount: tenantContracts.Count,
+                ActiveContractsCount: tenantContracts.Count(c => c.Status == "ACTIVE"));
         }).ToList();
     }
 
@@ -277,24 +308,24 @@ public sealed partial class RentalService : IRentalService
 
         return contracts
             .OrderByDescending(c => c.Status == "ACTIVE")
-            .ThenBy(c => c.LeaseNo)
+            .ThenBy(c => c.ContractNo)
             .Select(c =>
             {
                 propertyNames.TryGetValue(c.PropertyId, out var propertyName);
                 tenantNames.TryGetValue(c.TenantId, out var tenantName);
                 return new RentalContractListItem(
                     c.Id,
-                    c.LeaseNo,
-                    c.PropertyId,
+                    c.ContractNo ?? "",
                     propertyName ?? "",
-                    c.TenantId,
                     tenantName ?? "",
                     c.Status,
                     ContractStatusLabel(c.Status),
-                    c.ValidFrom,
-                    c.ValidTo,
                     c.RentAmount,
-                    c.Currency);
+                    c.Currency,
+                    c.DateStart,
+                    c.DateEnd,
+                    c.IsIndefinite,
+                    c.PaymentDay);
             })
             .ToList();
     }

@@ -19,27 +19,12 @@ public sealed partial class RentalService : IRentalService
             .Select(c => c.RentAmount)
             .FirstAsync(cancellationToken);
         var rentNet = Round(rent - Round(rent * RentTaxRate));
-        var items = await context.RentalSettlementItems.AsNoTracking()
+        var items = (await context.RentalSettlementItems.AsNoTracking()
             .Where(i => i.SettlementId == settlement.Id)
-            .SumAsync(i => i.Amount, cancellationToken) ?? 0m;
+            .Select(i => i.Amount)
+            .ToListAsync(cancellationToken)).Sum();
         settlement.TotalAmount = Round(rentNet + items);
-        settlement.UpdatedAt = byn.GetUtcNow().UtcDateTime;
-    }
-
-    private static async Task<RentalSettlementDetail> BuildSettlementDetailAsync(
-        BranotoDbContext context, RentalSettlement settlement, CancellationToken cancellationToken)
-    {
-        var items = await context.RentalSettlementItems.AsNoTracking()
-            .Where(i => i.SettlementId == settlement.Id)
-            .OrderBy(i => i.Id)
-            .Select(i => new RentalSettlementItemDetail(
-                i.Id, i.CostTypeId, i.CostName, i.MethodSnapshot, i.Quantity, i.Rate, i.Amount, i.Note, i.ParamsJson))
-            .ToListAsync(cancellationToken);
-        return new RentalSettlementDetail(
-            settlement.Id, settlement.Status, settlement.PeriodYear, settlement.PeriodMonth,
-            settlement.DateIssue, settlement.SaleDate, settlement.DateDue,
-            settlement.NetAmount, settlement.VatAmount, settlement.TotalAmount,
-            settlement.InvoiceNo, settlement.Note, items);
+        settlement.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
     }
 
     private static async Task<decimal?> PreviousMeterReadingAsync(
@@ -142,7 +127,6 @@ public sealed partial class RentalService : IRentalService
             orderby cost.Id
             select new RentalContractCostDetail(
                 cost.Id,
-                cost.ContractId,
                 cost.CostTypeId,
                 ct == null ? string.Empty : ct.Name,
                 cost.Method.ToUpperInvariant(),
@@ -523,13 +507,13 @@ public sealed partial class RentalService : IRentalService
 
     private AuthenticatedUser EnsureSession()
     {
-        return bym.CurrentUser
+        return _userSession.CurrentUser
             ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.");
     }
 
     private long RequireAccountId()
     {
-        return byl.CurrentAccountId
+        return _accountScope.CurrentAccountId
             ?? throw new InvalidOperationException("Brak wybranego konta organizacji.");
     }
 }
