@@ -145,7 +145,7 @@ public sealed partial class GoalService : IGoalService
         return [];
     }
 
-    private static async Task<Dictionary<string, string>> BuildSourceLabelMapAsync(BranotoDbContext context,
+    private static async Task<Dictionary<string, string>> BuildSourceCurrencyMapAsync(BranotoDbContext context,
         CancellationToken cancellationToken)
     {
         Dictionary<string, string> result = new(StringComparer.OrdinalIgnoreCase);
@@ -254,11 +254,11 @@ public sealed partial class GoalService : IGoalService
 
     private AuthenticatedUser EnsureSession()
     {
-        return cdl.CurrentUser ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.");
+        return _userSession.CurrentUser ?? throw new InvalidOperationException("Brak aktywnej sesji użytkownika.");
     }
 
     private long RequireAccountId() =>
-        cdk.CurrentAccountId ?? throw new InvalidOperationException("Brak wybranego konta organizacji.");
+        _accountScope.CurrentAccountId ?? throw new InvalidOperationException("Brak wybranego konta organizacji.");
 
     private static void EnsureSchemaReady(bool ready)
     {

@@ -12,7 +12,7 @@ public sealed partial class GoalService : IGoalService
         EnsureSession();
         RequireAccountId();
 
-        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         List<GoalAccountOption> accounts = await context.FinancialAccounts
             .AsNoTracking()

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Domain = NorlaVia.Domain.Entities;
+using NorlaVia.Domain.Entities;
 
 namespace NorlaVia.Infrastructure.Goals;
 
@@ -124,7 +124,7 @@ public sealed partial class GoalService : IGoalService
           }
 
           var accountId = RequireAccountId();
-          var realizedByGoal = await LoadRealizedExpensesByGoalAsync(
+          var realizedByGoal = await LoadRealizedExpenseGroupsByGoalIdAsync(
               context, user.Id, accountId, scope, goals, sources, sourceCurrencies, cancellationToken);
 
           var result = new List<GoalListItem>(goals.Count);
@@ -132,7 +132,7 @@ public sealed partial class GoalService : IGoalService
           {
               var goalSources = sources.Where(source => source.GoalId == goal.Id).ToList();
               var badges = BuildSourceBadges(goal, goalSources, labels);
-              var current = await ComputeCurrentAmountAsync(context, user.Id, goal, goalSources, includeRealizedExpenses: false, cancellationToken);
+              var current = await ComputeCurrentAmountAsync(context, user.Id, goal, goalSources, liveOnly: false, cancellationToken);
               var progress = ProgressPercent(goal.TargetAmount, current);
               var remaining = GoalStatuses.IsFinished(goal.Status)
                   ? 0m
@@ -207,7 +207,7 @@ public sealed partial class GoalService : IGoalService
           var now = _timeProvider.GetUtcNow().UtcDateTime;
           var scope = validated.Scope;
 
-          Domain.PortfolioGoal entity;
+          PortfolioGoal entity;
           if (validated.Id is { } id)
           {
               entity = await context.PortfolioGoals.FirstOrDefaultAsync(
@@ -218,7 +218,7 @@ public sealed partial class GoalService : IGoalService
           else
           {
               var primary = validated.Sources.FirstOrDefault(source => source.IsPrimary) ?? validated.Sources[0];
-              entity = new Domain.PortfolioGoal
+              entity = new PortfolioGoal
               {
                   UserId = user.Id,
                   Scope = scope,
@@ -290,7 +290,7 @@ public sealed partial class GoalService : IGoalService
           var note = NullIfEmpty(draft.Note);
           if (scope == "STRATEGIC")
           {
-              context.PortfolioGoalStrategicMovements.Add(new Domain.PortfolioGoalStrategicMovement
+              context.PortfolioGoalStrategicMovements.Add(new PortfolioGoalStrategicMovement
               {
                   UserId = user.Id,
                   GoalId = goalId,
@@ -302,7 +302,7 @@ public sealed partial class GoalService : IGoalService
           }
           else
           {
-              context.PortfolioGoalMovements.Add(new Domain.PortfolioGoalMovement
+              context.PortfolioGoalMovements.Add(new PortfolioGoalMovement
               {
                   UserId = user.Id,
                   GoalId = goalId,

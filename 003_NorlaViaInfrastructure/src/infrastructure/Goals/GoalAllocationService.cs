@@ -36,16 +36,16 @@ public sealed class GoalAllocationService(
 
         await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
-        var map = await context.PortfolioGoalSourceMappings.AsNoTracking()
+        var map = await context.PortfolioGoalSources.AsNoTracking()
             .Where(row => row.UserId == userId && row.GoalType == scope)
-            .Select(row => new { row.SourceType, row.SourceId })
+            .Select(row => new { row.SourceKind, row.SourceId })
             .ToListAsync(cancellationToken);
 
         // Collect the distinct sources (source kind + id) mapped in this scope.
         var uniq = new Dictionary<string, (string Kind, int Id)>(StringComparer.OrdinalIgnoreCase);
         foreach (var row in map)
         {
-            var kind = (row.SourceType ?? string.Empty).Trim().ToUpperInvariant();
+            var kind = (row.SourceKind ?? string.Empty).Trim().ToUpperInvariant();
             if (row.SourceId <= 0 || !GoalSourceKinds.All.Contains(kind, StringComparer.OrdinalIgnoreCase)) continue;
             uniq[$"{kind}:{row.SourceId}"] = (kind, row.SourceId);
         }
@@ -126,12 +126,12 @@ public sealed class GoalAllocationService(
         var now = timeProvider.GetUtcNow().UtcDateTime;
         var currency = await SourceCurrencyAsync(context, accountId, sourceKind, sourceId, cancellationToken);
 
-        var map = await context.PortfolioGoalSourceMappings.AsNoTracking()
+        var map = await context.PortfolioGoalSources.AsNoTracking()
             .Where(row => row.UserId == userId
                           && row.GoalType == scope
-                          && row.SourceType == sourceKind
+                          && row.SourceKind == sourceKind
                           && row.SourceId == sourceId)
-            .Select(row => new { row.GoalId, row.AllocationMode, row.AmountValue })
+            .Select(row => new { row.GoalId, row.AllocationMode, row.AllocationFixedAmount })
             .ToListAsync(cancellationToken);
         var goalIds = map.Select(row => row.GoalId).Distinct().ToList();
 
@@ -170,7 +170,7 @@ public sealed class GoalAllocationService(
                 if (string.Equals(row.AllocationMode ?? "AUTO", "AUTO", StringComparison.OrdinalIgnoreCase))
                     assigned = Math.Min(remaining, autoShare);
                 else
-                    assigned = Math.Min(remaining, Round(Math.Max(0m, row.AmountValue ?? 0m)));
+                    assigned = Math.Min(remaining, Round(Math.Max(0m, row.AllocationFixedAmount ?? 0m)));
 
                 assigned = Round(Math.Min(assigned, available));
                 assignedByGoal[row.GoalId] += assigned;

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 public sealed partial class GoalService : IGoalService
 {
-    private static async Task<Dictionary<string, string>> GetScopeReferenceAsync(BranotoDbContext context, CancellationToken cancellationToken)
+    private static async Task<Dictionary<string, string>> BuildSourceLabelMapAsync(BranotoDbContext context, CancellationToken cancellationToken)
     {
         var pairs = await context.FinancialAccounts
             .AsNoTracking()

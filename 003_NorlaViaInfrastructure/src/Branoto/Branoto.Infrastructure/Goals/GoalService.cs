@@ -12,11 +12,11 @@ public sealed partial class GoalService : IGoalService
 {
     public async Task DeleteMovementAsync(string scope, int goalId, int movementId, CancellationToken cancellationToken = default)
     {
-        var authorized = cdn.RequireEdit();
+        var authorized = _authorization.RequireEdit();
         var user = authorized.User;
 
         scope = GoalScopes.Normalize(scope);
-        await using var context = await cdg.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var goal = await context.PortfolioGoals.FirstOrDefaultAsync(item => item.Id == goalId && item.UserId == user.Id && item.Scope == scope, cancellationToken)
                    ?? throw new GoalValidationException("id", "Cel nie istnieje.");
@@ -39,17 +39,17 @@ public sealed partial class GoalService : IGoalService
         }
 
         goal.CurrentAmount = Round(goal.CurrentAmount - removedAmount);
-        goal.UpdatedAt = cdm.GetUtcNow().UtcDateTime;
+        goal.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
         await context.SaveChangesAsync(cancellationToken);
     }
 
     private async Task FreezeAndSetStatusAsync(string scope, int id, string status, CancellationToken cancellationToken)
     {
-        var authorized = cdn.RequireEdit();
+        var authorized = _authorization.RequireEdit();
         var user = authorized.User;
         RequireAccountId();
         scope = GoalScopes.Normalize(scope);
-        await using var context = await cdg.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var goal = await context.PortfolioGoals.FirstOrDefaultAsync(item => item.Id == id && item.UserId == user.Id && item.Scope == scope, cancellationToken)
                    ?? throw new GoalValidationException("id", "Cel nie istnieje.");
         var sources = await context.PortfolioGoalSources.AsNoTracking()
@@ -61,7 +61,7 @@ public sealed partial class GoalService : IGoalService
             frozen = Math.Min(frozen, Round(goal.TargetAmount));
         goal.CurrentAmount = frozen;
         goal.Status = status;
-        goal.UpdatedAt = cdm.GetUtcNow().UtcDateTime;
+        goal.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
         await context.SaveChangesAsync(cancellationToken);
     }
 
@@ -75,7 +75,7 @@ public sealed partial class GoalService : IGoalService
         var sourceLabels = await BuildSourceLabelMapAsync(context, cancellationToken);
         var badges = BuildSourceBadges(goal, sources, sourceLabels);
         var current = await ComputeCurrentAmountAsync(context, userId, goal, sources, liveOnly: false, cancellationToken);
-        var movements = await LoadMovementsAsync(context, userId, goal.Scope, goal.Id, cancellationToken);
+        var movements = await GetMovementHistoryAsync(userId, goal.Id, goal.Scope, context, cancellationToken);
         var completedPlannerTasks = (await context.PlannerTasks.AsNoTracking()
                 .Where(task => task.GoalId == goal.Id && task.CompletedAt != null)
                 .OrderByDescending(task => task.CompletedAt)
@@ -122,9 +122,9 @@ public sealed partial class GoalService : IGoalService
         var effectiveSources = sources.Count > 0 ? sources : LegacySources(goal);
         if (goal.IsDedicated)
         {
-            if (await cdi.IsSchemaReadyAsync(cancellationToken))
+            if (await _allocationService.IsSchemaReadyAsync(cancellationToken))
             {
-                var allocated = await cdi.AssignedTotalAsync(userId, goal.Scope, goal.Id, cancellationToken);
+                var allocated = await _allocationService.AssignedTotalAsync(userId, goal.Scope, goal.Id, cancellationToken);
                 if (allocated > 0.00001m)
                     return CapToTarget(allocated, target);
             }
@@ -228,8 +228,8 @@ public sealed partial class GoalService : IGoalService
 
         try
         {
-            var rateDate = DateOnly.FromDateTime(cdm.GetLocalNow().DateTime).AddDays(-1);
-            var converted = await cdj.ConvertAmountAsync(amount, from, plan, rateDate, cancellationToken);
+            var rateDate = DateOnly.FromDateTime(_timeProvider.GetLocalNow().DateTime).AddDays(-1);
+            var converted = await _nbpRatesService.ConvertAmountAsync(amount, from, plan, rateDate, cancellationToken);
             return Round(converted.Amount);
         }
         catch (Exception)

@@ -89,12 +89,12 @@ public sealed partial class GoalService : IGoalService
         IReadOnlyList<GoalSourceDraft> sources,
         CancellationToken cancellationToken)
     {
-        if (!await cdi.IsSchemaReadyAsync(cancellationToken))
+        if (!await _allocationService.IsSchemaReadyAsync(cancellationToken))
         {
             return;
         }
 
-        await cdi.RecalcForSourcesAsync(
+        await _allocationService.RecalcForSourcesAsync(
             userId,
             RequireAccountId(),
             scope,
@@ -156,7 +156,7 @@ public sealed partial class GoalService : IGoalService
                 var key = $"{source.SourceKind}:{source.SourceId}";
                 if (!sourceRemaining.ContainsKey(key))
                 {
-                    sourceRemaining[key] = await cdi.SourceValueAsync(
+                    sourceRemaining[key] = await _allocationService.SourceValueAsync(
                         accountId,
                         source.SourceKind,
                         source.SourceId,
@@ -222,10 +222,10 @@ public sealed partial class GoalService : IGoalService
         decimal sum = scope == "STRATEGIC"
             ? await context.PortfolioGoalStrategicMovements.AsNoTracking()
                 .Where(item => item.UserId == userId && item.GoalId == goalId && item.MovementDate >= from)
-                .SumAsync(item => item.Amount, cancellationToken) ?? 0m
+                .SumAsync(item => (decimal?)item.Amount, cancellationToken) ?? 0m
             : await context.PortfolioGoalMovements.AsNoTracking()
                 .Where(item => item.UserId == userId && item.GoalId == goalId && item.MovementDate >= from)
-                .SumAsync(item => item.Amount, cancellationToken) ?? 0m;
+                .SumAsync(item => (decimal?)item.Amount, cancellationToken) ?? 0m;
         return Round(sum / months);
     }
 
@@ -257,14 +257,14 @@ public sealed partial class GoalService : IGoalService
 
         if (string.Equals(sourceKind, "ACCOUNT", StringComparison.OrdinalIgnoreCase))
         {
-            return Round(await cdh.GetBalanceAsync(sourceId, cancellationToken));
+            return Round(await _balanceService.GetBalanceAsync(sourceId, cancellationToken));
         }
 
         if (string.Equals(sourceKind, "PORTFOLIO", StringComparison.OrdinalIgnoreCase))
         {
             return Round(await context.PortfolioMetrics.AsNoTracking()
                 .Where(metrics => metrics.PortfolioId == sourceId)
-                .Select(metrics => metrics.NavValue)
+                .Select(metrics => (decimal?)metrics.NavValue)
                 .FirstOrDefaultAsync(cancellationToken) ?? 0m);
         }
 
@@ -283,54 +283,13 @@ public sealed partial class GoalService : IGoalService
             return Round(await context.PortfolioGoalStrategicMovements
                 .AsNoTracking()
                 .Where(item => item.UserId == userId && item.GoalId == goalId)
-                .SumAsync(item => item.Amount, cancellationToken) ?? 0m);
+                .SumAsync(item => (decimal?)item.Amount, cancellationToken) ?? 0m);
         }
 
         return Round(await context.PortfolioGoalMovements
             .AsNoTracking()
             .Where(item => item.UserId == userId && item.GoalId == goalId)
-            .SumAsync(item => item.Amount, cancellationToken) ?? 0m);
-    }
-
-    private static async Task<IReadOnlyList<GoalMovementItem>> LoadMovementsAsync(
-        BranotoDbContext context,
-        int userId,
-        string scope,
-        int goalId,
-        CancellationToken cancellationToken)
-    {
-        if (scope == "STRATEGIC")
-        {
-            return await context.PortfolioGoalStrategicMovements
-                .AsNoTracking()
-                .Where(item => item.UserId == userId && item.GoalId == goalId)
-                .OrderByDescending(item => item.MovementDate)
-                .ThenByDescending(item => item.Id)
-                .Select(item => new GoalMovementItem(
-                    item.Id,
-                    item.MovementDate,
-                    item.Amount,
-                    item.MovementKind,
-                    item.SourceAccountId,
-                    item.TargetAccountId,
-                    item.Description))
-                .ToListAsync(cancellationToken);
-        }
-
-        return await context.PortfolioGoalMovements
-            .AsNoTracking()
-            .Where(item => item.UserId == userId && item.GoalId == goalId)
-            .OrderByDescending(item => item.MovementDate)
-            .ThenByDescending(item => item.Id)
-            .Select(item => new GoalMovementItem(
-                item.Id,
-                item.MovementDate,
-                item.Amount,
-                item.MovementKind,
-                item.SourceAccountId,
-                null,
-                item.Description))
-            .ToListAsync(cancellationToken);
+            .SumAsync(item => (decimal?)item.Amount, cancellationToken) ?? 0m);
     }
 
     private static async Task<Dictionary<int, int>> CountMovementsAsync(
@@ -417,7 +376,7 @@ public sealed partial class GoalService : IGoalService
 
     private async Task EnsureSourcesExistAsync(IReadOnlyList<GoalSourceDraft> sources, CancellationToken cancellationToken)
     {
-        await using var context = await cdg.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         foreach (var source in sources)
         {
             if (source.SourceKind == "ACCOUNT")
@@ -450,7 +409,7 @@ public sealed partial class GoalService : IGoalService
             return;
         }
 
-        await using var context = await cdg.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         string? expected = null;
         foreach (var source in sources)
         {

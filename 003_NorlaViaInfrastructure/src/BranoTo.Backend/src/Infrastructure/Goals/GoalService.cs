@@ -1,7 +1,5 @@
 using NorlaVia.Application.Goals;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Infrastructure.Exchange;
-using NorlaVia.Infrastructure.Fires;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;

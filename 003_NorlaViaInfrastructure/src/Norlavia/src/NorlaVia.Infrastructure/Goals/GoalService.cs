@@ -1,8 +1,6 @@
 using NorlaVia.Application.Goals;
 using NorlaVia.Application.Security;
-using NorlaVia.Application.Shared;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Infrastructure.Accounts;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,15 +10,12 @@ namespace NorlaVia.Infrastructure.Goals;
 
 public sealed partial class GoalService : IGoalService
 {
-    private readonly IAuthorizationService _authorizationService;
-    private readonly IDbContextFactory<BranotoDbContext> _contextFactory;
-
-    public async Task DeleteAsync(int id, string scope, CancellationToken cancellationToken = default)
+    public async Task DeleteAsync(string scope, int id, CancellationToken cancellationToken = default)
     {
-        var user = _authorizationService.RequireEdit().User;
+        var user = _authorization.RequireEdit().User;
         scope = GoalScopes.Normalize(scope);
 
-        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var goal = await db.PortfolioGoals.FirstOrDefaultAsync(item => item.Id == id && item.UserId == user.Id && item.Scope == scope, cancellationToken)
             ?? throw new GoalValidationException("id", "Cel nie istnieje.");
 
@@ -57,12 +52,4 @@ public sealed partial class GoalService : IGoalService
         }
     }
 
-    public async Task<GoalFormOptions> GetFormOptionsAsync(CancellationToken cancellationToken = default)
-    {
-        var user = CurrentUser();
-        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        var accounts = await GetAccountOptionsAsync(db, user.Id, cancellationToken);
-        var portfolios = await AggregateAssetPortfolios(db, user.Id, cancellationToken);
-        return new GoalFormOptions(accounts, portfolios, GoalServiceRoot.Services.GetRequiredService<IAssetPortfolioService>().BuildStrategyTree());
-    }
 }
