@@ -28,6 +28,7 @@ public sealed class RentalTests
         var listed = (await rentals.ListSettlementsAsync()).Single();
         var shown = (await rentals.GetSettlementAsync(listed.Id))!;
         var february = await rentals.GetSettlementQuantityInputsAsync(contract.Id, 2026, 2);
+        var options = await rentals.GetFormOptionsAsync();
 
         Assert.Equal((7, 0), (seeded, await rentals.SeedDefaultCostTypesAsync()));
         Assert.Equal([("Woda", 112.5m), ("Prąd", 5100m)], preview.Readings.Select(reading => (reading.Label, reading.Value)));
@@ -36,6 +37,7 @@ public sealed class RentalTests
         Assert.Equal((2370m, 2000m, 170m, 1830m), (generated.TotalAmount, generated.RentAmount, generated.RentTax, generated.RentNet));
         Assert.Equal(("U/1/2026", "Kawalerka", "Jan Nowak", "2026-01", "Szkic", 2370m), (listed.ContractNo, listed.PropertyName, listed.TenantName, listed.PeriodLabel, listed.StatusLabel, listed.TotalAmount));
         Assert.Equal([("Administracja / wspólnota", 1m, 300m), ("Woda", 12.5m, 150m), ("Prąd", 100m, 90m)], shown.Items.Select(item => (item.Label, item.Quantity!.Value, item.Amount)));
+        Assert.Equal(("U/1/2026 · Kawalerka · Jan Nowak", 7, "PLN"), (options.ActiveContracts.Single().Label, options.EnabledCostTypes.Count, options.DefaultCurrency));
         Assert.Equal([("Woda", 112.5m), ("Prąd", 5100m)], february.Select(input => (input.Label, input.PreviousMeterReading!.Value)));
     }
 

@@ -10,9 +10,9 @@ public static class PlanningRows
         VALUES ('{name}', 'BANK', '{currency}', '{Money(openingBalance)}', 1, 1, 0, 0, 0, {app.Bootstrap.UserId}, {app.Bootstrap.OrganizationAccountId}, '2026-01-01', '2026-01-01') RETURNING id;
         """), CultureInfo.InvariantCulture);
 
-    public static int Category(this TestApp app, string name, string kind = "EXPENSE") => int.Parse(app.Scalar($"""
+    public static int Category(this TestApp app, string name, string kind = "EXPENSE", int? parentId = null) => int.Parse(app.Scalar($"""
         INSERT INTO pf_categories (parent_id, kind, name, sort_order, is_active, is_fixed_monthly_cost, user_id, account_id, created_at, updated_at)
-        VALUES (NULL, '{kind}', '{name}', 0, 1, 0, {app.Bootstrap.UserId}, {app.Bootstrap.OrganizationAccountId}, '2026-01-01', '2026-01-01') RETURNING id;
+        VALUES ({parentId?.ToString(CultureInfo.InvariantCulture) ?? "NULL"}, '{kind}', '{name}', 0, 1, 0, {app.Bootstrap.UserId}, {app.Bootstrap.OrganizationAccountId}, '2026-01-01', '2026-01-01') RETURNING id;
         """), CultureInfo.InvariantCulture);
 
     /// <summary>Transakcja PLN; <paramref name="links"/> to dodatkowe kolumny, np. <c>("project_id", 3)</c>.</summary>

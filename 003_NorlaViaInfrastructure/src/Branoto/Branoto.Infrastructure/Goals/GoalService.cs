@@ -177,14 +177,15 @@ public sealed partial class GoalService : IGoalService
             var from = new DateOnly(year, 1, 1);
             var to = new DateOnly(year + 1, 1, 1);
             var accountId = RequireAccountId();
-            var spent = await context.FinancialTransactions.AsNoTracking()
+            var spent = (await context.FinancialTransactions.AsNoTracking()
                 .Where(txn =>
                     txn.OrganizationAccountId == accountId &&
                     txn.CategoryId == categoryIds[0] &&
                     (txn.Type == "INCOME" || txn.Type == "EXPENSE" || txn.Type == "TRANSFER") &&
                     txn.TransactionDate >= from &&
                     txn.TransactionDate < to)
-                .SumAsync(txn => (decimal?)Math.Abs(txn.Amount), cancellationToken) ?? 0m;
+                .Select(txn => txn.Amount)
+                .ToListAsync(cancellationToken)).Sum(Math.Abs); // SQLite nie liczy ABS na kwotach decimal
             return Round(spent);
         }
         catch
