@@ -101,6 +101,27 @@ public sealed class RentalTests
         Assert.Equal("period_month", (await Assert.ThrowsAsync<RentalValidationException>(() => rentals.GetSettlementQuantityInputsAsync(contract.Id, 2026, 13))).Field);
     }
 
+    [Fact]
+    public async Task A_property_is_created_from_an_unlinked_real_estate_asset_and_links_it()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var rentals = app.Get<IRentalService>();
+        var assetId = long.Parse(app.Scalar($"""
+            INSERT INTO assets (account_id, user_id, name, asset_type, currency, is_active, sort_order, area_sqm, address, city, postal_code, created_at, updated_at)
+            VALUES ({app.Bootstrap.OrganizationAccountId}, {app.Bootstrap.UserId}, 'Mieszkanie na Woli', 'REAL_ESTATE', 'PLN', 1, 0, '48.5', 'ul. Wolska 5', 'Warszawa', '01-001', '2026-01-01', '2026-01-01') RETURNING id;
+            """));
+        var offered = (await rentals.GetFormOptionsAsync()).UnlinkedAssets;
+
+        var property = await rentals.SavePropertyAsync(new RentalPropertyDraft(null, "", null, null, null, true, assetId));
+
+        Assert.Equal([(assetId, "Mieszkanie na Woli")], offered.Select(asset => (asset.Id, asset.Label)));
+        Assert.Equal(("Mieszkanie na Woli", "ul. Wolska 5, Warszawa 01-001", 48.5m), (property.Name, property.Address, property.AreaM2));
+        Assert.Equal(property.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), app.Scalar($"SELECT rental_property_id FROM assets WHERE id = {assetId}"));
+        Assert.Empty((await rentals.GetFormOptionsAsync()).UnlinkedAssets);
+        Assert.Equal("asset_id", (await Assert.ThrowsAsync<RentalValidationException>(() => rentals.SavePropertyAsync(new RentalPropertyDraft(null, "", null, null, null, true, assetId)))).Field);
+    }
+
     private static async Task<RentalContractDetail> ContractAsync(IRentalService rentals, decimal rent, decimal? area)
     {
         var property = await rentals.SavePropertyAsync(new RentalPropertyDraft(null, "Kawalerka", "ul. Polna 1, Kraków", area, null, true, null));

@@ -14,7 +14,13 @@ public static class PlannerPriorities
     };
 
     /// <summary>Waga do sortowania: wyższy priorytet — większa liczba.</summary>
-    public static int Rank(string? priority) => Math.Max(0, ((IList<string>)All).IndexOf(Normalize(priority)));
+    public static int Rank(string? priority) => Normalize(priority) switch
+    {
+        "LOW" => 1,
+        "MEDIUM" => 2,
+        "HIGH" => 3,
+        _ => 0,
+    };
 
     private static string Normalize(string? priority) => (priority ?? "NONE").Trim().ToUpperInvariant();
 }

@@ -97,8 +97,9 @@ public sealed partial class RentalService : IRentalService
             .OrderBy(a => a.Name)
             .Select(a => new RentalAssetOption(a.Id, a.Name))
             .ToListAsync(cancellationToken);
+        var accountId = RequireAccountId();
         var currency = await context.OrganizationAccounts.AsNoTracking()
-            .Where(a => a.Id == RequireAccountId())
+            .Where(a => a.Id == accountId)
             .Select(a => a.BaseCurrency)
             .FirstOrDefaultAsync(cancellationToken);
 
