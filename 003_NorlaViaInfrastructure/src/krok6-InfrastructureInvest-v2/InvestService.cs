@@ -12,7 +12,7 @@ public sealed partial class InvestService : IInvestService
 {
     public async Task<InvestValuationListItem> SaveValuationAsync(InvestValuationDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var ym = (draft.YearMonth ?? "").Trim();
         if (!Regex.IsMatch(ym, @"^\d{4}-\d{2}$"))
             throw new InvestValidationException("year_month", "Format miesiąca: YYYY-MM.");
@@ -21,7 +21,7 @@ public sealed partial class InvestService : IInvestService
 
         var accountId = RequireAccountId();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var portfolio = await RequirePortfolioAsync(context, draft.PortfolioId, cancellationToken);
         if (!InvestAccountTypes.IsManualValuation(portfolio.AccountType))
             throw new InvestValidationException("portfolio_id", "Wyceny ręczne tylko dla PPK/OFE.");
@@ -69,9 +69,9 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteValuationAsync(int id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var row = await context.PortfolioValuations.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
             ?? throw new InvestValidationException("id", "Wycena nie istnieje.");
         var portfolioId = row.PortfolioId;
@@ -82,9 +82,9 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<InvestPriceRefreshResult> RefreshPricesAsync(int? portfolioId, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var result = await _priceImport.ImportAsync(context, portfolioId, strongRefresh: true, cancellationToken);
 
         if (portfolioId is int pidSingle)
@@ -101,9 +101,9 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<InvestBondInterestRefreshResult> RefreshBondInterestAsync(int? portfolioId, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var accountId = RequireAccountId();
         var result = await _bondInterestImport.ImportAsync(context, accountId, portfolioId, cancellationToken);
 
@@ -130,44 +130,25 @@ public sealed partial class InvestService : IInvestService
 
     public async Task RefreshMetricsAsync(int portfolioId, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         await RefreshByIdAsync(context, portfolioId, Now(), cancellationToken);
     }
 
     public async Task<IReadOnlyList<BondPositionRow>> ListBondPositionsAsync(int portfolioId, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         await RequireBondPortfolioAsync(context, portfolioId, cancellationToken);
         return await BondPositionEngine.ListForPortfolioAsync(context, portfolioId, cancellationToken);
     }
 
-    public async Task<IReadOnlyList<BondEventListItem>> ListBondEventsAsync(int? portfolioId, CancellationToken cancellationToken = default)
-    {
-        EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
-        var query =
-            from e in context.BondEvents
-            join p in context.InvestPortfolios on e.PortfolioId equals p.Id
-            join i in context.InvestInstruments on e.InstrumentId equals i.Id
-            select new { e, p.Name, i.BondCode, i.BondSeries };
-        if (portfolioId.HasValue)
-            query = query.Where(x => x.e.PortfolioId == portfolioId.Value);
-        var rows = await query.OrderByDescending(x => x.e.EventDate).ThenByDescending(x => x.e.Id).ToListAsync(cancellationToken);
-        return rows.Select(x => new BondEventListItem(
-            x.e.Id, x.e.PortfolioId, x.Name, x.e.InstrumentId, x.BondCode ?? "", x.BondSeries,
-            x.e.EventDate, x.e.NormalizedType,
-            BondEventTypes.Labels.GetValueOrDefault(x.e.NormalizedType, x.e.NormalizedType),
-            x.e.Status, x.e.Qty, x.e.Amount, x.e.Currency, x.e.Note, x.e.ImportBatchId.HasValue)).ToList();
-    }
-
     public async Task<BondEventListItem> SaveBondEventAsync(BondEventDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var accountId = RequireAccountId();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var portfolio = await RequireBondPortfolioAsync(context, draft.PortfolioId, cancellationToken);
         var instrument = await context.InvestInstruments.FirstOrDefaultAsync(
             x => x.Id == draft.InstrumentId && x.Active && x.BondCode != null && x.BondCode != "", cancellationToken)
@@ -234,9 +215,9 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteBondEventAsync(long id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var row = await context.BondEvents.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
             ?? throw new InvestValidationException("id", "Zdarzenie nie istnieje.");
         if (row.ImportBatchId is not null)
@@ -249,37 +230,21 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<BondImportResult> ImportBondBosAsync(int portfolioId, string filePath, string originalFileName, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var accountId = RequireAccountId();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var result = await BondImportEngine.ImportFileAsync(context, accountId, portfolioId, filePath, originalFileName, now, cancellationToken);
         await RefreshByIdAsync(context, portfolioId, now, cancellationToken);
         return result;
     }
 
-    public async Task<IReadOnlyList<BondImportBatchItem>> ListBondImportBatchesAsync(int portfolioId, CancellationToken cancellationToken = default)
-    {
-        EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
-        var portfolio = await RequireBondPortfolioAsync(context, portfolioId, cancellationToken);
-        var rows = await context.InvestImportBatches.Where(b => b.PortfolioId == portfolioId)
-            .OrderByDescending(b => b.CreatedAt).ToListAsync(cancellationToken);
-        var eventCounts = await context.BondEvents.Where(e => e.PortfolioId == portfolioId)
-            .GroupBy(e => e.ImportBatchId).Select(g => new { g.Key, N = g.Count() }).ToListAsync(cancellationToken);
-        var countByBatch = eventCounts.Where(x => x.Key.HasValue).ToDictionary(x => x.Key!.Value, x => x.N);
-        var unlinked = eventCounts.Where(x => x.Key is null).Sum(x => x.N);
-        return rows.Select(b => new BondImportBatchItem(
-            b.Id, b.Source, b.FileName, b.CreatedAt, b.Status, b.ImportedRows, b.SkippedRows,
-            b.ErrorMessage, countByBatch.GetValueOrDefault(b.Id, 0), unlinked)).ToList();
-    }
-
     public async Task<BondResetResult> ResetBondPortfolioAsync(int portfolioId, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var accountId = RequireAccountId();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var result = await BondImportEngine.ResetPortfolioAsync(context, accountId, portfolioId, cancellationToken);
         await RefreshByIdAsync(context, portfolioId, now, cancellationToken);
         return result;
@@ -287,10 +252,10 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<BondInstrumentsDeleteResult> DeleteBondInstrumentsAsync(int portfolioId, IReadOnlyList<int>? instrumentIds = null, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         var accountId = RequireAccountId();
         var now = Now();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var result = await BondImportEngine.DeleteInstrumentsAsync(context, accountId, portfolioId, instrumentIds, cancellationToken);
         await RefreshByIdAsync(context, portfolioId, now, cancellationToken);
         return result;
@@ -299,40 +264,26 @@ public sealed partial class InvestService : IInvestService
     public async Task<BondKpiResult> GetBondKpiAsync(int portfolioId, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         await RequireBondPortfolioAsync(context, portfolioId, cancellationToken);
         return await BondKpiEngine.ForPortfolioAsync(context, portfolioId, cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<BondInstrumentOption>> ListBondInstrumentsAsync(CancellationToken cancellationToken = default)
-    {
-        EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
-        var rows = await context.InvestInstruments
-            .Where(x => x.Active && x.BondCode != null && x.BondCode != "")
-            .OrderBy(x => x.BondCode).ThenBy(x => x.IsinCode)
-            .ToListAsync(cancellationToken);
-        return rows.Select(x => new BondInstrumentOption(
-            x.Id,
-            string.IsNullOrWhiteSpace(x.BondSeries) ? $"{x.BondCode} ({x.BondType})" : $"{x.BondCode} ({x.BondSeries}) {x.BondType}",
-            x.EffectiveCurrency)).ToList();
     }
 
     public async Task<InvestTimeseriesResult> GetTimeseriesAsync(int portfolioId, string range = "365", CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var portfolio = await context.InvestPortfolios.AsNoTracking().FirstOrDefaultAsync(x => x.Id == portfolioId, cancellationToken)
             ?? throw new InvestValidationException("portfolio_id", "Portfel nie został znaleziony.");
-        var today = DateOnly.FromDateTime(cam.GetUtcNow().UtcDateTime);
+        var today = DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime);
         return await PortfolioTimeseriesEngine.ForPortfolioAsync(context, portfolio, range, today, cancellationToken);
     }
 
     public async Task<InvestAccountTimeseriesResult> GetAccountTimeseriesAsync(string range = "365", CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var context = await caj.CreateDbContextAsync(cancellationToken);
-        var today = DateOnly.FromDateTime(cam.GetUtcNow().UtcDateTime);
+        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var today = DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime);
         return await PortfolioTimeseriesEngine.ForAccountAsync(context, range, today, cancellationToken);
     }
 

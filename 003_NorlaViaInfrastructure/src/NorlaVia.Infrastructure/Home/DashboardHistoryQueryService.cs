@@ -1,6 +1,4 @@
-using NorlaVia.Application.Analytics;
 using NorlaVia.Application.Home;
-using NorlaVia.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorlaVia.Infrastructure.Home;

@@ -15,14 +15,14 @@ public sealed partial class InvestService : IInvestService
 {
     public async Task<InvestInstrumentListItem> SaveInstrumentAsync(InvestInstrumentDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
 
         string symbol = RequireText(draft.Symbol, "symbol", "Symbol jest wymagany.", 20).ToUpperInvariant();
         string market = string.IsNullOrWhiteSpace(draft.Market) ? "GPW" : draft.Market.Trim();
         string currency = NormalizeCurrency(draft.Currency);
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         InvestInstrument entity;
         if (draft.Id is int id)
@@ -59,8 +59,8 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteInstrumentAsync(int id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        _authorization.RequireEdit();
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         bool hasOps = await context.InvestTransactions.AnyAsync(x => x.InstrumentId == id, cancellationToken)
             || await context.InvestDividends.AnyAsync(x => x.InstrumentId == id, cancellationToken)
@@ -77,7 +77,7 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<InvestTransactionListItem> SaveTransactionAsync(InvestTransactionDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
 
         string side = draft.Side.Trim().ToUpperInvariant();
         if (side is not ("BUY" or "SELL"))
@@ -103,7 +103,7 @@ public sealed partial class InvestService : IInvestService
         long accountId = RequireAccountId();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestPortfolio portfolio = await RequirePortfolioAsync(context, draft.PortfolioId, cancellationToken);
         if (!InvestAccountTypes.IsEquityRefreshable(portfolio.AccountType))
         {
@@ -176,10 +176,10 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteTransactionAsync(long id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestTransaction entity = await context.InvestTransactions.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
             ?? throw new InvestValidationException("id", "Transakcja nie istnieje.");
         int portfolioId = entity.PortfolioId;
@@ -194,7 +194,7 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<InvestDividendListItem> SaveDividendAsync(InvestDividendDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
 
         if (draft.Gross < 0 || draft.Tax < 0 || draft.Net < 0)
         {
@@ -204,7 +204,7 @@ public sealed partial class InvestService : IInvestService
         long accountId = RequireAccountId();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestPortfolio portfolio = await RequirePortfolioAsync(context, draft.PortfolioId, cancellationToken);
         InvestInstrument instrument = await context.InvestInstruments.FirstOrDefaultAsync(x => x.Id == draft.InstrumentId, cancellationToken)
             ?? throw new InvestValidationException("instrument_id", "Instrument nie istnieje.");
@@ -270,10 +270,10 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteDividendAsync(long id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestDividend entity = await context.InvestDividends.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
             ?? throw new InvestValidationException("id", "Dywidenda nie istnieje.");
         int portfolioId = entity.PortfolioId;
@@ -288,7 +288,7 @@ public sealed partial class InvestService : IInvestService
 
     public async Task<InvestCashListItem> SaveCashAsync(InvestCashDraft draft, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
 
         string type = draft.MovementType.Trim().ToUpperInvariant();
         if (!InvestCashTypes.All.Contains(type))
@@ -311,12 +311,12 @@ public sealed partial class InvestService : IInvestService
         long accountId = RequireAccountId();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestPortfolio portfolio = await RequirePortfolioAsync(context, draft.PortfolioId, cancellationToken);
 
         if (type == "DEPOSIT")
         {
-            await can.AssertDepositWithinLimitAsync(draft.PortfolioId, draft.MovementDate, draft.Amount, cancellationToken);
+            await _taxWrapperService.AssertDepositWithinLimitAsync(draft.PortfolioId, draft.MovementDate, draft.Amount, cancellationToken);
         }
 
         InvestCashMovement entity = new()
@@ -342,10 +342,10 @@ public sealed partial class InvestService : IInvestService
 
     public async Task DeleteCashAsync(long id, CancellationToken cancellationToken = default)
     {
-        cao.RequireEdit();
+        _authorization.RequireEdit();
         DateTime now = Now();
 
-        await using BranotoDbContext context = await caj.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         InvestCashMovement entity = await context.InvestCashMovements.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
             ?? throw new InvestValidationException("id", "Ruch gotówki nie istnieje.");
 

@@ -61,21 +61,6 @@ public sealed partial class InvestService : IInvestService
             nav, cash, positionsValue, totalPl, rows);
     }
 
-    private static async Task<Dictionary<int, decimal>> LoadLatestManualValuationsAsync(
-        BranotoDbContext context, List<int> portfolioIds, CancellationToken cancellationToken)
-    {
-        if (portfolioIds.Count == 0)
-        {
-            return new Dictionary<int, decimal>();
-        }
-        var rows = await context.PortfolioValuations.AsNoTracking()
-            .Where(x => portfolioIds.Contains(x.PortfolioId))
-            .GroupBy(x => x.PortfolioId)
-            .Select(g => g.OrderByDescending(x => x.YearMonth).Select(x => new { x.PortfolioId, x.YearMonth, x.ValueAmount }).First())
-            .ToListAsync(cancellationToken);
-        return rows.ToDictionary(x => x.PortfolioId, x => x.ValueAmount);
-    }
-
     private static async Task RefreshByIdAsync(BranotoDbContext context, int portfolioId, DateTime now, CancellationToken cancellationToken)
     {
         var portfolio = await context.InvestPortfolios.FirstOrDefaultAsync(x => x.Id == portfolioId, cancellationToken);
@@ -101,19 +86,19 @@ public sealed partial class InvestService : IInvestService
 
     private void EnsureSession()
     {
-        if (cal.CurrentUser is null)
+        if (_userSession.CurrentUser is null)
         {
             throw new InvestValidationException("session", "Brak aktywnej sesji.");
         }
     }
 
     private int RequireUserId()
-        => (cal.CurrentUser ?? throw new InvestValidationException("session", "Brak aktywnej sesji.")).Id;
+        => (_userSession.CurrentUser ?? throw new InvestValidationException("session", "Brak aktywnej sesji.")).Id;
 
     private long RequireAccountId()
-        => cak.CurrentAccountId ?? throw new InvestValidationException("account", "Brak wybranego konta organizacji.");
+        => _accountScope.CurrentAccountId ?? throw new InvestValidationException("account", "Brak wybranego konta organizacji.");
 
-    private DateTime Now() => cam.GetUtcNow().UtcDateTime;
+    private DateTime Now() => _timeProvider.GetUtcNow().UtcDateTime;
 
     private static string RequireText(string value, string field, string message, int max)
     {

@@ -11,10 +11,10 @@ namespace NorlaVia.Infrastructure.Invest
 {
     public sealed partial class InvestService : IInvestService
     {
-        public async Task<IReadOnlyList<InvestDividendListItem>> GetDividendsAsync(int? portfolioId, CancellationToken cancellationToken)
+        public async Task<IReadOnlyList<InvestDividendListItem>> ListDividendsAsync(int? portfolioId, CancellationToken cancellationToken)
         {
             EnsureSession();
-            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
+            await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
             var query = db.InvestDividends.AsNoTracking()
                 .Join(
                     db.InvestPortfolios.AsNoTracking(),
@@ -50,21 +50,6 @@ namespace NorlaVia.Infrastructure.Invest
                     x.d.Net,
                     x.d.Currency))
                 .ToListAsync(cancellationToken);
-        }
-
-        public async Task<IReadOnlyList<InvestInstrumentListItem>> GetInstrumentsAsync(CancellationToken cancellationToken)
-        {
-            EnsureSession();
-            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
-            var query = db.InvestInstruments.AsNoTracking()
-                .Select(i => new InvestInstrumentListItem(
-                    i.Id,
-                    i.Symbol,
-                    i.Name,
-                    i.Isin,
-                    i.MarketId,
-                    i.Currency));
-            return (await query.ToListAsync(cancellationToken)).ToList();
         }
     }
 }

@@ -14,7 +14,7 @@ public sealed partial class InvestService : IInvestService
         int? portfolioId, CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var query =
             from t in db.InvestTransactions.AsNoTracking()
             join p in db.InvestPortfolios.AsNoTracking()

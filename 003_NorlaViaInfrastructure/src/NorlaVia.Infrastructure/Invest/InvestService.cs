@@ -146,7 +146,6 @@ public sealed partial class InvestService : IInvestService
             .OrderByDescending(x => x.CreatedAt)
             .ToListAsync(cancellationToken);
         var metrics = await context.PortfolioMetrics.AsNoTracking().ToListAsync(cancellationToken);
-        var snapshotRows = await context.PortfolioSnapshots.AsNoTracking().ToListAsync(cancellationToken);
 
         var metricsMap = metrics.ToDictionary(x => x.PortfolioId);
 
@@ -155,12 +154,6 @@ public sealed partial class InvestService : IInvestService
             .Select(p => p.Id)
             .ToList();
         var latestValuations = await LoadLatestManualValuationsAsync(context, manualIds, cancellationToken);
-
-        // Ustawienie per portfel (wyjątek globalnej „Co do grosza") + domyślny dla OFE;
-        // pozostałe używają globalnej wartości sesji (1:1 stary stan przy OFF).
-        var coGroszOverrides = await context.PortfolioTaxWrapperSettings.AsNoTracking()
-            .Where(x => x.CoGroszEnabledOverride != null)
-            .ToDictionaryAsync(x => x.PortfolioId, x => x.CoGroszEnabledOverride!.Value, cancellationToken);
 
         var result = new List<InvestPortfolioListItem>();
         foreach (var p in portfolios)
@@ -172,42 +165,17 @@ public sealed partial class InvestService : IInvestService
                 continue;
             }
 
-            var instrumentMix = snapshotRows
-                .Where(x => x.PortfolioId == p.Id)
-                .Select(x => x.InstrumentMix)
-                .FirstOrDefault() ?? string.Empty;
-
+            var canRefresh = InvestAccountTypes.IsEquityRefreshable(p.AccountType);
+            var canEditEquity = InvestAccountTypes.EquityEditable.Contains(canonical, StringComparer.Ordinal);
             if (InvestAccountTypes.IsManualValuation(p.AccountType))
             {
-                // Portfel ręczny per META (bez nowej kolumny NAV): gotówka 0, "cena" = lista
-                // stałych nakładów P1..P10 z ukrytym separatorem '|' serializowanym do UI jako ';'.
-                var meta = p.BrokerName ?? string.Empty;
-                const string marker = "UI_INV_EXTRA=";
-                var metaUi = meta.IndexOf(marker, StringComparison.Ordinal);
-                var priceRaw = metaUi < 0 ? string.Empty : meta[(metaUi + marker.Length)..];
-                var limit = priceRaw.IndexOf("(C2SE_START)=", StringComparison.Ordinal);
+                // Portfel ręczny: gotówka 0, wartość = ostatnia wycena (bez wyceny — nakłady), P/L = wycena − nakłady.
+                var contributed = p.InitialValueAmount ?? 0m;
+                var value = latestValuations.TryGetValue(p.Id, out var v) ? v : contributed;
                 result.Add(new InvestPortfolioListItem(
-                    p.Id,
-                    p.Name,
-                    canonical,
-                    false,
-                    latestValuations.GetValueOrDefault(p.Id),
-                    0m,
-                    0m,
-                    0m,
-                    0m,
-                    p.BaseCurrency,
-                    p.BrokerName,
-                    p.Note,
-                    p.InitialValueAmount,
-                    p.InitialValueDate,
-                    InstrumentMix: InvestMarketInstrumentMix.Manual,
-                    NavSource: InvestMarketInstrumentMix.ManualNavSource,
-                    PriceSource: null,
-                    SourceLevel: null,
-                    SourceStatus: null,
-                    ManualExtraTexts: (limit < 0 ? priceRaw : priceRaw[..limit])
-                        .Replace('|', ';')));
+                    p.Id, p.Name, canonical, TypeLabel(canonical), p.BaseCurrency,
+                    value, 0m, value, Round(value - contributed),
+                    canRefresh, canEditEquity, true, false));
                 continue;
             }
 
@@ -217,34 +185,16 @@ public sealed partial class InvestService : IInvestService
                 p.Id,
                 p.Name,
                 canonical,
-                !InvestAccountTypes.IsEquityRefreshable(p.AccountType),
-                m?.NavValue ?? 0m,
-                Round(m?.DisplayCashBalance ?? 0m),
-                m?.CostBasisOpen ?? 0m,
-                m?.XirrAnnual,
-                Round(m?.TotalPl ?? 0m),
+                TypeLabel(canonical),
                 p.BaseCurrency,
-                p.BrokerName,
-                p.Note,
-                p.InitialValueAmount,
-                p.InitialValueDate,
-                m?.NavValueWithoutRights,
-                m?.RightsLiquidationValue,
-                m?.CashIsRelevant ?? true,
-                m == null ? 0m : Round(m.DisplayCashBalance - m.CashBalance),
-                InvestAccountTypes.GetTaxWrapperPolicy(
-                    canonical,
-                    coGroszOverrides.TryGetValue(p.Id, out var o) ? o : _taxWrapperService.CoGroszTaxFreeEnabled),
-                m?.MarketValue ?? 0m,
-                m?.GrossMarketValue ?? 0m,
-                m?.LiquidationValue ?? 0m,
-                m?.TaxCollected ?? 0m,
-                InstrumentMix: instrumentMix,
-                NavSource: m?.NavSource,
-                PriceSource: m?.PriceSource,
-                SourceLevel: m?.SourceLevel,
-                SourceStatus: m?.SourceStatus,
-                ManualExtraTexts: null));
+                m?.NavValue ?? 0m,
+                Round(m?.CashBalance ?? 0m),
+                m?.PositionsValue ?? 0m,
+                Round(m?.TotalPl ?? 0m),
+                canRefresh,
+                canEditEquity,
+                false,
+                InvestAccountTypes.IsBondPortfolio(canonical)));
         }
 
         return result;
@@ -272,43 +222,77 @@ public sealed partial class InvestService : IInvestService
             return Array.Empty<InvestPerformanceRow>();
         }
 
-        // Total return excl. dividends: (salesGross + liquidationValue) / outlaysTotal − 1.
-        // - salesGross from sell transactions on instruments (same held-identity rules as PCAP)
-        // - liquidationValue from portfolio_metrics (instrument NAV + cash balance)
-        // - outlaysTotal = InitialValueAmount (DAMS) + buy settlement ledger (transactions)
-        var metrics = await context.PortfolioMetrics.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.PortfolioId == portfolioId, cancellationToken);
-
-        IReadOnlyList<InvestPerformanceRow> rows;
-        if (portfolioId == BondImportReplay.SyntheticPortfolioId)
+        // Rentowność liczona per instrument tylko dla portfeli giełdowych (zakładka Rentowność).
+        if (!InvestAccountTypes.IsEquityRefreshable(entity.AccountType))
         {
-            rows = await BondPerformanceProjection.ProjectAsync(context, cancellationToken);
-        }
-        else if (InvestAccountTypes.HasUnits(entity.AccountType))
-        {
-            rows = await BondImportReplay.ProjectIkzeFundyPerformanceAsync(
-                context, entity.AccountType, cancellationToken);
-        }
-        else if (string.Equals(
-                     InvestAccountTypes.Canonical(entity.AccountType),
-                     InvestAccountTypes.KontoMaklerskie,
-                     StringComparison.Ordinal))
-        {
-            rows = await BondImportReplay.ProjectKontoMaklerskiePerformanceAsync(
-                context, entity.AccountType, cancellationToken);
-        }
-        else if (InvestAccountTypes.IsEquityRefreshable(entity.AccountType))
-        {
-            rows = await XirrService.ProjectPortfolioPerformanceAsync(portfolioId, context, cancellationToken);
-        }
-        else
-        {
-            // Portfele ręczne (Dom/Złoto/Antyki/Konta bankowe/Lokaty/Pozostałe):
-            // Σ wpłat (stałe nakłady P1..P10) vs wartość bieżąca (ostatnia wycena).
-            rows = await ProjectManualPerformanceAsync(portfolioId, entity, context, cancellationToken);
+            return Array.Empty<InvestPerformanceRow>();
         }
 
-        return overlayRedemptionTax(rows, metrics);
+        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt), także pozycje zamknięte.
+        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolioId, true, cancellationToken);
+        if (positions.Count == 0)
+        {
+            return Array.Empty<InvestPerformanceRow>();
+        }
+
+        var instrumentIds = positions.Keys.ToList();
+        var prices = await PortfolioCalcEngine.GetLastPricesAsync(context, instrumentIds, cancellationToken);
+        var instruments = await context.InvestInstruments.AsNoTracking()
+            .Where(x => instrumentIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        // Dywidenda — netto przeliczona kursem transakcji.
+        var dividends = (await context.InvestDividends.AsNoTracking()
+                .Where(x => x.PortfolioId == portfolioId && instrumentIds.Contains(x.InstrumentId))
+                .Select(x => new { x.InstrumentId, x.Net, x.FxRate })
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.InstrumentId)
+            .ToDictionary(x => x.Key, x => x.Sum(d => d.Net * d.FxRate));
+        var fees = (await context.InvestTransactions.AsNoTracking()
+                .Where(x => x.PortfolioId == portfolioId && instrumentIds.Contains(x.InstrumentId))
+                .Select(x => new { x.InstrumentId, x.Fee, x.FxRate })
+                .ToListAsync(cancellationToken))
+            .GroupBy(x => x.InstrumentId)
+            .ToDictionary(x => x.Key, x => x.Sum(t => t.Fee * t.FxRate));
+
+        var rows = new List<InvestPerformanceRow>(positions.Count);
+        foreach (var (instrumentId, position) in positions)
+        {
+            instruments.TryGetValue(instrumentId, out var instrument);
+            prices.TryGetValue(instrumentId, out var price);
+            var divRounded = Round(dividends.GetValueOrDefault(instrumentId));
+            var feesRounded = Round(fees.GetValueOrDefault(instrumentId));
+
+            // Pozycja zamknięta nie ma wyniku niezrealizowanego; brak ceny → brak wyceny.
+            var isClosed = position.Shares <= 0;
+            var unrealized = isClosed
+                ? (decimal?)0
+                : price is null ? null
+                : Round(position.Shares * (price.Close - position.AvgCost));
+            var realized = Round(position.RealizedPl);
+            var performance = Round(realized + (unrealized ?? 0) + divRounded - feesRounded);
+
+            // % wyniku: otwarta — na bazie pozycji; zamknięta — na zamkniętej części bazy.
+            decimal? percent = null;
+            if (isClosed && position.CostSold > 0m)
+                percent = Round((realized + divRounded - feesRounded) / position.CostSold * 100m);
+            else if (!isClosed && position.CostBasis > 0m && unrealized is not null)
+                percent = Round((unrealized.Value + divRounded - feesRounded) / position.CostBasis * 100m);
+
+            rows.Add(new InvestPerformanceRow(
+                instrumentId,
+                instrument?.Symbol ?? $"#{instrumentId}",
+                instrument?.Name ?? "",
+                position.Shares,
+                isClosed,
+                realized,
+                unrealized,
+                divRounded,
+                feesRounded,
+                performance,
+                percent));
+        }
+
+        return rows.OrderBy(x => x.IsClosed).ThenBy(x => x.Symbol, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public async Task<InvestPortfolioDetail> SavePortfolioAsync(
@@ -442,57 +426,10 @@ public sealed partial class InvestService : IInvestService
         EnsureSession();
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
-        var instruments = await context.InvestInstruments.AsNoTracking()
-            .OrderBy(x => x.CodeNumeric ?? int.MaxValue)
-            .ThenBy(x => x.CodeText)
+        return await context.InvestInstruments
+            .AsNoTracking()
+            .OrderBy(x => x.Symbol)
+            .Select(x => new InvestInstrumentListItem(x.Id, x.Symbol, x.Name, x.Market, x.Currency, x.StooqTicker, x.Active))
             .ToListAsync(cancellationToken);
-        var prices = await context.InstrumentPrices.AsNoTracking().ToListAsync(cancellationToken);
-        var priceMap = prices.ToDictionary(x => x.InstrumentId);
-        // Map Id→UUID z tej samej bieżącej kolekcji co lista (spójna nawet po upsertach tej sesji),
-        // zeby link Historia wskazywał UUID faktycznie używany do klucza Fund API.
-        var idToFundId = instruments
-            .Where(i => i.FundId != null)
-            .ToDictionary(i => i.Id, i => i.FundId!);
-
-        return instruments.Select(x =>
-        {
-            priceMap.TryGetValue(x.Id, out var p);
-            idToFundId.TryGetValue(x.Id, out var resolvedFundId);
-            return new InvestInstrumentListItem(
-                x.Id,
-                x.Name,
-                x.CodeText,
-                x.CodeNumeric,
-                resolvedFundId,
-                x.ResetConfigured,
-                x.IkeAccrualMode == InvestIkeAccrualMode.Buckets ? "Kubełki" : "Own",
-                x.StatusIkze,
-                p?.IkeRate,
-                p?.IkzeRate,
-                p?.NetAssetValue,
-                p?.PriceDate,
-                p?.Source,
-                p?.UpdatedAt,
-                p?.MarketUpdatedAt,
-                p?.MarketDate,
-                p?.GrossNavValue,
-                p?.TaxRelevantValue,
-                p?.TaxRate,
-                p?.EffectiveDate,
-                p?.KindOfChange,
-                p?.PercentageChange,
-                p?.AmountChange,
-                InstrumentType: x.InstrumentType,
-                IsZeroCouponBond: x.IsZeroCouponBond,
-                Country: x.Country,
-                Currency: x.Currency,
-                Isin: x.Isin,
-                IssueDate: x.IssueDate,
-                RedemptionDate: x.RedemptionDate,
-                PrincipalPerUnit: x.PrincipalPerUnit,
-                FaceValuePerUnit: x.FaceValuePerUnit,
-                IndexRatio: x.IndexRatio,
-                BondMetadataJson: x.BondMetadataJson);
-        }).ToList();
     }
 }

@@ -33,7 +33,7 @@ public sealed partial class BranotoDbContext
         [typeof(LoanCategoryRole)] = "pf_loan_category_roles",
         [typeof(Asset)] = "assets",
         [typeof(AssetPfAccount)] = "asset_pf_accounts",
-        [typeof(Insurance)] = "insurances",
+        [typeof(Domain.Entities.Insurance)] = "insurances",
         [typeof(InvestPortfolio)] = "invest_portfolios",
         [typeof(PortfolioMetricsCurrent)] = "portfolio_metrics_current",
         [typeof(InvestInstrument)] = "invest_instruments",

@@ -32,7 +32,7 @@ public sealed partial class BranotoDbContext : DbContext
     public DbSet<LoanCategoryRole> LoanCategoryRoles => Set<LoanCategoryRole>();
     public DbSet<Asset> Assets => Set<Asset>();
     public DbSet<AssetPfAccount> AssetPfAccounts => Set<AssetPfAccount>();
-    public DbSet<Insurance> Insurances => Set<Insurance>();
+    public DbSet<Domain.Entities.Insurance> Insurances => Set<Domain.Entities.Insurance>();
     public DbSet<InvestPortfolio> InvestPortfolios => Set<InvestPortfolio>();
     public DbSet<PortfolioMetricsCurrent> PortfolioMetrics => Set<PortfolioMetricsCurrent>();
     public DbSet<InvestInstrument> InvestInstruments => Set<InvestInstrument>();

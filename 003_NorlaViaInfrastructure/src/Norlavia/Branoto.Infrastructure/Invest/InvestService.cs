@@ -10,7 +10,7 @@ public sealed partial class InvestService : IInvestService
     public async Task<IReadOnlyList<BondEventListItem>> ListBondEventsAsync(int? portfolioId, CancellationToken cancellationToken)
     {
         EnsureSession();
-        await using BranotoDbContext context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var query = context.BondEvents.AsNoTracking().Join(
             context.InvestPortfolios.AsNoTracking(),
             e => e.PortfolioId,
@@ -32,7 +32,7 @@ public sealed partial class InvestService : IInvestService
     public async Task<IReadOnlyList<BondImportBatchItem>> ListBondImportBatchesAsync(int portfolioId, CancellationToken cancellationToken)
     {
         EnsureSession();
-        await using BranotoDbContext context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await context.BondImportBatches.AsNoTracking().Where(x => x.PortfolioId == portfolioId).OrderByDescending(x => x.ImportedAt).ThenByDescending(x => x.Id).Take(50).Select(x => new BondImportBatchItem(x.Id, x.PortfolioId, x.SourceFilename, x.ImportedAt, x.RowsTotal, x.RowsInserted, x.RowsSkipped, x.RowsCancelled, x.Status, x.ErrorMessage)).ToListAsync(cancellationToken);
     }
 }

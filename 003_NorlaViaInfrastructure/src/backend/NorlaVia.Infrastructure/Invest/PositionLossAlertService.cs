@@ -165,7 +165,7 @@ internal sealed class PositionLossAlertService(
         foreach (var portfolio in refreshable)
         {
             var calcByInstrument = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(
-                context, portfolio.Id, includeShareSales: false, cancellationToken, includeBondPerCouponCashflow: true);
+                context, portfolio.Id, includeClosed: false, cancellationToken);
             if (calcByInstrument.Count == 0)
                 continue;
 

@@ -1,11 +1,5 @@
 using NorlaVia.Application.Invest;
-using NorlaVia.Application.StockNotes;
-using NorlaVia.Application.TickerResolution;
 using NorlaVia.Domain.Entities;
-using NorlaVia.Domain.Enums;
-using NorlaVia.Domain.ValueObjects;
-using NorlaVia.Infrastructure.Integrations;
-using NorlaVia.Infrastructure.Import;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -13,7 +7,7 @@ namespace NorlaVia.Infrastructure.Invest;
 
 public sealed partial class InvestService : IInvestService
 {
-    public async Task<IReadOnlyList<BondInstrumentOption>> GetBondInstrumentsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<BondInstrumentOption>> ListBondInstrumentsAsync(CancellationToken cancellationToken)
     {
         EnsureSession();
         await using BranotoDbContext db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
@@ -27,7 +21,7 @@ public sealed partial class InvestService : IInvestService
             .ToListAsync(cancellationToken);
     }
 
-    public async Task<IReadOnlyList<InvestCashListItem>> GetCashMovementsAsync(int? portfolioId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<InvestCashListItem>> ListCashAsync(int? portfolioId, CancellationToken cancellationToken)
     {
         EnsureSession();
         await using BranotoDbContext db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
@@ -59,47 +53,4 @@ public sealed partial class InvestService : IInvestService
         return rows;
     }
 
-    public async Task<IReadOnlyList<InvestDividendListItem>> GetDividendsAsync(int? portfolioId, CancellationToken cancellationToken)
-    {
-        EnsureSession();
-        await using BranotoDbContext db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-        var q = db.InvestDividends.AsNoTracking()
-            .Join(
-                db.InvestPortfolios.AsNoTracking(),
-                d => d.PortfolioId,
-                p => p.Id,
-                (d, p) => new { d, PortfolioName = p.Name })
-            .Join(
-                db.InvestInstruments.AsNoTracking(),
-                x => x.d.InvestInstrumentId,
-                i => i.Id,
-                (x, i) => new { x.d, x.PortfolioName, InstrumentSymbol = i.Symbol, InstrumentBondCode = i.BondCode })
-            .Select(x => new { x.d, x.PortfolioName, x.InstrumentSymbol, x.InstrumentBondCode });
-
-        if (portfolioId is { } pid && pid > 0)
-            q = q.Where(x => x.d.PortfolioId == pid);
-
-        var rows = await q
-            .OrderByDescending(x => x.d.PayDate)
-            .ThenByDescending(x => x.d.Id)
-            .Select(x => new InvestDividendListItem(
-                x.d.Id,
-                x.d.PortfolioId,
-                x.PortfolioName,
-                x.d.InvestInstrumentId,
-                x.InstrumentSymbol,
-                x.InstrumentBondCode,
-                x.d.InstrumentAccountId,
-                x.d.Portion,
-                x.d.RecordDate,
-                x.d.PayDate,
-                x.d.AmountTotal,
-                x.d.AmountPerUnit,
-                x.d.TaxCollected,
-                x.d.Currency,
-                x.d.Note))
-            .ToListAsync(cancellationToken);
-
-        return rows;
-    }
 }
