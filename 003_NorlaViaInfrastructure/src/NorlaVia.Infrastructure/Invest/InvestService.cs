@@ -228,8 +228,9 @@ public sealed partial class InvestService : IInvestService
             return Array.Empty<InvestPerformanceRow>();
         }
 
-        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt), także pozycje zamknięte.
-        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolioId, true, cancellationToken);
+        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt bez prowizji — prowizje odejmowane osobno),
+        // także pozycje zamknięte.
+        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolioId, true, cancellationToken, includeFeesInCost: false);
         if (positions.Count == 0)
         {
             return Array.Empty<InvestPerformanceRow>();
