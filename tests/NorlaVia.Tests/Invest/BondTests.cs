@@ -1,4 +1,5 @@
 using NorlaVia.Application.Invest;
+using NorlaVia.Infrastructure.Invest;
 using NorlaVia.Tests.Support;
 
 namespace NorlaVia.Tests.Invest;
@@ -51,5 +52,98 @@ public sealed class BondTests
         Assert.Equal((rate, 15 * (100m + accrued), new DateOnly(2035, 3, 1)), (position.CurrentRate, position.CurrentValue, position.MaturityDate));
         Assert.Equal(15 * (100m + accrued), detail!.Nav);
         Assert.Equal(detail.Nav, series.Points[^1].Nav);
+    }
+    [Fact]
+    public async Task Manual_bond_events_join_the_kpi_while_imported_ones_change_only_by_reimport_or_reset()
+    {
+        await using var app = await TestApp.CreateAsync(InvestTestData.Settings());
+        await app.SignInAsync();
+        var invest = app.Get<IInvestService>();
+        var bonds = await invest.PortfolioAsync("Obligacje", "OBLIGACJE");
+        var file = InvestTestData.BosXlsx(app.DataDirectory,
+            ["2025-04-02", "Zakup papierów", "COI0428", "7", "COI0428", 10, "1 000,00", "Zrealizowana", ""],
+            ["2026-04-02", "Wypłata środków z tytułu odsetek", "COI0428", "8", "COI0428", "", "63,00", "Zrealizowana", ""],
+            ["2026-04-02", "Pobranie podatku", "COI0428", "9", "COI0428", "", "-11,97", "Zrealizowana", ""]);
+        await invest.ImportBondBosAsync(bonds.Id, file, "bos.xlsx");
+        var coi = Assert.Single(await invest.ListBondInstrumentsAsync());
+
+        var fee = await invest.SaveBondEventAsync(new BondEventDraft(null, bonds.Id, coi.Id, new DateOnly(2026, 4, 3), "fee", "", null, 2.50m, "pln", "opłata za przelew"));
+        var imported = (await invest.ListBondEventsAsync(bonds.Id)).First(e => e.IsImported);
+        var locked = await Assert.ThrowsAsync<InvestValidationException>(() => invest.DeleteBondEventAsync(imported.Id));
+        var kpi = await invest.GetBondKpiAsync(bonds.Id);
+        var batch = Assert.Single(await invest.ListBondImportBatchesAsync(bonds.Id));
+        var reset = await invest.ResetBondPortfolioAsync(bonds.Id);
+
+        Assert.Equal(("COI0428", "COI0428", "COI0428-COI0428"), (coi.BondCode, coi.BondSeries, coi.Symbol));
+        Assert.Equal(("FEE", "REALIZED", "PLN", false), (fee.NormalizedType, fee.Status, fee.Currency, fee.IsImported));
+        Assert.Equal("Zdarzenia z importu można usunąć tylko przez ponowny import.", locked.Message);
+        Assert.Equal(new BondKpiRow(coi.Id, "COI0428", "COI0428", "COI0428-COI0428", 1_000m, 0m, 63m, 0m, 11.97m, 2.50m), Assert.Single(kpi.Items));
+        Assert.Equal(("bos.xlsx", 3, 3, "OK"), (batch.SourceFilename, batch.RowsTotal, batch.RowsInserted, batch.Status));
+        Assert.Equal(new BondResetResult(4, 1), reset);
+        Assert.Empty(await invest.ListBondEventsAsync(bonds.Id));
+    }
+
+    [Theory]
+    [InlineData("Dyspozycja zakupu", "ORDER_BUY")]
+    [InlineData("Zakup papierów", "BUY_EXEC")]
+    [InlineData("Dyspozycja przedterminowego wykupu", "REDEEM_EARLY_QTY")]
+    [InlineData("Przedterminowy wykup", "REDEEM_EARLY_PRINCIPAL")]
+    [InlineData("Wykup papierów", "REDEEM_MATURITY_QTY")]
+    [InlineData("Wykup - wypłata kapitału", "REDEEM_MATURITY_PRINCIPAL")]
+    [InlineData("Wypłata środków z tytułu odsetek", "INTEREST")]
+    [InlineData("Naliczenie odsetek", "INTEREST_ACCRUAL")]
+    [InlineData("Pobranie podatku", "TAX_WITHHOLDING")]
+    [InlineData("Opłata za przedterminowy wykup", "FEE")]
+    [InlineData("Wypłata przelewem", "PAYOUT")]
+    [InlineData("Zamiana obligacji", "OTHER")]
+    public void Bos_order_kinds_map_to_bond_event_types(string rawType, string expected) =>
+        Assert.Equal(expected, BondBosRowParser.NormalizeType(rawType));
+
+    [Theory]
+    [InlineData("Zrealizowana", "REALIZED")]
+    [InlineData("zrealizowano", "REALIZED")]
+    [InlineData("Anulowana", "CANCELLED")]
+    [InlineData("Odrzucona", "CANCELLED")]
+    [InlineData("W realizacji", "PENDING")]
+    [InlineData("", "PENDING")]
+    public void Bos_statuses_map_to_realized_cancelled_or_pending(string raw, string expected) =>
+        Assert.Equal(expected, BondBosRowParser.NormalizeStatus(raw));
+
+    [Theory]
+    [InlineData("1 234,56 PLN", 1234.56, 1235L)]
+    [InlineData("-2 000,00", -2000, -2000L)]
+    [InlineData("1,234.5", 1234.5, 1235L)]
+    [InlineData("", 0, null)]
+    public void Bos_amounts_and_quantities_accept_polish_number_formats(string raw, double amount, long? qty)
+    {
+        Assert.Equal((decimal)amount, BondBosRowParser.NormalizeAmount(raw));
+        Assert.Equal(qty, BondBosRowParser.NormalizeQty(raw));
+    }
+
+    [Theory]
+    [InlineData("2026-04-02", "2026-04-02")]
+    [InlineData("02.04.2026 13:45", "2026-04-02")]
+    [InlineData("46114", "2026-04-02")]
+    [InlineData("wczoraj", null)]
+    public void Bos_dates_are_read_from_iso_polish_or_serial_form(string raw, string? expected) =>
+        Assert.Equal(expected, BondBosRowParser.NormalizeDate(raw)?.ToString("yyyy-MM-dd"));
+
+    [Theory]
+    [InlineData("2026-12-10", "2026-12-01", 1.00)]
+    [InlineData("2026-12-10", "2026-11-15", 0.60)]
+    [InlineData("2026-12-02", "2026-11-04", 0.60)]
+    [InlineData("2026-12-03", "2026-11-10", 0.95)]
+    [InlineData("2026-12-12", "2026-12-01", 1.00)]
+    public void Accrued_interest_is_read_at_today_shifted_back_by_the_purchase_day(string asOf, string purchase, double expected)
+    {
+        var table = new BondInterestTableData("EDO0335", 5.60m, new Dictionary<DateOnly, decimal>
+        {
+            [new DateOnly(2026, 11, 26)] = 0.60m,
+            [new DateOnly(2026, 11, 30)] = 0.75m,
+            [new DateOnly(2026, 12, 3)] = 0.95m,
+            [new DateOnly(2026, 12, 10)] = 1.00m,
+        });
+
+        Assert.Equal((decimal)expected, BondInterestPdfParser.LookupAccrued(table, DateOnly.Parse(asOf), DateOnly.Parse(purchase)));
     }
 }
