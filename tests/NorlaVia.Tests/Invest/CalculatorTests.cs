@@ -61,6 +61,14 @@ public sealed class CalculatorTests
         Assert.Equal((decimal)expected, OkiSimulatorService.ComputeOkiRate((decimal)nbpRate));
 
     [Fact]
+    public void Oki_asset_tax_exempts_savings_first_and_investments_up_to_the_remaining_limit()
+    {
+        var tax = OkiSimulatorService.ComputeAssetTax(new OkiAssetTaxInput(120_000m, 30_000m, 10_000m, 1m, 100_000m, 25_000m));
+
+        Assert.Equal(new OkiAssetTaxResult(25_000m, 75_000m, 60_000m, 600m, 1m), tax);
+    }
+
+    [Fact]
     public void Ppk_payout_returns_own_contributions_and_70_percent_of_the_employer_part()
     {
         var result = PpkSimulatorService.Simulate(new PpkSimulationInput(8_000m, 2m, 1.5m, 12m, 19m, 0m, 0m, 12, 12, false, false, 3, 0, 4_806m, "auto"));

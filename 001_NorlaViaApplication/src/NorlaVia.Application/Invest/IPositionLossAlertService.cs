@@ -9,7 +9,7 @@ public interface IPositionLossAlertService
 
     Task SaveSettingsAsync(PositionLossAlertSettingsDto settings, CancellationToken cancellationToken = default);
 
-    Task<PositionLossAlertOverrideDto> GetOverrideAsync(int portfolioId, int instrumentId, CancellationToken cancellationToken = default);
+    Task<PositionLossAlertOverrideDto?> GetOverrideAsync(int portfolioId, int instrumentId, CancellationToken cancellationToken = default);
 
     Task SaveOverrideAsync(PositionLossAlertOverrideDto overrideDto, CancellationToken cancellationToken = default);
 
