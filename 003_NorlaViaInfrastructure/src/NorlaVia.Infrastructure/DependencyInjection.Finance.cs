@@ -29,6 +29,7 @@ public static partial class DependencyInjection
         services.AddSingleton<LoanAmortizationEngine>();
         services.AddSingleton<ILoanService, LoanService>();
         services.AddSingleton<IAccountsStatusService, AccountsStatusService>();
+        services.AddSingleton<IMonthlyStatusService, MonthlyStatusService>();
         services.AddSingleton<IFinanceInsightsEngine, FinanceInsightsEngine>();
         services.AddSingleton<IFinanceAlertService, FinanceAlertService>();
         services.AddSingleton<IFinanceAnalysisService, FinanceAnalysisService>();
