@@ -119,6 +119,12 @@ public sealed partial class LoansViewModel : ObservableObject
     public ObservableCollection<UiCodeOption> InstallmentTypeOptions { get; } =
         new(FinanceLabels.LoanInstallmentTypeOptions);
     public ObservableCollection<TransactionLookupOption> Accounts { get; } = [];
+    /// <summary>Kategorie wydatków spłat (rata/nadpłata × kapitał/odsetki) — z nich liczy się spłacony kapitał.</summary>
+    public ObservableCollection<TransactionLookupOption> ExpenseCategories { get; } = [];
+    public TransactionLookupOption? InstallmentPrincipalCategory { get; set; }
+    public TransactionLookupOption? InstallmentInterestCategory { get; set; }
+    public TransactionLookupOption? PrepayPrincipalCategory { get; set; }
+    public TransactionLookupOption? PrepayInterestCategory { get; set; }
     public ObservableCollection<LoanRateItem> Rates { get; } = [];
     public ObservableCollection<LoanHolidayItem> Holidays { get; } = [];
     public ObservableCollection<LoanPaymentItem> Payments { get; } = [];
@@ -712,6 +718,18 @@ public sealed partial class LoansViewModel : ObservableObject
         }
     }
 
+    private void SelectLoanCategories(int? installmentPrincipalId, int? installmentInterestId, int? prepayPrincipalId, int? prepayInterestId)
+    {
+        InstallmentPrincipalCategory = ExpenseCategories.FirstOrDefault(category => category.Id == installmentPrincipalId);
+        InstallmentInterestCategory = ExpenseCategories.FirstOrDefault(category => category.Id == installmentInterestId);
+        PrepayPrincipalCategory = ExpenseCategories.FirstOrDefault(category => category.Id == prepayPrincipalId);
+        PrepayInterestCategory = ExpenseCategories.FirstOrDefault(category => category.Id == prepayInterestId);
+        OnPropertyChanged(nameof(InstallmentPrincipalCategory));
+        OnPropertyChanged(nameof(InstallmentInterestCategory));
+        OnPropertyChanged(nameof(PrepayPrincipalCategory));
+        OnPropertyChanged(nameof(PrepayInterestCategory));
+    }
+
     public TransactionLookupOption? RepaymentAccount
     {
         get => _repaymentAccount;
@@ -1212,6 +1230,9 @@ public sealed partial class LoansViewModel : ObservableObject
             Accounts.Clear();
             foreach (var account in options.Accounts)
                 Accounts.Add(account);
+            ExpenseCategories.Clear();
+            foreach (var category in options.ExpenseCategories)
+                ExpenseCategories.Add(category);
 
             var items = await _loanService.ListAsync();
             Items.Clear();
@@ -1294,6 +1315,7 @@ public sealed partial class LoansViewModel : ObservableObject
         InterestRateText = string.Empty;
         IsActive = true;
         RepaymentAccount = Accounts.FirstOrDefault();
+        SelectLoanCategories(null, null, null, null);
         Rates.Clear();
         Holidays.Clear();
         Payments.Clear();
@@ -1365,7 +1387,10 @@ public sealed partial class LoansViewModel : ObservableObject
                 Note,
                 commission,
                 RepaymentAccount?.Id,
-                null, null, null, null);
+                InstallmentPrincipalCategory?.Id,
+                InstallmentInterestCategory?.Id,
+                PrepayPrincipalCategory?.Id,
+                PrepayInterestCategory?.Id);
             var wasNew = _editingLoanId is null;
             var saved = await _loanService.SaveAsync(draft);
             _editingLoanId = saved.Id;
@@ -1971,6 +1996,7 @@ public sealed partial class LoansViewModel : ObservableObject
         _suppressMaturityAuto = false;
         IsActive = detail.IsActive;
         RepaymentAccount = Accounts.FirstOrDefault(account => account.Id == detail.RepaymentAccountId);
+        SelectLoanCategories(detail.CategoryInstallmentPrincipalId, detail.CategoryInstallmentInterestId, detail.CategoryPrepayPrincipalId, detail.CategoryPrepayInterestId);
         InterestRateText = detail.CurrentRate?.ToString("0.##", Pl) ?? string.Empty;
         var today = _timeProvider.GetLocalNow().DateTime;
         RateValidFromDate = today.Date;
