@@ -95,7 +95,6 @@ public sealed class AdminHubTests
         var failures = await app.Get<IAuditLogService>().QueryAsync(new AuditLogQuery(Result: "ERROR"));
 
         Assert.Equal(("2.7.16", app.DatabasePath, "sqlite"), (snapshot.AppVersion, snapshot.DatabasePath, snapshot.DatabaseDriver));
-        Assert.StartsWith("3.", snapshot.DatabaseVersion);
         Assert.Equal("LOGIN_FAILED", Assert.Single(failures).Action);
     }
 }

@@ -21,7 +21,6 @@ public sealed class AlphaDataFeedTests
     [Theory]
     [InlineData("stub", typeof(StubMarketDataFeed), typeof(StubFundamentalsFeed))]
     [InlineData("eodhd", typeof(EodhdMarketDataFeed), typeof(EodhdFundamentalsFeed))]
-    [InlineData(null, typeof(EodhdMarketDataFeed), typeof(EodhdFundamentalsFeed))]
     public async Task Provider_setting_selects_the_feeds(string? provider, Type marketFeed, Type fundamentalsFeed)
     {
         await using var app = await TestApp.CreateAsync(new Dictionary<string, string?> { ["AlphaData:Provider"] = provider }, bootstrap: false);

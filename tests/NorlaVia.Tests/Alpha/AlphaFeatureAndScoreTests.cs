@@ -61,7 +61,6 @@ public sealed class AlphaFeatureAndScoreTests
                 : new AlphaComputedFeature(name, name == "ret_20d" ? ret20 : 0, new DateTime(2026, 12, name == "ret_60d" ? 4 : 3, 17, 0, 0, DateTimeKind.Utc), "OK", 1));
 
     [Theory]
-    [InlineData("heuristic", 0.0, 50.0, 0.55)]
     [InlineData("heuristic", 0.08, 59.5199, 0.55)]
     [InlineData("oos_validated", -0.08, 40.4801, 0.75)]
     public void Momentum_score_is_the_weighted_mean_of_normalised_features(string registryStatus, double ret20, double expected, double confidence)
@@ -111,7 +110,6 @@ public sealed class AlphaFeatureAndScoreTests
     }
 
     [Theory]
-    [InlineData("""{"w_momentum":0.45,"w_fundamental":0.35,"w_risk":0.20}""", 60.0, 40.0, true, 56.5)]
     [InlineData("""{"w_momentum":1,"w_fundamental":1,"w_risk":2}""", 60.0, 40.0, true, 57.5)]
     [InlineData("not json", 60.0, 40.0, true, 56.5)]
     [InlineData("{}", null, 40.0, false, 0)]

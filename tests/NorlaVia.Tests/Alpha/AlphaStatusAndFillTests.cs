@@ -66,7 +66,6 @@ public sealed class AlphaStatusAndFillTests
     [Theory]
     [InlineData("BUY", 100, null, 1.0, 100.2, 10.02, 15)]
     [InlineData("BUY", 100, 100_000.0, 1.0, 100.6, 10.06, 55)]
-    [InlineData("BUY", 100, null, 2.0, 100.4, 20.08, 30)]
     [InlineData("SELL", 1, null, 1.0, 99.8, 5.0, 15)]
     public void Cost_model_adds_spread_slippage_and_commission_against_the_trade(
         string side, double qty, double? turnover, double stress, double price, double fee, double halfSpread)

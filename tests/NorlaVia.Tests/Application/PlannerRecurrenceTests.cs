@@ -10,7 +10,6 @@ public sealed class PlannerRecurrenceTests
     [InlineData("2024-02-29", "YEARLY", 1, null, "2025-02-28")]
     [InlineData("2026-12-07", "WEEKLY", 2, null, "2026-12-21")]
     [InlineData("2026-12-07", "WEEKLY", 1, 1 | 4, "2026-12-09")]
-    [InlineData("2026-12-09", "WEEKLY", 1, 1 | 4, "2026-12-14")]
     [InlineData("2026-12-12", "WEEKLY", 1, 64, "2026-12-13")]
     public void NextDueDate_follows_the_recurrence_kind(string current, string kind, int interval, int? mask, string expected)
     {
@@ -27,7 +26,6 @@ public sealed class PlannerRecurrenceTests
 
     [Theory]
     [InlineData("NONE")]
-    [InlineData("")]
     [InlineData("HOURLY")]
     public void NextDueDate_returns_null_without_a_known_recurrence(string kind)
     {

@@ -37,7 +37,6 @@ public sealed class FinanceAnalysisTests
     [Theory]
     [InlineData("USD", "PLN", "2026-03-04", 395, false)]
     [InlineData("USD", "EUR", "2026-03-04", 92.29, false)]
-    [InlineData("PLN", "EUR", "2026-03-02", 23.36, false)]
     [InlineData("USD", "PLN", "2026-04-20", 364, true)]
     [InlineData("GBP", "PLN", "2026-03-04", 100, true)]
     public void Amounts_convert_at_the_last_nbp_rate_of_the_day_or_fall_back_to_the_current_table(

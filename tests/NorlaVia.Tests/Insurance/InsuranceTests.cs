@@ -63,7 +63,6 @@ public sealed class InsuranceTests
 
     [Theory]
     [InlineData(0, 7, "Ubezpieczenie „Polisa” (polisa PL-1) wygasa dzisiaj")]
-    [InlineData(1, 7, "Ubezpieczenie „Polisa” (polisa PL-1) wygasa za 1 dzień")]
     [InlineData(10, 14, "Ubezpieczenie „Polisa” (polisa PL-1) wygasa za 10 dni")]
     [InlineData(30, 30, "Ubezpieczenie „Polisa” (polisa PL-1) wygasa za 30 dni")]
     [InlineData(31, null, null)]

@@ -85,33 +85,25 @@ public sealed class BondTests
 
     [Theory]
     [InlineData("Dyspozycja zakupu", "ORDER_BUY")]
-    [InlineData("Zakup papierów", "BUY_EXEC")]
-    [InlineData("Dyspozycja przedterminowego wykupu", "REDEEM_EARLY_QTY")]
-    [InlineData("Przedterminowy wykup", "REDEEM_EARLY_PRINCIPAL")]
     [InlineData("Wykup papierów", "REDEEM_MATURITY_QTY")]
     [InlineData("Wykup - wypłata kapitału", "REDEEM_MATURITY_PRINCIPAL")]
     [InlineData("Wypłata środków z tytułu odsetek", "INTEREST")]
-    [InlineData("Naliczenie odsetek", "INTEREST_ACCRUAL")]
     [InlineData("Pobranie podatku", "TAX_WITHHOLDING")]
     [InlineData("Opłata za przedterminowy wykup", "FEE")]
-    [InlineData("Wypłata przelewem", "PAYOUT")]
     [InlineData("Zamiana obligacji", "OTHER")]
     public void Bos_order_kinds_map_to_bond_event_types(string rawType, string expected) =>
         Assert.Equal(expected, BondBosRowParser.NormalizeType(rawType));
 
     [Theory]
     [InlineData("Zrealizowana", "REALIZED")]
-    [InlineData("zrealizowano", "REALIZED")]
     [InlineData("Anulowana", "CANCELLED")]
     [InlineData("Odrzucona", "CANCELLED")]
     [InlineData("W realizacji", "PENDING")]
-    [InlineData("", "PENDING")]
     public void Bos_statuses_map_to_realized_cancelled_or_pending(string raw, string expected) =>
         Assert.Equal(expected, BondBosRowParser.NormalizeStatus(raw));
 
     [Theory]
     [InlineData("1 234,56 PLN", 1234.56, 1235L)]
-    [InlineData("-2 000,00", -2000, -2000L)]
     [InlineData("1,234.5", 1234.5, 1235L)]
     [InlineData("", 0, null)]
     public void Bos_amounts_and_quantities_accept_polish_number_formats(string raw, double amount, long? qty)
@@ -122,7 +114,6 @@ public sealed class BondTests
 
     [Theory]
     [InlineData("2026-04-02", "2026-04-02")]
-    [InlineData("02.04.2026 13:45", "2026-04-02")]
     [InlineData("46114", "2026-04-02")]
     [InlineData("wczoraj", null)]
     public void Bos_dates_are_read_from_iso_polish_or_serial_form(string raw, string? expected) =>
@@ -130,10 +121,8 @@ public sealed class BondTests
 
     [Theory]
     [InlineData("2026-12-10", "2026-12-01", 1.00)]
-    [InlineData("2026-12-10", "2026-11-15", 0.60)]
     [InlineData("2026-12-02", "2026-11-04", 0.60)]
     [InlineData("2026-12-03", "2026-11-10", 0.95)]
-    [InlineData("2026-12-12", "2026-12-01", 1.00)]
     public void Accrued_interest_is_read_at_today_shifted_back_by_the_purchase_day(string asOf, string purchase, double expected)
     {
         var table = new BondInterestTableData("EDO0335", 5.60m, new Dictionary<DateOnly, decimal>

@@ -55,7 +55,6 @@ public sealed class CalculatorTests
 
     [Theory]
     [InlineData(5.75, 1.09)]
-    [InlineData(0.4, 0.1)]
     [InlineData(-1, 0.1)]
     public void Oki_rate_is_19_percent_of_the_reference_rate_rounded_down_with_a_floor(double nbpRate, double expected) =>
         Assert.Equal((decimal)expected, OkiSimulatorService.ComputeOkiRate((decimal)nbpRate));

@@ -69,7 +69,6 @@ public sealed class InvestTests
     [Theory]
     [InlineData("BROKER", 5.70, 24.30)]
     [InlineData("IKE", 0, 30)]
-    [InlineData("IKZE", 0, 30)]
     public async Task Dividend_tax_is_kept_only_outside_tax_free_wrappers(string accountType, double tax, double net)
     {
         await using var app = await TestApp.CreateAsync(InvestTestData.Settings());

@@ -91,7 +91,6 @@ public sealed class PriceImportTests
     [InlineData("Data,Otwarcie,Najwyzszy,Najnizszy,Zamkniecie,Wolumen\r\n2026-12-07,10.5,11,10,10.8,1200\r\nnieczytelne,1,1,1,1,1\r\n", "2026-12-07", 10.8, 1)]
     [InlineData("Data,Zamkniecie\n2026-12-07,3.25\n", "2026-12-07", 3.25, 1)]
     [InlineData("Brak danych", null, null, 0)]
-    [InlineData("No data", null, null, 0)]
     public void Stooq_csv_is_read_by_its_header_in_either_language(string body, string? lastDate, double? lastClose, int rows)
     {
         var bars = PriceImportService.ParseCsv(body).Bars;

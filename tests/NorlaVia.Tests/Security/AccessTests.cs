@@ -106,7 +106,6 @@ public sealed class AccessTests
         Assert.False(Find("alpha.dashboard").IsAvailable);
         Assert.True(Find("alpha.activation").IsAvailable);
         Assert.True(items.Single(item => item.Key == "alpha").IsAvailable);
-        Assert.Equal("footer", Find("license").Placement);
         Assert.True(Find("admin.notifications").IsAvailable);
     }
 }

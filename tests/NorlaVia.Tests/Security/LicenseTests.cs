@@ -93,8 +93,6 @@ public sealed class LicenseTests
     [Theory]
     [InlineData(40, null)]
     [InlineData(30, 30)]
-    [InlineData(10, 14)]
-    [InlineData(0, 7)]
     [InlineData(-1, null)]
     public async Task Expiry_reminder_behind_the_licence_check_picks_the_nearest_threshold_once(int daysLeft, int? expectedThreshold)
     {

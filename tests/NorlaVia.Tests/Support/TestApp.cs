@@ -46,10 +46,21 @@ public sealed class TestApp : IAsyncDisposable
 
     public static ServiceProvider Compose(string dataDirectory, IDictionary<string, string?>? settings = null)
     {
-        var values = new Dictionary<string, string?> { ["Branoto:DataDirectory"] = dataDirectory };
+        // Adresy serwerów zewnętrznych domyślnie wskazują nieczynny port lokalny; testy podają adres zaślepki.
+        var values = new Dictionary<string, string?>
+        {
+            ["Branoto:DataDirectory"] = dataDirectory,
+            ["Nbp:BaseUrl"] = UnusedLocalAddress,
+            ["Bonds:BaseUrl"] = UnusedLocalAddress,
+            ["Stooq:BaseUrl"] = UnusedLocalAddress,
+            ["AlphaData:BaseUrl"] = UnusedLocalAddress + "api/",
+        };
         foreach (var pair in settings ?? new Dictionary<string, string?>())
         {
-            values[pair.Key] = pair.Value;
+            if (pair.Value is not null || !values.ContainsKey(pair.Key))
+            {
+                values[pair.Key] = pair.Value;
+            }
         }
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
@@ -59,6 +70,8 @@ public sealed class TestApp : IAsyncDisposable
         services.AddApplication().AddInfrastructure(configuration);
         return services.BuildServiceProvider();
     }
+
+    public const string UnusedLocalAddress = "http://127.0.0.1:9/";
 
     public static string NewDataDirectory() =>
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norlavia-tests", Guid.NewGuid().ToString("N"))).FullName;

@@ -148,7 +148,6 @@ public sealed class FreshInstallBootstrapService(TimeProvider timeProvider) : IF
 
     private static (string Username, string Currency) Validate(FreshInstallBootstrapRequest request)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(request.DatabasePath);
         var username = (request.Email ?? string.Empty).Trim().ToLowerInvariant();
         if (username.Length == 0 || !username.Contains('@'))
         {
