@@ -63,14 +63,10 @@ public sealed class SmtpStub
 
         public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
         {
-            await using var stream = new MemoryStream(buffer.ToArray());
-            var message = await MimeMessage.LoadAsync(stream, cancellationToken);
+            var bytes = buffer.ToArray();
+            var message = MimeMessage.Load(new MemoryStream(bytes));
             var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _sequence):D4}.eml";
-            stream.Position = 0;
-            await using (var file = File.Create(Path.Combine(directory, name)))
-            {
-                await stream.CopyToAsync(file, cancellationToken);
-            }
+            await File.WriteAllBytesAsync(Path.Combine(directory, name), bytes, cancellationToken);
 
             log.WriteLine($"[smtp] {name}: od {message.From} do {message.To}, temat: {message.Subject}");
             return SmtpResponse.Ok;

@@ -10,7 +10,7 @@ namespace NorlaVia.Stubs;
 
 public sealed partial class StubHost
 {
-    static partial void MapEodhd(WebApplication app, string dataDirectory)
+    private static void MapEodhd(WebApplication app, string dataDirectory)
     {
         var dataFile = Path.Combine(dataDirectory, "eodhd.json");
         JsonNode Load() => JsonNode.Parse(File.ReadAllText(dataFile))!;

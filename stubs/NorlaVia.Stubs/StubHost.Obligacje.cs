@@ -22,7 +22,7 @@ public sealed partial class StubHost
 {
     private static readonly CultureInfo PlCulture = CultureInfo.GetCultureInfo("pl-PL");
 
-    static partial void MapObligacje(WebApplication app, string dataDirectory)
+    private static void MapObligacje(WebApplication app, string dataDirectory)
     {
         var dataFile = Path.Combine(dataDirectory, "obligacje.json");
         var fontFile = Path.Combine(dataDirectory, "DejaVuSerif.ttf");

@@ -13,7 +13,7 @@ namespace NorlaVia.Stubs;
 
 public sealed partial class StubHost
 {
-    static partial void MapStooq(WebApplication app, string dataDirectory)
+    private static void MapStooq(WebApplication app, string dataDirectory)
     {
         var dataFile = Path.Combine(dataDirectory, "stooq-quotes.csv");
 

@@ -8,7 +8,7 @@ namespace NorlaVia.Stubs;
 
 public sealed partial class StubHost
 {
-    static partial void MapUpdateFeed(WebApplication app, string dataDirectory)
+    private static void MapUpdateFeed(WebApplication app, string dataDirectory)
     {
         app.MapGet("/updates/{channel}/{file}", (string channel, string file) =>
         {

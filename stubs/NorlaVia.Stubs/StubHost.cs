@@ -73,16 +73,6 @@ public sealed partial class StubHost : IAsyncDisposable
         return host;
     }
 
-    static partial void MapNbp(WebApplication app, string dataDirectory);
-
-    static partial void MapStooq(WebApplication app, string dataDirectory);
-
-    static partial void MapObligacje(WebApplication app, string dataDirectory);
-
-    static partial void MapEodhd(WebApplication app, string dataDirectory);
-
-    static partial void MapUpdateFeed(WebApplication app, string dataDirectory);
-
     public async ValueTask DisposeAsync()
     {
         await _stop.CancelAsync();

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using NorlaVia.Application.Alpha;
@@ -9,7 +8,7 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    static partial void AddAlpha(IServiceCollection services, IConfiguration configuration)
+    private static void AddAlpha(IServiceCollection services)
     {
         // Klient EODHD: adres i limit czasu z sekcji AlphaData (BaseUrl kończy się na „/api/”).
         services.AddHttpClient(EodhdMarketDataFeed.HttpClientName, (provider, client) =>

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorlaVia.Application.Assets;
 using NorlaVia.Application.Home;
@@ -11,7 +10,7 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    static partial void AddAssetsAndInsurance(IServiceCollection services, IConfiguration configuration)
+    private static void AddAssetsAndInsurance(IServiceCollection services)
     {
         services.AddSingleton<IAssetService, AssetService>();
         services.AddSingleton<IInsuranceService, InsuranceService>();

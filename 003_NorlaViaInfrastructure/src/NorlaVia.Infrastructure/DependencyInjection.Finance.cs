@@ -7,12 +7,9 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    /// <summary>Klucz adresu API kursów NBP (klient HTTP "nbp"); adres kończy się ukośnikiem.</summary>
-    public const string NbpBaseUrlKey = "Nbp:BaseUrl";
-
-    static partial void AddFinance(IServiceCollection services, IConfiguration configuration)
+    private static void AddFinance(IServiceCollection services, IConfiguration configuration)
     {
-        var nbpBaseUrl = configuration[NbpBaseUrlKey];
+        var nbpBaseUrl = configuration["Nbp:BaseUrl"];
         services.AddHttpClient("nbp", client => client.BaseAddress = new Uri(string.IsNullOrWhiteSpace(nbpBaseUrl) ? "https://api.nbp.pl/" : nbpBaseUrl));
         services.AddSingleton<INbpRatesService, NbpRatesService>();
         services.AddSingleton<TransactionFxConverter>();

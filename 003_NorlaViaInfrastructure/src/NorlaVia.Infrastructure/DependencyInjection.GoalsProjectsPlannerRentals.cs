@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorlaVia.Application.Goals;
 using NorlaVia.Application.Planner;
@@ -13,7 +12,7 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    static partial void AddGoalsProjectsPlannerRentals(IServiceCollection services, IConfiguration configuration)
+    private static void AddGoalsProjectsPlannerRentals(IServiceCollection services)
     {
         // Cele
         services.AddSingleton<IGoalAllocationService, GoalAllocationService>();

@@ -9,18 +9,12 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    /// <summary>Klucz adresu obligacjeskarbowe.pl (klient HTTP "obligacje"); adres kończy się ukośnikiem.</summary>
-    public const string BondsBaseUrlKey = "Bonds:BaseUrl";
-
-    /// <summary>Klucz adresu Stooq (klient HTTP "stooq", pobieranie CSV notowań); adres kończy się ukośnikiem.</summary>
-    public const string StooqBaseUrlKey = "Stooq:BaseUrl";
-
-    static partial void AddInvest(IServiceCollection services, IConfiguration configuration)
+    private static void AddInvest(IServiceCollection services, IConfiguration configuration)
     {
-        var bondsBaseUrl = configuration[BondsBaseUrlKey];
+        var bondsBaseUrl = configuration["Bonds:BaseUrl"];
         services.AddHttpClient("obligacje", client =>
             client.BaseAddress = new Uri(string.IsNullOrWhiteSpace(bondsBaseUrl) ? "https://www.obligacjeskarbowe.pl/" : bondsBaseUrl));
-        var stooqBaseUrl = configuration[StooqBaseUrlKey];
+        var stooqBaseUrl = configuration["Stooq:BaseUrl"];
         services.AddHttpClient(PriceImportService.HttpClientName, (provider, client) =>
         {
             client.BaseAddress = new Uri(string.IsNullOrWhiteSpace(stooqBaseUrl) ? "https://stooq.pl/" : stooqBaseUrl);

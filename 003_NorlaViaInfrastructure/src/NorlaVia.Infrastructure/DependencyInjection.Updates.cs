@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using NorlaVia.Application.Configuration;
@@ -9,7 +8,7 @@ namespace NorlaVia.Infrastructure;
 
 public static partial class DependencyInjection
 {
-    static partial void AddUpdates(IServiceCollection services, IConfiguration configuration)
+    private static void AddUpdates(IServiceCollection services)
     {
         services.AddHttpClient(UpdateFeedClient.HttpClientName, (provider, client) =>
             client.Timeout = TimeSpan.FromSeconds(provider.GetRequiredService<IOptions<UpdateOptions>>().Value.FeedTimeoutSeconds));

@@ -56,27 +56,14 @@ public static partial class DependencyInjection
         services.AddSingleton<IOrgMenuVisibilityService, OrgMenuVisibilityService>();
         services.AddSingleton<IOnboardingService, OnboardingService>();
         services.AddSingleton<INotificationPreferenceService, NotificationPreferenceService>();
-        services.AddSingleton<IFreshInstallBootstrapService, FreshInstallBootstrapService>();
 
         // Moduły: każdy rejestruje swoje klasy w DependencyInjection.<Moduł>.cs.
         AddFinance(services, configuration);
         AddInvest(services, configuration);
-        AddAssetsAndInsurance(services, configuration);
-        AddGoalsProjectsPlannerRentals(services, configuration);
-        AddAlpha(services, configuration);
-        AddUpdates(services, configuration);
+        AddAssetsAndInsurance(services);
+        AddGoalsProjectsPlannerRentals(services);
+        AddAlpha(services);
+        AddUpdates(services);
         return services;
     }
-
-    static partial void AddFinance(IServiceCollection services, IConfiguration configuration);
-
-    static partial void AddInvest(IServiceCollection services, IConfiguration configuration);
-
-    static partial void AddAssetsAndInsurance(IServiceCollection services, IConfiguration configuration);
-
-    static partial void AddGoalsProjectsPlannerRentals(IServiceCollection services, IConfiguration configuration);
-
-    static partial void AddAlpha(IServiceCollection services, IConfiguration configuration);
-
-    static partial void AddUpdates(IServiceCollection services, IConfiguration configuration);
 }

@@ -1,5 +1,4 @@
 using NorlaVia.Application.Finance;
-using NorlaVia.Infrastructure;
 using NorlaVia.Tests.Support;
 
 namespace NorlaVia.Tests.Finance;
@@ -49,5 +48,5 @@ public sealed class NbpRatesTests
     }
 
     private static Dictionary<string, string?> Settings(NorlaVia.Stubs.StubHost stubs) =>
-        new() { [DependencyInjection.NbpBaseUrlKey] = stubs.HttpBaseAddress.ToString() };
+        new() { ["Nbp:BaseUrl"] = stubs.HttpBaseAddress.ToString() };
 }

@@ -20,10 +20,6 @@ public interface IAlphaUniverseFilterService
 {
     Task<AlphaUniverseFilterSnapshot> GetDefaultAsync(CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<AlphaUniverseFilterSnapshot>> ListAsync(CancellationToken cancellationToken = default);
-
-    Task<AlphaUniverseFilterSnapshot> UpdateAsync(long filterId, AlphaUniverseFilterUpdate update, CancellationToken cancellationToken = default);
-
     Task<IReadOnlyList<AlphaUniverseCompanyRow>> EvaluateUniverseAsync(long? filterId = null, CancellationToken cancellationToken = default);
 
     Task<int> CountPassingAsync(long? filterId = null, CancellationToken cancellationToken = default);
@@ -47,8 +43,6 @@ public interface IAlphaFeatureService
 
 public interface IAlphaScoringService
 {
-    Task<AlphaMomentumScoreResult> ScoreMomentumAsOfAsync(long companyId, DateOnly asOfDate, CancellationToken cancellationToken = default);
-
     Task<AlphaScoringBatchResult> ScoreActiveUniverseMomentumAsOfAsync(DateOnly asOfDate, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<AlphaMomentumRankingRow>> GetMomentumRankingAsync(DateOnly asOfDate, CancellationToken cancellationToken = default);
@@ -56,8 +50,6 @@ public interface IAlphaScoringService
 
 public interface IAlphaOpportunityStatusService
 {
-    Task<AlphaOpportunityStatusResult> EvaluateCompanyAsOfAsync(long companyId, DateOnly asOfDate, bool isHeld = false, CancellationToken cancellationToken = default);
-
     Task<AlphaOpportunityBatchResult> EvaluateActiveUniverseAsOfAsync(DateOnly asOfDate, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<AlphaOpportunityStatusResult>> GetStatusesAsOfAsync(DateOnly asOfDate, CancellationToken cancellationToken = default);
@@ -96,9 +88,6 @@ public interface IAlphaDecisionJournalService
 
     Task<AlphaJournalEntryDto> CompletePostMortemAsync(AlphaJournalPostMortemRequest request, CancellationToken cancellationToken = default);
 
-    /// <exception cref="AlphaJournalDeleteNotSupportedException">Zawsze.</exception>
-    Task DeleteAsync(long entryId, CancellationToken cancellationToken = default);
-
     Task<IReadOnlyList<AlphaJournalEntryDto>> ListRecentAsync(int limit = 50, CancellationToken cancellationToken = default);
 }
 
@@ -121,5 +110,4 @@ public interface IAlphaProbabilityService
 
 public interface IAlphaFundamentalsIngestService
 {
-    Task<int> UpsertPitAsync(AlphaFundamentalPitUpsert row, CancellationToken cancellationToken = default);
 }

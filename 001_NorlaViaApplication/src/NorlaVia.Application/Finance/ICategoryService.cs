@@ -4,8 +4,6 @@ public interface ICategoryService
 {
     Task<IReadOnlyList<CategoryListItem>> ListAsync(string? kind = null, CancellationToken cancellationToken = default);
 
-    Task<CategoryListItem?> GetAsync(int id, CancellationToken cancellationToken = default);
-
     Task<CategoryListItem> SaveAsync(CategoryDraft draft, CancellationToken cancellationToken = default);
 
     Task DeleteAsync(int id, CancellationToken cancellationToken = default);

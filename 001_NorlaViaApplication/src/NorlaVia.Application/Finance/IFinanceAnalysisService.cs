@@ -4,8 +4,6 @@ public interface IFinanceAnalysisService
 {
     Task<FinanceAnalysisReview> SimplifiedReviewAsync(int year, int month, CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<UnifiedAlertItem>> UnifiedAlertsAsync(CancellationToken cancellationToken = default);
-
     Task<WhatIfResult> WhatIfAsync(
         decimal incomeChange,
         decimal expenseChange,

@@ -35,10 +35,7 @@ public sealed class FreshInstallBootstrapService(TimeProvider timeProvider) : IF
         var existing = await context.Users.SingleOrDefaultAsync(user => user.Username == username, cancellationToken);
         if (existing is not null)
         {
-            var membership = await context.AccountUsers.AsNoTracking()
-                .Where(item => item.UserId == existing.Id)
-                .OrderBy(item => item.OrganizationAccountId)
-                .FirstOrDefaultAsync(cancellationToken);
+            var membership = await FirstMembershipAsync(context, existing.Id, cancellationToken);
             return new FreshInstallBootstrapResult(false, existing.Id, membership?.OrganizationAccountId ?? 0, existing.Username);
         }
 
@@ -78,10 +75,7 @@ public sealed class FreshInstallBootstrapService(TimeProvider timeProvider) : IF
         user.AccountLockedUntil = null;
         user.UpdatedAt = now;
 
-        var membership = await context.AccountUsers
-            .Where(item => item.UserId == user.Id)
-            .OrderBy(item => item.OrganizationAccountId)
-            .FirstOrDefaultAsync(cancellationToken);
+        var membership = await FirstMembershipAsync(context, user.Id, cancellationToken);
         long organizationAccountId;
         if (membership is null)
         {
@@ -146,22 +140,13 @@ public sealed class FreshInstallBootstrapService(TimeProvider timeProvider) : IF
         return organization.Id;
     }
 
+    private static Task<AccountUser?> FirstMembershipAsync(BranotoDbContext context, int userId, CancellationToken cancellationToken) =>
+        context.AccountUsers.Where(item => item.UserId == userId).OrderBy(item => item.OrganizationAccountId).FirstOrDefaultAsync(cancellationToken);
+
     private static (string Username, string Currency) Validate(FreshInstallBootstrapRequest request)
     {
-        var username = (request.Email ?? string.Empty).Trim().ToLowerInvariant();
-        if (username.Length == 0 || !username.Contains('@'))
-        {
-            throw new ArgumentException("Nieprawidłowy adres e-mail administratora.", nameof(request));
-        }
-
         PasswordPolicy.Validate(request.Password, nameof(request.Password));
-        var currency = (request.BaseCurrency ?? "PLN").Trim().ToUpperInvariant();
-        if (currency.Length != 3 || !currency.All(char.IsAsciiLetterUpper))
-        {
-            throw new ArgumentException("Waluta bazowa musi być trzyliterowym kodem ISO (np. PLN).", nameof(request));
-        }
-
-        return (username, currency);
+        return (request.Email.Trim().ToLowerInvariant(), request.BaseCurrency.Trim().ToUpperInvariant());
     }
 
     private static BranotoDbContext CreateContext(string databasePath)

@@ -1,5 +1,5 @@
 using System.Linq.Expressions;
-using System.Text;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using NorlaVia.Domain.Entities;
 
@@ -112,7 +112,6 @@ public sealed partial class BranotoDbContext
         modelBuilder.Entity<GlobalContributionLimit>().HasKey(x => x.TaxYear);
         modelBuilder.Entity<GlobalContributionLimit>().Property(x => x.TaxYear).ValueGeneratedNever();
         modelBuilder.Entity<LifeGoalsTemplate>().Property(x => x.Id).ValueGeneratedNever();
-        modelBuilder.Entity<User>().HasIndex(x => x.Username).IsUnique();
 
         foreach (var (type, table) in TableNames)
         {
@@ -121,7 +120,7 @@ public sealed partial class BranotoDbContext
             foreach (var property in entity.Metadata.GetProperties())
             {
                 entity.Property(property.Name).HasColumnName(
-                    property.Name == "OrganizationAccountId" ? "account_id" : ToSnakeCase(property.Name));
+                    property.Name == "OrganizationAccountId" ? "account_id" : JsonNamingPolicy.SnakeCaseLower.ConvertName(property.Name));
             }
 
             if (type != typeof(AccountUser) && type.GetProperty("OrganizationAccountId")?.PropertyType == typeof(long))
@@ -142,30 +141,5 @@ public sealed partial class BranotoDbContext
                 Expression.Equal(current, Expression.Constant(null, typeof(long?))),
                 Expression.Equal(column, current)),
             entity);
-    }
-
-    private static string ToSnakeCase(string name)
-    {
-        var builder = new StringBuilder(name.Length + 8);
-        for (var i = 0; i < name.Length; i++)
-        {
-            var c = name[i];
-            if (char.IsUpper(c))
-            {
-                if (i > 0 && (char.IsLower(name[i - 1]) || char.IsDigit(name[i - 1])
-                    || (i + 1 < name.Length && char.IsLower(name[i + 1]) && char.IsUpper(name[i - 1]))))
-                {
-                    builder.Append('_');
-                }
-
-                builder.Append(char.ToLowerInvariant(c));
-            }
-            else
-            {
-                builder.Append(c);
-            }
-        }
-
-        return builder.ToString();
     }
 }

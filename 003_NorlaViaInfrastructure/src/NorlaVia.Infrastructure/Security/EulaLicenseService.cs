@@ -44,15 +44,8 @@ internal sealed class EulaLicenseService(
             return new EulaAcceptanceResult(false, issued.Message, status, issued.Status);
         }
 
-        var acceptedAt = timeProvider.GetUtcNow();
-        var record = new EulaAcceptanceRecord(
-            status.Bundled.Version,
-            acceptedAt,
-            issued.Status.LicenseId,
-            EulaAcceptanceWriter.Sha256Hex(status.Bundled.Content),
-            status.Bundled.Content);
-        var acceptances = status.State.Acceptances.Where(item => item.Version != record.Version).Append(record).ToList();
-        await EulaAcceptanceWriter.SaveStateAsync(appPaths.EulaAcceptancesPath, new EulaAcceptanceState(email, true, acceptances), cancellationToken);
+        var record = await EulaAcceptanceWriter.RecordAsync(
+            appPaths.DataDirectory, appPaths.BundledEulaDirectory, email, issued.Status.LicenseId, pendingNotification: true, timeProvider.GetUtcNow(), cancellationToken);
 
         var notified = await NotifyPendingAsync(cancellationToken);
         var message = notified
@@ -61,8 +54,7 @@ internal sealed class EulaLicenseService(
         return new EulaAcceptanceResult(true, message, await GetStatusAsync(cancellationToken), issued.Status);
     }
 
-    public async Task RetryPendingNotificationAsync(CancellationToken cancellationToken = default) =>
-        await NotifyPendingAsync(cancellationToken);
+    public Task RetryPendingNotificationAsync(CancellationToken cancellationToken = default) => NotifyPendingAsync(cancellationToken);
 
     private async Task<bool> NotifyPendingAsync(CancellationToken cancellationToken)
     {
