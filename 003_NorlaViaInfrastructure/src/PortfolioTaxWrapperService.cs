@@ -451,16 +451,18 @@ public sealed class PortfolioTaxWrapperService(
             throw new InvestValidationException("limit", $"Przekroczono limit {kind.ToUpperInvariant()} {year} o {Round2(used + amount - limit.Value):F2} zł.");
     }
 
-    private static async Task<Dictionary<int, decimal>> ContributionsByYearForLimitsAsync(BranotoDbContext context, int portfolioId, CancellationToken cancellationToken)
+    internal static async Task<Dictionary<int, decimal>> ContributionsByYearForLimitsAsync(BranotoDbContext context, int portfolioId, CancellationToken cancellationToken, long? excludeTransactionId = null)
     {
         var years = await context.InvestCashMovements.AsNoTracking()
             .Where(x => x.PortfolioId == portfolioId && (x.MovementType == "DEPOSIT" || x.Note != null && x.Note.StartsWith("AUTO:PF:")))
             .Where(x => x.Note == null || !x.Note.StartsWith("TAX:"))
             .Where(x => x.Note == null || !x.Note.StartsWith("AUTO:") || x.Note.StartsWith("AUTO:PF:"))
-            .Select(x => new { x.MovementDate, x.Amount, x.FxRate })
+            .Select(x => new { x.MovementDate, x.Amount, x.FxRate, x.Note })
             .ToListAsync(cancellationToken);
+        var excludedNote = excludeTransactionId is > 0 ? $"AUTO:PF:{excludeTransactionId.Value}" : null;
         var map = new Dictionary<int, decimal>();
-        foreach (var m in years)
+        foreach (var m in years.Where(x => excludedNote is null || x.Note is null
+                     || !(x.Note == excludedNote || x.Note.StartsWith(excludedNote + " ", StringComparison.Ordinal))))
         {
             var year = m.MovementDate.Year;
             map[year] = map.GetValueOrDefault(year) + m.Amount * m.FxRate;
@@ -510,7 +512,7 @@ public sealed class PortfolioTaxWrapperService(
         return await GlobalLimitsByKindAsync(context, kind, cancellationToken);
     }
 
-    private static async Task<Dictionary<int, decimal?>> GlobalLimitsByKindAsync(BranotoDbContext context, string kind, CancellationToken cancellationToken)
+    internal static async Task<Dictionary<int, decimal?>> GlobalLimitsByKindAsync(BranotoDbContext context, string kind, CancellationToken cancellationToken)
     {
         var rows = await context.GlobalContributionLimits.AsNoTracking().OrderByDescending(x => x.TaxYear).ToListAsync(cancellationToken);
         var map = new Dictionary<int, decimal?>();

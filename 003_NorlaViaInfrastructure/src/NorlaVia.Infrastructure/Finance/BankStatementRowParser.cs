@@ -11,13 +11,13 @@ namespace NorlaVia.Infrastructure.Finance;
 /// </summary>
 internal static class BankStatementRowParser
 {
-    public const string DateColumn = "date";
-    public const string DescriptionColumn = "description";
-    public const string AmountColumn = "amount";
-    public const string DebitColumn = "debit";
-    public const string CreditColumn = "credit";
-    public const string PayeeColumn = "payee";
-    public const string BankTypeColumn = "bank_type";
+    private const string DateColumn = "date";
+    private const string DescriptionColumn = "description";
+    private const string AmountColumn = "amount";
+    private const string DebitColumn = "debit";
+    private const string CreditColumn = "credit";
+    private const string PayeeColumn = "payee";
+    private const string BankTypeColumn = "bank_type";
 
     private const int HeaderSearchRows = 50;
 
@@ -191,7 +191,7 @@ internal static class BankStatementRowParser
             : null;
     }
 
-    private static decimal? ParseAmount(string? value)
+    internal static decimal? ParseAmount(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -224,7 +224,7 @@ internal static class BankStatementRowParser
             text = text.Replace(',', '.');
         }
 
-        return decimal.TryParse(text, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var amount)
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount)
             ? amount
             : null;
     }

@@ -1,6 +1,7 @@
 using NorlaVia.Application.Finance;
 using NorlaVia.Application.Invest;
 using NorlaVia.Domain.Entities;
+using NorlaVia.Infrastructure.Invest;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -33,27 +34,14 @@ public sealed partial class EfTransactionStore : ITransactionStore
 
         var year = transactionDate.Year;
         var kind = type == InvestAccountTypes.Oipe ? "OIPE" : "IKE";
-        var limits = await context.GlobalContributionLimits.AsNoTracking()
-            .FirstOrDefaultAsync(row => row.TaxYear == year, cancellationToken);
-        var limit = type == InvestAccountTypes.Oipe ? limits?.OipeLimit : limits?.IkeLimit;
+        var limit = (await PortfolioTaxWrapperService.GlobalLimitsByKindAsync(context, kind.ToLowerInvariant(), cancellationToken)).GetValueOrDefault(year);
         if (limit is null or <= 0m)
         {
             throw new TransactionValidationException("to_portfolio_id", $"Brak ustawionego limitu {kind} dla roku {year}.");
         }
 
-        var movements = await context.InvestCashMovements.AsNoTracking()
-            .Where(row => row.PortfolioId == destinationPortfolioId)
-            .Where(row => row.MovementType == "DEPOSIT" || row.Note != null && row.Note.StartsWith("AUTO:PF:"))
-            .Where(row => row.Note == null || !row.Note.StartsWith("TAX:"))
-            .Where(row => row.Note == null || !row.Note.StartsWith("AUTO:") || row.Note.StartsWith("AUTO:PF:"))
-            .Select(row => new { row.MovementDate, row.Amount, row.FxRate, row.Note })
-            .ToListAsync(cancellationToken);
-        var excludedNote = excludeTransactionId is > 0 ? $"AUTO:PF:{excludeTransactionId.Value}" : null;
-        var used = movements
-            .Where(row => row.MovementDate.Year == year)
-            .Where(row => excludedNote is null || row.Note is null
-                || !(row.Note == excludedNote || row.Note.StartsWith(excludedNote + " ", StringComparison.Ordinal)))
-            .Sum(row => row.Amount * row.FxRate);
+        var used = (await PortfolioTaxWrapperService.ContributionsByYearForLimitsAsync(context, destinationPortfolioId, cancellationToken, excludeTransactionId))
+            .GetValueOrDefault(year);
         var deposit = destinationAmount is > 0m ? destinationAmount.Value : amount;
         if (used + deposit > limit.Value)
         {
@@ -78,11 +66,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
         return best;
     }
 
-    private static double GetSimilarityColumn(long id, IReadOnlyList<FinancialTransaction> rows)
-    {
-        var row = rows.FirstOrDefault(item => item.Id == id);
-        return row is null ? 0.0 : CalculateSimilarity(row, rows);
-    }
+    private static double GetSimilarityColumn(long id, IReadOnlyList<FinancialTransaction> rows) =>
+        CalculateSimilarity(rows.First(item => item.Id == id), rows);
 
     /// <summary>
     /// Ten sam typ i kwota w oknie ±3 dni: 0,5; to samo konto +0,2; ta sama data +0,2 (±1 dzień +0,1);

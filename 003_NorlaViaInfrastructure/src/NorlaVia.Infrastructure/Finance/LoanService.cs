@@ -153,8 +153,7 @@ public sealed class LoanService(
         var previousRoles = new List<(int CategoryId, string Role)>();
         if (draft.Id is > 0)
         {
-            entity = await context.Loans.FirstOrDefaultAsync(loan => loan.Id == draft.Id.Value, cancellationToken)
-                ?? throw new LoanValidationException("id", "Nie znaleziono kredytu.");
+            entity = await RequireLoanAsync(context, draft.Id.Value, cancellationToken);
             previousRoles = CategoryRoles(entity);
         }
         else
@@ -440,34 +439,10 @@ public sealed class LoanService(
             installmentType = LoanInstallmentTypes.Equal;
         }
 
-        if (draft.FirstDueDate is { } firstDue && draft.MaturityDate is { } maturity && maturity < firstDue)
-        {
-            throw new LoanValidationException("maturity_date", "Data ostatniej raty nie może być przed pierwszą ratą.");
-        }
-
         if (draft.RepaymentAccountId is > 0
             && !await context.FinancialAccounts.AnyAsync(account => account.Id == draft.RepaymentAccountId.Value, cancellationToken))
         {
             throw new LoanValidationException("repayment_account_id", "Nie znaleziono konta spłaty.");
-        }
-
-        var categoryIds = new (int? Id, string Field)[]
-        {
-            (draft.CategoryInstallmentPrincipalId, "category_installment_principal_id"),
-            (draft.CategoryInstallmentInterestId, "category_installment_interest_id"),
-            (draft.CategoryPrepayPrincipalId, "category_prepay_principal_id"),
-            (draft.CategoryPrepayInterestId, "category_prepay_interest_id"),
-        };
-        foreach (var (id, field) in categoryIds.Where(item => item.Id is > 0))
-        {
-            var kind = await context.FinancialCategories
-                .Where(category => category.Id == id!.Value)
-                .Select(category => category.Kind)
-                .FirstOrDefaultAsync(cancellationToken);
-            if (!string.Equals(kind, CategoryKinds.Expense, StringComparison.OrdinalIgnoreCase))
-            {
-                throw new LoanValidationException(field, "Wybierz kategorię wydatków.");
-            }
         }
 
         return new ValidatedLoan(

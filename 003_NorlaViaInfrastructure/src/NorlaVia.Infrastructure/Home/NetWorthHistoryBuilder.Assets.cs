@@ -32,14 +32,8 @@ internal static partial class NetWorthHistoryBuilder
         var granted = await context.Loans.AsNoTracking()
             .Where(loan => loanIds.Contains(loan.Id))
             .ToDictionaryAsync(loan => loan.Id, loan => loan.AmountGranted, cancellationToken);
-        var principalCategoryIds = context.LoanCategoryRoles.AsNoTracking()
-            .Where(role => role.RoleCode == LoanRoleCodes.InstallmentPrincipal || role.RoleCode == LoanRoleCodes.PrepayPrincipal)
-            .Select(role => role.CategoryId);
-        var repayments = (await context.FinancialTransactions.AsNoTracking()
-                .Where(txn => txn.LoanId != null && loanIds.Contains(txn.LoanId.Value)
-                              && txn.Type == "EXPENSE"
-                              && txn.CategoryId != null
-                              && principalCategoryIds.Contains(txn.CategoryId.Value))
+        var repayments = (await LoanAmortizationEngine.PrincipalRepayments(context)
+                .Where(txn => loanIds.Contains(txn.LoanId!.Value))
                 .Select(txn => new { LoanId = (long)txn.LoanId!.Value, txn.TransactionDate, txn.Amount })
                 .ToListAsync(cancellationToken))
             .GroupBy(txn => txn.LoanId)

@@ -1,3 +1,4 @@
+using NorlaVia.Domain.Entities;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,18 +11,24 @@ public sealed partial class LoanAmortizationEngine
     private static async Task<decimal> FetchPrincipalPaidAsync(
         BranotoDbContext context, long loanId, DateOnly asOf, CancellationToken cancellationToken)
     {
-        var principalCategoryIds = context.LoanCategoryRoles.AsNoTracking()
-            .Where(role => role.RoleCode == LoanRoleCodes.InstallmentPrincipal || role.RoleCode == LoanRoleCodes.PrepayPrincipal)
-            .Select(role => role.CategoryId);
-        var amounts = await context.FinancialTransactions.AsNoTracking()
-            .Where(txn => txn.LoanId == loanId
-                          && txn.Type == "EXPENSE"
-                          && txn.TransactionDate <= asOf
-                          && txn.CategoryId != null
-                          && principalCategoryIds.Contains(txn.CategoryId.Value))
+        var amounts = await PrincipalRepayments(context)
+            .Where(txn => txn.LoanId == loanId && txn.TransactionDate <= asOf)
             .Select(txn => txn.Amount)
             .ToListAsync(cancellationToken);
         return amounts.Sum();
+    }
+
+    /// <summary>Spłaty kapitału wszystkich kredytów: wydatki z <c>loan_id</c> w kategoriach <c>INST_PRINCIPAL</c> i <c>PREPAY_PRINCIPAL</c>.</summary>
+    internal static IQueryable<FinancialTransaction> PrincipalRepayments(BranotoDbContext context)
+    {
+        var principalCategoryIds = context.LoanCategoryRoles.AsNoTracking()
+            .Where(role => role.RoleCode == LoanRoleCodes.InstallmentPrincipal || role.RoleCode == LoanRoleCodes.PrepayPrincipal)
+            .Select(role => role.CategoryId);
+        return context.FinancialTransactions.AsNoTracking()
+            .Where(txn => txn.LoanId != null
+                          && txn.Type == "EXPENSE"
+                          && txn.CategoryId != null
+                          && principalCategoryIds.Contains(txn.CategoryId.Value));
     }
 
     /// <summary>Dzień raty wywnioskowany z historii: najczęstszy dzień miesiąca rat kapitałowych; bez historii dzień <paramref name="asOf"/>.</summary>

@@ -34,21 +34,14 @@ public sealed partial class MonthlyStatusService
             return (totals, items);
         }
 
-        var principalCategoryIds = context.LoanCategoryRoles.AsNoTracking()
-            .Where(role => role.RoleCode == LoanRoleCodes.InstallmentPrincipal || role.RoleCode == LoanRoleCodes.PrepayPrincipal)
-            .Select(role => role.CategoryId);
-        var payments = await context.FinancialTransactions.AsNoTracking()
-            .Where(txn => txn.LoanId != null
-                          && txn.Type == "EXPENSE"
-                          && txn.CategoryId != null
-                          && principalCategoryIds.Contains(txn.CategoryId.Value))
+        var payments = await LoanAmortizationEngine.PrincipalRepayments(context)
             .Select(txn => new { LoanId = (long)txn.LoanId!.Value, txn.TransactionDate, txn.Amount })
             .ToListAsync(cancellationToken);
 
         for (var i = 0; i < allMonths.Count; i++)
         {
             var key = YearMonthKey(allMonths[i].Year, allMonths[i].Month);
-            var asOf = asOfDates[i] > today ? today : asOfDates[i];
+            var asOf = asOfDates[i];
             var lineItems = new List<MonthlyStatusLineItem>();
             foreach (var loan in loans)
             {

@@ -28,8 +28,8 @@ public sealed partial class EfTransactionStore : ITransactionStore
             .AsNoTracking()
             .Select(category => new { category.Id, category.Name })
             .ToDictionaryAsync(item => item.Id, item => item.Name, cancellationToken);
-        var (linkedTransactions, parentMap, relatedAccountNumbers, splitCounts) = await LoadReferenceMapsAsync([transaction], dbContext, cancellationToken);
-        return MapItem(transaction, lookup, portfolioNames, categories, linkedTransactions, parentMap, relatedAccountNumbers, splitCounts);
+        var (projects, goals, assets, insurances) = await LoadReferenceMapsAsync([transaction], dbContext, cancellationToken);
+        return MapItem(transaction, lookup, portfolioNames, categories, projects, goals, assets, insurances);
     }
 
     public async Task<TransactionFormOptions> GetFormOptionsAsync(CancellationToken cancellationToken = default)
