@@ -191,7 +191,7 @@ internal static class BankStatementRowParser
             : null;
     }
 
-    private static decimal? ParseAmount(string? value)
+    internal static decimal? ParseAmount(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

@@ -5,8 +5,7 @@ namespace NorlaVia.Infrastructure.Goals;
 
 public sealed partial class GoalService
 {
-    /// <summary>Wydatek celu należy do zakresu listy: konto organizacji (albo użytkownik) i zakres celu transakcji (SHORT/STRATEGIC).</summary>
+    /// <summary>Wydatek celu należy do zakresu listy (SHORT/STRATEGIC); konto albo użytkownika sprawdza już zapytanie, <paramref name="scope"/> jest znormalizowany.</summary>
     private static bool TransactionMatchesScope(FinancialTransaction transaction, long accountId, int userId, string scope) =>
-        (transaction.OrganizationAccountId == accountId || transaction.UserId == userId)
-        && GoalScopes.Normalize(transaction.GoalScope) == GoalScopes.Normalize(scope);
+        GoalScopes.Normalize(transaction.GoalScope) == scope;
 }

@@ -6,10 +6,10 @@ namespace NorlaVia.Infrastructure.Invest;
 public sealed partial class InvestService : IInvestService
 {
     // ---- SŁOWNIKI ----
-    public async Task<IReadOnlyList<InvestInstrumentListItem>> GetInstrumentsAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<InvestInstrumentListItem>> ListInstrumentsAsync(CancellationToken cancellationToken = default)
     {
         EnsureSession();
-        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         return await db.InvestInstruments
             .AsNoTracking()

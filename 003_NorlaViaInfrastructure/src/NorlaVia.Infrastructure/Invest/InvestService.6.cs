@@ -10,15 +10,15 @@ namespace NorlaVia.Infrastructure.Invest;
 public sealed partial class InvestService : IInvestService
 {
     public async Task<IReadOnlyList<InvestPerformanceRow>> GetOpenPerformanceAsync(
-        long portfolioId, CancellationToken cancellationToken)
+        int portfolioId, CancellationToken cancellationToken)
     {
         EnsureSession();
-        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         if (!await db.InvestPortfolios.AsNoTracking().AnyAsync(x => x.Id == portfolioId, cancellationToken))
             return [];
 
-        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt, kursy NBP).
-        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(db, portfolioId, nbp: true, cancellationToken: cancellationToken);
+        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt bez prowizji — prowizje odejmowane osobno), także zamknięte.
+        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(db, portfolioId, includeClosed: true, cancellationToken, includeFeesInCost: false);
         if (positions.Count == 0)
             return [];
         var instrumentIds = positions.Keys.ToList();

@@ -228,72 +228,7 @@ public sealed partial class InvestService : IInvestService
             return Array.Empty<InvestPerformanceRow>();
         }
 
-        // Koszty i P/L liczone wspólnym silnikiem pozycji (średni koszt bez prowizji — prowizje odejmowane osobno),
-        // także pozycje zamknięte.
-        var positions = await PortfolioCalcEngine.CalcPositionsAvgCostAsync(context, portfolioId, true, cancellationToken, includeFeesInCost: false);
-        if (positions.Count == 0)
-        {
-            return Array.Empty<InvestPerformanceRow>();
-        }
-
-        var instrumentIds = positions.Keys.ToList();
-        var prices = await PortfolioCalcEngine.GetLastPricesAsync(context, instrumentIds, cancellationToken);
-        var instruments = await context.InvestInstruments.AsNoTracking()
-            .Where(x => instrumentIds.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, cancellationToken);
-        // Dywidenda — netto przeliczona kursem transakcji.
-        var dividends = (await context.InvestDividends.AsNoTracking()
-                .Where(x => x.PortfolioId == portfolioId && instrumentIds.Contains(x.InstrumentId))
-                .Select(x => new { x.InstrumentId, x.Net, x.FxRate })
-                .ToListAsync(cancellationToken))
-            .GroupBy(x => x.InstrumentId)
-            .ToDictionary(x => x.Key, x => x.Sum(d => d.Net * d.FxRate));
-        var fees = (await context.InvestTransactions.AsNoTracking()
-                .Where(x => x.PortfolioId == portfolioId && instrumentIds.Contains(x.InstrumentId))
-                .Select(x => new { x.InstrumentId, x.Fee, x.FxRate })
-                .ToListAsync(cancellationToken))
-            .GroupBy(x => x.InstrumentId)
-            .ToDictionary(x => x.Key, x => x.Sum(t => t.Fee * t.FxRate));
-
-        var rows = new List<InvestPerformanceRow>(positions.Count);
-        foreach (var (instrumentId, position) in positions)
-        {
-            instruments.TryGetValue(instrumentId, out var instrument);
-            prices.TryGetValue(instrumentId, out var price);
-            var divRounded = Round(dividends.GetValueOrDefault(instrumentId));
-            var feesRounded = Round(fees.GetValueOrDefault(instrumentId));
-
-            // Pozycja zamknięta nie ma wyniku niezrealizowanego; brak ceny → brak wyceny.
-            var isClosed = position.Shares <= 0;
-            var unrealized = isClosed
-                ? (decimal?)0
-                : price is null ? null
-                : Round(position.Shares * (price.Close - position.AvgCost));
-            var realized = Round(position.RealizedPl);
-            var performance = Round(realized + (unrealized ?? 0) + divRounded - feesRounded);
-
-            // % wyniku: otwarta — na bazie pozycji; zamknięta — na zamkniętej części bazy.
-            decimal? percent = null;
-            if (isClosed && position.CostSold > 0m)
-                percent = Round((realized + divRounded - feesRounded) / position.CostSold * 100m);
-            else if (!isClosed && position.CostBasis > 0m && unrealized is not null)
-                percent = Round((unrealized.Value + divRounded - feesRounded) / position.CostBasis * 100m);
-
-            rows.Add(new InvestPerformanceRow(
-                instrumentId,
-                instrument?.Symbol ?? $"#{instrumentId}",
-                instrument?.Name ?? "",
-                position.Shares,
-                isClosed,
-                realized,
-                unrealized,
-                divRounded,
-                feesRounded,
-                performance,
-                percent));
-        }
-
-        return rows.OrderBy(x => x.IsClosed).ThenBy(x => x.Symbol, StringComparer.OrdinalIgnoreCase).ToList();
+        return await GetOpenPerformanceAsync(portfolioId, cancellationToken);
     }
 
     public async Task<InvestPortfolioDetail> SavePortfolioAsync(
@@ -419,18 +354,5 @@ public sealed partial class InvestService : IInvestService
         context.InvestPortfolios.Remove(entity);
         await context.SaveChangesAsync(cancellationToken);
         await tx.CommitAsync(cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<InvestInstrumentListItem>> ListInstrumentsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        EnsureSession();
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-
-        return await context.InvestInstruments
-            .AsNoTracking()
-            .OrderBy(x => x.Symbol)
-            .Select(x => new InvestInstrumentListItem(x.Id, x.Symbol, x.Name, x.Market, x.Currency, x.StooqTicker, x.Active))
-            .ToListAsync(cancellationToken);
     }
 }

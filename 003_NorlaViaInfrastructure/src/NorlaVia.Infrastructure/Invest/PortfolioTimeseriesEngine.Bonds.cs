@@ -8,10 +8,12 @@ namespace NorlaVia.Infrastructure.Invest;
 internal static partial class PortfolioTimeseriesEngine
 {
     /// <summary>
-    /// Portfel obligacji, tak jak <see cref="BondPositionEngine.UpsertBondMetricsAsync"/> dla dnia bieżącego:
+    /// Portfel obligacji na każdy dzień osi, wzorem <see cref="BondPositionEngine.UpsertBondMetricsAsync"/> (dzień bieżący):
     /// liczba sztuk ze zrealizowanych zdarzeń (zakup − wykupy), wartość sztuki = 100 PLN nominału + narosłe
     /// odsetki na 1 szt. z <c>bond_interest_cache</c> (ostatnia wartość na dzień lub wcześniej, dla partii
     /// z datą pierwszego zakupu), do tego gotówka i wartość początkowa. P/L = narosłe + odsetki − podatek − opłaty.
+    /// Różnice: kod obligacji tylko z <c>BondCode</c> instrumentu, pomijane wpisy cache bez odsetek, gotówka bez
+    /// ruchów AUTO:TRX/AUTO:DIV i bez kursu walut, zaokrąglenie dopiero na sumach.
     /// </summary>
     private static async Task<InvestTimeseriesResult> BondSeriesAsync(
         BranotoDbContext context,

@@ -149,7 +149,7 @@ public sealed class PriceImportService : IScheduledPriceImportService
         return await query.OrderBy(x => x.Symbol).ToListAsync(cancellationToken);
     }
 
-    internal static string BuildQuery(string ticker, DateOnly from, DateOnly to, string? apiKey)
+    private static string BuildQuery(string ticker, DateOnly from, DateOnly to, string? apiKey)
     {
         var query = "q/d/l/?s=" + Uri.EscapeDataString(ticker)
             + "&d1=" + from.ToString("yyyyMMdd", CultureInfo.InvariantCulture)

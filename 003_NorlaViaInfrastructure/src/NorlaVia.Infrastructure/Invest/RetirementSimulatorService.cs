@@ -20,7 +20,8 @@ public static class RetirementSimulatorService
 
     public static RetirementSimulationResult Simulate(RetirementSimulationInput input, int? currentYear = null)
     {
-        var years = input.RetirementYear - (currentYear ?? DateTime.Today.Year);
+        var startYear = currentYear ?? DateTime.Today.Year;
+        var years = input.RetirementYear - startYear;
         var monthsLife = Math.Max(0, input.MonthsLife);
         if (years <= 0)
         {
@@ -62,7 +63,7 @@ public static class RetirementSimulatorService
         {
             var projected = sources.Sum(s => Math.Max(0m, s.Balance) * Pow(1m + s.Growth, year) * (1m - s.ExitTaxPct / 100m));
             chart.Add(new CalculatorChartPoint(
-                ((currentYear ?? DateTime.Today.Year) + year).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                (startYear + year).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Round2(totalNeed),
                 Round2(projected)));
         }
@@ -78,7 +79,7 @@ public static class RetirementSimulatorService
             surplus,
             breakdown,
             breakdown.Sum(row => row.Current),
-            breakdown.Sum(row => row.AfterTaxAtRetirement),
+            fromPortfolios,
             breakdown.Sum(row => row.ValueAtRetirement),
             Withdrawal(fromPortfolios, futureMonthly, input.ReturnPct, monthlyRate, monthsLife),
             chart);

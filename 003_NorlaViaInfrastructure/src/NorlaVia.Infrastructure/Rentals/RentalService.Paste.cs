@@ -113,7 +113,7 @@ public sealed partial class RentalService
     /// Liczba z wklejki: spacje dzielą tysiące; przy „,” i „.” razem ostatni znak jest dziesiętny; pojedynczy
     /// znak jest dziesiętny, powtórzony — separatorem tysięcy.
     /// </summary>
-    internal static bool TryParsePastedNumber(string text, out decimal value, out (string? DecimalSeparator, string? GroupSeparator, bool SpaceGrouped, int Decimals) format)
+    private static bool TryParsePastedNumber(string text, out decimal value, out (string? DecimalSeparator, string? GroupSeparator, bool SpaceGrouped, int Decimals) format)
     {
         value = 0m;
         format = default;

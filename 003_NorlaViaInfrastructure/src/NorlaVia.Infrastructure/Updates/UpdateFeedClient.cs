@@ -12,7 +12,7 @@ namespace NorlaVia.Infrastructure.Updates;
 internal sealed class UpdateFeedClient(IHttpClientFactory httpClientFactory, IOptions<UpdateOptions> options) : IUpdateFeedClient
 {
     internal const string HttpClientName = "updates";
-    internal const string FeedDocumentName = "feed.json";
+    private const string FeedDocumentName = "feed.json";
 
     public async Task<UpdateFeedPackageOffer?> FindNextPackageAsync(string currentVersion, CancellationToken cancellationToken = default)
     {

@@ -19,10 +19,9 @@ public sealed partial class RentalService : IRentalService
             .Select(c => c.RentAmount)
             .FirstAsync(cancellationToken);
         var rentNet = Round(rent - Round(rent * RentTaxRate));
-        var items = (await context.RentalSettlementItems.AsNoTracking()
+        var items = await context.RentalSettlementItems.AsNoTracking()
             .Where(i => i.SettlementId == settlement.Id)
-            .Select(i => i.Amount)
-            .ToListAsync(cancellationToken)).Sum();
+            .SumAsync(i => (decimal?)i.Amount, cancellationToken) ?? 0m;
         settlement.TotalAmount = Round(rentNet + items);
         settlement.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
     }

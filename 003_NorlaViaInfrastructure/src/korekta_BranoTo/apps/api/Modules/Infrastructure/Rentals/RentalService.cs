@@ -19,11 +19,11 @@ public sealed partial class RentalService : IRentalService
 {
     public async Task<RentalSettlementDetail?> GenerateSettlementAsync(long contractId, int year, int month, IReadOnlyDictionary<long, decimal?> quantities, CancellationToken cancellationToken = default)
         {
-            _session.RequireEdit();
+            _authorization.RequireEdit();
             if (year < 2000 || month is < 1 or > 12)
                 throw new RentalValidationException("period", "Niepoprawny okres rozliczenia.");
 
-            await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
             if (!await IsSettlementSchemaReadyAsync(db, cancellationToken))
                 throw new RentalValidationException("schema", "Brak tabel rozliczeń.");
 
@@ -36,7 +36,7 @@ public sealed partial class RentalService : IRentalService
             if (contract is null)
                 throw new RentalValidationException("contract_id", "Umowa nie należy do bieżącego konta.");
 
-            var nowUtc = _clock.GetUtcNow().UtcDateTime;
+            var nowUtc = _timeProvider.GetUtcNow().UtcDateTime;
             var settlement = await db.RentalSettlements
                 .FirstOrDefaultAsync(s => s.ContractId == contractId && s.PeriodYear == year && s.PeriodMonth == month,
                     cancellationToken);
