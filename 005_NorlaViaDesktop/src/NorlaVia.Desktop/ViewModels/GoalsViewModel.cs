@@ -24,7 +24,6 @@ public sealed partial class GoalsViewModel : ObservableObject
     private readonly EditorWindowSession _editorSession = new();
     private readonly EditorWindowSession _templateSession = new();
     private readonly List<GoalRowVm> _allItems = [];
-    private List<GoalListItem> _goals = [];
     private GoalFormOptions? _formOptions;
     private int? _editingId;
 
@@ -116,8 +115,6 @@ public sealed partial class GoalsViewModel : ObservableObject
     public IReadOnlyList<UiCodeOption> AllocationModeOptions => GoalLabels.AllocationModes;
     public IReadOnlyList<UiCodeOption> MovementTypeOptions => GoalLabels.MovementTypes;
 
-    public bool HasItems => Items.Count > 0;
-    public bool HasSuggestions => Suggestions.Count > 0;
     public bool IsPortfolioSource => SourceKind == GoalSourceKinds.Portfolio;
     public bool IsExistingGoal => _editingId is not null;
     public bool HasMovements => Movements.Count > 0;
@@ -137,7 +134,7 @@ public sealed partial class GoalsViewModel : ObservableObject
             }
 
             var overview = await _goalService.GetOverviewAsync(Scope);
-            _goals = (await _goalService.ListAsync(Scope)).ToList();
+            var goals = (await _goalService.ListAsync(Scope)).ToList();
             var currency = overview.Summary.Currency;
             GoalsCountKpi = overview.Summary.GoalsCount.ToString(Pl);
             ActiveCountKpi = overview.Summary.ActiveCount.ToString(Pl);
@@ -145,16 +142,15 @@ public sealed partial class GoalsViewModel : ObservableObject
             AvgProgressKpi = overview.Summary.AvgProgressPct.ToString("N0", Pl) + "%";
 
             _allItems.Clear();
-            _allItems.AddRange(_goals.Select(goal => GoalRowVm.From(goal, goal.Currency)));
+            _allItems.AddRange(goals.Select(goal => GoalRowVm.From(goal, goal.Currency)));
             ApplyFilters();
 
             Suggestions.Clear();
-            foreach (var suggestion in _suggestionService.Build(Scope, _goals))
+            foreach (var suggestion in _suggestionService.Build(Scope, goals))
             {
                 Suggestions.Add(GoalSuggestionRowVm.From(suggestion));
             }
 
-            OnPropertyChanged(nameof(HasSuggestions));
             Status = $"Załadowano cele: {_allItems.Count}.";
         }
         catch (Exception ex)
@@ -204,7 +200,6 @@ public sealed partial class GoalsViewModel : ObservableObject
         }
 
         SelectedItem = Items.FirstOrDefault(row => row.Id == selectedId);
-        OnPropertyChanged(nameof(HasItems));
     }
 
     private bool HasSelection() => !IsBusy && SelectedItem is not null;
@@ -313,7 +308,6 @@ public sealed partial class GoalsViewModel : ObservableObject
     private void ShowEditor()
     {
         IsEditorOpen = true;
-        OnPropertyChanged(nameof(IsExistingGoal));
         _editorSession.Show(
             this,
             () => new GoalEditorView(),
@@ -472,7 +466,7 @@ public sealed partial class GoalsViewModel : ObservableObject
         EditorError = null;
         try
         {
-            var saved = await _goalService.SaveAsync(new GoalDraft(
+            await _goalService.SaveAsync(new GoalDraft(
                 _editingId,
                 Scope,
                 Name.Trim(),
@@ -485,7 +479,6 @@ public sealed partial class GoalsViewModel : ObservableObject
                 string.IsNullOrWhiteSpace(Note) ? null : Note.Trim(),
                 sources));
             Status = _editingId is null ? "Dodano cel." : "Zapisano cel.";
-            _editingId = saved.Id;
             _editorSession.Close();
             await LoadAsync();
         }
@@ -702,12 +695,12 @@ public sealed partial class GoalsViewModel : ObservableObject
         decimal? monthly = TryParseAmount(BudgetMonthlyAmountText, out var amount) ? amount : null;
         int? paymentDay = int.TryParse(BudgetPaymentDayText, NumberStyles.Integer, Inv, out var day) ? day : null;
         var currency = SelectedItem?.Currency ?? "PLN";
+        var draft = new GoalBudgetPlanCreateDraft(SelectedBudgetCategory.Id, monthly, paymentDay, currency, Overwrite: true, Resolve: string.Empty);
         try
         {
             try
             {
-                await _budgetPlanService.CreatePlanAsync(Scope, goalId,
-                    new GoalBudgetPlanCreateDraft(SelectedBudgetCategory.Id, monthly, paymentDay, currency, Overwrite: true, Resolve: string.Empty));
+                await _budgetPlanService.CreatePlanAsync(Scope, goalId, draft);
             }
             catch (GoalBudgetPlanConflictException ex)
             {
@@ -717,8 +710,7 @@ public sealed partial class GoalsViewModel : ObservableObject
                     return;
                 }
 
-                await _budgetPlanService.CreatePlanAsync(Scope, goalId,
-                    new GoalBudgetPlanCreateDraft(SelectedBudgetCategory.Id, monthly, paymentDay, currency, Overwrite: true, Resolve: "replace"));
+                await _budgetPlanService.CreatePlanAsync(Scope, goalId, draft with { Resolve = "replace" });
             }
 
             await LoadBudgetPlanAsync(goalId);

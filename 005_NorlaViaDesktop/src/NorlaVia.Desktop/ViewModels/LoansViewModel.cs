@@ -2472,8 +2472,8 @@ public sealed partial class LoansViewModel : ObservableObject
     private void RecalculatePaymentAmounts()
     {
         // Podgląd sumy przy wpisywaniu; komunikaty pól ustawia dopiero ValidatePaymentForm.
-        var principalValid = TryParsePaymentAmount(PaymentPrincipalText, out var principal, allowEmpty: true) && principal >= 0;
-        var interestValid = TryParsePaymentAmount(PaymentInterestText, out var interest, allowEmpty: true) && interest >= 0;
+        var principalValid = TryParsePaymentAmount(PaymentPrincipalText, out var principal, allowEmpty: true);
+        var interestValid = TryParsePaymentAmount(PaymentInterestText, out var interest, allowEmpty: true);
         PaymentPrincipal = principalValid ? principal : 0;
         PaymentInterest = interestValid ? interest : 0;
         PaymentTotal = PaymentPrincipal + PaymentInterest;
