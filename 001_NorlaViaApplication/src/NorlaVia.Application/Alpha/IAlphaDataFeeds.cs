@@ -13,6 +13,9 @@ public interface IMarketDataFeed
 /// <summary>Dostawca danych fundamentalnych (AlphaData:Provider: „eodhd” albo „stub”).</summary>
 public interface IFundamentalsFeed
 {
+    string ProviderName { get; }
+
+    Task<AlphaFeedListResult<AlphaFundamentalSnapshot>> GetFundamentalsAsync(string eodhdSymbol, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Ocena jakości danych z feedów: OK, SUSPECT albo MISSING.</summary>

@@ -110,4 +110,5 @@ public interface IAlphaProbabilityService
 
 public interface IAlphaFundamentalsIngestService
 {
+    Task<int> UpsertPitAsync(AlphaFundamentalPitUpsert row, CancellationToken cancellationToken = default);
 }

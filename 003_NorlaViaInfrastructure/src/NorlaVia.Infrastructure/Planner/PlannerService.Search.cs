@@ -43,8 +43,8 @@ public sealed partial class PlannerService
             .Where(category => categoryIds.Contains(category.Id))
             .ToDictionaryAsync(category => category.Id, category => category.Name, cancellationToken);
         return rows.Select(txn => new PlannerTransactionCandidate(
-                txn.Id, txn.TransactionDate, Round(txn.Amount), txn.Currency, txn.Payee, txn.Description,
-                txn.CategoryId is { } id ? categoryNames.GetValueOrDefault(id) : null))
+                txn.Id, txn.TransactionDate, Round(txn.Amount), txn.Currency, txn.Payee!, txn.Description!,
+                txn.CategoryId is { } id ? categoryNames.GetValueOrDefault(id)! : null!))
             .ToList();
     }
 }
