@@ -1,5 +1,6 @@
 using System.Text.Json;
 using NorlaVia.Application.Abstractions;
+using NorlaVia.Application.Admin;
 using NorlaVia.Application.Security;
 using NorlaVia.Infrastructure.Security;
 using NorlaVia.Tests.Support;
@@ -110,6 +111,62 @@ public sealed class LicenseTests
 
         Assert.Equal(expectedThreshold, reminder?.DaysBefore);
         Assert.Null(await reminders.GetPendingReminderAsync());
+    }
+
+    [Fact]
+    public async Task Hand_made_licence_file_leaves_a_member_with_the_plan_modules()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        await app.Get<IOrgUsersService>().CreateAsync(new CreateOrgUserRequest("member@norlavia.test", null, "Haslo12345", "MEMBER"));
+        await WriteHandMadeLicenceAsync(app.Get<IAppPaths>().LicensePath);
+        await app.SignInAsync("member@norlavia.test", "Haslo12345");
+
+        var member = await app.Get<IPermissionService>().GetAllowedModulesAsync();
+
+        Assert.Equal(["accounts", "assets", "finance", "invest", "notifications", "planer", "portfolio_goals_manage", "projects", "rentals"], member.Order());
+    }
+
+    [Fact]
+    public async Task Hand_made_licence_file_keeps_the_no_licence_cap_of_local_accounts()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        await WriteHandMadeLicenceAsync(app.Get<IAppPaths>().LicensePath);
+        var users = app.Get<IOrgUsersService>();
+        for (var i = 1; i <= 4; i++)
+        {
+            await users.CreateAsync(new CreateOrgUserRequest($"user{i}@norlavia.test", null, "Haslo12345", "MEMBER"));
+        }
+
+        var overLimit = await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateAsync(new CreateOrgUserRequest("user5@norlavia.test", null, "Haslo12345", "MEMBER")));
+
+        Assert.Equal("Osiągnięto limit Kont lokalnych wynikający z Pliku licencyjnego.", overLimit.Message);
+    }
+
+    [Fact]
+    public async Task Unsigned_licence_activated_without_enforcement_does_not_open_gpw_alpha()
+    {
+        await using var app = await TestApp.CreateAsync(new Dictionary<string, string?> { ["Branoto:EnforceLicense"] = "false" });
+        await app.Get<NorlaVia.Application.Foundation.IStartupHealthService>().CheckAsync();
+        await app.SignInAsync();
+        var file = Path.Combine(app.DataDirectory, "licence.json");
+        await WriteHandMadeLicenceAsync(file);
+
+        var activation = await app.Get<ILicenseService>().ActivateFromFileAsync(file);
+
+        Assert.True(activation.Success);
+        Assert.False(await app.Get<NorlaVia.Application.Alpha.IAlphaLicenseGate>().IsUnlockedAsync());
+    }
+
+    private static Task WriteHandMadeLicenceAsync(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        return File.WriteAllTextAsync(path, JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["license_id"] = "lic_reczna", ["sku"] = "PREMIUM", ["expires_at"] = "2099-01-01T00:00:00Z", ["max_users"] = 50,
+            ["modules"] = new[] { "finance", "admin_tools", "global_functions", "gpw_alpha" }, ["signature"] = new string('a', 64),
+        }));
     }
 
     /// <summary>Stan licencji podany wprost, żeby sprawdzić kod za kontrolą licencji.</summary>

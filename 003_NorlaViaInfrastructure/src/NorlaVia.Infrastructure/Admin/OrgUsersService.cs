@@ -3,6 +3,7 @@ using NorlaVia.Application.Admin;
 using NorlaVia.Application.Security;
 using NorlaVia.Domain.Entities;
 using NorlaVia.Infrastructure.Persistence;
+using NorlaVia.Infrastructure.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorlaVia.Infrastructure.Admin;
@@ -50,7 +51,7 @@ internal sealed class OrgUsersService : IOrgUsersService
         var license = await _licenseService.GetStatusAsync(cancellationToken);
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var currentAccountUsers = await context.AccountUsers.CountAsync(membership => membership.OrganizationAccountId == account.AccountId && membership.Status == "ACTIVE", cancellationToken);
-        if (license.IsEnforced && currentAccountUsers >= license.MaxUsers) throw new InvalidOperationException("Osiągnięto limit Kont lokalnych wynikający z Pliku licencyjnego.");
+        if (license.IsEnforced && currentAccountUsers >= (license.IsValid ? license.MaxUsers : LicenseService.DefaultMaxUsers)) throw new InvalidOperationException("Osiągnięto limit Kont lokalnych wynikający z Pliku licencyjnego.");
         if (await context.Users.AnyAsync(user => user.Username == username, cancellationToken)) throw new InvalidOperationException("Użytkownik o tym loginie już istnieje.");
         var now = _timeProvider.GetUtcNow().UtcDateTime;
         var user = new User { Username = username, DisplayName = string.IsNullOrWhiteSpace(request.DisplayName) ? username : request.DisplayName.Trim(), PasswordHash = BCrypt.Net.BCrypt.HashPassword(request.Password), Role = "USER", Status = "ACTIVE", MustChangePassword = true, BaseCurrency = account.BaseCurrency, UiLanguage = "pl", TwoFactorEnabled = false, TwoFactorMethod = "EMAIL", IsInternalAdmin = false, FailedLoginAttempts = 0, CreatedAt = now, UpdatedAt = now };
@@ -73,7 +74,7 @@ internal sealed class OrgUsersService : IOrgUsersService
         if (!string.Equals(membership.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase))
         {
             var activeUsers = await context.AccountUsers.CountAsync(candidate => candidate.OrganizationAccountId == account.AccountId && candidate.Status == "ACTIVE", cancellationToken);
-            if (license.IsEnforced && activeUsers >= license.MaxUsers) throw new InvalidOperationException("Osiągnięto limit Kont lokalnych wynikający z Pliku licencyjnego.");
+            if (license.IsEnforced && activeUsers >= (license.IsValid ? license.MaxUsers : LicenseService.DefaultMaxUsers)) throw new InvalidOperationException("Osiągnięto limit Kont lokalnych wynikający z Pliku licencyjnego.");
         }
         membership.Status = "ACTIVE";
         await context.SaveChangesAsync(cancellationToken);

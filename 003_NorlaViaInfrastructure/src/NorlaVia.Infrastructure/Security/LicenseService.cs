@@ -23,7 +23,7 @@ internal sealed class LicenseService : ILicenseService
         WriteIndented = true,
     };
 
-    private const int DefaultMaxUsers = 5;
+    internal const int DefaultMaxUsers = 5;
 
     private const int DefaultMaxOrgs = 1;
 

@@ -87,7 +87,7 @@ internal sealed class PermissionService : IPermissionService
                 return Empty();
             }
 
-            if (license.ExplicitModules is { Count: > 0 })
+            if (license.IsValid && license.ExplicitModules is { Count: > 0 })
             {
                 var enabled = await AllEnabledModulesAsync(context, cancellationToken);
                 modules = license.ExplicitModules.Where(enabled.Contains).Where(module => !RemovedModules.Contains(module))
@@ -169,7 +169,7 @@ internal sealed class PermissionService : IPermissionService
         BranotoDbContext context,
         CancellationToken cancellationToken)
     {
-        if (!license.IsValid)
+        if (!license.IsValid || !license.IsEnforced)
         {
             return false;
         }
