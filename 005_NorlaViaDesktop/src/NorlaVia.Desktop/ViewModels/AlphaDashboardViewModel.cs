@@ -341,7 +341,7 @@ public sealed class AlphaDashboardViewModel : ObservableObject
             var target = await _targetEngine.GetProgressAsync();
             TargetSummary =
                 $"NAV={target.CurrentNav.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)} → {target.TargetValue.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)} " +
-                $"({target.ProgressPct.ToString("P1", System.Globalization.CultureInfo.InvariantCulture)}), " +
+                $"({target.ProgressPct.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}%), " +
                 $"dni={target.DaysLeft}, " +
                 $"req.total={target.RequiredTotalReturn.ToString("P1", System.Globalization.CultureInfo.InvariantCulture)}, " +
                 $"req.m/m={target.RequiredMonthlyCompounded.ToString("P1", System.Globalization.CultureInfo.InvariantCulture)}. " +

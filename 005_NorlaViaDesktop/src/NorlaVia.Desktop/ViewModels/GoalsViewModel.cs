@@ -363,7 +363,11 @@ public sealed partial class GoalsViewModel : ObservableObject
 
     private async Task EnsureFormOptionsAsync()
     {
-        _formOptions ??= await _goalService.GetFormOptionsAsync();
+        _formOptions = await _goalService.GetFormOptionsAsync();
+        AccountOptions.Clear();
+        PortfolioOptions.Clear();
+        foreach (var account in _formOptions.Accounts) AccountOptions.Add(account);
+        foreach (var portfolio in _formOptions.Portfolios) PortfolioOptions.Add(portfolio);
         if (TypeOptions.Count > 0)
         {
             return;
@@ -372,8 +376,6 @@ public sealed partial class GoalsViewModel : ObservableObject
         foreach (var option in GoalLabels.TypesFrom(_formOptions.Types)) TypeOptions.Add(option);
         foreach (var option in GoalLabels.PrioritiesFrom(_formOptions.Priorities)) PriorityOptions.Add(option);
         foreach (var option in GoalLabels.StatusesFrom(_formOptions.Statuses)) StatusOptions.Add(option);
-        foreach (var account in _formOptions.Accounts) AccountOptions.Add(account);
-        foreach (var portfolio in _formOptions.Portfolios) PortfolioOptions.Add(portfolio);
     }
 
     private string ResolveSourceCurrency(string sourceKind, int sourceId) =>
