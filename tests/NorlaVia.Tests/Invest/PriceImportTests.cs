@@ -68,6 +68,25 @@ public sealed class PriceImportTests
     }
 
     [Fact]
+    public async Task Scheduled_import_values_the_portfolio_at_the_new_close()
+    {
+        await using var stubs = await TestApp.StartStubsAsync();
+        await using var app = await TestApp.CreateAsync(InvestTestData.Settings(stubs));
+        await app.SignInAsync();
+        var invest = app.Get<IInvestService>();
+        var ike = await invest.PortfolioAsync("IKE", "IKE", 10_000m);
+        var pkn = await invest.InstrumentAsync("PKN", "pkn.pl");
+        await invest.TradeAsync(ike.Id, pkn.Id, "BUY", "2026-01-05", 100, 58m);
+        app.Get<NorlaVia.Application.Security.IUserSession>().SignOut();
+
+        await app.Get<IScheduledPriceImportService>().RunScheduledImportAsync();
+
+        await app.SignInAsync();
+        var detail = await invest.GetPortfolioAsync(ike.Id);
+        Assert.Equal((7_190m, 11_390m), (detail!.Positions.Single().MarketValue, detail.Nav));
+    }
+
+    [Fact]
     public async Task Refresh_without_an_api_key_reports_each_instrument_as_an_error()
     {
         await using var stubs = await TestApp.StartStubsAsync();

@@ -44,7 +44,12 @@ public sealed class PriceImportService : IScheduledPriceImportService
     public async Task<InvestPriceRefreshResult> RunScheduledImportAsync(CancellationToken cancellationToken = default)
     {
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-        return await ImportAsync(context, null, strongRefresh: false, cancellationToken);
+        var result = await ImportAsync(context, null, strongRefresh: false, cancellationToken);
+        // Jak przy ręcznym odświeżeniu: po zapisie notowań przeliczenie wartości portfeli.
+        var now = _timeProvider.GetUtcNow().UtcDateTime;
+        foreach (var portfolio in (await context.InvestPortfolios.ToListAsync(cancellationToken)).Where(p => InvestAccountTypes.IsEquityRefreshable(p.AccountType)))
+            await PortfolioMetricsEngine.RefreshPortfolioAsync(context, portfolio, now, cancellationToken);
+        return result;
     }
 
     /// <summary>

@@ -364,7 +364,7 @@ public sealed partial class InvestViewModel : ObservableObject
         }
     }
 
-    public ObservableCollection<PositionLossAlertRowVm> ActivePositionLossAlerts { get; }
+    public ObservableCollection<PositionLossAlertRowVm> ActivePositionLossAlerts { get; } = [];
 
     public IAsyncRelayCommand SaveAlertSettingsCommand { get; private set; } = null!;
 

@@ -203,7 +203,7 @@ public sealed partial class InvestViewModel : ObservableObject
 
     public const int LossAlertsTabIndex = 2;
 
-    private readonly NorlaVia.Desktop.Ui.EditorWindowSession _alertSettingsSession;
+    private readonly NorlaVia.Desktop.Ui.EditorWindowSession _alertSettingsSession = new();
     private bool _alertSettingsEnabled;
     private string _alertDefaultDropPctText;
     private string _alertSettingsError;
