@@ -51,6 +51,28 @@ public sealed class LoansTests
     }
 
     [Theory]
+    [InlineData("2036-12-11")]
+    [InlineData(null)]
+    public async Task A_new_loan_whose_first_installment_is_ahead_is_scheduled_from_it(string? maturity)
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var loans = app.Get<ILoanService>();
+        var saved = await loans.SaveAsync(Draft(null, null, null, null) with
+        {
+            AmountGranted = 120_000m, TermMonths = 120, FirstDueDate = new(2027, 1, 11),
+            MaturityDate = maturity is null ? null : DateOnly.Parse(maturity), ContractSignedDate = new(2026, 12, 10),
+        });
+        await loans.AddRateAsync(saved.Id, new LoanRateDraft(new(2027, 1, 11), 7.2m, ""));
+
+        var schedule = await loans.SimulateAsync(saved.Id, new DateOnly(2026, 12, 10));
+
+        var first = schedule.Schedule[0];
+        Assert.Equal((120, new DateOnly(2027, 1, 11), 1_405.70m, 720m), (schedule.Schedule.Count, first.DueDate, first.Installment, first.Interest));
+        Assert.Equal(48_684.30m, schedule.TotalInterest);
+    }
+
+    [Theory]
     [InlineData("REDUCE_TERM")]
     [InlineData("REDUCE_PAYMENT")]
     public async Task An_overpayment_cuts_the_interest_by_shortening_the_term_or_lowering_the_installment(string mode)

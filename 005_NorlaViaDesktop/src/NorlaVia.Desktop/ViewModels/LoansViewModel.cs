@@ -2224,7 +2224,7 @@ public sealed partial class LoansViewModel : ObservableObject
         if (!int.TryParse(TermMonthsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var term) || term <= 0)
             return;
         _suppressMaturityAuto = true;
-        MaturityDate = first.AddMonths(term);
+        MaturityDate = first.AddMonths(term - 1);
         _suppressMaturityAuto = false;
         _maturityUserEdited = false;
     }

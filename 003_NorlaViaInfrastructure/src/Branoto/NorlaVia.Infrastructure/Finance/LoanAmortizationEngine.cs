@@ -69,11 +69,13 @@ public sealed partial class LoanAmortizationEngine
             : await InferPaymentDayAsync(context, loanId, asOf, cancellationToken);
         paymentDay = Math.Clamp(paymentDay, 1, 31);
 
+        // Pierwsza rata jeszcze przed nami: harmonogram zaczyna się od niej, a nie od najbliższego dnia raty.
+        var firstDue = loan.FirstDueDate is { } start && start > asOf ? start : NextDueDate(asOf, paymentDay);
         var nextDueDate = default(DateOnly?);
         int remainingInstallments;
         if (loan.MaturityDate is { } maturity)
         {
-            nextDueDate = NextDueDate(asOf, paymentDay);
+            nextDueDate = firstDue;
             remainingInstallments = CountRemainingInstallments(nextDueDate.Value, maturity, paymentDay);
         }
         else if (loan.FirstDueDate is { } first)
@@ -105,7 +107,7 @@ public sealed partial class LoanAmortizationEngine
         }
 
         var overpaymentsByDue = BuildOverpaymentsByDue(overpayments, paymentDay);
-        var due = nextDueDate ?? NextDueDate(asOf, paymentDay);
+        var due = nextDueDate ?? firstDue;
 
         var rows = new List<LoanScheduleRow>();
         decimal totalInterest = 0m;
