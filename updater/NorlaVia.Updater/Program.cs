@@ -2,8 +2,10 @@
 // Składa klasy tak jak program (AddApplication().AddInfrastructure) z ustawień zainstalowanego programu
 // (appsettings.json i przy BRANOTO_ENVIRONMENT=Development appsettings.Development.json w katalogu aplikacji z żądania,
 // zmienne środowiskowe) i wykonuje IUpdateExecutor naprawdę:
-// czeka na zamknięcie procesu programu, podmienia pliki, migruje bazę, a przy błędzie przywraca poprzednią wersję.
+// najpierw cofa przerwaną aktualizację (IUpdateRecoveryService), potem czeka na zamknięcie procesu programu, podmienia pliki,
+// migruje bazę, a przy błędzie przywraca poprzednią wersję. Po udanej aktualizacji uruchamia ten program ponownie z katalogu aplikacji.
 // Użycie: NorlaVia.Updater --request <update-request.json>
+using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,8 +34,16 @@ services.AddLogging();
 services.AddApplication().AddInfrastructure(configuration);
 await using var provider = services.BuildServiceProvider();
 
+// Program, na którego zamknięcie updater czeka (ApplicationProcessId; 0 = żaden); jego plik leży w katalogu aplikacji.
+var program = Process.GetProcesses().FirstOrDefault(process => request.ApplicationProcessId > 0 && process.Id == request.ApplicationProcessId)?.MainModule?.FileName;
+await provider.GetRequiredService<IUpdateRecoveryService>().RecoverInterruptedUpdateAsync();
 var report = await provider.GetRequiredService<IUpdateExecutor>().ExecuteAsync(request, new ConsoleProgress());
 Console.WriteLine($"Aktualizacja {report.VersionBefore} → {report.VersionAfter ?? "—"}: {report.Status}. {report.FailureMessage}");
+if (program is not null && report.Status is UpdateExecutionStatus.Success or UpdateExecutionStatus.SuccessWithWarnings)
+{
+    Process.Start(new ProcessStartInfo(program) { WorkingDirectory = request.ApplicationDirectory });
+}
+
 return report.Status is UpdateExecutionStatus.Success or UpdateExecutionStatus.SuccessWithWarnings or UpdateExecutionStatus.DryRunSuccess ? 0 : 1;
 
 internal sealed class ConsoleProgress : IProgress<UpdateProgress>

@@ -8,7 +8,8 @@ using NorlaVia.Tests.Support;
 
 namespace NorlaVia.Tests.Updates;
 
-/// <summary>Zadanie aktualizacji jak w UpdatePanelViewModel: feed (zaślepka) → pobranie → sprawdzenie → dry-run → updater → historia.</summary>
+/// <summary>Zadanie aktualizacji jak w UpdatePanelViewModel: feed (zaślepka) → pobranie → sprawdzenie → dry-run → updater → historia;
+/// updater najpierw cofa przerwaną aktualizację.</summary>
 public sealed class UpdateFlowTests
 {
     private static readonly Dictionary<string, string> Files = new()
@@ -25,11 +26,7 @@ public sealed class UpdateFlowTests
         await using var stubs = await StartFeedAsync(feedData, Files);
         var install = UpdatePackages.InstallFolder();
         await using var app = await TestApp.CreateAsync(UpdatePackages.Settings(new Uri(stubs.HttpBaseAddress, "updates").ToString()));
-        await File.WriteAllTextAsync(Path.Combine(install, "appsettings.json"), JsonSerializer.Serialize(new
-        {
-            Branoto = new { DataDirectory = app.DataDirectory },
-            Updates = UpdatePackages.Settings().Where(pair => pair.Value is not null).ToDictionary(pair => pair.Key["Updates:".Length..], pair => pair.Value),
-        }));
+        await WriteAppSettingsAsync(install, app);
 
         var offer = await app.Get<IUpdateFeedClient>().FindNextPackageAsync("1.0.0");
         Assert.Equal("1.0.0 → 1.1.0", $"{offer!.Package.FromVersion} → {offer.Package.ToVersion}");
@@ -70,6 +67,38 @@ public sealed class UpdateFlowTests
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(app.DataDirectory, "updates", "downloads")));
         Assert.Null(await app.Get<IUpdateFeedClient>().FindNextPackageAsync("1.1.0"));
     }
+
+    [Fact]
+    public async Task Updater_rolls_back_an_interrupted_update_before_it_executes_a_new_request()
+    {
+        await using var app = await TestApp.CreateAsync(UpdatePackages.Settings());
+        var install = UpdatePackages.InstallFolder();
+        await WriteAppSettingsAsync(install, app);
+        var package = UpdatePackages.Build(Path.Combine(app.DataDirectory, "paczka.zip"), Files, migrations: ["migrations/001_probe.sql"]);
+        var request = new UpdateExecutionRequest(package, install, app.DatabasePath, "1.0.0", 0, DryRun: false, AutomaticRollback: true);
+        // Przebieg przerwany po migracji bazy: pliki i baza już w 1.1.0, current-update.json (jak po zabiciu procesu) na kroku migrate_database.
+        var interrupted = await app.Get<IUpdateExecutor>().ExecuteAsync(request);
+        await File.WriteAllTextAsync(Path.Combine(app.DataDirectory, "updates", "current-update.json"),
+            JsonSerializer.Serialize(new { run_id = interrupted.RunId, step = "migrate_database" }));
+        SqliteConnection.ClearAllPools(); // połączenia przerwanego przebiegu kończą się z nim
+
+        await app.Get<IUpdateLauncher>().LaunchAsync(request with { DryRun = true });
+        var history = await WaitForHistoryAsync(app.Get<IUpdateHistoryService>(), runs: 2);
+
+        Assert.Equal([UpdateExecutionStatus.DryRunSuccess, UpdateExecutionStatus.FailedRollbackCompleted], history.Select(report => report.Status));
+        Assert.True(history[1].FinishedAt < history[0].StartedAt);
+        Assert.Equal("wersja 1.0.0", await File.ReadAllTextAsync(Path.Combine(install, "app.txt")));
+        Assert.Equal("1.0.0", await File.ReadAllTextAsync(Path.Combine(install, "VERSION")));
+        Assert.Equal("0", Query(app.DatabasePath, "SELECT COUNT(*) FROM sqlite_master WHERE name IN ('update_probe', 'hf_desktop_schema_history')"));
+    }
+
+    /// <summary>Ustawienia zainstalowanego programu, które czyta updater: katalog danych testu i Updates:*.</summary>
+    private static Task WriteAppSettingsAsync(string install, TestApp app) =>
+        File.WriteAllTextAsync(Path.Combine(install, "appsettings.json"), JsonSerializer.Serialize(new
+        {
+            Branoto = new { DataDirectory = app.DataDirectory },
+            Updates = UpdatePackages.Settings().Where(pair => pair.Value is not null).ToDictionary(pair => pair.Key["Updates:".Length..], pair => pair.Value),
+        }));
 
     /// <summary>Zaślepka feedu na katalogu: updates/development/feed.json i paczka 1.0.0 → 1.1.0.</summary>
     private static async Task<StubHost> StartFeedAsync(string feedData, Dictionary<string, string> files, string? sha256 = null)
