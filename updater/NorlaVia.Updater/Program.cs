@@ -35,7 +35,9 @@ services.AddApplication().AddInfrastructure(configuration);
 await using var provider = services.BuildServiceProvider();
 
 // Program, na którego zamknięcie updater czeka (ApplicationProcessId; 0 = żaden); jego plik leży w katalogu aplikacji.
-var program = Process.GetProcesses().FirstOrDefault(process => request.ApplicationProcessId > 0 && process.Id == request.ApplicationProcessId)?.MainModule?.FileName;
+var program = request.ApplicationProcessId > 0
+    ? Process.GetProcesses().FirstOrDefault(process => process.Id == request.ApplicationProcessId)?.MainModule?.FileName
+    : null;
 await provider.GetRequiredService<IUpdateRecoveryService>().RecoverInterruptedUpdateAsync();
 var report = await provider.GetRequiredService<IUpdateExecutor>().ExecuteAsync(request, new ConsoleProgress());
 Console.WriteLine($"Aktualizacja {report.VersionBefore} → {report.VersionAfter ?? "—"}: {report.Status}. {report.FailureMessage}");
