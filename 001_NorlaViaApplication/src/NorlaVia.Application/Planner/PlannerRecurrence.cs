@@ -67,7 +67,7 @@ public static class PlannerRecurrence
                 continue;
             }
 
-            var weeksApart = ((cursor.DayNumber - current.DayNumber - 1) / 7) % interval;
+            var weeksApart = ((cursor.DayNumber / 7) - (current.DayNumber / 7)) % interval;
             if (weeksApart == 0)
             {
                 return cursor;
