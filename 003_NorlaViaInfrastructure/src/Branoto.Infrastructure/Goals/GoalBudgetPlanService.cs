@@ -397,6 +397,7 @@ public sealed class GoalBudgetPlanService : IGoalBudgetPlanService
 
         var rowMap = rows.ToDictionary(row => $"{row.Year:D4}-{row.Month:D2}");
         var currency = rows.Select(row => row.Currency).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? BaseCurrency();
+        var planPaymentDay = rows.Select(row => row.PaymentDate?.Day).FirstOrDefault(day => day is not null);
         var now = timeProvider.GetUtcNow().UtcDateTime;
 
         var left = Round(remaining);
@@ -408,10 +409,13 @@ public sealed class GoalBudgetPlanService : IGoalBudgetPlanService
             newAmount = Round(Math.Max(0m, newAmount));
             left = Round(Math.Max(0m, left - newAmount));
 
-            var paymentDate = PaymentDate(year, month, null);
+            var paymentDate = PaymentDate(year, month, planPaymentDay);
 
             if (rowMap.TryGetValue(key, out var existing))
             {
+                if (existing.PaymentDate is DateOnly keptPaymentDate)
+                    paymentDate = keptPaymentDate;
+
                 var delta = newAmount - existing.PlannedAmount;
                 if (Math.Abs(delta) > 0.000001m)
                     await ApplyBudgetDeltaAsync(context, userId, accountId, categoryId, year, month, delta, currency, paymentDate, now, cancellationToken);
