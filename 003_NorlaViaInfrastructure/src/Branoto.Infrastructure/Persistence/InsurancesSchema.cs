@@ -119,8 +119,11 @@ internal static class InsurancesSchema
             return;
         }
 
-        var hasInsuranceColumns = await HasColumnAsync(connection, "assets", "insurance_number", cancellationToken)
-            || await HasColumnAsync(connection, "assets", "insurance_expiry_date", cancellationToken);
+        var hasNumberColumn = await HasColumnAsync(connection, "assets", "insurance_number", cancellationToken);
+        var hasExpiryColumn = await HasColumnAsync(connection, "assets", "insurance_expiry_date", cancellationToken);
+        var hasInsuranceColumns = hasNumberColumn || hasExpiryColumn;
+        var numberExpr = hasNumberColumn ? "a.insurance_number" : "NULL";
+        var expiryExpr = hasExpiryColumn ? "a.insurance_expiry_date" : "NULL";
 
         if (!hasInsuranceColumns)
         {
@@ -128,12 +131,12 @@ internal static class InsurancesSchema
         }
 
         await using var select = connection.CreateCommand();
-        select.CommandText = """
+        select.CommandText = $"""
             SELECT a.id, a.account_id, a.user_id, a.name, a.currency,
-                   a.insurance_number, a.insurance_expiry_date, a.is_active
+                   {numberExpr}, {expiryExpr}, a.is_active
             FROM assets a
-            WHERE (a.insurance_number IS NOT NULL AND TRIM(a.insurance_number) <> '')
-               OR a.insurance_expiry_date IS NOT NULL
+            WHERE ({numberExpr} IS NOT NULL AND TRIM({numberExpr}) <> '')
+               OR {expiryExpr} IS NOT NULL
             """;
 
         await using var reader = await select.ExecuteReaderAsync(cancellationToken);
