@@ -130,11 +130,24 @@ public sealed partial class LoanAmortizationEngine
             var dueRate = RateForDate(rates, due);
             var rate = dueRate ?? 0m;
             var interest = CalculateInterest(outstanding, rate, previous, due, normalizedMethod);
+            var holiday = HolidayForDate(holidays, due);
+            if (holiday is not null && string.Equals(holiday.TermEffect, "EXTEND", StringComparison.OrdinalIgnoreCase))
+            {
+                remainingInstallments++;
+                maxIter = Math.Min(remainingInstallments, 600);
+            }
             var monthsLeft = Math.Max(1, remainingInstallments - iteration + 1);
 
             decimal installment;
             decimal principal;
-            if (isDecreasing)
+            if (holiday is not null)
+            {
+                // Wakacje kredytowe — w tym terminie rata nie jest pobierana.
+                interest = 0m;
+                principal = 0m;
+                installment = 0m;
+            }
+            else if (isDecreasing)
             {
                 if (!reduceTermMode)
                 {
