@@ -161,7 +161,7 @@ internal sealed class AlphaMarketDataService : IAlphaMarketDataService
             {
                 availableAt = ToSessionEodUtc(bar.BarDate);
             }
-            else if (DateOnly.FromDateTime(bar.AvailableAtUtc) == bar.BarDate && bar.AvailableAtUtc <= availableAt.AddHours(12))
+            else if (DateOnly.FromDateTime(bar.AvailableAtUtc) == bar.BarDate && bar.AvailableAtUtc >= availableAt && bar.AvailableAtUtc <= availableAt.AddHours(12))
             {
                 availableAt = DateTime.SpecifyKind(bar.AvailableAtUtc, DateTimeKind.Utc);
             }
