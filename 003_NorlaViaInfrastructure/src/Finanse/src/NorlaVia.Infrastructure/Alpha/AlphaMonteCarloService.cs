@@ -45,7 +45,7 @@ internal sealed class AlphaMonteCarloService : IAlphaMonteCarloService
                 "Odrzut wishful μ — Monte Carlo kalibruje się z OOS/paper returns, nie z required return.");
         }
 
-        var horizonDays = Math.Max(1, experiment.TargetDate.DayNumber - DateOnly.FromDateTime(DateTime.UtcNow).DayNumber);
+        var horizonDays = Math.Max(1, CountWeekdays(DateOnly.FromDateTime(DateTime.UtcNow), experiment.TargetDate));
         var rng = new Random(request.Seed);
         var endings = new double[nPaths];
         var pool = dailyPool.Count == 0 ? new[] { 0.0 } : dailyPool.ToArray();
@@ -215,4 +215,18 @@ internal sealed class AlphaMonteCarloService : IAlphaMonteCarloService
 
     private static string Sha256Hex(string text) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    private static int CountWeekdays(DateOnly from, DateOnly to)
+    {
+        var count = 0;
+        for (var d = from.AddDays(1); d <= to; d = d.AddDays(1))
+        {
+            if (d.DayOfWeek is not DayOfWeek.Saturday and not DayOfWeek.Sunday)
+            {
+                count++;
+            }
+        }
+
+        return count;
+    }
 }
