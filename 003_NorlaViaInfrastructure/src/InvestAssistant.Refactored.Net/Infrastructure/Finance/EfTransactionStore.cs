@@ -524,7 +524,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             {
                 var column = potentialIds.Contains(row.Id)
                     ? GetSimilarityColumn(row.Id, scopedRows)
-                    : double.MaxValue;
+                    : 0d;
 
                 var score = column * 3.0;
                 if (Math.Abs(row.Amount - payload.Amount) < 0.0001m) score += 2;
