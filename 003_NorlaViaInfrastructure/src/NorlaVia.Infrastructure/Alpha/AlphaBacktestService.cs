@@ -241,6 +241,9 @@ internal sealed class AlphaBacktestService : IAlphaBacktestService
         var equity = new List<AlphaBacktestEquityPoint>();
         var trades = new List<AlphaBacktestTrade>();
         var peak = initial;
+        var wig = companies.FirstOrDefault(x => x.Ticker == "WIG" && x.Exchange == "GPW_INDEX");
+        var wigSeries = wig is not null && byCompany.TryGetValue(wig.Id, out var ws) ? ws : null;
+        var wigEntry = wigSeries?.LastOrDefault(x => x.BarDate <= tradingDates[0]);
 
         for (var i = 0; i < tradingDates.Count; i++)
         {
@@ -320,7 +323,9 @@ internal sealed class AlphaBacktestService : IAlphaBacktestService
             var navPoint = MarkNav(cash, positions, byCompany, day);
             peak = Math.Max(peak, navPoint);
             var dd = peak <= 0 ? 0 : (peak - navPoint) / peak;
-            equity.Add(new AlphaBacktestEquityPoint { RunId = runId, BarDate = day, Equity = navPoint, Cash = cash, Drawdown = dd, BenchmarkEquity = 1d });
+            var wigBar = wigSeries?.LastOrDefault(x => x.BarDate <= day);
+            var bench = wigEntry is null || wigBar is null || Px(wigEntry) <= 0 ? 1d : Px(wigBar) / Px(wigEntry);
+            equity.Add(new AlphaBacktestEquityPoint { RunId = runId, BarDate = day, Equity = navPoint, Cash = cash, Drawdown = dd, BenchmarkEquity = bench });
         }
 
         return new EngineResult(equity, trades, MetricsJson(equity, request.FillAssumption));
