@@ -118,6 +118,7 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
             Note = request.Note
         };
 
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
         context.PaperFills.Add(fill);
         await context.SaveChangesAsync(cancellationToken);
 
@@ -138,6 +139,7 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
 
         portfolio.UpdatedAt = now;
         await context.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
 
         // Peak/drawdown po NAV po transakcji.
         var afterSnapshot = await BuildSnapshotAsync(context, portfolio, experiment, cancellationToken);
