@@ -111,7 +111,12 @@ internal sealed class AlphaProbabilityService : IAlphaProbabilityService
         }
 
         var entry = prices[0].AdjClose ?? prices[0].Close;
-        var exit = prices.FirstOrDefault(x => x.BarDate >= asOf.AddDays(20)) ?? prices[^1];
+        var exit = prices.FirstOrDefault(x => x.BarDate >= asOf.AddDays(20));
+        if (exit is null)
+        {
+            return null;
+        }
+
         var exitPrice = exit.AdjClose ?? exit.Close;
         return entry <= 0 ? null : exitPrice / entry - 1;
     }
