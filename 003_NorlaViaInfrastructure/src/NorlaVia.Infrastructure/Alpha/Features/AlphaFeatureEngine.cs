@@ -55,6 +55,9 @@ internal static class AlphaFeatureEngine
 
     private static double Price(AlphaBarPoint bar) => bar.AdjClose ?? bar.Close;
 
+    private static double AdjHigh(AlphaBarPoint bar)
+        => bar.Close > 0 ? bar.High * (Price(bar) / bar.Close) : bar.High;
+
     private static DateTime MaxAvailable(List<AlphaBarPoint> bars, int fromIndexInclusive)
     {
         var m = bars[fromIndexInclusive].AvailableAt;
@@ -286,12 +289,12 @@ internal static class AlphaFeatureEngine
 
         var window = Math.Min(252, bars.Count);
         var start = bars.Count - window;
-        var hi = bars[start].High;
+        var hi = AdjHigh(bars[start]);
         for (var i = start + 1; i < bars.Count; i++)
         {
-            if (bars[i].High > hi)
+            if (AdjHigh(bars[i]) > hi)
             {
-                hi = bars[i].High;
+                hi = AdjHigh(bars[i]);
             }
         }
 
