@@ -314,9 +314,9 @@ public sealed class CategoryService(
         orderedIds.AddRange(subs);
 
         var existing = await context.FinancialCategories.ToListAsync(cancellationToken);
-        var existingByKey = existing.ToDictionary(
-            category => CategoryKey(category.Name, category.Kind, category.ParentId),
-            category => category.Id, StringComparer.Ordinal);
+        var existingByKey = existing
+            .GroupBy(category => CategoryKey(category.Name, category.Kind, category.ParentId), StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First().Id, StringComparer.Ordinal);
 
         var templateIdToCategoryId = new Dictionary<int, int>();
         var added = 0;
@@ -482,6 +482,11 @@ public sealed class CategoryService(
             if (parent.ParentId is not null)
             {
                 throw new FinanceValidationException("parent_id", "Rodzicem może być tylko kategoria główna.");
+            }
+
+            if (draft.Id is > 0 && await context.FinancialCategories.AnyAsync(category => category.ParentId == draft.Id.Value, cancellationToken))
+            {
+                throw new FinanceValidationException("parent_id", "Kategoria z podkategoriami nie może mieć rodzica.");
             }
 
             if (!string.Equals(parent.Kind, kind, StringComparison.OrdinalIgnoreCase))
