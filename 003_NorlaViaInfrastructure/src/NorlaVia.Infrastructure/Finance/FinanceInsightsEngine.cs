@@ -310,7 +310,7 @@ public sealed class FinanceInsightsEngine : IFinanceInsightsEngine
         var expByMonth = new List<decimal>(3);
         for (var mo = 2; mo >= 0; mo--)
         {
-            var d = today.AddDays(-mo * 30);
+            var d = today.AddMonths(-mo);
             var monthStart = new DateOnly(d.Year, d.Month, 1);
             var monthEndDate = new DateOnly(d.Year, d.Month, DateTime.DaysInMonth(d.Year, d.Month));
             var e = await SumToBaseAsync(context.FinancialTransactions
