@@ -218,11 +218,14 @@ public sealed partial class InvestService : IInvestService
             net = draft.Gross;
         }
 
+        int oldPortfolioId = draft.PortfolioId;
+
         InvestDividend entity;
         if (draft.Id is long id)
         {
             entity = await context.InvestDividends.FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
                 ?? throw new InvestValidationException("id", "Dywidenda nie istnieje.");
+            oldPortfolioId = entity.PortfolioId;
             entity.PortfolioId = draft.PortfolioId;
             entity.InstrumentId = draft.InstrumentId;
             entity.PayDate = draft.PayDate;
@@ -261,6 +264,10 @@ public sealed partial class InvestService : IInvestService
         await InvestCashflowSync.SyncDividendAsync(context, entity, instrument.Symbol, now, cancellationToken);
         await context.SaveChangesAsync(cancellationToken);
         await RefreshByIdAsync(context, draft.PortfolioId, now, cancellationToken);
+        if (oldPortfolioId != draft.PortfolioId)
+        {
+            await RefreshByIdAsync(context, oldPortfolioId, now, cancellationToken);
+        }
         await tx.CommitAsync(cancellationToken);
 
         return new InvestDividendListItem(
