@@ -312,6 +312,7 @@ internal static partial class PortfolioTimeseriesEngine
         }
 
         decimal? current = initial > 0 ? initial : null;
+        foreach (var kv in byDate.Where(p => dates.Count > 0 && p.Key < dates[0]).OrderBy(p => p.Key)) current = kv.Value;
         var points = new List<InvestTimeseriesPoint>(dates.Count);
         foreach (var date in dates)
         {
