@@ -207,6 +207,7 @@ public sealed class ProjectService : IProjectService
             entity = await context.Projects.FirstOrDefaultAsync(item => item.Id == id, cancellationToken)
                      ?? throw new ProjectValidationException("id", "Projekt nie istnieje.");
             ApplyProject(entity, validated, now);
+            await context.SaveChangesAsync(cancellationToken);
         }
         else if (validated.TemplateId is { } templateId)
         {
