@@ -112,6 +112,24 @@ internal sealed class AuthenticationService : IAuthenticationService
 
         if (!this.wspolnaUsluga.VerifyCode(_pendingChallenge.Secret, code, 2))
         {
+            int failedUserId = _pendingChallenge.UserId;
+            await using (BranotoDbContext failedContext = await contextaFabryka.CreateDbContextAsync(cancellationToken))
+            {
+                User failedUser = await failedContext.Users.SingleAsync(
+                    candidate => candidate.Id == failedUserId,
+                    cancellationToken);
+                var failedAt = TimeProvider.GetUtcNow().UtcDateTime;
+                failedUser.FailedLoginAttempts += 1;
+                if (failedUser.FailedLoginAttempts >= MaxFailedLoginAttempts)
+                {
+                    failedUser.AccountLockedUntil = failedAt.AddMinutes(LockoutMinutes);
+                    _pendingChallenge = null;
+                }
+
+                failedUser.UpdatedAt = failedAt;
+                await failedContext.SaveChangesAsync(cancellationToken);
+            }
+
             await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", "invalid_totp", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidTwoFactorCode);
         }
