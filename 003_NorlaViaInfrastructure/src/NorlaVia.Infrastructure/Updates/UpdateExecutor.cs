@@ -197,12 +197,13 @@ internal sealed class UpdateExecutor : IUpdateExecutor
             report.FailureStep = currentStep;
             report.FailureMessage = exception.Message;
 
-            if (!request.DryRun && request.AutomaticRollback && File.Exists(databaseBackupPath))
+            if (!request.DryRun && request.AutomaticRollback && File.Exists(databaseBackupPath)
+                && Array.IndexOf(InstallSteps, currentStep) > Array.IndexOf(InstallSteps, "wait_for_application"))
             {
                 try
                 {
                     progressTracker.ReportRollback();
-                    await RollbackAsync(request, databaseBackupPath, filesBackupDirectory, deployedRelativePaths, cancellationToken);
+                    await RollbackAsync(request, databaseBackupPath, filesBackupDirectory, deployedRelativePaths, CancellationToken.None);
                     report.RollbackExecuted = true;
                     report.Status = UpdateExecutionStatus.FailedRollbackCompleted;
                 }
