@@ -199,6 +199,7 @@ public sealed class BudgetService : IBudgetService
             if (entity is not null)
             {
                 entity.Amount = draft.Amount;
+                entity.Currency = currency;
                 if (draft.PaymentDate is not null)
                 {
                     entity.PaymentDate = draft.PaymentDate;
