@@ -100,7 +100,7 @@ internal static class OpportunityStatusRules
             return ("WATCH", BuildReason("WATCH", input, thresholds, reasons, ruleVersion));
         }
 
-        if (score < thresholds.AnalyzeBelow)
+        if (score < thresholds.AnalyzeBelow || score < thresholds.BuyZoneFrom)
         {
             reasons.Add("below_analyze");
             return ("ANALYZE", BuildReason("ANALYZE", input, thresholds, reasons, ruleVersion));
@@ -118,7 +118,7 @@ internal static class OpportunityStatusRules
 
     private static double Read(JsonElement obj, string name, double fallback)
     {
-        if (!obj.TryGetProperty(name, out var item) || !item.TryGetDouble(out var value))
+        if (!obj.TryGetProperty(name, out var item) || item.ValueKind != JsonValueKind.Number || !item.TryGetDouble(out var value))
             return fallback;
 
         return value;
