@@ -142,13 +142,17 @@ public sealed class GoalAllocationService(
                 .ToDictionaryAsync(goal => goal.Id, goal => goal.TargetAmount, cancellationToken);
 
             // Amounts already assigned to each goal from its other sources.
-            var otherByGoal = await context.PortfolioGoalAllocations.AsNoTracking()
+            await context.PortfolioGoalAllocations
                 .Where(row => row.UserId == userId && row.GoalType == scope
                               && goalIds.Contains(row.GoalId)
                               && !(row.SourceKind == sourceKind && row.SourceId == sourceId))
+                .LoadAsync(cancellationToken);
+            var otherByGoal = context.PortfolioGoalAllocations.Local
+                .Where(row => row.UserId == userId && row.GoalType == scope
+                              && goalIds.Contains(row.GoalId)
+                              && !(string.Equals(row.SourceKind, sourceKind, StringComparison.OrdinalIgnoreCase) && row.SourceId == sourceId))
                 .GroupBy(row => row.GoalId)
-                .Select(group => new { GoalId = group.Key, Total = group.Sum(row => row.AssignedAmount) })
-                .ToDictionaryAsync(row => row.GoalId, row => row.Total, cancellationToken);
+                .ToDictionary(group => group.Key, group => group.Sum(row => row.AssignedAmount));
 
             var assignedByGoal = goalIds.ToDictionary(goalId => goalId, _ => 0m);
 
