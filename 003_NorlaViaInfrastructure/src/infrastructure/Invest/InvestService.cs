@@ -130,7 +130,7 @@ public sealed partial class InvestService : IInvestService
                 p.AccountType == InvestAccountTypes.Measurable && m is not null ? m.CostBasis : null,
                 belkaByPortfolio.TryGetValue(p.Id, out var belka) ? belka : 0m,
                 InvestAccountTypes.IsManualValuation(p.AccountType) ? p.ManualCurrentValue : null,
-                InvestAccountTypes.IsManualValuation(p.AccountType) ? nav : null,
+                InvestAccountTypes.IsManualValuation(p.AccountType) && manualNav.ContainsKey(p.Id) ? nav : null,
                 InvestAccountTypes.IsManualValuation(p.AccountType) ? p.ManualValuationUpdatedAt : null,
                 p.AccountType == InvestAccountTypes.Measurable && m is not null && m.RealizedPnLAvailable,
                 p.AccountType == InvestAccountTypes.Measurable && m is not null,
