@@ -122,7 +122,7 @@ public sealed class ProducerNotificationService : IProducerNotificationService
             message.Body.ContentType.Charset = Encoding.UTF8.WebName;
 
             using var client = new SmtpClient();
-            var options = settings.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None;
+            var options = settings.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable;
             await client.ConnectAsync(settings.Host, settings.Port, options, cancellationToken);
             await client.AuthenticateAsync(settings.Username, settings.Password, cancellationToken);
             await client.SendAsync(message, cancellationToken);
