@@ -161,7 +161,9 @@ public sealed partial class RentalService : IRentalService
             .Join(context.RentalSettlementCharges.AsNoTracking()
                 .Where(c => c.IsQuantityVersionedHistorical || (c.LineType == "mileage" && c.CostTypeId == 15 && c.Quantity > 0 && c.Quantity <= 9999)),
                 settlement => settlement.Id, charge => charge.SettlementId,
-                (settlement, charge) => new { settlement.InvoiceMonthKey, charge.Quantity, charge.IsQuantityVersionedHistorical })
+                (settlement, charge) => new { SettlementId = settlement.Id, ChargeId = charge.Id, settlement.InvoiceMonthKey, charge.Quantity, charge.IsQuantityVersionedHistorical })
+            .OrderBy(x => x.SettlementId)
+            .ThenBy(x => x.ChargeId)
             .ToListAsync(cancellationToken);
         var kilometersByMonth = mileageRows
             .Where(x => !string.IsNullOrWhiteSpace(x.InvoiceMonthKey))
