@@ -191,7 +191,7 @@ internal static class PortfolioMetricsEngine
         {
             var prefix = $"AUTO:DIV:{d.Id}";
             if (movs.Any(m => m.Note?.StartsWith(prefix, StringComparison.Ordinal) == true)) continue;
-            balance += d.Net;
+            balance += d.Net * d.FxRate;
         }
         return balance;
     }
