@@ -35,6 +35,8 @@ public sealed partial class InvestService : IInvestService
         {
             var byId = await context.PortfolioValuations.FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
             entity = byId ?? throw new InvestValidationException("id", "Wycena nie istnieje.");
+            if (existingForMonth is not null && existingForMonth.Id != entity.Id)
+                throw new InvestValidationException("year_month", "Wycena dla tego miesiąca już istnieje.");
             entity.YearMonth = ym;
             entity.ValueAmount = decimal.Round(draft.ValueAmount, 2);
             entity.Note = NullIfEmpty(draft.Note);
@@ -161,12 +163,14 @@ public sealed partial class InvestService : IInvestService
             throw new InvestValidationException("status", "Nieprawidłowy status.");
 
         BondEvent entity;
+        var previousPortfolioId = draft.PortfolioId;
         if (draft.Id is long id)
         {
             var existing = await context.BondEvents.FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
             entity = existing ?? throw new InvestValidationException("id", "Zdarzenie nie istnieje.");
             if (entity.ImportBatchId is not null)
                 throw new InvestValidationException("id", "Zdarzenia z importu można edytować tylko przez ponowny import.");
+            previousPortfolioId = entity.PortfolioId;
             entity.PortfolioId = draft.PortfolioId;
             entity.InstrumentId = draft.InstrumentId;
             entity.EventDate = draft.EventDate;
@@ -207,6 +211,8 @@ public sealed partial class InvestService : IInvestService
 
         await context.SaveChangesAsync(cancellationToken);
         await RefreshByIdAsync(context, draft.PortfolioId, now, cancellationToken);
+        if (previousPortfolioId != draft.PortfolioId)
+            await RefreshByIdAsync(context, previousPortfolioId, now, cancellationToken);
         return new BondEventListItem(entity.Id, entity.PortfolioId, portfolio.Name, entity.InstrumentId,
             instrument.BondCode ?? "", instrument.BondSeries, entity.EventDate, entity.NormalizedType,
             BondEventTypes.Labels.GetValueOrDefault(entity.NormalizedType, entity.NormalizedType),
