@@ -292,7 +292,7 @@ public sealed partial class MonthlyStatusService : IMonthlyStatusService
                 cancellationToken);
             return Round2(converted.Amount);
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Round2(amount);
         }
