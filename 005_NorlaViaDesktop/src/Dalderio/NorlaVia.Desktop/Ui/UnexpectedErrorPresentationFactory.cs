@@ -140,7 +140,7 @@ public static class UnexpectedErrorPresentationFactory
         {
             var value = match.Value;
             var separatorIndex = value.IndexOfAny(['=', ':']);
-            if (separatorIndex >= 0)
+            if (separatorIndex >= 0 && !value.StartsWith("bearer", StringComparison.OrdinalIgnoreCase))
             {
                 return value[..(separatorIndex + 1)] + "***";
             }
