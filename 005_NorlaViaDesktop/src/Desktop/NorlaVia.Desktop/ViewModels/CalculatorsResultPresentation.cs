@@ -97,7 +97,7 @@ public static class CalculatorsResultPresentation
         tone = result.WorthIt ? UiTone.Success : UiTone.Warning;
 
         var ikeBase = Math.Max(0, result.IkeBalance - result.Contrib);
-        var basis3 = result.Contrib + Math.Abs(result.BelkaTax) + Math.Abs(result.Diff);
+        var basis3 = result.Contrib + ikeBase + Math.Abs(result.BelkaTax);
         structure = new[]
         {
             new CalcStructureRowVm("Suma wpłat", Money(result.Contrib), Share(result.Contrib, basis3), UiTone.Neutral),
