@@ -29,6 +29,7 @@ public sealed class FinanceAnalysisViewModel : ObservableObject
     private string _net30Tone = "neutral";
     private string _whatIfResultText = string.Empty;
     private bool _isBusy;
+    private int _loadVersion;
     private int _selectedTab;
     private int _year;
     private int _month;
@@ -347,6 +348,7 @@ public sealed class FinanceAnalysisViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         Status = "Ładowanie analizy...";
 
@@ -354,6 +356,10 @@ public sealed class FinanceAnalysisViewModel : ObservableObject
         {
             EnsureYears();
             var review = await _analysisService.SimplifiedReviewAsync(Year, Month);
+            if (version != _loadVersion)
+            {
+                return;
+            }
 
             var pl = CultureInfo.GetCultureInfo("pl-PL");
             _currency = review.Currency;
@@ -423,6 +429,10 @@ public sealed class FinanceAnalysisViewModel : ObservableObject
             }
 
             var settings = await _alertService.GetSettingsAsync();
+            if (version != _loadVersion)
+            {
+                return;
+            }
             MinBalanceText = settings.MinBalance?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
             LargeTxText = settings.LargeTxThreshold?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
             MinRunwayText = settings.MinRunwayMonths?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
@@ -433,11 +443,17 @@ public sealed class FinanceAnalysisViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            Status = $"Błąd: {exception.Message}";
+            if (version == _loadVersion)
+            {
+                Status = $"Błąd: {exception.Message}";
+            }
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
