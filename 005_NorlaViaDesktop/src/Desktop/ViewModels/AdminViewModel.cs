@@ -36,8 +36,8 @@ public sealed record MemberRowVm(
 {
     public static MemberRowVm From(OrgMemberDto member)
     {
-        var isActive = member.Status.Contains("ACTIVE", StringComparison.OrdinalIgnoreCase)
-                       || member.Status.Contains("aktyw", StringComparison.OrdinalIgnoreCase);
+        var isActive = member.Status.Trim().Equals("ACTIVE", StringComparison.OrdinalIgnoreCase)
+                       || member.Status.Trim().StartsWith("aktyw", StringComparison.OrdinalIgnoreCase);
         return new MemberRowVm(
             member.Username,
             member.DisplayName,
@@ -138,8 +138,8 @@ public sealed record AuditRowVm(
         var result = entry.Result ?? string.Empty;
         var success = result.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase)
                       || result.Contains("success", StringComparison.OrdinalIgnoreCase)
-                      || result.Contains("ok", StringComparison.OrdinalIgnoreCase)
-                      || result.Contains("powod", StringComparison.OrdinalIgnoreCase);
+                      || result.Trim().Equals("ok", StringComparison.OrdinalIgnoreCase)
+                      || result.Trim().StartsWith("powod", StringComparison.OrdinalIgnoreCase);
         var failure = result.Equals("ERROR", StringComparison.OrdinalIgnoreCase)
                       || result.Contains("fail", StringComparison.OrdinalIgnoreCase)
                       || result.Contains("error", StringComparison.OrdinalIgnoreCase)
