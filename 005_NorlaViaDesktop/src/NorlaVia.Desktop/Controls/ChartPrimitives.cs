@@ -89,7 +89,7 @@ public sealed class SimpleDonutChart : Grid
         const double r = 70;
         const double cx = 80;
         const double cy = 80;
-        var circumference = (2 * Math.PI) * r;
+        var circumference = (2 * Math.PI) * (r - (18 / 2.0));
 
         if (total <= 0.0001)
         {
