@@ -12,8 +12,8 @@ public sealed class SignedAmountBrushConverter : IValueConverter
         var amount = value switch
         {
             decimal d => d,
-            double d => (decimal)d,
-            float f => (decimal)f,
+            double d => double.IsNaN(d) ? 0m : (Math.Abs(d) < 1e28 ? (decimal)d : Math.Sign(d)),
+            float f => float.IsNaN(f) ? 0m : (Math.Abs(f) < 1e28f ? (decimal)f : Math.Sign(f)),
             int i => i,
             long l => l,
             string s when decimal.TryParse(s, NumberStyles.Any, culture, out var parsed) => parsed,
