@@ -249,7 +249,9 @@ public sealed class AlphaJournalViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            var appendStatus = Status;
             await RefreshAsync();
+            Status = appendStatus;
         }
     }
 
@@ -291,7 +293,9 @@ public sealed class AlphaJournalViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            var postMortemStatus = Status;
             await RefreshAsync();
+            Status = postMortemStatus;
         }
     }
 
