@@ -201,7 +201,9 @@ public sealed class AlphaPaperViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            var orderStatus = Status;
             await RefreshAsync();
+            Status = orderStatus;
         }
     }
 }
