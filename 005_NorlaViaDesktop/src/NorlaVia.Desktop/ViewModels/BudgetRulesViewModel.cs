@@ -206,7 +206,7 @@ public sealed partial class BudgetRulesViewModel : ObservableObject
                 categoryById[c.Id] = lookup;
             }
 
-            var rules = await _ruleService.ListAsync(activeOnly: true);
+            var rules = await _ruleService.ListAsync(activeOnly: false);
             Items.Clear();
             foreach (var r in rules)
             {
