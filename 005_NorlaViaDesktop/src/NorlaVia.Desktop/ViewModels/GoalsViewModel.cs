@@ -220,7 +220,16 @@ public sealed partial class GoalsViewModel : ObservableObject
     [RelayCommand]
     private async Task NewAsync()
     {
-        await EnsureFormOptionsAsync();
+        try
+        {
+            await EnsureFormOptionsAsync();
+        }
+        catch (Exception ex)
+        {
+            Status = "Nie udało się otworzyć celu: " + ex.Message;
+            return;
+        }
+
         _editingId = null;
         ResetEditor();
         EditorTitle = "Nowy cel";
@@ -580,7 +589,9 @@ public sealed partial class GoalsViewModel : ObservableObject
             IsBusy = false;
         }
 
+        var resultStatus = Status;
         await LoadAsync();
+        Status = resultStatus;
     }
 
     [RelayCommand]
