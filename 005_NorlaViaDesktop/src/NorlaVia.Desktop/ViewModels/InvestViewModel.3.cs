@@ -555,8 +555,8 @@ public sealed partial class InvestViewModel : ObservableObject
     {
         AlertSettingsError = null;
         var raw = AlertDefaultDropPctText?.Trim() ?? string.Empty;
-        if (!decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var pct) &&
-            !decimal.TryParse(raw, NumberStyles.Number, Pl, out pct))
+        if (!decimal.TryParse(raw, NumberStyles.Number, Pl, out var pct) &&
+            !decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out pct))
         {
             AlertSettingsError = "Podaj domyślny próg spadku w procentach (np. 10).";
             return;
