@@ -187,7 +187,7 @@ public sealed class RentalsViewModel : ObservableObject
 
         GenerateSettlementCommand = new AsyncRelayCommand(GenerateSettlementAsync, () => !IsBusy && SelectedTabIndex == 3 && IsSettlementGenerate);
         OpenGenerateCommand = new AsyncRelayCommand(OpenGenerateAsync, () => !IsBusy && SelectedTabIndex == 3);
-        ChangeSettlementStatusCommand = new AsyncRelayCommand(ChangeSettlementStatusAsync, () => !IsBusy && IsSettlementDetail && _editingId.HasValue && IsDraftSettlement);
+        ChangeSettlementStatusCommand = new AsyncRelayCommand(ChangeSettlementStatusAsync, () => !IsBusy && IsSettlementDetail && _editingId.HasValue);
         AddAdjustmentCommand = new AsyncRelayCommand(AddAdjustmentAsync, () => !IsBusy && IsSettlementDetail && _editingId.HasValue && IsDraftSettlement);
         RecalculateSettlementCommand = new AsyncRelayCommand(RecalculateSettlementAsync, () => !IsBusy && IsSettlementDetail && _editingId.HasValue && IsDraftSettlement);
         ClearFiltersCommand = new RelayCommand(ClearFilters);
@@ -1779,6 +1779,7 @@ public sealed class RentalsViewModel : ObservableObject
                 ContractNo = detail.ContractNo ?? string.Empty;
                 DateSignedValue = ToDateTime(detail.DateSigned);
                 DateStartValue = ToDateTime(detail.DateStart);
+                IsIndefinite = false;
                 DateEndValue = ToDateTime(detail.DateEnd);
                 IsIndefinite = detail.IsIndefinite;
                 ContractStatus = detail.Status;
