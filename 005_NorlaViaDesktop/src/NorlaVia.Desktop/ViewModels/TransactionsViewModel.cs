@@ -1042,6 +1042,7 @@ public sealed class TransactionsViewModel : ObservableObject
 
     public void PrepareAccountFilter(int accountId, string? accountName = null)
     {
+        _suppressFilterReload = true;
         _pendingFilterAccountId = accountId;
         _pendingFilterAccountName = accountName;
         FilterType = null;
@@ -1049,6 +1050,7 @@ public sealed class TransactionsViewModel : ObservableObject
         FilterProject = null;
         FilterGoal = null;
         FilterPotentialDuplicates = false;
+        _suppressFilterReload = false;
     }
 
     public void PrepareCategoryPeriodFilter(int categoryId, string categoryName, int year, int month, string? type = null)
