@@ -84,12 +84,12 @@ namespace NorlaVia.Desktop.ViewModels
 
             public string DateText =>
                 InvestCashNoteFormatter.FormatPolishDate(TradeDate);
-            public string PriceText => Price.ToString("N4", Pl) + " PLN";
-            public string FeeText => Fee.ToString("N4", Pl) + " PLN";
+            public string PriceText => Price.ToString("N4", Pl) + " " + Currency;
+            public string FeeText => Fee.ToString("N4", Pl) + " " + Currency;
             public decimal TransactionValue => IsBuy
                 ? Qty * Price + Fee
                 : Qty * Price - Fee;
-            public string ValueText => TransactionValue.ToString("N4", Pl) + " PLN";
+            public string ValueText => TransactionValue.ToString("N4", Pl) + " " + Currency;
             public string QtyText => Qty.ToString(Inv);
             public string SideLabel => InvestTxnSides.Label(Side);
             public bool IsBuy => string.Equals(Side, "BUY", StringComparison.OrdinalIgnoreCase);
