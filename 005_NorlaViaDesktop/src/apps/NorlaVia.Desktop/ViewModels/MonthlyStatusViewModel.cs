@@ -53,6 +53,7 @@ public sealed class MonthlyStatusViewModel : ObservableObject
     private string _chartCurrency = "PLN";
     private IList<double>? _fundsSeries;
     private IList<string>? _chartLabels;
+    private int _loadVersion;
 
     public MonthlyStatusViewModel(IMonthlyStatusService service, TimeProvider timeProvider)
     {
@@ -436,6 +437,7 @@ public sealed class MonthlyStatusViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         LoadError = null;
         Status = "Ładowanie stanu miesięcznego...";
@@ -451,6 +453,10 @@ public sealed class MonthlyStatusViewModel : ObservableObject
 
             var report = await _service.GetReportAsync(
                 new MonthlyStatusQuery(fromYear, fromMonth, toYear, toMonth));
+            if (version != _loadVersion)
+            {
+                return;
+            }
 
             var currency = report.Currency;
             ChartCurrency = currency;
@@ -485,19 +491,32 @@ public sealed class MonthlyStatusViewModel : ObservableObject
         }
         catch (FinanceValidationException ex)
         {
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             LoadError = ex.Message;
             Status = "Sprawdź filtr miesięcy.";
             ClearPresentation();
         }
         catch (Exception ex)
         {
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             LoadError = ex.Message;
             Status = "Nie udało się wczytać stanu miesięcznego.";
             ClearPresentation();
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
