@@ -29,6 +29,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
     private string _filterText = string.Empty;
     private bool _showInactive;
     private IReadOnlyList<CategoryListItem> _allCategories = Array.Empty<CategoryListItem>();
+    private IReadOnlyList<CategoryListItem> _parentCategories = Array.Empty<CategoryListItem>();
     private string? _focusField;
     private string _name = string.Empty;
     private string _kind = "EXPENSE";
@@ -351,6 +352,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
             await LoadAccountOptionsAsync();
             var loaded = await _categoryService.ListAsync(string.IsNullOrWhiteSpace(FilterKind) ? null : FilterKind);
             _allCategories = loaded;
+            _parentCategories = string.IsNullOrWhiteSpace(FilterKind) ? loaded : await _categoryService.ListAsync(null);
 
             RebuildItems();
             RefreshParentOptions();
@@ -539,7 +541,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
         ParentOptions.Clear();
         ParentOptions.Add(new CategoryLookupOption(0, "Bez kategorii nadrzędnej"));
 
-        var options = _allCategories
+        var options = _parentCategories
             .Where(c => c.ParentId is null
                         && (c.IsActive || c.Id == includeParentId)
                         && string.Equals(c.Kind, Kind, StringComparison.OrdinalIgnoreCase)
@@ -560,6 +562,7 @@ public sealed partial class CategoriesViewModel : ObservableObject
         EditorError = null;
         Name = string.Empty;
         Kind = "EXPENSE";
+        RefreshParentOptions();
         SelectedParent = ParentOptions.FirstOrDefault();
         SelectedDefaultAccount = AccountOptions.FirstOrDefault();
         IsActive = true;
