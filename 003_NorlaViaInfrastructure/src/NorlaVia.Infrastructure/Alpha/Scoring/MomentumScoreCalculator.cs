@@ -132,7 +132,7 @@ internal static class MomentumScoreCalculator
             var map = new Dictionary<string, double>(StringComparer.Ordinal);
             foreach (var prop in w.EnumerateObject())
             {
-                if (prop.Value.TryGetDouble(out var d))
+                if (prop.Value.ValueKind == JsonValueKind.Number && prop.Value.TryGetDouble(out var d))
                 {
                     map[prop.Name] = d;
                 }
