@@ -24,7 +24,7 @@ internal sealed class UpdateExecutor : IUpdateExecutor
         "dry_run_migrations"
     ];
 
-    private static readonly string[] InstallSteps =
+    internal static readonly string[] InstallSteps =
     [
         "validate_package",
         "precheck",

@@ -33,7 +33,8 @@ internal sealed class UpdateRecoveryService(IAppPaths appPaths, TimeProvider tim
             state = await JsonSerializer.DeserializeAsync<UpdateState>(stateStream, JsonOptions, cancellationToken);
         }
 
-        if (state is null || state.Step == "completed") return false;
+        if (state is null || state.Step == "completed"
+            || Array.IndexOf(UpdateExecutor.InstallSteps, state.Step) <= Array.IndexOf(UpdateExecutor.InstallSteps, "wait_for_application")) return false;
         var reportPath = Path.Combine(appPaths.UpdatesDirectory, "reports", $"update-report-{state.RunId}.json");
         if (!File.Exists(reportPath))
             throw new InvalidDataException("Wykryto przerwaną aktualizację bez raportu umożliwiającego rollback.");
