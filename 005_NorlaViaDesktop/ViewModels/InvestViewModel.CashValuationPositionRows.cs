@@ -10,12 +10,12 @@ public sealed partial class InvestViewModel : ObservableObject
 {
     public sealed partial record DivRowVm
     {
-        private string csc = Currency;
+        private string _currency = Currency;
 
         public string Currency
         {
-            get => csc;
-            init => csc = value;
+            get => _currency;
+            init => _currency = value;
         }
 
         public DivRowVm(InvestDividendListItem d)
