@@ -24,13 +24,13 @@ public sealed class SavedLoginCredentialsStore : ISavedLoginCredentialsStore
     {
         try
         {
-            var sink = appPaths.SavedLoginCredentialsPath;
-            if (!File.Exists(sink))
+            var credentialsPath = appPaths.SavedLoginCredentialsPath;
+            if (!File.Exists(credentialsPath))
             {
                 return null;
             }
 
-            var base64 = File.ReadAllText(sink).Trim();
+            var base64 = File.ReadAllText(credentialsPath).Trim();
             var raw = ProtectedData.Unprotect(Convert.FromBase64String(base64), optionalEntropy: null, DataProtectionScope.CurrentUser);
             var payload = JsonSerializer.Deserialize<CredentialPayload>(raw, SerializerOptions);
 
@@ -59,10 +59,10 @@ public sealed class SavedLoginCredentialsStore : ISavedLoginCredentialsStore
             var plaintextUtf8 = JsonSerializer.SerializeToUtf8Bytes(payload, SerializerOptions);
 
             var wrappedBytes = ProtectedData.Protect(plaintextUtf8, optionalEntropy: null, DataProtectionScope.CurrentUser);
-            var sink = appPaths.SavedLoginCredentialsPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(sink)!);
+            var credentialsPath = appPaths.SavedLoginCredentialsPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(credentialsPath)!);
 
-            File.WriteAllText(sink, Convert.ToBase64String(wrappedBytes));
+            File.WriteAllText(credentialsPath, Convert.ToBase64String(wrappedBytes));
         }
         catch
         {
@@ -74,10 +74,10 @@ public sealed class SavedLoginCredentialsStore : ISavedLoginCredentialsStore
     {
         try
         {
-            var sink = appPaths.SavedLoginCredentialsPath;
-            if (File.Exists(sink))
+            var credentialsPath = appPaths.SavedLoginCredentialsPath;
+            if (File.Exists(credentialsPath))
             {
-                File.Delete(sink);
+                File.Delete(credentialsPath);
             }
         }
         catch
