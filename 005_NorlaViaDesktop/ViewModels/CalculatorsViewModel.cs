@@ -1008,9 +1008,9 @@ public sealed class CalculatorsViewModel : ObservableObject
         var result = _calculatorService.SimulatePpk(input);
         CalculatorsResultPresentation.ApplyPpk(
             result,
-            out var k1l, out var k1v, out var k1t,
-            out var k2l, out var k2v, out var k2t,
-            out var k3l, out var k3v, out var k3t,
+            out var kpi1Label, out var kpi1Value, out var kpi1Tone,
+            out var kpi2Label, out var kpi2Value, out var kpi2Tone,
+            out var kpi3Label, out var kpi3Value, out var kpi3Tone,
             out var headline,
             out var detail,
             out var tone,
@@ -1019,7 +1019,7 @@ public sealed class CalculatorsViewModel : ObservableObject
             out var secondary,
             out var labels);
 
-        ApplyPresentation(k1l, k1v, k1t, k2l, k2v, k2t, k3l, k3v, k3t,
+        ApplyPresentation(kpi1Label, kpi1Value, kpi1Tone, kpi2Label, kpi2Value, kpi2Tone, kpi3Label, kpi3Value, kpi3Tone,
             headline, detail, tone, structure, primary, secondary, labels);
         Status = $"PPK: przeliczono {result.Rows.Count} miesięcy.";
     }
@@ -1038,9 +1038,9 @@ public sealed class CalculatorsViewModel : ObservableObject
         var result = _calculatorService.SimulateIke(input);
         CalculatorsResultPresentation.ApplyIke(
             result,
-            out var k1l, out var k1v, out var k1t,
-            out var k2l, out var k2v, out var k2t,
-            out var k3l, out var k3v, out var k3t,
+            out var kpi1Label, out var kpi1Value, out var kpi1Tone,
+            out var kpi2Label, out var kpi2Value, out var kpi2Tone,
+            out var kpi3Label, out var kpi3Value, out var kpi3Tone,
             out var headline,
             out var detail,
             out var tone,
@@ -1049,7 +1049,7 @@ public sealed class CalculatorsViewModel : ObservableObject
             out var secondary,
             out var labels);
 
-        ApplyPresentation(k1l, k1v, k1t, k2l, k2v, k2t, k3l, k3v, k3t,
+        ApplyPresentation(kpi1Label, kpi1Value, kpi1Tone, kpi2Label, kpi2Value, kpi2Tone, kpi3Label, kpi3Value, kpi3Tone,
             headline, detail, tone, structure, primary, secondary, labels);
         Status = $"IKE: przeliczono {result.Rows.Count} lat.";
     }
@@ -1070,9 +1070,9 @@ public sealed class CalculatorsViewModel : ObservableObject
         var result = _calculatorService.SimulateIkze(input);
         CalculatorsResultPresentation.ApplyIkze(
             result,
-            out var k1l, out var k1v, out var k1t,
-            out var k2l, out var k2v, out var k2t,
-            out var k3l, out var k3v, out var k3t,
+            out var kpi1Label, out var kpi1Value, out var kpi1Tone,
+            out var kpi2Label, out var kpi2Value, out var kpi2Tone,
+            out var kpi3Label, out var kpi3Value, out var kpi3Tone,
             out var headline,
             out var detail,
             out var tone,
@@ -1081,7 +1081,7 @@ public sealed class CalculatorsViewModel : ObservableObject
             out var secondary,
             out var labels);
 
-        ApplyPresentation(k1l, k1v, k1t, k2l, k2v, k2t, k3l, k3v, k3t,
+        ApplyPresentation(kpi1Label, kpi1Value, kpi1Tone, kpi2Label, kpi2Value, kpi2Tone, kpi3Label, kpi3Value, kpi3Tone,
             headline, detail, tone, structure, primary, secondary, labels);
         Status = $"IKZE: przeliczono {result.Rows.Count} lat.";
     }
@@ -1117,9 +1117,9 @@ public sealed class CalculatorsViewModel : ObservableObject
         CalculatorsResultPresentation.ApplyOki(
             result,
             assetResult,
-            out var k1l, out var k1v, out var k1t,
-            out var k2l, out var k2v, out var k2t,
-            out var k3l, out var k3v, out var k3t,
+            out var kpi1Label, out var kpi1Value, out var kpi1Tone,
+            out var kpi2Label, out var kpi2Value, out var kpi2Tone,
+            out var kpi3Label, out var kpi3Value, out var kpi3Tone,
             out var headline,
             out var detail,
             out var tone,
@@ -1128,7 +1128,7 @@ public sealed class CalculatorsViewModel : ObservableObject
             out var secondary,
             out var labels);
 
-        ApplyPresentation(k1l, k1v, k1t, k2l, k2v, k2t, k3l, k3v, k3t,
+        ApplyPresentation(kpi1Label, kpi1Value, kpi1Tone, kpi2Label, kpi2Value, kpi2Tone, kpi3Label, kpi3Value, kpi3Tone,
             headline, detail, tone, structure, primary, secondary, labels);
         Status = $"OKI: przeliczono {result.Rows.Count} lat · kontrola: {CalculatorsResultPresentation.Money(assetResult.Tax)}.";
     }
@@ -1170,9 +1170,9 @@ public sealed class CalculatorsViewModel : ObservableObject
 
         CalculatorsResultPresentation.ApplyRetirement(
             result,
-            out var k1l, out var k1v, out var k1t,
-            out var k2l, out var k2v, out var k2t,
-            out var k3l, out var k3v, out var k3t,
+            out var kpi1Label, out var kpi1Value, out var kpi1Tone,
+            out var kpi2Label, out var kpi2Value, out var kpi2Tone,
+            out var kpi3Label, out var kpi3Value, out var kpi3Tone,
             out var headline,
             out var detail,
             out var tone,
@@ -1212,9 +1212,9 @@ public sealed class CalculatorsViewModel : ObservableObject
         }
 
         ApplyPresentation(
-            k1l, k1v, k1t,
-            k2l, k2v, k2t,
-            k3l, k3v, k3t,
+            kpi1Label, kpi1Value, kpi1Tone,
+            kpi2Label, kpi2Value, kpi2Tone,
+            kpi3Label, kpi3Value, kpi3Tone,
             headline,
             detail,
             tone,
@@ -1226,9 +1226,9 @@ public sealed class CalculatorsViewModel : ObservableObject
     }
 
     private void ApplyPresentation(
-        string k1l, string k1v, string k1t,
-        string k2l, string k2v, string k2t,
-        string k3l, string k3v, string k3t,
+        string kpi1Label, string kpi1Value, string kpi1Tone,
+        string kpi2Label, string kpi2Value, string kpi2Tone,
+        string kpi3Label, string kpi3Value, string kpi3Tone,
         string headline, string detail, string tone,
         IReadOnlyList<CalcStructureRowVm> structure,
         IList<double> primary,
@@ -1238,15 +1238,15 @@ public sealed class CalculatorsViewModel : ObservableObject
         ResultHeadline = headline;
         ResultDetail = detail;
         ResultTone = tone;
-        Kpi1Label = k1l;
-        Kpi1Value = k1v;
-        Kpi1Tone = k1t;
-        Kpi2Label = k2l;
-        Kpi2Value = k2v;
-        Kpi2Tone = k2t;
-        Kpi3Label = k3l;
-        Kpi3Value = k3v;
-        Kpi3Tone = k3t;
+        Kpi1Label = kpi1Label;
+        Kpi1Value = kpi1Value;
+        Kpi1Tone = kpi1Tone;
+        Kpi2Label = kpi2Label;
+        Kpi2Value = kpi2Value;
+        Kpi2Tone = kpi2Tone;
+        Kpi3Label = kpi3Label;
+        Kpi3Value = kpi3Value;
+        Kpi3Tone = kpi3Tone;
         ShowKpi3 = true;
 
         StructureRows.Clear();
