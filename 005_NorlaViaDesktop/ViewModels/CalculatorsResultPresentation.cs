@@ -51,8 +51,8 @@ public static class CalculatorsResultPresentation
         out IReadOnlyList<CalcStructureRowVm> structure,
         out IList<double> primary, out IList<double> secondary, out IList<string> labels)
     {
-        var years  = Math.Max(1, result.Rows.Count);
-        var monthly = (result.Emp + result.Empr) / years;
+        var months = Math.Max(1, result.Rows.Count);
+        var monthly = (result.Emp + result.Empr) / months;
         var subsidies = result.Empr + result.StateLost;
 
         kpi1Label = "Kapitał końcowy"; kpi1Value = Money(result.Payout); kpi1Tone = "neutral";
