@@ -34,8 +34,8 @@ public sealed record LoanRow(
             : Math.Max(0d, (double)(item.Outstanding / item.AmountGranted));
         var loanType = FinanceLabels.LoanType(item.LoanType);
         var status = item.Outstanding <= 0m ? "Spłacony" : item.IsActive ? "Aktywny" : "Nieaktywny";
-        var tone = item.Outstanding <= 0m || item.IsActive ? "success" : "neutral";
-        var statusTone = item.Outstanding <= 0m ? "success" : "neutral";
+        var statusTone = item.Outstanding <= 0m || item.IsActive ? "success" : "neutral";
+        var tone = item.Outstanding <= 0m ? "success" : "neutral";
         return new LoanRow(
             item,
             item.BankName,
@@ -52,8 +52,8 @@ public sealed record LoanRow(
             item.MaturityDate?.ToString("d MMMM yyyy", culture) ?? "—",
             progress,
             (progress * 100d).ToString("N0", culture) + "%",
-            statusTone,
-            tone);
+            tone,
+            statusTone);
     }
 
     private static string LoanIconGlyph(string loanType)
