@@ -64,7 +64,7 @@ public sealed class HelpContextRegistry : IHelpContextRegistry
         ["login"] = "troubleshooting.login-totp",
         ["shortcuts"] = "shortcuts.overview",
 
-        // Shortcuts panel (Faza 5.5.3)
+        // Shortcuts panel
         ["shortcuts.overview"] = "shortcuts.overview",
 
         // Editors & pickers
