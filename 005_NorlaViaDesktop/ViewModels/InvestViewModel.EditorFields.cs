@@ -730,7 +730,7 @@ public sealed partial class InvestViewModel : ObservableObject
     private bool CanCreateOnCurrentTab => SelectedTabIndex switch
     {
         0 => !IsPortfolioDetailMode,
-        2 or 9 or 10 or 11 => false,
+        LossAlertsTabIndex or 9 or 10 or 11 => false,
         _ => true
     };
 
@@ -739,7 +739,7 @@ public sealed partial class InvestViewModel : ObservableObject
         0 => false,
         5 => SelectedCash is { IsAuto: false },
         7 => SelectedBondEvent is { IsImported: false },
-        2 or 8 or 9 or 10 or 11 => false,
+        LossAlertsTabIndex or 8 or 9 or 10 or 11 => false,
         _ => HasSelection
     };
 
@@ -747,7 +747,7 @@ public sealed partial class InvestViewModel : ObservableObject
     {
         0 => ShowPortfoliosOrPositionsTab,
         1 => ShowTabInstruments,
-        2 => ShowTabLossAlerts,
+        LossAlertsTabIndex => ShowTabLossAlerts,
         3 => ShowTabTransactions,
         4 => ShowTabDividends,
         5 => ShowTabCash,

@@ -414,7 +414,7 @@ public sealed partial class InvestViewModel : ObservableObject
 
     public bool ShowTabLossAlerts => IsOverviewMode;
 
-    public bool IsLossAlertsTab => !_forcePortfolioEditor && SelectedTabIndex == 2;
+    public bool IsLossAlertsTab => !_forcePortfolioEditor && SelectedTabIndex == LossAlertsTabIndex;
 
     private void InitPositionAlertCommands()
     {
@@ -657,7 +657,7 @@ public sealed partial class InvestViewModel : ObservableObject
             return;
         }
 
-        SelectedTabIndex = 2;
+        SelectedTabIndex = LossAlertsTabIndex;
     }
 
     public async Task ShowPositionLossDialogIfNeededAsync()
