@@ -562,10 +562,10 @@ public sealed partial class InvestViewModel : ObservableObject
             return;
         }
 
-        if (pct is < 0.1m or > 99m)
+        if (pct is < PositionLossAlertRules.MinDropPct or > PositionLossAlertRules.MaxDropPct)
         {
             AlertSettingsError =
-                $"Próg musi być w zakresie {0.1m.ToString("0.#", Pl)}–{99m.ToString("0.#", Pl)}%.";
+                $"Próg musi być w zakresie {PositionLossAlertRules.MinDropPct.ToString("0.#", Pl)}–{PositionLossAlertRules.MaxDropPct.ToString("0.#", Pl)}%.";
             return;
         }
 
