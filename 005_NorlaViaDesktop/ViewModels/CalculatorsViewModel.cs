@@ -87,7 +87,7 @@ public sealed class CalculatorsViewModel : ObservableObject
     private bool _ppkIncludeAnnual = true;
     private string _ppkWelcomeMonth = "4";
     private string _ppkAnnualDelay = "3";
-    private string _ppkMinWage = "4806";
+    private string _ppkMinWage = PpkDefaults.MinWage2026Text;
     private string _ppkReduced = "auto";
 
     // ---- IKE params ------------------------------------------------------
@@ -888,7 +888,7 @@ public sealed class CalculatorsViewModel : ObservableObject
                 PpkIncludeAnnual = true;
                 PpkWelcomeMonth = "4";
                 PpkAnnualDelay = "3";
-                PpkMinWage = "4806";
+                PpkMinWage = PpkDefaults.MinWage2026Text;
                 PpkReduced = "auto";
                 break;
             case "IKE":
