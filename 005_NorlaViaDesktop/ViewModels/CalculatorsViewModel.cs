@@ -916,12 +916,12 @@ public sealed class CalculatorsViewModel : ObservableObject
                 OkiInvestAlloc = "75";
                 OkiSavingsAlloc = "25";
                 OkiReturnPct = "7";
-                OkiAssetTaxRate = 0.85m.ToString("0.##", Inv);
-                OkiBelkaPct = 19m.ToString("0.##", Inv);
-                OkiInvestmentLimit = 100000m.ToString("0.##", Inv);
-                OkiSavingsLimit = 25000m.ToString("0.##", Inv);
+                OkiAssetTaxRate = OkiDefaults.Rate2027Pct.ToString("0.##", Inv);
+                OkiBelkaPct = OkiDefaults.BelkaPct.ToString("0.##", Inv);
+                OkiInvestmentLimit = OkiDefaults.InvestmentLimit.ToString("0.##", Inv);
+                OkiSavingsLimit = OkiDefaults.SavingsLimit.ToString("0.##", Inv);
                 OkiLimitIndex = "0";
-                OkiStartYear = 2027.ToString(Inv);
+                OkiStartYear = OkiDefaults.StartYear.ToString(Inv);
                 OkiControlInvest = "80000";
                 OkiControlSavings = "20000";
                 OkiControlNonQual = "0";
