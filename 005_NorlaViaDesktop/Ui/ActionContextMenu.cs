@@ -12,7 +12,7 @@ namespace NorlaVia.Desktop.Ui;
 /// </summary>
 public static class ActionContextMenu
 {
-    public static void OpenFromButton(Button button, object? menuDataContext, object? tag = null, double fallbackWidth = 290)
+    public static void OpenFromButton(Button button, object? menuDataContext, object? tag = null, double fallbackWidth = DefaultMenuWidth)
     {
         ArgumentNullException.ThrowIfNull(button);
 
