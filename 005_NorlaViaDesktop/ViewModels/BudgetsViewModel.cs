@@ -461,9 +461,8 @@ public sealed class BudgetsViewModel : ObservableObject
                     c.DefaultAccountCurrency));
 
             var view = await _budgetService.GetMonthViewAsync(Year, Month, CancellationToken.None);
-            var culture = Pl;
             _currency = view.Currency;
-            MonthLabel = $"{culture.DateTimeFormat.GetMonthName(Month)} {Year}";
+            MonthLabel = $"{Pl.DateTimeFormat.GetMonthName(Month)} {Year}";
             Items.Clear();
             IncomeItems.Clear();
             ExpenseItems.Clear();
@@ -475,7 +474,7 @@ public sealed class BudgetsViewModel : ObservableObject
                     ? (row.Actual > 0 ? 1d : 0d)
                     : Math.Min((double)(row.Actual / row.Planned), 1d);
                 var statusHint = isExpense && row.Remaining < 0
-                    ? "Przekroczono o " + Money(Math.Abs(row.Remaining), culture)
+                    ? "Przekroczono o " + Money(Math.Abs(row.Remaining), Pl)
                     : string.Empty;
                 var remainingTone = isExpense
                     ? UiTone.FromSigned(row.Remaining)
@@ -484,17 +483,17 @@ public sealed class BudgetsViewModel : ObservableObject
                     row,
                     row.CategoryName,
                     row.Kind,
-                    Money(row.Manual, culture),
-                    Money(row.FromRules, culture),
-                    Money(row.Planned, culture),
-                    Money(row.Actual, culture),
-                    Money(row.Remaining, culture),
+                    Money(row.Manual, Pl),
+                    Money(row.FromRules, Pl),
+                    Money(row.Planned, Pl),
+                    Money(row.Actual, Pl),
+                    Money(row.Remaining, Pl),
                     progressRatio,
                     rowTone,
                     remainingTone,
                     isExpense,
                     statusHint,
-                    CurrencyBreakdown(row.ActualByCurrency, culture));
+                    CurrencyBreakdown(row.ActualByCurrency, Pl));
                 Items.Add(vm);
                 if (isExpense)
                     ExpenseItems.Add(vm);
@@ -507,13 +506,13 @@ public sealed class BudgetsViewModel : ObservableObject
             var expenseRemaining = expensePlanned - expenseActual;
             var executionRatio = expensePlanned <= 0 ? 0m : expenseActual / expensePlanned;
 
-            IncomePlanKpi = Money(view.Totals.IncomePlanned, culture);
-            IncomeActualKpi = Money(view.Totals.IncomeActual, culture);
-            ExpensePlanKpi = Money(expensePlanned, culture);
-            ExpenseActualKpi = Money(expenseActual, culture);
-            RemainingKpi = Money(expenseRemaining, culture);
+            IncomePlanKpi = Money(view.Totals.IncomePlanned, Pl);
+            IncomeActualKpi = Money(view.Totals.IncomeActual, Pl);
+            ExpensePlanKpi = Money(expensePlanned, Pl);
+            ExpenseActualKpi = Money(expenseActual, Pl);
+            RemainingKpi = Money(expenseRemaining, Pl);
             RemainingKpiTone = UiTone.FromSigned(expenseRemaining);
-            ExecutionKpi = (executionRatio * 100m).ToString("N0", culture) + "%";
+            ExecutionKpi = (executionRatio * 100m).ToString("N0", Pl) + "%";
             ExecutionKpiTone = UiTone.FromBudgetProgress(true, expensePlanned, expenseActual);
             ExecutionProgressRatio = expensePlanned <= 0
                 ? 0d
@@ -523,9 +522,9 @@ public sealed class BudgetsViewModel : ObservableObject
 
             var plannedBalance = view.Totals.IncomePlanned - expensePlanned;
             var currentBalance = view.Totals.IncomeActual - expenseActual;
-            PlannedBalanceKpi = Money(plannedBalance, culture);
+            PlannedBalanceKpi = Money(plannedBalance, Pl);
             PlannedBalanceTone = UiTone.FromSigned(plannedBalance);
-            CurrentBalanceKpi = Money(currentBalance, culture);
+            CurrentBalanceKpi = Money(currentBalance, Pl);
             CurrentBalanceTone = UiTone.FromSigned(currentBalance);
 
             var overBudget = ExpenseItems
@@ -538,8 +537,8 @@ public sealed class BudgetsViewModel : ObservableObject
                     ? "1 kategoria przekroczyła plan."
                     : $"{overBudget.Count} kategorii przekroczyło plan.";
 
-            YtdPlanText = Money(view.YearPlan.Planned, culture);
-            YtdActualText = Money(view.YearPlan.Actual, culture);
+            YtdPlanText = Money(view.YearPlan.Planned, Pl);
+            YtdActualText = Money(view.YearPlan.Actual, Pl);
             YtdText = "Plan YTD: " + YtdPlanText + " · Wykonanie YTD: " + YtdActualText;
             SummaryText = view.FxApproximate
                 ? "Plan i wykonanie według kategorii (kwoty w " + view.Currency
