@@ -414,7 +414,7 @@ public sealed partial class InvestViewModel : ObservableObject
 
     public bool ShowTabLossAlerts => IsOverviewMode;
 
-    public bool IsLossAlertsTab => !_forcePortfolioEditor && SelectedTabIndex == 2;
+    public bool IsLossAlertsTab => !_forcePortfolioEditor && SelectedTabIndex == LossAlertsTabIndex;
 
     private void InitPositionAlertCommands()
     {
@@ -562,10 +562,10 @@ public sealed partial class InvestViewModel : ObservableObject
             return;
         }
 
-        if (pct is < 0.1m or > 99m)
+        if (pct is < PositionLossAlertRules.MinDropPct or > PositionLossAlertRules.MaxDropPct)
         {
             AlertSettingsError =
-                $"Próg musi być w zakresie {0.1m.ToString("0.#", Pl)}–{99m.ToString("0.#", Pl)}%.";
+                $"Próg musi być w zakresie {PositionLossAlertRules.MinDropPct.ToString("0.#", Pl)}–{PositionLossAlertRules.MaxDropPct.ToString("0.#", Pl)}%.";
             return;
         }
 
@@ -657,7 +657,7 @@ public sealed partial class InvestViewModel : ObservableObject
             return;
         }
 
-        SelectedTabIndex = 2;
+        SelectedTabIndex = LossAlertsTabIndex;
     }
 
     public async Task ShowPositionLossDialogIfNeededAsync()
