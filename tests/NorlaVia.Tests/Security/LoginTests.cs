@@ -85,6 +85,23 @@ public sealed class LoginTests
         Assert.Equal("1", app.Scalar("SELECT COUNT(*) FROM audit_logs WHERE details = 'invalid_totp'"));
     }
 
+    [Fact]
+    public async Task Five_wrong_totp_codes_lock_the_account()
+    {
+        await using var app = await TestApp.CreateAsync();
+        app.Scalar("UPDATE users SET two_factor_enabled = 1, two_factor_method = 'TOTP', two_factor_secret = 'GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ'");
+        var auth = app.Get<IAuthenticationService>();
+
+        await auth.AuthenticateAsync(TestApp.AdminEmail, TestApp.AdminPassword);
+        for (var i = 0; i < AuthenticationServiceLimits.MaxFailedLoginAttempts; i++)
+        {
+            Assert.Equal(AuthenticationFailure.InvalidTwoFactorCode, (await auth.VerifyTwoFactorAsync("000000", trustDevice: false)).Failure);
+        }
+
+        Assert.Equal(AuthenticationFailure.Locked, (await auth.AuthenticateAsync(TestApp.AdminEmail, TestApp.AdminPassword)).Failure);
+        Assert.Equal("5", app.Scalar("SELECT failed_login_attempts FROM users"));
+    }
+
     [Theory]
     [InlineData(59L, "287082")]
     public void Totp_codes_follow_rfc6238_and_accept_a_small_clock_drift(long unixTime, string code)
