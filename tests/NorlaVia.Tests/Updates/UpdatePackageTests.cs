@@ -64,4 +64,33 @@ public sealed class UpdatePackageTests
         var history = Assert.Single(await app.Get<IUpdateHistoryService>().GetHistoryAsync());
         Assert.Equal(UpdateExecutionStatus.FailedRollbackCompleted, history.Status);
     }
+
+    [Theory]
+    [InlineData("migrate_database", UpdateExecutionStatus.FailedRollbackCompleted)]
+    [InlineData("wait_for_application", UpdateExecutionStatus.FailedManualActionRequired)]
+    public async Task Install_cancelled_at_a_step_keeps_the_old_files_and_database(string step, UpdateExecutionStatus status)
+    {
+        await using var app = await TestApp.CreateAsync(UpdatePackages.Settings());
+        var install = UpdatePackages.InstallFolder();
+        var package = UpdatePackages.Build(Path.Combine(app.DataDirectory, "paczka.zip"), Files, migrations: ["migrations/001_probe.sql"]);
+        using var cancellation = new CancellationTokenSource();
+
+        var report = await app.Get<IUpdateExecutor>().ExecuteAsync(
+            new UpdateExecutionRequest(package, install, app.DatabasePath, "1.0.0", 0, DryRun: false, AutomaticRollback: true),
+            new CancelAtStep(step, cancellation), cancellation.Token);
+
+        Assert.Equal(status, report.Status);
+        Assert.Equal(step, report.FailureStep);
+        Assert.Equal("wersja 1.0.0", await File.ReadAllTextAsync(Path.Combine(install, "app.txt")));
+        Assert.Equal("1", UpdateFlowTests.Query(app.DatabasePath, "SELECT COUNT(*) FROM users"));
+    }
+
+    /// <summary>Anuluje aktualizację, gdy wykonawca zgłosi podany krok (jak przycisk Anuluj w trakcie instalacji).</summary>
+    private sealed class CancelAtStep(string step, CancellationTokenSource cancellation) : IProgress<UpdateProgress>
+    {
+        public void Report(UpdateProgress value)
+        {
+            if (value.Step == step) cancellation.Cancel();
+        }
+    }
 }
