@@ -78,6 +78,11 @@ public sealed class UpdateFlowTests
         var request = new UpdateExecutionRequest(package, install, app.DatabasePath, "1.0.0", 0, DryRun: false, AutomaticRollback: true);
         // Przebieg przerwany po migracji bazy: pliki i baza już w 1.1.0, current-update.json (jak po zabiciu procesu) na kroku migrate_database.
         var interrupted = await app.Get<IUpdateExecutor>().ExecuteAsync(request);
+        // Przebieg przerwany, zanim program się zamknął (krok wait_for_application): kopia nie może nadpisać jego bazy.
+        await File.WriteAllTextAsync(Path.Combine(app.DataDirectory, "updates", "current-update.json"),
+            JsonSerializer.Serialize(new { run_id = interrupted.RunId, step = "wait_for_application" }));
+        Assert.False(await app.Get<IUpdateRecoveryService>().RecoverInterruptedUpdateAsync());
+        Assert.Equal("7", Query(app.DatabasePath, "SELECT id FROM update_probe"));
         await File.WriteAllTextAsync(Path.Combine(app.DataDirectory, "updates", "current-update.json"),
             JsonSerializer.Serialize(new { run_id = interrupted.RunId, step = "migrate_database" }));
         SqliteConnection.ClearAllPools(); // połączenia przerwanego przebiegu kończą się z nim
