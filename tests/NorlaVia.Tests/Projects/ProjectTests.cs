@@ -89,6 +89,21 @@ public sealed class ProjectTests
         Assert.Equal("0", app.Scalar("SELECT COUNT(*) FROM project_items"));
     }
 
+    [Fact]
+    public async Task An_edited_project_keeps_its_new_name()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var projects = app.Get<IProjectService>();
+        var draft = new ProjectDraft(null, "Dom", null, "PLN", null, null, null, "ACTIVE", null);
+        var kept = await projects.SaveAsync(draft);
+
+        var edited = await projects.SaveAsync(draft with { Id = kept.Id, Name = "Dom letniskowy" });
+
+        Assert.Equal("Dom letniskowy", edited.Name);
+        Assert.Equal(["Dom letniskowy"], (await projects.GetOverviewAsync()).Items.Select(item => item.Name));
+    }
+
     private static ProjectItemDraft Draft(ProjectItemDetail item) =>
         new(item.Id, item.Type, item.Name, item.PlannedAmount, item.PlannedDate, item.CategoryId, item.Currency, item.SortOrder, item.Note, item.Link, item.CompletedAt);
 }
