@@ -39,6 +39,22 @@ public sealed class CategoriesTests
         Assert.Equal([("Transport", (string?)null), ("Paliwo", "Transport")], (await categories.ListAsync()).Select(item => (item.Name, item.ParentName)));
     }
 
+    [Fact]
+    public async Task Adding_templates_skips_a_category_that_exists_twice()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var categories = app.Get<ICategoryService>();
+        var fuel = (await categories.ListTemplatesAsync()).Single(item => item.Name == "Paliwo");
+        var transport = new CategoryDraft(null, null, null, CategoryKinds.Expense, "Transport", true, false);
+        await categories.SaveAsync(transport);
+        await categories.SaveAsync(transport);
+
+        var result = await categories.AddFromTemplatesAsync([fuel.Id]);
+
+        Assert.Equal((1, 1), (result.Added, result.Skipped));
+    }
+
     [Theory]
     [InlineData("root-of-other-kind", "parent_id")]
     [InlineData("subcategory", "parent_id")]
@@ -58,5 +74,21 @@ public sealed class CategoriesTests
             new CategoryDraft(null, parentId, null, CategoryKinds.Expense, parent == "none" ? " " : "Nowa", true, false)));
 
         Assert.Equal(field, error.Field);
+    }
+
+    [Fact]
+    public async Task A_category_with_subcategories_cannot_get_a_parent()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var categories = app.Get<ICategoryService>();
+        var draft = new CategoryDraft(null, null, null, CategoryKinds.Expense, "Dom", true, false);
+        var home = await categories.SaveAsync(draft);
+        await categories.SaveAsync(draft with { ParentId = home.Id, Name = "Czynsz" });
+        var other = await categories.SaveAsync(draft with { Name = "Inne" });
+
+        var error = await Assert.ThrowsAsync<FinanceValidationException>(() => categories.SaveAsync(draft with { Id = home.Id, ParentId = other.Id }));
+
+        Assert.Equal("parent_id", error.Field);
     }
 }
