@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using NorlaVia.Application.Assets;
 using NorlaVia.Application.Foundation;
 using NorlaVia.Infrastructure.Security;
+using NorlaVia.Tests.Assets;
 using NorlaVia.Tests.Support;
 
 namespace NorlaVia.Tests.Foundation;
@@ -24,6 +26,20 @@ public sealed class StartupHealthTests
         Assert.Equal("Baza jest zgodna, ale licencja wymaga uwagi (missing).", second.Status);
         Assert.False(second.IsReady);
         Assert.True(File.Exists(Path.Combine(app.DataDirectory, "database", "alpha_research.sqlite")));
+    }
+
+    [Fact]
+    public async Task A_legacy_insurance_expiry_left_on_assets_moves_to_insurances_at_start()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        await app.Get<IAssetService>().SaveAsync(AssetsTestData.Asset("Auto", "VEHICLE", 40_000m, vehicleKind: "CAR"));
+        app.Scalar("ALTER TABLE assets ADD COLUMN insurance_expiry_date TEXT");
+        app.Scalar("UPDATE assets SET insurance_expiry_date = '2027-05-01'");
+
+        await app.Get<IStartupHealthService>().CheckAsync();
+
+        Assert.Equal("1", app.Scalar("SELECT COUNT(*) FROM insurances WHERE end_date = '2027-05-01'"));
     }
 
     [Fact]
