@@ -9,6 +9,7 @@ public sealed class PlannerRecurrenceTests
     [InlineData("2026-01-31", "monthly", 1, null, "2026-02-28")]
     [InlineData("2024-02-29", "YEARLY", 1, null, "2025-02-28")]
     [InlineData("2026-12-07", "WEEKLY", 2, null, "2026-12-21")]
+    [InlineData("2026-12-07", "WEEKLY", 2, 1, "2026-12-21")]
     [InlineData("2026-12-07", "WEEKLY", 1, 1 | 4, "2026-12-09")]
     [InlineData("2026-12-12", "WEEKLY", 1, 64, "2026-12-13")]
     public void NextDueDate_follows_the_recurrence_kind(string current, string kind, int interval, int? mask, string expected)
