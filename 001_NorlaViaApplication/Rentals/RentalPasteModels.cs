@@ -3,14 +3,14 @@ namespace NorlaVia.Application.Rentals;
 /// <summary>
 /// Podgląd wklejonych odczytów liczników: w każdym wierszu „etykieta wartość” (oddzielone tabulatorem, spacją,
 /// przecinkiem, średnikiem albo „|”), etykieta = nazwa rodzaju kosztu licznikowego (METER) z umowy.
-/// <see cref="Separator"/> — znak dziesiętny wartości („,”, „.”, albo „Auto”, gdy żadna nie ma części ułamkowej);
-/// <see cref="Top"/> — separator tysięcy „.” lub „,”; <see cref="Bot"/> — separator tysięcy spacją (null, gdy brak);
+/// <see cref="DecimalSeparator"/> — znak dziesiętny wartości („,”, „.”, albo „Auto”, gdy żadna nie ma części ułamkowej);
+/// <see cref="GroupSeparator"/> — separator tysięcy „.” lub „,”; <see cref="SpaceGroupSeparator"/> — separator tysięcy spacją (null, gdy brak);
 /// <see cref="Decimals"/> — najwięcej miejsc po przecinku (null, gdy brak).
 /// </summary>
 public sealed record CsvPasteParsePreview(
-    string Separator,
-    string? Top,
-    string? Bot,
+    string DecimalSeparator,
+    string? GroupSeparator,
+    string? SpaceGroupSeparator,
     int? Decimals,
     IReadOnlyList<CsvPasteReading> Readings,
     IReadOnlyList<CsvPasteIssue> Errors);

@@ -115,12 +115,12 @@ public sealed partial class RentalService : IRentalService
     {
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var result = await ComputeParsePreviewAsync(context, text, periodFrom, periodTo, contractFilter, cancellationToken);
-        var top = result.Top ?? ".";
-        var bot = result.Bot ?? ".";
+        var groupSeparator = result.GroupSeparator ?? ".";
+        var spaceGroupSeparator = result.SpaceGroupSeparator ?? ".";
         var dec = result.Decimals ?? 1;
-        var sep = result.Separator == "Auto" ? "," : result.Separator;
+        var sep = result.DecimalSeparator == "Auto" ? "," : result.DecimalSeparator;
         var recognized = Regex.Replace(text,
-            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + System.Text.RegularExpressions.Regex.Escape(top) + System.Text.RegularExpressions.Regex.Escape(bot) + "]*(?:" + System.Text.RegularExpressions.Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
+            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + System.Text.RegularExpressions.Regex.Escape(groupSeparator) + System.Text.RegularExpressions.Regex.Escape(spaceGroupSeparator) + "]*(?:" + System.Text.RegularExpressions.Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
             "",
             RegexOptions.Multiline | RegexOptions.IgnoreCase,
             TimeSpan.FromSeconds(2));

@@ -36,8 +36,8 @@ public sealed partial class RentalService
         List<CsvPasteReading> readings = [];
         List<CsvPasteIssue> errors = [];
         HashSet<string> decimalSeparators = [];
-        string? top = null;
-        string? bot = null;
+        string? groupSeparator = null;
+        string? spaceGroupSeparator = null;
         int? decimals = null;
         var lines = (text ?? string.Empty).Split('\n');
         for (var index = 0; index < lines.Length; index++)
@@ -70,8 +70,8 @@ public sealed partial class RentalService
                 decimals = Math.Max(decimals ?? 0, format.Decimals);
             }
 
-            top ??= format.GroupSeparator;
-            bot ??= format.SpaceGrouped ? " " : null;
+            groupSeparator ??= format.GroupSeparator;
+            spaceGroupSeparator ??= format.SpaceGrouped ? " " : null;
 
             var matches = meters.Where(x => string.Equals(x.Name, label, StringComparison.CurrentCultureIgnoreCase))
                 .Select(x => (x.ContractId, x.CostTypeId))
@@ -102,8 +102,8 @@ public sealed partial class RentalService
 
         return new CsvPasteParsePreview(
             decimalSeparators.Count == 1 ? decimalSeparators.First() : "Auto",
-            top,
-            bot,
+            groupSeparator,
+            spaceGroupSeparator,
             decimals,
             readings,
             errors);

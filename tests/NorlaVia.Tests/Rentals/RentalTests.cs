@@ -32,7 +32,7 @@ public sealed class RentalTests
 
         Assert.Equal((7, 0), (seeded, await rentals.SeedDefaultCostTypesAsync()));
         Assert.Equal([("Woda", 112.5m), ("Prąd", 5100m)], preview.Readings.Select(reading => (reading.Label, reading.Value)));
-        Assert.Equal((",", " ", 1), (preview.Separator, preview.Bot, preview.Decimals));
+        Assert.Equal((",", " ", 1), (preview.DecimalSeparator, preview.SpaceGroupSeparator, preview.Decimals));
         Assert.Equal(("notatka", "Linia 3: Nieznany licznik „Gaz” w umowach okresu.\nLinia 4: Powtórzony odczyt licznika „Woda”.\nLinia 5: Brak wartości odczytu."), (parsed.UnrecognizedLines, parsed.Errors));
         Assert.Equal((2370m, 2000m, 170m, 1830m), (generated.TotalAmount, generated.RentAmount, generated.RentTax, generated.RentNet));
         Assert.Equal(("U/1/2026", "Kawalerka", "Jan Nowak", "2026-01", "Szkic", 2370m), (listed.ContractNo, listed.PropertyName, listed.TenantName, listed.PeriodLabel, listed.StatusLabel, listed.TotalAmount));
