@@ -73,10 +73,10 @@ public static class UpdateFeedSelector
             return false;
         }
 
-        var e = expectedHex.Trim();
-        var a = actualHex.Trim();
-        return e.Length == a.Length
-               && string.Equals(e, a, StringComparison.OrdinalIgnoreCase);
+        var expected = expectedHex.Trim();
+        var actual = actualHex.Trim();
+        return expected.Length == actual.Length
+               && string.Equals(expected, actual, StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool TryParseVersion(string value, out Version? version)
