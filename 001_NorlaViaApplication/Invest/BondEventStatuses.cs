@@ -16,5 +16,5 @@ public static class BondEventStatuses
     };
 
     public static string Label(string status) =>
-        Labels.TryGetValue(status.Trim().ToUpperInvariant(), out var l) ? l : status;
+        Labels.TryGetValue(status.Trim().ToUpperInvariant(), out var label) ? label : status;
 }

@@ -16,5 +16,5 @@ public static class InvestCashTypes
     };
 
     public static string Label(string type) =>
-        Labels.TryGetValue(type.Trim().ToUpperInvariant(), out var l) ? l : type;
+        Labels.TryGetValue(type.Trim().ToUpperInvariant(), out var label) ? label : type;
 }

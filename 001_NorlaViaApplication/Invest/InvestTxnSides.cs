@@ -14,5 +14,5 @@ public static class InvestTxnSides
     };
 
     public static string Label(string side) =>
-        Labels.TryGetValue(side.Trim().ToUpperInvariant(), out var l) ? l : side;
+        Labels.TryGetValue(side.Trim().ToUpperInvariant(), out var label) ? label : side;
 }
