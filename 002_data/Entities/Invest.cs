@@ -35,7 +35,7 @@ public sealed class PortfolioMetricsCurrent
     public DateTime ComputedAt { get; set; }
 }
 
-// === BOND phase (phase 3) ===
+// === Bonds ===
 
 public sealed class BondEvent
 {
