@@ -1,6 +1,6 @@
 namespace NorlaVia.Application.Alpha;
 
-/// <summary>v2.6 — request dla <see cref="Interfaces.IAlphaMonteCarloService"/>.</summary>
+/// <summary>Request dla <see cref="IAlphaMonteCarloService"/>.</summary>
 public sealed record AlphaMonteCarloRequest(
     int NPaths = 10_000,
     int Seed = 42,

@@ -1,15 +1,14 @@
 namespace NorlaVia.Application.Alpha;
 
 /// <summary>
-/// Wynik Monte Carlo equity (v2.5 §4.4, v2.6).
+/// Wynik Monte Carlo equity.
 ///
 /// PTarget*    — P(wartość portfela > target) dla 30k/50k/100k.
 /// PBelow*     — P(wartość portfela < limit) dla 15k/10k/5k.
-/// PRuin       — P(wartość portfela < 0) — twarde zejście do zera (Stage 3 prerequisite).
+/// PRuin       — P(wartość portfela < 0) — twarde zejście do zera.
 /// ParamsHash  — SHA-256 z (NPaths, Seed, WishfulMu, max_ruin_probability_limit) dla idempotencji.
 /// MaxRuinProbabilityLimit — kopia warstwy config (alpha.monte_carlo.max_ruin_probability_limit).
-/// WarnRuinAboveLimit      — true gdy PRuin &gt; limit (StartUp PO ewaluuje, ale Sekwencja WDRAŻANIA
-///                            weto-uje entry; LOTOS/SUNCOG 0% nie mogą być rekomendowane).
+/// WarnRuinAboveLimit      — true gdy PRuin &gt; limit.
 /// </summary>
 public sealed record AlphaMonteCarloResult(
     long RunId,

@@ -1,8 +1,7 @@
 namespace NorlaVia.Application.Alpha;
 
 /// <summary>
-/// v2.6 — wynik <see cref="Interfaces.IAlphaOhlcvIngestService"/>.
-/// Stooq = EOD (quality='eod'), Finnhub = intraday (quality='ok'/'degraded').
+/// Wynik <see cref="IAlphaMarketDataService.IngestActiveUniverseAndWigAsync"/>.
 /// </summary>
 public sealed record AlphaOhlcvIngestResult(
     int CompaniesProcessed,

@@ -1,7 +1,7 @@
 namespace NorlaVia.Application.Alpha;
 
 /// <summary>
-/// Wejście do <see cref="Interfaces.IAlphaOpportunityStatusClassifier"/> (v2.5 §2.2).
+/// Wejście klasyfikatora statusu okazji (<see cref="IAlphaOpportunityStatusService"/>).
 /// </summary>
 public sealed record AlphaOpportunityStatusInput(
     double? MomentumScore,
