@@ -2,7 +2,6 @@ namespace NorlaVia.Application.Admin;
 
 /// <summary>
 /// Wpis rejestru zdarzeń audytowych widoczny w UI administracyjnym.
-/// Wymagania: FR-ADM-04 (M).
 /// </summary>
 public sealed record AuditLogEntryDto(
     long Id,

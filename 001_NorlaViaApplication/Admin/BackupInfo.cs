@@ -3,7 +3,7 @@ namespace NorlaVia.Application.Admin;
 /// <summary>
 /// Stan kopii zapasowej widoczny w UI admina.
 /// <para>
-/// Wymagania: FR-ADM-18 (S). Trzymane odrębnie od <see cref="DiagnosticsSnapshot"/>
+/// Trzymane odrębnie od <see cref="DiagnosticsSnapshot"/>
 /// — to samodzielna karta w panelu kopii z polami dedykowanymi plikowemu
 /// BackupService: format (sqlite/json/none), czy faktycznie istnieje implementacja
 /// przywracania (SupportsFileRestore), data ostatniej kopii (gdy znana).

@@ -3,7 +3,6 @@ namespace NorlaVia.Application.Admin;
 /// <summary>
 /// Pojedynczy rok-rekord z tabeli <c>contribution_limits</c>.
 /// Pole null oznacza "opcjonalny, brak definicji" — UI wyświetla myślnik.
-/// Wymagania: FR-ADM-07 (M).
 /// </summary>
 public sealed record ContributionLimitDto(
     int TaxYear,

@@ -1,6 +1,6 @@
 namespace NorlaVia.Application.Admin;
 
-/// <summary>Zmiana §3.2.3.3 (2026-05-21): DTO dla OrganizationMemberRow — subset EdgarDb.OrganizationMember + Users join.</summary>
+/// <summary>Członek konta organizacji: członkostwo i dane użytkownika.</summary>
 public sealed record OrgMemberDto(
     long MembershipId,
     int UserId,
