@@ -28,7 +28,7 @@ public static class BudgetDistributions
     public static readonly IReadOnlyList<string> All = [Full, Equal, Spread12];
 }
 
-/// <summary>Wiersz Plan vs Wykonanie — dla 1 kategorii × miesiąc. Targety łączone jak w Budget v2 (spec §4.1, §9.2.1).</summary>
+/// <summary>Wiersz Plan vs Wykonanie — dla 1 kategorii × miesiąc.</summary>
 public sealed record BudgetMonthRow(
     int CategoryId,
     string CategoryName,

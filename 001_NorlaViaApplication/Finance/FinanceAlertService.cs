@@ -1,7 +1,7 @@
 namespace NorlaVia.Application.Finance;
 
 /// <summary>
-/// D-AL-01: DTO dla ustawien alertow finansowych uzytkownika.
+/// DTO dla ustawien alertow finansowych uzytkownika.
 /// </summary>
 public sealed record FinanceAlertSettingsDto(
     decimal? MinBalance,
@@ -9,7 +9,7 @@ public sealed record FinanceAlertSettingsDto(
     decimal? MinRunwayMonths);
 
 /// <summary>
-/// D-AL-02: Pojedynczy alert finansowy.
+/// Pojedynczy alert finansowy.
 /// </summary>
 public sealed record FinanceAlertItem(
     string Code,

@@ -1,7 +1,7 @@
 namespace NorlaVia.Application.Finance;
 
 /// <summary>
-/// D-HS: Wynik health score z listą ulepszeń i recommendations.
+/// Wynik health score z listą ulepszeń i recommendations.
 /// </summary>
 /// <param name="Balance">Saldo kont.</param>
 /// <param name="MedianMonthlyExpense">Mediana miesięcznych wydatków.</param>
@@ -15,9 +15,9 @@ public sealed record HealthScoreResult(
     decimal CushionMonths,
     string Label);
 
-/// <summary>BC: What-if runway scenario.</summary>
-/// <param name="BalanceEom">BC-B1: bilans projektowany na koniec bieżącego miesiąca.</param>
-/// <param name="RunwayMonths">BC-B1: pas bezpieczeństwa jako wielokrotność mediany wydatków.</param>
+/// <summary>What-if runway scenario.</summary>
+/// <param name="BalanceEom">bilans projektowany na koniec bieżącego miesiąca.</param>
+/// <param name="RunwayMonths">pas bezpieczeństwa jako wielokrotność mediany wydatków.</param>
 public sealed record WhatIfResult(
     decimal BalanceNow,
     IReadOnlyDictionary<int, decimal> BalanceAtMonth,
@@ -29,7 +29,7 @@ public sealed record WhatIfResult(
     decimal? BalanceEom,
     decimal? RunwayMonths);
 
-/// <summary>SFD-S2: Smart alert.</summary>
+/// <summary>Smart alert.</summary>
 public sealed record SmartAlertItem(
     string Severity,
     string Type,

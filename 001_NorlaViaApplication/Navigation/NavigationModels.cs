@@ -1,7 +1,7 @@
 namespace NorlaVia.Application.Navigation;
 
 /// <summary>
-/// Element paska bocznego / menu — niezależny od shella (decyzja 17).
+/// Element paska bocznego / menu — niezależny od shella.
 /// Shell (lokalny lub serwerowy) mapuje to na własny komponent wizualny.
 /// </summary>
 /// <param name="Key">Stabilny klucz elementu (np. "dashboard", "planner.wydajnosc").</param>
