@@ -56,7 +56,7 @@ public sealed class TransactionService(ITransactionStore store, IAccountScope ac
             var duplicateId = await store.FindDuplicateIdAsync(validated, draft.Id ?? 0, cancellationToken);
             if (duplicateId is not null) throw new DuplicateTransactionException(duplicateId.Value);
         }
-        if (validated.Type == "TRANSFER" && validated.DestinationPortfolioId is > 0)
+        if (validated.Type == TransactionTypes.Transfer && validated.DestinationPortfolioId is > 0)
             await store.AssertContributionLimitAsync(organizationAccountId, validated.DestinationPortfolioId.Value, validated.TransactionDate, validated.Amount, validated.DestinationAmount, draft.Id, cancellationToken);
         var id = await store.SaveAtomicAsync(new(validated, draft.Id, editor.User.Id, organizationAccountId, timeProvider.GetUtcNow().UtcDateTime), cancellationToken);
         return await store.GetAsync(id, cancellationToken) ?? throw new InvalidOperationException("Nie udało się odczytać zapisanej transakcji.");
