@@ -2,7 +2,7 @@ namespace NorlaVia.Application.Goals;
 
 public static class GoalScopes
 {
-    public static readonly IReadOnlyList<string> All = ["SHORT", "STRATEGIC"];
+    public static readonly IReadOnlyList<string> All = [ShortTerm, Strategic];
 
     public static string Normalize(string? scope) =>
         string.Equals(scope?.Trim(), Strategic, StringComparison.OrdinalIgnoreCase) ? Strategic : ShortTerm;
@@ -13,7 +13,7 @@ public static class GoalScopes
 
 public static class GoalTypes
 {
-    public static readonly IReadOnlyList<string> All = ["SAVINGS", "INVEST", "EXPENSE"];
+    public static readonly IReadOnlyList<string> All = [Savings, Invest, Expense];
     public const string Savings = "SAVINGS";
     public const string Invest = "INVEST";
     public const string Expense = "EXPENSE";
@@ -21,7 +21,7 @@ public static class GoalTypes
 
 public static class GoalPriorities
 {
-    public static readonly IReadOnlyList<string> All = ["LOW", "MEDIUM", "HIGH"];
+    public static readonly IReadOnlyList<string> All = [Low, Medium, High];
     public const string Low = "LOW";
     public const string Medium = "MEDIUM";
     public const string High = "HIGH";
@@ -31,7 +31,7 @@ public static class GoalStatuses
 {
     public static readonly IReadOnlyList<string> All =
     [
-        "ACTIVE", "PAUSED", "ACHIEVED", "REALIZED", "DONE"
+        Active, Paused, Achieved, Realized, Done
     ];
     public const string Active = "ACTIVE";
     public const string Paused = "PAUSED";
@@ -48,7 +48,7 @@ public static class GoalStatuses
 
 public static class GoalSourceKinds
 {
-    public static readonly IReadOnlyList<string> All = ["ACCOUNT", "PORTFOLIO"];
+    public static readonly IReadOnlyList<string> All = [Account, Portfolio];
     public const string Account = "ACCOUNT";
     public const string Portfolio = "PORTFOLIO";
 }
