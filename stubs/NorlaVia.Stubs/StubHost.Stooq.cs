@@ -55,7 +55,7 @@ public sealed partial class StubHost
                 var last = quotes.LastOrDefault(pair => pair.Key <= day);
                 if (last.Value is not null)
                 {
-                    csv.Append(day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Append(',').Append(last.Value).Append("\r\n");
+                    csv.Append(Iso(day)).Append(',').Append(last.Value).Append("\r\n");
                     rows++;
                 }
             }
