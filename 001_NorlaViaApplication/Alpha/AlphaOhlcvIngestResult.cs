@@ -1,7 +1,7 @@
 namespace NorlaVia.Application.Alpha;
 
 /// <summary>
-/// v2.6 — wynik <see cref="Interfaces.IAlphaOhlcvIngestService"/>.
+/// Wynik <see cref="IAlphaMarketDataService.IngestActiveUniverseAndWigAsync"/>.
 /// Stooq = EOD (quality='eod'), Finnhub = intraday (quality='ok'/'degraded').
 /// </summary>
 public sealed record AlphaOhlcvIngestResult(
