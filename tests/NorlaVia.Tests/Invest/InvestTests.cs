@@ -45,6 +45,11 @@ public sealed class InvestTests
         Assert.Equal(new InvestSummary(2, 1, 9_959.30m, 8_459.30m, 616.80m, 1, 1), overview.Summary);
         var inUse = await Assert.ThrowsAsync<InvestValidationException>(() => invest.DeletePortfolioAsync(broker.Id));
         Assert.Equal("Portfel ma operacje — usuń je najpierw.", inUse.Message);
+
+        var february = await invest.SaveValuationAsync(new InvestValuationDraft(null, ppk.Id, "2026-02", 1_400m, null));
+        var taken = await Assert.ThrowsAsync<InvestValidationException>(() => invest.SaveValuationAsync(new InvestValuationDraft(february.Id, ppk.Id, "2026-01", 1_400m, null)));
+        Assert.Equal("year_month", taken.Field);
+        Assert.Equal(["2026-01", "2026-02"], (await invest.ListValuationsAsync(ppk.Id)).Select(v => v.YearMonth).Order());
     }
 
     [Fact]
@@ -81,6 +86,10 @@ public sealed class InvestTests
 
         Assert.Equal(((decimal)tax, (decimal)net), (dividend.Tax, dividend.Net));
         Assert.Equal((decimal)net, (await invest.GetPortfolioAsync(portfolio.Id))!.Cash);
+
+        var other = await invest.PortfolioAsync("Drugi portfel", accountType);
+        await invest.SaveDividendAsync(new InvestDividendDraft(dividend.Id, other.Id, instrument.Id, new DateOnly(2026, 6, 1), 10, 30m, 5.70m, 24.30m, "PLN", null));
+        Assert.Equal([(portfolio.Id, 0m), (other.Id, (decimal)net)], (await invest.ListPortfoliosAsync()).Select(p => (p.Id, p.Nav)).OrderBy(p => p.Id));
     }
 
     [Fact]
