@@ -72,6 +72,13 @@ public sealed class BondTests
         var locked = await Assert.ThrowsAsync<InvestValidationException>(() => invest.DeleteBondEventAsync(imported.Id));
         var kpi = await invest.GetBondKpiAsync(bonds.Id);
         var batch = Assert.Single(await invest.ListBondImportBatchesAsync(bonds.Id));
+        var spare = await invest.PortfolioAsync("Obligacje rodziców", "OBLIGACJE");
+        async Task<decimal> TotalPlAsync() => (await invest.ListPortfoliosAsync()).Single(p => p.Id == bonds.Id).TotalPl;
+        Task MoveFeeAsync(int portfolioId) => invest.SaveBondEventAsync(new BondEventDraft(fee.Id, portfolioId, coi.Id, new DateOnly(2026, 4, 3), "fee", "", null, 2.50m, "pln", "opłata za przelew"));
+        var withFee = await TotalPlAsync();
+        await MoveFeeAsync(spare.Id);
+        var feeMoved = await TotalPlAsync();
+        await MoveFeeAsync(bonds.Id);
         var reset = await invest.ResetBondPortfolioAsync(bonds.Id);
 
         Assert.Equal(("COI0428", "COI0428", "COI0428-COI0428"), (coi.BondCode, coi.BondSeries, coi.Symbol));
@@ -79,6 +86,7 @@ public sealed class BondTests
         Assert.Equal("Zdarzenia z importu można usunąć tylko przez ponowny import.", locked.Message);
         Assert.Equal(new BondKpiRow(coi.Id, "COI0428", "COI0428", "COI0428-COI0428", 1_000m, 0m, 63m, 0m, 11.97m, 2.50m), Assert.Single(kpi.Items));
         Assert.Equal(("bos.xlsx", 3, 3, "OK"), (batch.SourceFilename, batch.RowsTotal, batch.RowsInserted, batch.Status));
+        Assert.Equal(withFee + 2.50m, feeMoved);
         Assert.Equal(new BondResetResult(4, 1), reset);
         Assert.Empty(await invest.ListBondEventsAsync(bonds.Id));
     }
