@@ -20,12 +20,15 @@ public sealed class LoansTests
         var detail = (await loans.GetAsync(loanId))!;
         var history = (await loans.ListPaymentsAsync(loanId))!;
         var listed = Assert.Single(await loans.ListAsync());
+        var schedule = await loans.SimulateAsync(loanId, AsOf);
+        var august = schedule.Schedule.Single(row => row.DueDate == new DateOnly(2027, 8, 15));
 
         Assert.Equal((1946.19m, 120m, 10053.81m, 12m), (listed.PrincipalPaid, listed.InterestPaid, listed.Outstanding, listed.CurrentRate));
         Assert.Equal([("Nadpłata", "Kapitał", 1000m), ("Rata", "Kapitał", 946.19m), ("Rata", "Odsetki", 120m)],
             history.Items.Select(item => (item.PaymentType, item.Component, item.Amount)).OrderBy(item => item.Item1).ThenBy(item => item.Item2));
         Assert.Equal(("Wakacje kredytowe", 1), (Assert.Single(detail.Holidays).Note, detail.Rates.Count));
         Assert.Equal(10053.81m, detail.Simulation.OutstandingStart);
+        Assert.Equal((0m, 0m, 0m, 14, new DateOnly(2028, 2, 15)), (august.Installment, august.Principal, august.Interest, schedule.Months, schedule.EndDate));
         Assert.Equal(5000m - 2066.19m, await app.Get<IAccountBalanceService>().GetBalanceAsync(bank));
         Assert.Equal("Rata 1", (await app.Get<ITransactionService>().ListAsync(new TransactionListFilters(Year: 2026, Month: 12)))
             .Items.First(item => item.Amount == 120m).Description);
