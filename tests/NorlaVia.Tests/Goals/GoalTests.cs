@@ -1,4 +1,7 @@
+using NorlaVia.Application.Admin;
 using NorlaVia.Application.Goals;
+using NorlaVia.Application.Invest;
+using NorlaVia.Tests.Invest;
 using NorlaVia.Tests.Support;
 
 namespace NorlaVia.Tests.Goals;
@@ -79,6 +82,21 @@ public sealed class GoalTests
     }
 
     [Fact]
+    public async Task A_dedicated_goal_fed_by_two_accounts_takes_the_second_one_up_to_the_target()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var goals = app.Get<IGoalService>();
+        var savings = app.Account("Lokata", 800m);
+        var reserve = app.Account("Konto oszczędnościowe", 800m);
+        await goals.SaveAsync(Draft("Samochód", 1000m, Today.AddYears(1), [new GoalSourceDraft("ACCOUNT", savings, true), new GoalSourceDraft("ACCOUNT", reserve, false)]) with { IsDedicated = true });
+
+        var goal = Assert.Single(await goals.ListAsync("SHORT"));
+
+        Assert.Equal((1000m, 100m), (goal.CurrentAmount, goal.ProgressPct));
+    }
+
+    [Fact]
     public async Task The_budget_plan_spreads_the_missing_amount_over_the_months_and_counts_the_category_as_progress()
     {
         await using var app = await TestApp.CreateAsync();
@@ -106,6 +124,23 @@ public sealed class GoalTests
         Assert.Equal(["MANUAL"], (await plans.ListForGoalAsync("SHORT", goal.Id)).Items.Select(item => item.PlanMode).Distinct());
         Assert.Equal(("Wakacje", 3), (conflict.Conflicts.Single().GoalName, conflict.Conflicts.Single().Months.Count));
         Assert.Equal((250m, 950m), (progressed.CurrentAmount, progressed.Remaining));
+    }
+
+    [Fact]
+    public async Task A_contribution_limit_plan_keeps_the_chosen_payment_day()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        await app.Get<IGlobalConfigService>().UpsertContributionLimitAsync(new ContributionLimitDto(Today.Year, 28_260m, 11_304m, 16_956m, null));
+        var ike = await app.Get<IInvestService>().PortfolioAsync("IKE", "IKE");
+        var goal = (await app.Get<IGoalService>().SaveAsync(Draft("Limit IKE", 28_260m, new DateOnly(Today.Year, 12, 31), [new GoalSourceDraft("PORTFOLIO", ike.Id, true)])))!;
+        var plans = app.Get<IGoalBudgetPlanService>();
+
+        await plans.CreatePlanAsync("SHORT", goal.Id, new GoalBudgetPlanCreateDraft(app.Category("Oszczędzanie"), null, 15, "PLN", false, ""));
+
+        var plan = await plans.ListForGoalAsync("SHORT", goal.Id);
+        Assert.True(plan.Meta.IsContributionGoal);
+        Assert.Equal(Enumerable.Repeat(15, 13 - Today.Month), plan.Items.Select(item => item.PaymentDate!.Value.Day));
     }
 
     [Fact]
