@@ -7,41 +7,41 @@ namespace NorlaVia.Infrastructure.Security;
 
 internal sealed class AccountContext : IAccountContext
 {
-    private readonly IDbContextFactory<BranotoDbContext> contextaFabryka;
-    private readonly IUserSession sesjaUzytkownika;
-    private readonly IAccountScope zakresKonta;
-    private int? RozwiazanyDlaUzytkownikaId;
+    private readonly IDbContextFactory<BranotoDbContext> _contextFactory;
+    private readonly IUserSession _userSession;
+    private readonly IAccountScope _accountScope;
+    private int? _resolvedForUserId;
 
     public AccountContext(
         IDbContextFactory<BranotoDbContext> contextFactory,
         IUserSession userSession,
         IAccountScope accountScope)
     {
-        contextaFabryka = contextFactory;
-        sesjaUzytkownika = userSession;
-        zakresKonta = accountScope;
+        _contextFactory = contextFactory;
+        _userSession = userSession;
+        _accountScope = accountScope;
     }
 
     public AccountMembership? Current { get; private set; }
 
     public async Task<AccountMembership?> ResolveAsync(CancellationToken cancellationToken = default)
     {
-        AuthenticatedUser? user = sesjaUzytkownika.CurrentUser;
+        AuthenticatedUser? user = _userSession.CurrentUser;
         if (user is null)
         {
             Clear();
             return null;
         }
 
-        if (Current is not null && RozwiazanyDlaUzytkownikaId == user.Id)
+        if (Current is not null && _resolvedForUserId == user.Id)
         {
             return Current;
         }
 
-        await using BranotoDbContext context = await contextaFabryka.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         IQueryable<MembershipRow> rows = MembershipRowsForUser(context, user.Id);
         AccountMembership? membership = (await rows
-                .OrderBy(kandydat => kandydat.AccountId)
+                .OrderBy(candidate => candidate.AccountId)
                 .FirstOrDefaultAsync(cancellationToken))
             ?.ToMembership();
         Apply(user.Id, membership);
@@ -50,15 +50,15 @@ internal sealed class AccountContext : IAccountContext
 
     public async Task<bool> SelectAsync(long accountId, CancellationToken cancellationToken = default)
     {
-        AuthenticatedUser? user = sesjaUzytkownika.CurrentUser;
+        AuthenticatedUser? user = _userSession.CurrentUser;
         if (user is null || accountId <= 0)
         {
             return false;
         }
 
-        await using BranotoDbContext context = await contextaFabryka.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         AccountMembership? membership = (await MembershipRowsForUser(context, user.Id)
-                .SingleOrDefaultAsync(kandydat => kandydat.AccountId == accountId, cancellationToken))
+                .SingleOrDefaultAsync(candidate => candidate.AccountId == accountId, cancellationToken))
             ?.ToMembership();
         if (membership is null)
         {
@@ -72,8 +72,8 @@ internal sealed class AccountContext : IAccountContext
     public void Clear()
     {
         Current = null;
-        RozwiazanyDlaUzytkownikaId = null;
-        zakresKonta.SetCurrent(null);
+        _resolvedForUserId = null;
+        _accountScope.SetCurrent(null);
     }
 
     private static IQueryable<MembershipRow> MembershipRowsForUser(BranotoDbContext context, int userId)
@@ -100,8 +100,8 @@ internal sealed class AccountContext : IAccountContext
     private void Apply(int userId, AccountMembership? membership)
     {
         Current = membership;
-        RozwiazanyDlaUzytkownikaId = membership is null ? null : userId;
-        zakresKonta.SetCurrent(membership?.AccountId);
+        _resolvedForUserId = membership is null ? null : userId;
+        _accountScope.SetCurrent(membership?.AccountId);
     }
 
     private sealed class MembershipRow
