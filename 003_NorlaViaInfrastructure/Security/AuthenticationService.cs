@@ -9,12 +9,12 @@ namespace NorlaVia.Infrastructure.Security;
 
 internal sealed class AuthenticationService : IAuthenticationService
 {
-    private readonly IDbContextFactory<BranotoDbContext> contextaFabryka;
-    private readonly IUserSession sesjaUzytkownika;
-    private readonly ITotpService wspolnaUsluga;
-    private readonly ITrustedDeviceService zaufaneUrzadzenia;
-    private readonly IAuditLogService rejestrDziennikaAudytu;
-    private readonly TimeProvider TimeProvider;
+    private readonly IDbContextFactory<BranotoDbContext> _contextFactory;
+    private readonly IUserSession _userSession;
+    private readonly ITotpService _totpService;
+    private readonly ITrustedDeviceService _trustedDeviceService;
+    private readonly IAuditLogService _auditLogService;
+    private readonly TimeProvider _timeProvider;
 
     public AuthenticationService(
         IDbContextFactory<BranotoDbContext> contextFactory,
@@ -24,12 +24,12 @@ internal sealed class AuthenticationService : IAuthenticationService
         IAuditLogService auditLogService,
         TimeProvider timeProvider)
     {
-        contextaFabryka = contextFactory;
-        sesjaUzytkownika = userSession;
-        wspolnaUsluga = totpService;
-        zaufaneUrzadzenia = trustedDeviceService;
-        rejestrDziennikaAudytu = auditLogService;
-        this.TimeProvider = timeProvider;
+        _contextFactory = contextFactory;
+        _userSession = userSession;
+        _totpService = totpService;
+        _trustedDeviceService = trustedDeviceService;
+        _auditLogService = auditLogService;
+        _timeProvider = timeProvider;
     }
 
     public const int MaxFailedLoginAttempts = 5;
@@ -49,19 +49,19 @@ internal sealed class AuthenticationService : IAuthenticationService
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidCredentials);
         }
 
-        await using BranotoDbContext context = await contextaFabryka.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         User? user = await context.Users
             .SingleOrDefaultAsync(candidate => candidate.Username == normalizedUsername, cancellationToken);
         if (user is null)
         {
-            await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", normalizedUsername, "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
+            await _auditLogService.WriteAsync("LOGIN_FAILED", normalizedUsername, "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidCredentials);
         }
 
-        var now = TimeProvider.GetUtcNow().UtcDateTime;
+        var now = _timeProvider.GetUtcNow().UtcDateTime;
         if (user.AccountLockedUntil is { } lockedUntil && lockedUntil > now)
         {
-            await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", "locked", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
+            await _auditLogService.WriteAsync("LOGIN_FAILED", "locked", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
             return AuthenticationResult.Failed(AuthenticationFailure.Locked);
         }
 
@@ -75,7 +75,7 @@ internal sealed class AuthenticationService : IAuthenticationService
 
             user.UpdatedAt = now;
             await context.SaveChangesAsync(cancellationToken);
-            await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", normalizedUsername, "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
+            await _auditLogService.WriteAsync("LOGIN_FAILED", normalizedUsername, "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidCredentials);
         }
 
@@ -89,11 +89,11 @@ internal sealed class AuthenticationService : IAuthenticationService
             && string.Equals(user.TwoFactorMethod, "TOTP", StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrWhiteSpace(user.TwoFactorSecret))
         {
-            if (await zaufaneUrzadzenia.IsCurrentDeviceTrustedAsync(user.Id, cancellationToken))
+            if (await _trustedDeviceService.IsCurrentDeviceTrustedAsync(user.Id, cancellationToken))
                 return await CompleteLoginAsync(context, user, authenticatedUser, cancellationToken);
 
-            string sekret = SecretProtector.Unprotect(user.TwoFactorSecret!);
-            _pendingChallenge = new PendingChallenge(user.Id, sekret, authenticatedUser);
+            string secret = SecretProtector.Unprotect(user.TwoFactorSecret!);
+            _pendingChallenge = new PendingChallenge(user.Id, secret, authenticatedUser);
             return AuthenticationResult.ChallengeTwoFactor(authenticatedUser);
         }
 
@@ -110,15 +110,15 @@ internal sealed class AuthenticationService : IAuthenticationService
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidTwoFactorCode);
         }
 
-        if (!this.wspolnaUsluga.VerifyCode(_pendingChallenge.Secret, code, 2))
+        if (!_totpService.VerifyCode(_pendingChallenge.Secret, code, 2))
         {
             int failedUserId = _pendingChallenge.UserId;
-            await using (BranotoDbContext failedContext = await contextaFabryka.CreateDbContextAsync(cancellationToken))
+            await using (BranotoDbContext failedContext = await _contextFactory.CreateDbContextAsync(cancellationToken))
             {
                 User failedUser = await failedContext.Users.SingleAsync(
                     candidate => candidate.Id == failedUserId,
                     cancellationToken);
-                var failedAt = TimeProvider.GetUtcNow().UtcDateTime;
+                var failedAt = _timeProvider.GetUtcNow().UtcDateTime;
                 failedUser.FailedLoginAttempts += 1;
                 if (failedUser.FailedLoginAttempts >= MaxFailedLoginAttempts)
                 {
@@ -130,17 +130,17 @@ internal sealed class AuthenticationService : IAuthenticationService
                 await failedContext.SaveChangesAsync(cancellationToken);
             }
 
-            await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_FAILED", "invalid_totp", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
+            await _auditLogService.WriteAsync("LOGIN_FAILED", "invalid_totp", "LOGIN_FAILED", "auth", "ERROR", cancellationToken);
             return AuthenticationResult.Failed(AuthenticationFailure.InvalidTwoFactorCode);
         }
 
-        await using BranotoDbContext context = await contextaFabryka.CreateDbContextAsync(cancellationToken);
+        await using BranotoDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         User user = await context.Users.SingleAsync(
             candidate => candidate.Id == _pendingChallenge.UserId,
             cancellationToken);
         if (trustDevice)
         {
-            await this.zaufaneUrzadzenia.TrustCurrentDeviceAsync(user.Id, cancellationToken);
+            await _trustedDeviceService.TrustCurrentDeviceAsync(user.Id, cancellationToken);
         }
 
         AuthenticationResult result = await CompleteLoginAsync(
@@ -162,7 +162,7 @@ internal sealed class AuthenticationService : IAuthenticationService
         string newPassword,
         CancellationToken cancellationToken = default)
     {
-        var utrzymanaSesja = this.sesjaUzytkownika.CurrentUser
+        var currentUser = _userSession.CurrentUser
             ?? throw new InvalidOperationException("Wymagane zalogowanie.");
 
         PasswordPolicy.Validate(newPassword, nameof(newPassword));
@@ -171,25 +171,25 @@ internal sealed class AuthenticationService : IAuthenticationService
             throw new ArgumentException("Nowe hasło musi różnić się od obecnego.", nameof(newPassword));
         }
 
-        await using var kontekst = await contextaFabryka.CreateDbContextAsync(cancellationToken);
-        User uzytkownik = await kontekst.Users.SingleAsync(
-            candidate => candidate.Id == utrzymanaSesja.Id,
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        User user = await context.Users.SingleAsync(
+            candidate => candidate.Id == currentUser.Id,
             cancellationToken);
 
-        if (!VerifyPassword(currentPassword, uzytkownik.PasswordHash))
+        if (!VerifyPassword(currentPassword, user.PasswordHash))
         {
             throw new ArgumentException("Nieprawidłowe obecne hasło.", nameof(currentPassword));
         }
 
-        uzytkownik.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
-        uzytkownik.MustChangePassword = false;
-        uzytkownik.FailedLoginAttempts = 0;
-        uzytkownik.AccountLockedUntil = null;
-        uzytkownik.UpdatedAt = this.TimeProvider.GetUtcNow().UtcDateTime;
-        await kontekst.SaveChangesAsync(cancellationToken);
+        user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
+        user.MustChangePassword = false;
+        user.FailedLoginAttempts = 0;
+        user.AccountLockedUntil = null;
+        user.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
+        await context.SaveChangesAsync(cancellationToken);
 
-        this.sesjaUzytkownika.SignIn(utrzymanaSesja with { MustChangePassword = false });
-        await this.rejestrDziennikaAudytu.WriteAsync("PASSWORD_CHANGED", null, "PASSWORD_CHANGED", "auth", "SUCCESS", cancellationToken);
+        _userSession.SignIn(currentUser with { MustChangePassword = false });
+        await _auditLogService.WriteAsync("PASSWORD_CHANGED", null, "PASSWORD_CHANGED", "auth", "SUCCESS", cancellationToken);
     }
 
     private async Task<AuthenticationResult> CompleteLoginAsync(
@@ -200,7 +200,7 @@ internal sealed class AuthenticationService : IAuthenticationService
     {
         user.FailedLoginAttempts = 0;
         user.AccountLockedUntil = null;
-        user.LastLoginAt = TimeProvider.GetUtcNow().UtcDateTime;
+        user.LastLoginAt = _timeProvider.GetUtcNow().UtcDateTime;
         user.UpdatedAt = user.LastLoginAt.Value;
         await context.SaveChangesAsync(cancellationToken);
 
@@ -211,7 +211,7 @@ internal sealed class AuthenticationService : IAuthenticationService
             try
             {
                 user.TwoFactorSecret = SecretProtector.Protect(user.TwoFactorSecret);
-                user.UpdatedAt = TimeProvider.GetUtcNow().UtcDateTime;
+                user.UpdatedAt = _timeProvider.GetUtcNow().UtcDateTime;
                 await context.SaveChangesAsync(cancellationToken);
             }
             catch (System.Security.Cryptography.CryptographicException)
@@ -220,8 +220,8 @@ internal sealed class AuthenticationService : IAuthenticationService
             }
         }
 
-        this.sesjaUzytkownika.SignIn(authenticatedUser);
-        await this.rejestrDziennikaAudytu.WriteAsync("LOGIN_SUCCESS", null, "LOGIN_SUCCESS", "auth", "SUCCESS", cancellationToken);
+        _userSession.SignIn(authenticatedUser);
+        await _auditLogService.WriteAsync("LOGIN_SUCCESS", null, "LOGIN_SUCCESS", "auth", "SUCCESS", cancellationToken);
         return AuthenticationResult.Success(authenticatedUser);
     }
 
