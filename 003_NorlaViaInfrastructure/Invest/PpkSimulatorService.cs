@@ -12,7 +12,7 @@ public static class PpkSimulatorService
         var emprPct = Clamp(input.EmprPct, 0m, 10m);
         var pitPct = Clamp(input.PitPct, 0m, 99m);
         var belkaPct = Clamp(input.BelkaPct, 0m, 99m);
-        var gpw = Clamp(input.ReturnPct, -99m, 99m);
+        var returnPct = Clamp(input.ReturnPct, -99m, 99m);
         var feePct = Clamp(input.FeePct, 0m, 99m);
         var months = (int)Clamp(input.Months, 1m, 600m);
         var refundEvery = (int)Clamp(input.RefundEvery, 1m, 120m);
@@ -30,30 +30,29 @@ public static class PpkSimulatorService
             _ => empPct > 0 && empPct < 2
         };
 
-        var gid = salary;
-        var er = gid * (empPct / 100m);
-        var prBase = gid * (emprPct / 100m);
-        var pitOnEmpr = prBase * (pitPct / 100m);
-        var monthlyDueFixed = er + pitOnEmpr;
+        var employeeContribution = salary * (empPct / 100m);
+        var employerContribution = salary * (emprPct / 100m);
+        var pitOnEmployer = employerContribution * (pitPct / 100m);
+        var monthlyDueFixed = employeeContribution + pitOnEmployer;
 
-        var monthlyRate = MonthlyRate(gpw - feePct);
+        var monthlyRate = MonthlyRate(returnPct - feePct);
 
         var minWageThreshold = 0.21m * minWage;
         var minWageThresholdForWelcome = reduced ? 0.25m * minWageThreshold : minWageThreshold;
 
-        var daccumA = 0m;
-        var daccumBase = 0m;
-        var daccumBelkaBase = 0m;
-        var daccumBelka = 0m;
-        var refundPickedDue = 0m;
-        var refundPickedTax = 0m;
-        var refundBaseTotal = 0m;
+        var employeeValue = 0m;
+        var employeePrincipal = 0m;
+        var employerPrincipal = 0m;
+        var employerValue = 0m;
+        var stateBonusValue = 0m;
+        var stateBonusPrincipal = 0m;
+        var totalPaidIn = 0m;
         var totalEmployeeSum = 0m;
         var totalEmployerSum = 0m;
         var totalPitSum = 0m;
-        var totalPaySum = 0m;
-        var totalTaxSum = 0m;
-        var totalGrossSum = 0m;
+        var totalPayout = 0m;
+        var totalToZus = 0m;
+        var totalStateLost = 0m;
         var totalBelkaPaid = 0m;
 
         var periodSums = new Dictionary<int, decimal>();
@@ -63,24 +62,24 @@ public static class PpkSimulatorService
             annualBonusMonths.Add(periodNo * 12 + annualDelay);
         }
 
-        var stopInFifty = false;
+        var welcomeBonusPaid = false;
         var rows = new List<PpkSimulationMonthRow>(months);
         var chartRaw = new List<CalculatorChartPoint>(months);
         for (var i = 1; i <= months; i++)
         {
-            daccumA += er; daccumBase += er;
-            daccumBelkaBase += prBase; daccumBelka += prBase;
-            totalEmployeeSum += er; totalEmployerSum += prBase; totalPitSum += pitOnEmpr;
-            refundBaseTotal += er + prBase;
+            employeeValue += employeeContribution; employeePrincipal += employeeContribution;
+            employerPrincipal += employerContribution; employerValue += employerContribution;
+            totalEmployeeSum += employeeContribution; totalEmployerSum += employerContribution; totalPitSum += pitOnEmployer;
+            totalPaidIn += employeeContribution + employerContribution;
 
             var periodNo = (int)Math.Ceiling(i / 12m);
-            periodSums[periodNo] = periodSums.GetValueOrDefault(periodNo) + er + prBase;
+            periodSums[periodNo] = periodSums.GetValueOrDefault(periodNo) + employeeContribution + employerContribution;
 
-            var bonus0 = 0m;
-            if (includeWelcome && !stopInFifty && i == welcomeMonth)
+            var stateBonus = 0m;
+            if (includeWelcome && !welcomeBonusPaid && i == welcomeMonth)
             {
-                bonus0 += 250m;
-                stopInFifty = true;
+                stateBonus += 250m;
+                welcomeBonusPaid = true;
             }
 
             if (includeAnnual && annualBonusMonths.Contains(i))
@@ -88,66 +87,66 @@ public static class PpkSimulatorService
                 var periodForI = Math.Max(1, (int)Math.Floor((i - annualDelay) / 12m));
                 if (periodSums.GetValueOrDefault(periodForI) >= minWageThresholdForWelcome)
                 {
-                    bonus0 += 240m;
+                    stateBonus += 240m;
                 }
             }
 
-            var hasRefund = bonus0 > 0;
+            var hasRefund = stateBonus > 0;
             if (hasRefund)
             {
-                refundPickedDue += bonus0;
-                refundPickedTax += bonus0;
-                refundBaseTotal += bonus0;
+                stateBonusValue += stateBonus;
+                stateBonusPrincipal += stateBonus;
+                totalPaidIn += stateBonus;
             }
 
             if (monthlyRate != 0)
             {
-                daccumA *= 1 + monthlyRate;
-                daccumBelka *= 1 + monthlyRate;
-                refundPickedDue *= 1 + monthlyRate;
+                employeeValue *= 1 + monthlyRate;
+                employerValue *= 1 + monthlyRate;
+                stateBonusValue *= 1 + monthlyRate;
             }
 
-            var dayNet = daccumA + daccumBelka + refundPickedDue;
+            var accountValue = employeeValue + employerValue + stateBonusValue;
             chartRaw.Add(new CalculatorChartPoint(
                 i.ToString(CultureInfo.InvariantCulture),
-                Round2(refundBaseTotal),
-                Round2(dayNet)));
+                Round2(totalPaidIn),
+                Round2(accountValue)));
 
-            decimal due = 0m, grossPay = 0m, grossPayTax = 0m, feeCalc = 0m;
+            decimal payout = 0m, toZus = 0m, stateLost = 0m, belka = 0m;
             if (i % refundEvery == 0)
             {
-                grossPay = 0.3m * daccumBelka;
-                grossPayTax = refundPickedDue;
+                toZus = 0.3m * employerValue;
+                stateLost = stateBonusValue;
 
-                var feeCalcGross = (daccumA + 0.7m * daccumBelka) - (daccumBase + 0.7m * daccumBelkaBase);
-                feeCalc = Math.Max(0m, feeCalcGross) * (belkaPct / 100m);
-                due = (daccumA + 0.7m * daccumBelka) - feeCalc;
+                var taxableGain = (employeeValue + 0.7m * employerValue) - (employeePrincipal + 0.7m * employerPrincipal);
+                belka = Math.Max(0m, taxableGain) * (belkaPct / 100m);
+                payout = (employeeValue + 0.7m * employerValue) - belka;
 
-                totalPaySum += due;
-                totalTaxSum += grossPay;
-                totalGrossSum += grossPayTax;
-                totalBelkaPaid += feeCalc;
+                totalPayout += payout;
+                totalToZus += toZus;
+                totalStateLost += stateLost;
+                totalBelkaPaid += belka;
 
-                refundPickedDue = 0m;
-                refundPickedTax = 0m;
-                daccumBelkaBase = 0m;
-                daccumBelka = 0m;
-                daccumBase = 0m;
-                daccumA = 0m;
+                stateBonusValue = 0m;
+                stateBonusPrincipal = 0m;
+                employerPrincipal = 0m;
+                employerValue = 0m;
+                employeePrincipal = 0m;
+                employeeValue = 0m;
             }
 
             rows.Add(new PpkSimulationMonthRow(
                 i,
-                Round2(er),
-                Round2(prBase),
-                Round2(pitOnEmpr),
-                Round2(due),
-                Round2(grossPay),
-                Round2(grossPayTax),
-                Round2(feeCalc)));
+                Round2(employeeContribution),
+                Round2(employerContribution),
+                Round2(pitOnEmployer),
+                Round2(payout),
+                Round2(toZus),
+                Round2(stateLost),
+                Round2(belka)));
         }
 
-        var gain = totalPaySum - (monthlyDueFixed * months);
+        var gain = totalPayout - (monthlyDueFixed * months);
 
         var chart = DownsampleChart(chartRaw, maxPoints: 60);
 
@@ -156,9 +155,9 @@ public static class PpkSimulatorService
             Round2(totalEmployeeSum),
             Round2(totalEmployerSum),
             Round2(totalPitSum),
-            Round2(totalPaySum),
-            Round2(totalTaxSum),
-            Round2(totalGrossSum),
+            Round2(totalPayout),
+            Round2(totalToZus),
+            Round2(totalStateLost),
             Round2(totalBelkaPaid),
             Round2(gain),
             refundEvery,
