@@ -126,7 +126,7 @@ public sealed partial class RentalService : IRentalService
             TimeSpan.FromSeconds(2));
 
         return new PasteParseResult(
-            DedupLinesLines(recognized),
+            DistinctNonEmptyLines(recognized),
             string.Join("\n", result.Errors.Where(e => e.Severity == "ERROR").Select(e => $"Linia {e.Line}: {e.Message}")));
     }
 

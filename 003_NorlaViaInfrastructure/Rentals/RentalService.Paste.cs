@@ -169,6 +169,6 @@ public sealed partial class RentalService
     }
 
     /// <summary>Niepuste wiersze tekstu bez powtórzeń, w kolejności pierwszego wystąpienia.</summary>
-    private static string DedupLinesLines(string text) =>
+    private static string DistinctNonEmptyLines(string text) =>
         string.Join("\n", text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).Distinct(StringComparer.Ordinal));
 }
