@@ -146,7 +146,7 @@ internal sealed class BondInterestImportService
                         continue;
                     }
 
-                    DateOnly? maturity = BondPositionEngineMaturity(purchaseDate, bondCode);
+                    DateOnly? maturity = MaturityFromBondCode(purchaseDate, bondCode);
                     await UpsertCacheAsync(
                         context,
                         organizationAccountId,
@@ -279,7 +279,7 @@ internal sealed class BondInterestImportService
         row.OrganizationAccountId = organizationAccountId;
     }
 
-    private static DateOnly? BondPositionEngineMaturity(DateOnly purchaseDate, string bondCode)
+    private static DateOnly? MaturityFromBondCode(DateOnly purchaseDate, string bondCode)
     {
         if (bondCode.Length < 3)
         {
