@@ -11,7 +11,7 @@ internal sealed record RentalCostTypeDefinition(string Name, string Kind, string
 /// </summary>
 internal static class RentalCostTypeDefaults
 {
-    public static IReadOnlyList<RentalCostTypeDefinition> Both() =>
+    public static IReadOnlyList<RentalCostTypeDefinition> All() =>
     [
         new("Administracja / wspólnota", RentalCostKinds.Fixed, "zł/m-c", 10),
         new("Wywóz śmieci", RentalCostKinds.Person, "osoba", 20),

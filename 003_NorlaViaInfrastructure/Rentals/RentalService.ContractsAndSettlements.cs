@@ -317,7 +317,7 @@ public sealed partial class RentalService : IRentalService
         DateTime now = _timeProvider.GetUtcNow().UtcDateTime;
         int added = 0;
 
-        foreach (RentalCostTypeDefinition definition in RentalCostTypeDefaults.Both())
+        foreach (RentalCostTypeDefinition definition in RentalCostTypeDefaults.All())
         {
             if (existingNames.Contains(definition.Name))
             {
