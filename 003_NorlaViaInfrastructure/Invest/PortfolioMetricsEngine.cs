@@ -59,11 +59,11 @@ internal static class PortfolioMetricsEngine
             }
         }
 
-        var (y, y12, yt) = await CalcDividendsAsync(context, portfolio.Id, now, cancellationToken);
+        var (dividendsYtd, dividends12m, dividendsTotal) = await CalcDividendsAsync(context, portfolio.Id, now, cancellationToken);
         var cash = await CalcCashBalanceAsync(context, portfolio, cancellationToken);
         var initial = portfolio.InitialValueAmount ?? 0m;
         var nav = marketValue + cash + initial;
-        var totalPl = realized + unrealized + yt;
+        var totalPl = realized + unrealized + dividendsTotal;
 
         var metrics = await context.PortfolioMetrics.FirstOrDefaultAsync(x => x.PortfolioId == portfolio.Id, cancellationToken);
         if (metrics is null)
@@ -76,9 +76,9 @@ internal static class PortfolioMetricsEngine
         metrics.PositionsCostBasis = Math.Round(costBasis, 2);
         metrics.UnrealizedPl = Math.Round(unrealized, 2);
         metrics.RealizedPl = Math.Round(realized, 2);
-        metrics.DividendsYtdNet = Math.Round(y, 2);
-        metrics.Dividends12mNet = Math.Round(y12, 2);
-        metrics.DividendsTotalNet = Math.Round(yt, 2);
+        metrics.DividendsYtdNet = Math.Round(dividendsYtd, 2);
+        metrics.Dividends12mNet = Math.Round(dividends12m, 2);
+        metrics.DividendsTotalNet = Math.Round(dividendsTotal, 2);
         metrics.CashBalance = Math.Round(cash, 2);
         metrics.InitialValueAmount = Math.Round(initial, 2);
         metrics.NavValue = Math.Round(nav, 2);
@@ -142,7 +142,7 @@ internal static class PortfolioMetricsEngine
                 g => g.OrderByDescending(x => x.YearMonth, StringComparer.Ordinal).First().ValueAmount);
     }
 
-    private static async Task<(decimal Y, decimal Y12, decimal Total)> CalcDividendsAsync(BranotoDbContext context, int portfolioId, DateTime now, CancellationToken cancellationToken)
+    private static async Task<(decimal Ytd, decimal Last12Months, decimal Total)> CalcDividendsAsync(BranotoDbContext context, int portfolioId, DateTime now, CancellationToken cancellationToken)
     {
         var divs = await context.InvestDividends.AsNoTracking()
             .Where(x => x.PortfolioId == portfolioId)
