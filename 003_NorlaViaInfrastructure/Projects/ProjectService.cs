@@ -91,31 +91,30 @@ public sealed class ProjectService : IProjectService
         var list = new List<ProjectListItem>();
         foreach (var project in projects)
         {
-            var projectI = project;
-            var currency = projectCurrency[projectI.Id];
-            var projectItems = items.Where(item => item.ProjectId == projectI.Id).ToList();
+            var currency = projectCurrency[project.Id];
+            var projectItems = items.Where(item => item.ProjectId == project.Id).ToList();
             var planned = Round(PlannedExpense(projectItems, currency, rates, today));
-            if (planned <= 0 && projectI.BudgetTotal is { } budget)
+            if (planned <= 0 && project.BudgetTotal is { } budget)
             {
                 planned = Round(budget);
             }
 
             var completed = projectItems.Count(item => item.CompletedAt is not null);
             var totalItems = projectItems.Count;
-            var spentRows = spent.Where(row => row.ProjectId == projectI.Id).ToList();
+            var spentRows = spent.Where(row => row.ProjectId == project.Id).ToList();
             var spentProject = Round(spentRows.Sum(row => rates.Convert(row.Amount, row.Currency, currency, row.TransactionDate)));
             spentTotalAll += spentRows.Sum(row => rates.Convert(row.Amount, row.Currency, baseCurrency, row.TransactionDate));
             plannedTotalAll += rates.Convert(planned, currency, baseCurrency, today);
 
             var percent = totalItems > 0 ? Math.Round((decimal)completed * 100 / totalItems, 1, MidpointRounding.AwayFromZero) : 0m;
             list.Add(new ProjectListItem(
-                projectI.Id,
-                projectI.Name,
-                projectI.Status.ToUpperInvariant(),
-                StatusLabel(projectI.Status),
-                NormalizeCurrency(projectI.Currency),
-                projectI.DateStart,
-                projectI.DateEnd,
+                project.Id,
+                project.Name,
+                project.Status.ToUpperInvariant(),
+                StatusLabel(project.Status),
+                NormalizeCurrency(project.Currency),
+                project.DateStart,
+                project.DateEnd,
                 planned,
                 spentProject,
                 totalItems,
