@@ -29,9 +29,9 @@ internal sealed class AlphaScreenerService : IAlphaScreenerService
         if (rows.Count == 0)
         {
             bool hasStatuses = statuses.Count > 0;
-            string stale = (hasStatuses ? "STALE" : "MISSING");
+            string status = (hasStatuses ? "STALE" : "MISSING");
             string message = (hasStatuses ? ("Brak scorów Momentum OK na " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + " (STALE) — uruchom Momentum Score.") : ("Brak danych screenera na " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + " (MISSING) — sync universe, OHLCV, features, Momentum, status."));
-            return new AlphaScreenerSnapshot(asOfDate, stale, message, Array.Empty<AlphaScreenerRowDto>());
+            return new AlphaScreenerSnapshot(asOfDate, status, message, Array.Empty<AlphaScreenerRowDto>());
         }
         AlphaDbContext db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         try
@@ -49,10 +49,10 @@ internal sealed class AlphaScreenerService : IAlphaScreenerService
                 string statusCode = status?.Status ?? "IGNORE";
                 list.Add(new AlphaScreenerRowDto(row.CompanyId, row.Ticker, row.Name, close, row.ScoreValue, null, null, row.Confidence, statusCode, row.Quality, "OK"));
             }
-            List<AlphaScreenerRowDto> list2 = list.OrderByDescending(x => StatusRank(x.Status)).ThenByDescending(x => x.Momentum.GetValueOrDefault()).ThenBy(x => x.Ticker, StringComparer.OrdinalIgnoreCase).ToList();
-            int num = list2.Count(x => !statusByCompany.ContainsKey(x.CompanyId));
-            string message2 = ("Screener " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + ": " + list2.Count + " pozycji" + ((num > 0) ? (", " + num + " bez statusu (domyślnie IGNORE) — uruchom Opportunity status.") : "."));
-            return new AlphaScreenerSnapshot(asOfDate, "OK", message2, list2);
+            List<AlphaScreenerRowDto> sorted = list.OrderByDescending(x => StatusRank(x.Status)).ThenByDescending(x => x.Momentum.GetValueOrDefault()).ThenBy(x => x.Ticker, StringComparer.OrdinalIgnoreCase).ToList();
+            int withoutStatus = sorted.Count(x => !statusByCompany.ContainsKey(x.CompanyId));
+            string message = ("Screener " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + ": " + sorted.Count + " pozycji" + ((withoutStatus > 0) ? (", " + withoutStatus + " bez statusu (domyślnie IGNORE) — uruchom Opportunity status.") : "."));
+            return new AlphaScreenerSnapshot(asOfDate, "OK", message, sorted);
         }
         finally
         {
