@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -74,7 +75,7 @@ internal sealed class TotpService : ITotpService
     private static string GenerateHotp(byte[] key, long counter)
     {
         Span<byte> buffer = stackalloc byte[8];
-        BinaryPrimitivesWriteUInt64BigEndian(buffer, (ulong)counter);
+        BinaryPrimitives.WriteUInt64BigEndian(buffer, (ulong)counter);
         Span<byte> hash = stackalloc byte[HMACSHA1.HashSizeInBytes];
         HMACSHA1.HashData(key, buffer, hash);
         var offset = hash[^1] & 0x0F;
@@ -84,18 +85,6 @@ internal sealed class TotpService : ITotpService
                      | (hash[offset + 3] & 0xFF);
         var token = binary % (int)Math.Pow(10, Digits);
         return token.ToString($"D{Digits}", CultureInfo.InvariantCulture);
-    }
-
-    private static void BinaryPrimitivesWriteUInt64BigEndian(Span<byte> destination, ulong value)
-    {
-        destination[0] = (byte)(value >> 56);
-        destination[1] = (byte)(value >> 48);
-        destination[2] = (byte)(value >> 40);
-        destination[3] = (byte)(value >> 32);
-        destination[4] = (byte)(value >> 24);
-        destination[5] = (byte)(value >> 16);
-        destination[6] = (byte)(value >> 8);
-        destination[7] = (byte)value;
     }
 
     private static string Base32Encode(ReadOnlySpan<byte> data)
