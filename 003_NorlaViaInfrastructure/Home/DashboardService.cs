@@ -79,7 +79,7 @@ public sealed class DashboardService : IDashboardService
         var year = now.Year;
         var month = now.Month;
         var today = DateOnly.FromDateTime(now.DateTime);
-        var todayIso = today.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
+        var todayLabel = today.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
         var baseCurrency = accountContext.Current?.BaseCurrency ?? "PLN";
 
         var allowed = await permissionService.GetAllowedModulesAsync(cancellationToken).ConfigureAwait(false);
@@ -201,7 +201,7 @@ public sealed class DashboardService : IDashboardService
             hasInvest,
             hasAssets,
             hasPlanner,
-            todayIso,
+            todayLabel,
             pendingTasks,
             stats,
             overview,
