@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace NorlaVia.Infrastructure.Admin;
 
 /// <summary>
-/// VMCRF01-03: sprawdza wiek ostatniej automatycznej/ręcznej kopii używając jedynego istniejącego runtime backupu
+/// Sprawdza wiek ostatniej automatycznej/ręcznej kopii używając jedynego istniejącego runtime backupu
 /// (<see cref="IAdminBackupService"/>), nie tworzy żadnej nowej polityki ani schedulera.
 /// </summary>
 internal sealed class BackupReminderService : IBackupReminderService

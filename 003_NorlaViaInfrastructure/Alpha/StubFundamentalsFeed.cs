@@ -3,7 +3,7 @@ using NorlaVia.Application.Alpha;
 namespace NorlaVia.Infrastructure.Alpha;
 
 /// <summary>
-/// Prosty generator fundamentals bez sieci — do czasu integracji dostawcy (1B.2b/1B.2c).
+/// Prosty generator fundamentals bez sieci — do czasu integracji dostawcy.
 /// </summary>
 internal sealed class StubFundamentalsFeed : IFundamentalsFeed
 {

@@ -3,7 +3,7 @@ using NorlaVia.Application.Alpha;
 namespace NorlaVia.Infrastructure.Alpha;
 
 /// <summary>
-/// 1B.2a — deterministyczny stub dla testów i dev bez API key.
+/// Deterministyczny stub dla testów i dev bez API key.
 /// </summary>
 internal sealed class StubMarketDataFeed : IMarketDataFeed
 {

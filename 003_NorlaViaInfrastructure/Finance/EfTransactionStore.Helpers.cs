@@ -67,7 +67,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
         }
         catch
         {
-            // ASSETS-1 może zostać włączony niezależnie od TRX-PROJECT.
+            // Moduł majątku może być niedostępny (brak tabeli).
             throw new TransactionValidationException("asset_id", "Moduł majątku jest niedostępny.");
         }
     }
@@ -92,7 +92,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
         }
         catch
         {
-            // INSURANCE-1 może zostać włączony niezależnie od A/TRX-LINKS.
+            // Moduł ubezpieczeń może być niedostępny (brak tabeli).
             throw new TransactionValidationException("insurance_id", "Moduł ubezpieczeń jest niedostępny.");
         }
     }

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 namespace NorlaVia.Infrastructure.Invest;
 
 /// <summary>
-/// T-invest-02: pełny cykl życia operacji — instrumenty, transakcje BUY/SELL, dywidendy i gotówka —
+/// Pełny cykl życia operacji — instrumenty, transakcje BUY/SELL, dywidendy i gotówka —
 /// w instancyjnym BranotoDbContext z org_account_id.
 /// </summary>
 public sealed partial class InvestService : IInvestService

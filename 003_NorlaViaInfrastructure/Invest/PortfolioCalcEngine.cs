@@ -50,7 +50,7 @@ internal static class PortfolioCalcEngine
         {
             long shares = (long)Math.Round((double)t.Qty);
             var p = pos.GetValueOrDefault(t.InstrumentId) ?? new PositionCalc(0, 0m, 0m, 0m, 0m);
-            // TS-05: opcjonalne wyłączenie prowizji z ceny nabycia (zgodne z LIFO/FIFO, bez zniekształcenia avgCost).
+            // Opcjonalne wyłączenie prowizji z ceny nabycia (zgodne z LIFO/FIFO, bez zniekształcenia avgCost).
             decimal feeInCost = includeFeesInCost ? t.Fee : 0m;
 
             if (string.Equals(t.Side, "BUY", StringComparison.OrdinalIgnoreCase))

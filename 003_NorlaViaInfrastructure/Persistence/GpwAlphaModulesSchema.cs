@@ -4,7 +4,7 @@ using NorlaVia.Domain.Entities;
 namespace NorlaVia.Infrastructure.Persistence;
 
 /// <summary>
-/// T19: GPW Alpha module definition for workspace navigation.
+/// GPW Alpha module definition for workspace navigation.
 /// </summary>
 internal static class GpwAlphaModulesSchema
 {

@@ -171,7 +171,7 @@ public sealed partial class RentalService : IRentalService
     }
 
     /// <summary>
-    /// Słownik kosztów (BACKLOG §1.6) — wspólny per użytkownik. Dla
+    /// Słownik kosztów — wspólny per użytkownik. Dla
     /// niezasilonej organizacji `rental_cost_types` nie istnieje: czytanie daje
     /// pustą listę.
     /// </summary>
@@ -191,7 +191,7 @@ public sealed partial class RentalService : IRentalService
             .ThenBy(ct => ct.Name)
             .ToListAsync(cancellationToken);
 
-        // Licznik użyć (BACKLOG §1.6): ile kosztów umów używa danej pozycji.
+        // Licznik użyć: ile kosztów umów używa danej pozycji.
         // Te same `rental_contract_costs`, ale liczone przez `CostTypeId`.
         Dictionary<long, int> usageCounts = [];
         if (await IsContractCostSchemaReadyAsync(context, cancellationToken))
@@ -295,7 +295,7 @@ public sealed partial class RentalService : IRentalService
     }
 
     /// <summary>
-    /// Domyślny seed (BACKLOG §1.6): instaluje standardowy zestaw typów
+    /// Domyślny seed: instaluje standardowy zestaw typów
     /// kosztów. Pomija pozycje o istniejącej nazwie — operacja idempotentna.
     /// Zwraca liczbę dodanych.
     /// </summary>
@@ -390,7 +390,7 @@ public sealed partial class RentalService : IRentalService
     }
 
     /// <summary>
-    /// Widok pomiarów (BACKLOG §1.4): lista ilościowych kosztów pomiarowych
+    /// Widok pomiarów: lista ilościowych kosztów pomiarowych
     /// umowy z wartością bieżąco obliczoną za okres.
     /// Tylko do odczytu, nic nie zapisuje. Brak schemy albo nieistniejąca
     /// umowa zwraca pustą listę.
@@ -499,7 +499,7 @@ public sealed partial class RentalService : IRentalService
     }
 
     /// <summary>
-    /// Usunięcie szkicu rozliczenia (BACKLOG §1.4): tylko szkice, w transakcji
+    /// Usunięcie szkicu rozliczenia: tylko szkice, w transakcji
     /// wiersze pozycji + nagłówek.
     /// </summary>
     public async Task DeleteSettlementAsync(long id, CancellationToken cancellationToken = default)
@@ -526,7 +526,7 @@ public sealed partial class RentalService : IRentalService
     }
 
     /// <summary>
-    /// Dodaje do rozliczenia szkicu wiersz korekty (BACKLOG §1.4): ręczna
+    /// Dodaje do rozliczenia szkicu wiersz korekty: ręczna
     /// pozycja „Korekta" (opłata za odbiór ekologiczny, uzgodnienie).
     /// Suma nagłówka jest następnie przeliczana.
     /// </summary>
