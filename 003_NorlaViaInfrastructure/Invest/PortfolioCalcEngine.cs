@@ -48,7 +48,7 @@ internal static class PortfolioCalcEngine
 
         foreach (var t in txns)
         {
-            long shares = (long)Math.Round((double)t.Qty);
+            long shares = t.Qty;
             var p = pos.GetValueOrDefault(t.InstrumentId) ?? new PositionCalc(0, 0m, 0m, 0m, 0m);
             // Opcjonalne wyłączenie prowizji z ceny nabycia (zgodne z LIFO/FIFO, bez zniekształcenia avgCost).
             decimal feeInCost = includeFeesInCost ? t.Fee : 0m;

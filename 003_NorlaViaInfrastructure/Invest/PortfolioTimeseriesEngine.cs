@@ -177,7 +177,7 @@ internal static partial class PortfolioTimeseriesEngine
             while (ti < trx.Count && trx[ti].TradeDate <= date)
             {
                 var t = trx[ti];
-                long qty = (long)Math.Round((double)t.Qty);
+                long qty = t.Qty;
                 if (!ledger.TryGetValue(t.InstrumentId, out var pos))
                 {
                     pos = (0, 0m, 0m);
