@@ -116,7 +116,7 @@ internal static class InvestCashflowSync
             return;
         }
 
-        var grossCash = (decimal)txn.Qty * txn.Price;
+        var grossCash = txn.Qty * txn.Price;
         var cashDelta = side == "BUY" ? grossCash + txn.Fee : grossCash - txn.Fee;
         if (cashDelta <= 0m)
         {

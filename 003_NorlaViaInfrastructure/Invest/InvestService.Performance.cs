@@ -54,7 +54,7 @@ public sealed partial class InvestService : IInvestService
             var unrealized = isClosed
                 ? (decimal?)0
                 : price is null ? null
-                : Round((decimal)position.Shares * (price.Close - position.AvgCost));
+                : Round(position.Shares * (price.Close - position.AvgCost));
             var realized = Round(position.RealizedPl);
             var performance = Round(realized + (unrealized ?? 0) + divRounded - feesRounded);
 

@@ -38,7 +38,7 @@ internal static class PortfolioCalcEngine
             if (ip.InstrumentId <= 0 || ip.Quantity <= 0) continue;
             pos[ip.InstrumentId] = new PositionCalc(
                 ip.Quantity, ip.AvgCostPerUnit,
-                (decimal)ip.Quantity * ip.AvgCostPerUnit, 0m, 0m);
+                ip.Quantity * ip.AvgCostPerUnit, 0m, 0m);
         }
 
         var txns = await context.InvestTransactions.AsNoTracking()
@@ -55,7 +55,7 @@ internal static class PortfolioCalcEngine
 
             if (string.Equals(t.Side, "BUY", StringComparison.OrdinalIgnoreCase))
             {
-                decimal txCost = (decimal)shares * t.Price + feeInCost;
+                decimal txCost = shares * t.Price + feeInCost;
                 long newShares = p.Shares + shares;
                 decimal newBasis = p.CostBasis + txCost;
                 pos[t.InstrumentId] = p with
@@ -67,8 +67,8 @@ internal static class PortfolioCalcEngine
             }
             else
             {
-                decimal proceeds = (decimal)shares * t.Price - feeInCost;
-                decimal costOfSold = (decimal)shares * p.AvgCost;
+                decimal proceeds = shares * t.Price - feeInCost;
+                decimal costOfSold = shares * p.AvgCost;
                 long newShares = p.Shares - shares;
                 decimal basisReduction = p.CostBasis - costOfSold;
                 decimal pl = p.RealizedPl + (proceeds - costOfSold);
