@@ -475,7 +475,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             if (Math.Abs(row.Amount - payload.Amount) >= 0.01m) return false;
             if (payload.Type is "INCOME" or "EXPENSE" && row.CategoryKind != payload.Type) return false;
             if (payload.DestinationFinancialAccountId is not null
-                && row.DestinationFinancialAccountId != (long)payload.DestinationFinancialAccountId.Value)
+                && row.DestinationFinancialAccountId != payload.DestinationFinancialAccountId)
             {
                 return false;
             }
