@@ -20,7 +20,7 @@ internal sealed class AlphaScreenerService : IAlphaScreenerService
         _dbContextFactory = dbContextFactory;
     }
 
-    public async Task<AlphaScreenerSnapshot> GetSnapshotAsync(DateOnly asOfDate, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task<AlphaScreenerSnapshot> GetSnapshotAsync(DateOnly asOfDate, CancellationToken cancellationToken = default)
     {
         await _licenseGate.EnsureUnlockedAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         IReadOnlyList<AlphaMomentumRankingRow> rows = await _scoringService.GetMomentumRankingAsync(asOfDate, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -30,7 +30,7 @@ internal sealed class AlphaScreenerService : IAlphaScreenerService
         {
             bool hasStatuses = statuses.Count > 0;
             string status = (hasStatuses ? "STALE" : "MISSING");
-            string message = (hasStatuses ? ("Brak scorów Momentum OK na " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + " (STALE) — uruchom Momentum Score.") : ("Brak danych screenera na " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + " (MISSING) — sync universe, OHLCV, features, Momentum, status."));
+            string message = (hasStatuses ? ("Brak scorów Momentum OK na " + asOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " (STALE) — uruchom Momentum Score.") : ("Brak danych screenera na " + asOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " (MISSING) — sync universe, OHLCV, features, Momentum, status."));
             return new AlphaScreenerSnapshot(asOfDate, status, message, Array.Empty<AlphaScreenerRowDto>());
         }
         AlphaDbContext db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -51,7 +51,7 @@ internal sealed class AlphaScreenerService : IAlphaScreenerService
             }
             List<AlphaScreenerRowDto> sorted = list.OrderByDescending(x => StatusRank(x.Status)).ThenByDescending(x => x.Momentum.GetValueOrDefault()).ThenBy(x => x.Ticker, StringComparer.OrdinalIgnoreCase).ToList();
             int withoutStatus = sorted.Count(x => !statusByCompany.ContainsKey(x.CompanyId));
-            string message = ("Screener " + asOfDate.ToString("yyyy-MM-dd", (IFormatProvider)CultureInfo.InvariantCulture) + ": " + sorted.Count + " pozycji" + ((withoutStatus > 0) ? (", " + withoutStatus + " bez statusu (domyślnie IGNORE) — uruchom Opportunity status.") : "."));
+            string message = ("Screener " + asOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ": " + sorted.Count + " pozycji" + ((withoutStatus > 0) ? (", " + withoutStatus + " bez statusu (domyślnie IGNORE) — uruchom Opportunity status.") : "."));
             return new AlphaScreenerSnapshot(asOfDate, "OK", message, sorted);
         }
         finally
