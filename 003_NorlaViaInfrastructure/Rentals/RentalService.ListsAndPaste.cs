@@ -120,7 +120,7 @@ public sealed partial class RentalService : IRentalService
         var dec = result.Decimals ?? 1;
         var sep = result.DecimalSeparator == "Auto" ? "," : result.DecimalSeparator;
         var recognized = Regex.Replace(text,
-            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + System.Text.RegularExpressions.Regex.Escape(groupSeparator) + System.Text.RegularExpressions.Regex.Escape(spaceGroupSeparator) + "]*(?:" + System.Text.RegularExpressions.Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
+            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + Regex.Escape(groupSeparator) + Regex.Escape(spaceGroupSeparator) + "]*(?:" + Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
             "",
             RegexOptions.Multiline | RegexOptions.IgnoreCase,
             TimeSpan.FromSeconds(2));
