@@ -15,7 +15,7 @@ namespace NorlaVia.Infrastructure.Planner;
 
 public sealed partial class PlannerService
 {
-    public async System.Threading.Tasks.Task<PlannerCompleteResult> CompleteTaskAsync(
+    public async Task<PlannerCompleteResult> CompleteTaskAsync(
         long id,
         CancellationToken cancellationToken = default)
     {
@@ -99,7 +99,7 @@ public sealed partial class PlannerService
         return new PlannerCompleteResult(detail, spawnedDetail, message);
     }
 
-    public async System.Threading.Tasks.Task<PlannerUncompleteResult> UncompleteTaskAsync(
+    public async Task<PlannerUncompleteResult> UncompleteTaskAsync(
         long id,
         CancellationToken cancellationToken = default)
     {
@@ -168,7 +168,7 @@ public sealed partial class PlannerService
         return new PlannerUncompleteResult(detail, removed, message);
     }
 
-    public async System.Threading.Tasks.Task LinkTransactionAsync(
+    public async Task LinkTransactionAsync(
         long taskId,
         long transactionId,
         CancellationToken cancellationToken = default)
@@ -217,7 +217,7 @@ public sealed partial class PlannerService
         await context.SaveChangesAsync(cancellationToken);
     }
 
-    public async System.Threading.Tasks.Task UnlinkTransactionAsync(
+    public async Task UnlinkTransactionAsync(
         long taskId,
         long transactionId,
         CancellationToken cancellationToken = default)
@@ -239,7 +239,7 @@ public sealed partial class PlannerService
         await context.SaveChangesAsync(cancellationToken);
     }
 
-    public async System.Threading.Tasks.Task<PlannerMailSettingsView> GetMailSettingsAsync(
+    public async Task<PlannerMailSettingsView> GetMailSettingsAsync(
         CancellationToken cancellationToken = default)
     {
         var user = EnsureSession();
@@ -259,7 +259,7 @@ public sealed partial class PlannerService
         return MapMailView(settings);
     }
 
-    public async System.Threading.Tasks.Task<PlannerMailSettingsView> SaveMailSettingsAsync(
+    public async Task<PlannerMailSettingsView> SaveMailSettingsAsync(
         PlannerMailSettingsDraft draft,
         CancellationToken cancellationToken = default)
     {
@@ -321,7 +321,7 @@ public sealed partial class PlannerService
         return MapMailView(entity);
     }
 
-    public async System.Threading.Tasks.Task<(bool Success, string Message)> SendTestMailAsync(
+    public async Task<(bool Success, string Message)> SendTestMailAsync(
         CancellationToken cancellationToken = default)
     {
         EnsureSession();
@@ -351,7 +351,7 @@ public sealed partial class PlannerService
                 : result.Message);
     }
 
-    private async System.Threading.Tasks.Task<bool> TrySendReminderAsync(
+    private async Task<bool> TrySendReminderAsync(
         BranotoDbContext context,
         PlannerMailSettings settings,
         PlannerTask task,
@@ -407,7 +407,7 @@ public sealed partial class PlannerService
         return true;
     }
 
-    private async System.Threading.Tasks.Task<PlannerMailSettings?> LoadMailSettingsEntityAsync(CancellationToken cancellationToken)
+    private async Task<PlannerMailSettings?> LoadMailSettingsEntityAsync(CancellationToken cancellationToken)
     {
         var user = EnsureSession();
         await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
@@ -415,7 +415,7 @@ public sealed partial class PlannerService
             .FirstOrDefaultAsync(row => row.UserId == user.Id, cancellationToken);
     }
 
-    private async System.Threading.Tasks.Task<(bool Ok, string? Message)> SendMailAsync(
+    private async Task<(bool Ok, string? Message)> SendMailAsync(
         PlannerMailSettings settings,
         string subject,
         string body,
