@@ -31,8 +31,7 @@ internal sealed class AlphaPaperPortfolioService : IAlphaPaperPortfolioService
         await _licenseGate.EnsureUnlockedAsync(cancellationToken);
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var (portfolio, experiment) = await RequireActiveAsync(context, cancellationToken);
-        var snapshot = await BuildSnapshotAsync(context, portfolio, experiment, cancellationToken);
-        return snapshot;
+        return await BuildSnapshotAsync(context, portfolio, experiment, cancellationToken);
     }
 
     public async Task<AlphaPaperOrderResult> PlaceOrderAsync(

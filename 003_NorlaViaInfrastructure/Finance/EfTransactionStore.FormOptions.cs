@@ -41,11 +41,10 @@ public sealed partial class EfTransactionStore : ITransactionStore
             .OrderBy(category => category.Name)
             .Select(category => new TransactionLookupOption(category.Id, category.Name, category.Kind))
             .ToListAsync(cancellationToken);
-        var options = new TransactionFormOptions(
+        return new TransactionFormOptions(
             accounts,
             portfolios,
             categories,
             TransactionTypes.All);
-        return options;
     }
 }

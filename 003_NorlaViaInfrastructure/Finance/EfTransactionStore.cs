@@ -573,11 +573,10 @@ public sealed partial class EfTransactionStore : ITransactionStore
     private async Task<string?> GetPfAccountCurrencyAsync(int financialAccountId, CancellationToken cancellationToken)
     {
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-        var currency = await context.FinancialAccounts
+        return await context.FinancialAccounts
             .AsNoTracking()
             .Where(account => account.Id == financialAccountId)
             .Select(account => account.Currency)
             .FirstOrDefaultAsync(cancellationToken);
-        return currency;
     }
 }

@@ -113,13 +113,12 @@ public sealed partial class PlannerService : IPlannerService
         CancellationToken cancellationToken)
     {
         await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
-        var rows = await context.FinancialCategories.AsNoTracking()
+        return await context.FinancialCategories.AsNoTracking()
             .Where(category => category.Kind == "EXPENSE")
             .OrderBy(category => category.SortOrder)
             .ThenBy(category => category.Name)
             .Select(category => new PlannerFinancialCategoryOption(category.Id, category.Name))
             .ToListAsync(cancellationToken);
-        return rows;
     }
 
     private async Task<IReadOnlyList<PlannerLinkOption>> ListProjectOptionsAsync(CancellationToken cancellationToken)
