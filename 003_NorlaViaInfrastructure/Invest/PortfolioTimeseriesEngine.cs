@@ -173,10 +173,9 @@ internal static partial class PortfolioTimeseriesEngine
 
         foreach (var date in dates)
         {
-            var trx = transactions;
-            while (ti < trx.Count && trx[ti].TradeDate <= date)
+            while (ti < transactions.Count && transactions[ti].TradeDate <= date)
             {
-                var t = trx[ti];
+                var t = transactions[ti];
                 long qty = t.Qty;
                 if (!ledger.TryGetValue(t.InstrumentId, out var pos))
                 {
