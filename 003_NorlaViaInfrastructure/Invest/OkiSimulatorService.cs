@@ -47,9 +47,7 @@ public static class OkiSimulatorService
         var savingsPct = Math.Clamp (input.SavingsAllocPct, 0, 100 - investPct);
         var investShare = investPct / 100m;
         var savingsShare = savingsPct / 100m;
-        var investRate = investShare;
-        var savingsRate = savingsShare;
-        var nonQualifyingRate = Math.Max (0, 1m - investRate - savingsRate);
+        var nonQualifyingRate = Math.Max (0, 1m - investShare - savingsShare);
         var ret = Math.Clamp (input.ReturnPct, -50, 50) / 100m;
         var assetTaxRate = Math.Clamp (input.AssetTaxRatePct, 0, 99);
         var belkaRate = Math.Clamp (input.BelkaPct, 0, 99) / 100m;
@@ -78,8 +76,8 @@ public static class OkiSimulatorService
             totalContributions += monthly;
 
             var averageBalanceForYear = (openingCarrying + carryingAmount) / 2m;
-            var averageInvest = averageBalanceForYear * investRate;
-            var averageSavings = averageBalanceForYear * savingsRate;
+            var averageInvest = averageBalanceForYear * investShare;
+            var averageSavings = averageBalanceForYear * savingsShare;
             var averageNon = averageBalanceForYear * nonQualifyingRate;
             var taxResult = ComputeAssetTax (new OkiAssetTaxInput (
                 averageInvest, averageSavings, averageNon,
