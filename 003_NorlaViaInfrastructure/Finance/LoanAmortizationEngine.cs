@@ -56,12 +56,11 @@ public sealed partial class LoanAmortizationEngine
         var principalPaid = await FetchPrincipalPaidAsync(context, loanId, asOf, cancellationToken);
         var remainingPrincipal = Math.Max(0m, loan.AmountGranted - principalPaid);
 
-        var holidaysRaw = await context.LoanHolidays
+        var holidays = await context.LoanHolidays
             .AsNoTracking()
             .Where(item => item.LoanId == loanId)
             .OrderBy(item => item.DateFrom)
             .ToListAsync(cancellationToken);
-        var holidays = holidaysRaw;
 
         // Dzień raty — z daty pierwszej raty, a bez niej wywnioskowany z historii spłat.
         var paymentDay = loan.FirstDueDate is { } fd
@@ -94,12 +93,11 @@ public sealed partial class LoanAmortizationEngine
             remainingInstallments = loan.TermMonths;
         }
 
-        var ratesRaw = await context.LoanInterestRates
+        var rates = await context.LoanInterestRates
             .AsNoTracking()
             .Where(item => item.LoanId == loanId)
             .OrderBy(item => item.ValidFrom)
             .ToListAsync(cancellationToken);
-        var rates = ratesRaw;
 
         if (remainingPrincipal <= 0.01m)
         {
