@@ -67,7 +67,7 @@ public sealed partial class RentalService : IRentalService
             db.RentalSettlementItems.RemoveRange(staleItems);
 
             var rentAmount = contract.Contract.RentAmount;
-            var rentPart = Round(rentAmount * 0.085m);
+            var rentPart = Round(rentAmount * RentTaxRate);
             decimal total = Round(rentAmount - rentPart);
             var periodStart = new DateOnly(year, month, 1);
             var periodEnd = periodStart.AddMonths(1).AddDays(-1);

@@ -95,7 +95,7 @@ public sealed partial class RentalService : IRentalService
     private static async Task<RentalSettlementDetail> BuildSettlementDetailAsync(BranotoDbContext context, RentalSettlement settlement, CancellationToken cancellationToken)
     {
         var rent = await context.RentalLeases.AsNoTracking().Where(c => c.Id == settlement.ContractId).Select(c => c.RentAmount).FirstAsync(cancellationToken);
-        var tax = Round(rent * 0.085m);
+        var tax = Round(rent * RentTaxRate);
         var net = Round(rent - tax);
 
         var items = await context.RentalSettlementItems
