@@ -9,7 +9,7 @@ public static class OkiSimulatorService
     {
         var adjustedNbp = Math.Max (0, nbpReferencePct);
         var okiPct = Math.Floor (0.19m * adjustedNbp * 100) / 100;
-        return Math.Max (0.1m, okiPct);
+        return Math.Max (OkiDefaults.MinRatePct, okiPct);
     }
 
     public static OkiAssetTaxResult ComputeAssetTax (OkiAssetTaxInput input)

@@ -318,7 +318,7 @@ public sealed class PortfolioTaxWrapperService(
         }
     }
 
-    public BelkaTxnSimulation SimulateBelkaTransaction(decimal cost, decimal proceeds, decimal ratePct = 19m)
+    public BelkaTxnSimulation SimulateBelkaTransaction(decimal cost, decimal proceeds, decimal ratePct = OkiDefaults.BelkaPct)
     {
         cost = Math.Max(0m, cost);
         proceeds = Math.Max(0m, proceeds);
