@@ -1,5 +1,6 @@
 using System.Text.Json;
 using NorlaVia.Application.Alpha;
+using NorlaVia.Infrastructure.Alpha.Features;
 
 namespace NorlaVia.Infrastructure.Alpha.Scoring;
 
@@ -152,8 +153,8 @@ internal static class MomentumScoreCalculator
     {
         if (string.Equals(featureName, "ma50_ma200", StringComparison.Ordinal))
         {
-            if (!all.TryGetValue("ma_50", out var m50)
-                || !all.TryGetValue("ma_200", out var m200)
+            if (!all.TryGetValue(AlphaFeatureCatalog.Ma50, out var m50)
+                || !all.TryGetValue(AlphaFeatureCatalog.Ma200, out var m200)
                 || m50.FeatureValue is null
                 || m200.FeatureValue is null
                 || string.Equals(m50.Quality, "MISSING", StringComparison.Ordinal)
@@ -181,20 +182,20 @@ internal static class MomentumScoreCalculator
     {
         var scale = name switch
         {
-            "ret_20d" => 0.08,
-            "ret_60d" => 0.15,
-            "ret_120d" => 0.25,
-            "ret_250d" => 0.40,
-            "rs_wig_20" => 0.08,
-            "rs_wig_60" => 0.12,
-            "rs_wig_120" => 0.18,
+            AlphaFeatureCatalog.Ret20d => 0.08,
+            AlphaFeatureCatalog.Ret60d => 0.15,
+            AlphaFeatureCatalog.Ret120d => 0.25,
+            AlphaFeatureCatalog.Ret250d => 0.40,
+            AlphaFeatureCatalog.RsWig20 => 0.08,
+            AlphaFeatureCatalog.RsWig60 => 0.12,
+            AlphaFeatureCatalog.RsWig120 => 0.18,
             "ma50_ma200" => 0.08,
-            "dist_52w_high" => 0.20,
-            "volume_ratio_20" => 1.0,
+            AlphaFeatureCatalog.Dist52wHigh => 0.20,
+            AlphaFeatureCatalog.VolumeRatio20 => 1.0,
             _ => 0.15
         };
 
-        var centered = string.Equals(name, "volume_ratio_20", StringComparison.Ordinal)
+        var centered = string.Equals(name, AlphaFeatureCatalog.VolumeRatio20, StringComparison.Ordinal)
             ? raw - 1.0
             : raw;
         return 50d + 50d * Math.Tanh(centered / scale);
