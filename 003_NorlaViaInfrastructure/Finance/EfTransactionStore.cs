@@ -475,7 +475,7 @@ public sealed partial class EfTransactionStore : ITransactionStore
             if (Math.Abs(row.Amount - payload.Amount) >= 0.01m) return false;
             if (payload.Type is "INCOME" or "EXPENSE" && row.CategoryKind != payload.Type) return false;
             if (payload.DestinationFinancialAccountId is not null
-                && row.DestinationFinancialAccountId != (long)payload.DestinationFinancialAccountId.Value)
+                && row.DestinationFinancialAccountId != payload.DestinationFinancialAccountId)
             {
                 return false;
             }
@@ -573,11 +573,10 @@ public sealed partial class EfTransactionStore : ITransactionStore
     private async Task<string?> GetPfAccountCurrencyAsync(int financialAccountId, CancellationToken cancellationToken)
     {
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-        var currency = await context.FinancialAccounts
+        return await context.FinancialAccounts
             .AsNoTracking()
             .Where(account => account.Id == financialAccountId)
             .Select(account => account.Currency)
             .FirstOrDefaultAsync(cancellationToken);
-        return currency;
     }
 }

@@ -95,7 +95,7 @@ public sealed partial class RentalService : IRentalService
     private static async Task<RentalSettlementDetail> BuildSettlementDetailAsync(BranotoDbContext context, RentalSettlement settlement, CancellationToken cancellationToken)
     {
         var rent = await context.RentalLeases.AsNoTracking().Where(c => c.Id == settlement.ContractId).Select(c => c.RentAmount).FirstAsync(cancellationToken);
-        var tax = Round(rent * 0.085m);
+        var tax = Round(rent * RentTaxRate);
         var net = Round(rent - tax);
 
         var items = await context.RentalSettlementItems
@@ -120,13 +120,13 @@ public sealed partial class RentalService : IRentalService
         var dec = result.Decimals ?? 1;
         var sep = result.DecimalSeparator == "Auto" ? "," : result.DecimalSeparator;
         var recognized = Regex.Replace(text,
-            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + System.Text.RegularExpressions.Regex.Escape(groupSeparator) + System.Text.RegularExpressions.Regex.Escape(spaceGroupSeparator) + "]*(?:" + System.Text.RegularExpressions.Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
+            "^[^\t,;\\s|]+[\t,;\\s|]+[-LR]?[0-9][0-9" + Regex.Escape(groupSeparator) + Regex.Escape(spaceGroupSeparator) + "]*(?:" + Regex.Escape(sep) + @"[0-9]{1," + dec.ToString() + @"})?\s*$",
             "",
             RegexOptions.Multiline | RegexOptions.IgnoreCase,
             TimeSpan.FromSeconds(2));
 
         return new PasteParseResult(
-            DedupLinesLines(recognized),
+            DistinctNonEmptyLines(recognized),
             string.Join("\n", result.Errors.Where(e => e.Severity == "ERROR").Select(e => $"Linia {e.Line}: {e.Message}")));
     }
 
