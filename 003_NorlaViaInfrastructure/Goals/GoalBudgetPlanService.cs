@@ -211,10 +211,10 @@ public sealed class GoalBudgetPlanService : IGoalBudgetPlanService
                 {
                     await context.SaveChangesAsync(cancellationToken);
                     await RebalanceInternalAsync(context, user.Id, accountId, scope, goalId, draft.CategoryId, goal, meta, force: true, cancellationToken);
+                    await context.SaveChangesAsync(cancellationToken);
+                    await transaction.CommitAsync(cancellationToken);
+                    return 0;
                 }
-                await context.SaveChangesAsync(cancellationToken);
-                await transaction.CommitAsync(cancellationToken);
-                return 0;
             }
 
             if (resolve == "replace")
@@ -236,6 +236,16 @@ public sealed class GoalBudgetPlanService : IGoalBudgetPlanService
                     break;
 
                 var (year, month) = series[idx];
+                var takenOver = context.PfGoalBudgetPlans.Local
+                    .Where(row => row.GoalScope == scope && row.GoalId == goalId && row.Year == year && row.Month == month)
+                    .ToList();
+                if (takenOver.Count > 0)
+                {
+                    // Miesiąc przejęty od innego celu: jego kwota wchodzi do planu.
+                    left = Round(Math.Max(0m, left - takenOver.Sum(row => row.PlannedAmount)));
+                    continue;
+                }
+
                 var amount = idx == series.Count - 1 ? left : Math.Min(monthly, left);
                 amount = Round(Math.Max(0m, amount));
                 if (amount < 0.000001m)

@@ -27,7 +27,7 @@ public sealed class GoalSuggestionService : IGoalSuggestionService
                 suggestions.Add(Item(
                     "danger",
                     "Cel po terminie",
-                    $"„{goal.Name}” jest po terminie. Brakuje {Money(goal.Remaining)}.",
+                    $"„{goal.Name}” jest po terminie. Brakuje {Money(goal.Remaining, goal.Currency)}.",
                     100,
                     new GoalSuggestionCta("Edytuj cel", "edit", goal.Id)));
             }
@@ -50,7 +50,7 @@ public sealed class GoalSuggestionService : IGoalSuggestionService
                 suggestions.Add(Item(
                     "warning",
                     "Brak pokrycia środków",
-                    $"„{goal.Name}” jest oznaczony jako osiągnięty, ale na źródłach brakuje {Money(shortfall)}. Dopłać środki albo oznacz jako zrealizowany, jeśli wydatek już poniesiono.",
+                    $"„{goal.Name}” jest oznaczony jako osiągnięty, ale na źródłach brakuje {Money(shortfall, goal.Currency)}. Dopłać środki albo oznacz jako zrealizowany, jeśli wydatek już poniesiono.",
                     95,
                     new GoalSuggestionCta(
                         "Edytuj cel",
@@ -66,7 +66,7 @@ public sealed class GoalSuggestionService : IGoalSuggestionService
                     suggestions.Add(Item(
                         "warning",
                         "Mało czasu do terminu",
-                        $"„{goal.Name}”: zostało {goal.DaysLeft} dni. Brakuje {Money(goal.Remaining)}.",
+                        $"„{goal.Name}”: zostało {goal.DaysLeft} dni. Brakuje {Money(goal.Remaining, goal.Currency)}.",
                         80,
                         goal.IsDedicated
                             ? new GoalSuggestionCta("Edytuj cel", "edit", goal.Id)
@@ -223,9 +223,9 @@ public sealed class GoalSuggestionService : IGoalSuggestionService
         return Math.Max(0m, decimal.Round(amount, 2, MidpointRounding.AwayFromZero));
     }
 
-    private static string Money(decimal value)
+    private static string Money(decimal value, string currency)
     {
-        return value.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")) + " PLN";
+        return value.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")) + " " + currency;
     }
 
     private sealed record ScoredSuggestion(GoalSuggestion Suggestion, int Score);

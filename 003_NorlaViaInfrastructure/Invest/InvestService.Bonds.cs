@@ -290,7 +290,7 @@ public sealed partial class InvestService : IInvestService
         EnsureSession();
         await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var today = DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime);
-        return await PortfolioTimeseriesEngine.ForAccountAsync(context, range, today, cancellationToken);
+        return await PortfolioTimeseriesEngine.ForAccountAsync(context, _fxConverter, range, today, cancellationToken);
     }
 
     private static string ManualRowHash(BondEvent entity)

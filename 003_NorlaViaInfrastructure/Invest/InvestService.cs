@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using NorlaVia.Application.Invest;
 using NorlaVia.Application.Security;
 using NorlaVia.Domain.Entities;
+using NorlaVia.Infrastructure.Finance;
 using NorlaVia.Infrastructure.Persistence;
 
 namespace NorlaVia.Infrastructure.Invest;
@@ -21,6 +22,7 @@ public sealed partial class InvestService : IInvestService
     private readonly IAuthorizationService _authorization;
     private readonly PriceImportService _priceImport;
     private readonly BondInterestImportService _bondInterestImport;
+    private readonly TransactionFxConverter _fxConverter;
 
     public InvestService(
         IDbContextFactory<BranotoDbContext> dbContextFactory,
@@ -30,7 +32,8 @@ public sealed partial class InvestService : IInvestService
         IHttpClientFactory httpClientFactory,
         PriceImportService priceImport,
         IPortfolioTaxWrapperService taxWrapperService,
-        IAuthorizationService authorization)
+        IAuthorizationService authorization,
+        TransactionFxConverter fxConverter)
     {
         _dbContextFactory = dbContextFactory;
         _accountScope = accountScope;
@@ -39,6 +42,7 @@ public sealed partial class InvestService : IInvestService
         _taxWrapperService = taxWrapperService;
         _authorization = authorization;
         _priceImport = priceImport;
+        _fxConverter = fxConverter;
         _bondInterestImport = new BondInterestImportService(httpClientFactory, _timeProvider);
     }
 

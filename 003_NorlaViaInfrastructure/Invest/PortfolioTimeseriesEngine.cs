@@ -1,5 +1,6 @@
 using NorlaVia.Application.Invest;
 using NorlaVia.Domain.Entities;
+using NorlaVia.Infrastructure.Finance;
 using NorlaVia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -48,6 +49,7 @@ internal static partial class PortfolioTimeseriesEngine
     /// <summary>Suma serii wszystkich portfeli poza obligacyjnymi i OFE, w PLN.</summary>
     public static async Task<InvestAccountTimeseriesResult> ForAccountAsync(
         BranotoDbContext context,
+        TransactionFxConverter fxConverter,
         string range,
         DateOnly today,
         CancellationToken cancellationToken)
@@ -63,6 +65,8 @@ internal static partial class PortfolioTimeseriesEngine
             .OrderBy(p => p.Name)
             .ThenBy(p => p.Id)
             .ToListAsync(cancellationToken);
+        var rates = await fxConverter.LoadAsync(
+            portfolios.SelectMany(p => new[] { (p.BaseCurrency, minDate), (p.BaseCurrency, today) }), "PLN", cancellationToken);
 
         var datasets = new List<InvestAccountTimeseriesDataset>();
         foreach (var portfolio in portfolios)
@@ -79,8 +83,8 @@ internal static partial class PortfolioTimeseriesEngine
             var navs = new List<decimal>(dates.Count);
             for (int i = 0; i < dates.Count; i++)
             {
-                decimal nav = i < series.Points.Count ? series.Points[i].Nav : 0m;
-                decimal pl = i < series.Points.Count ? series.Points[i].Pl : 0m;
+                decimal nav = i < series.Points.Count ? rates.Convert(series.Points[i].Nav, portfolio.BaseCurrency, "PLN", dates[i]) : 0m;
+                decimal pl = i < series.Points.Count ? rates.Convert(series.Points[i].Pl, portfolio.BaseCurrency, "PLN", dates[i]) : 0m;
                 navs.Add(Round2(nav));
                 totalNav[i] += nav;
                 totalPl[i] += pl;

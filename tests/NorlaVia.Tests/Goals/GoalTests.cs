@@ -124,6 +124,14 @@ public sealed class GoalTests
         Assert.Equal(["MANUAL"], (await plans.ListForGoalAsync("SHORT", goal.Id)).Items.Select(item => item.PlanMode).Distinct());
         Assert.Equal(("Wakacje", 3), (conflict.Conflicts.Single().GoalName, conflict.Conflicts.Single().Months.Count));
         Assert.Equal((250m, 950m), (progressed.CurrentAmount, progressed.Remaining));
+
+        var ski = (await goals.SaveAsync(Draft("Narty", 1600m, Today.AddMonths(7), [new GoalSourceDraft("ACCOUNT", account, true)])))!;
+        var takenOver = await plans.CreatePlanAsync("SHORT", ski.Id, new GoalBudgetPlanCreateDraft(holidays, null, null, "PLN", false, "takeover"));
+
+        Assert.Equal(2, takenOver);
+        Assert.Equal([300m, 200m, 200m, 200m, 200m, 200m, 200m, 100m], (await plans.ListForGoalAsync("SHORT", ski.Id)).Items.Select(item => item.PlannedAmount));
+        Assert.Empty((await plans.ListForGoalAsync("SHORT", goal.Id)).Items);
+        Assert.Equal(("1600", "8"), (app.Scalar("SELECT SUM(amount) FROM pf_budgets"), app.Scalar("SELECT COUNT(*) FROM pf_budgets")));
     }
 
     [Fact]
@@ -141,6 +149,20 @@ public sealed class GoalTests
         var plan = await plans.ListForGoalAsync("SHORT", goal.Id);
         Assert.True(plan.Meta.IsContributionGoal);
         Assert.Equal(Enumerable.Repeat(15, 13 - Today.Month), plan.Items.Select(item => item.PaymentDate!.Value.Day));
+    }
+
+    [Fact]
+    public async Task A_suggestion_for_a_goal_in_euro_states_the_missing_amount_in_euro()
+    {
+        await using var app = await TestApp.CreateAsync();
+        await app.SignInAsync();
+        var goals = app.Get<IGoalService>();
+        var euro = app.Account("Konto EUR", 0m, "EUR");
+        await goals.SaveAsync(Draft("Wyjazd", 500m, Today.AddDays(-1), [new GoalSourceDraft("ACCOUNT", euro, true)]));
+
+        var suggestions = app.Get<IGoalSuggestionService>().Build("SHORT", await goals.ListAsync("SHORT"));
+
+        Assert.Equal("„Wyjazd” jest po terminie. Brakuje 500,00 EUR.", suggestions.Single(suggestion => suggestion.Title == "Cel po terminie").Text);
     }
 
     [Fact]

@@ -113,6 +113,13 @@ public sealed class InvestTests
             ({kghm.Id}, '{Day(4)}', '999.0', 'PLN', 'bankier', '2026-01-01'), ({cdr.Id}, '{Day(6)}', '100.0', 'PLN', 'stooq', '2026-01-01')
             """);
 
+        var euroBroker = await invest.SavePortfolioAsync(new InvestPortfolioDraft(null, "Broker EUR", "BROKER", "EUR", "", "", null, null));
+        await invest.SaveCashAsync(new InvestCashDraft(euroBroker.Id, today.AddDays(-10), "DEPOSIT", 1_000m, "EUR", null));
+        app.Scalar($"""
+            INSERT INTO nbp_fx_daily (code, rate_date, mid, table_type, table_no, effective_date, fetched_at, updated_at)
+            VALUES ('EUR', '{Day(20)}', '4.25', 'A', '001/A/NBP/2026', '{Day(20)}', '2026-01-01', '2026-01-01')
+            """);
+
         var series = await invest.GetTimeseriesAsync(broker.Id, "90");
         var account = await invest.GetAccountTimeseriesAsync("90");
         InvestTimeseriesPoint At(int daysAgo) => series.Points.Single(p => p.Date == today.AddDays(-daysAgo));
@@ -122,6 +129,6 @@ public sealed class InvestTests
         Assert.Equal((4_990m, 3_000m, -10m), (At(8).Nav, At(8).Positions, At(8).Pl));
         Assert.Equal((5_190m, 4_200m), (At(4).Nav, At(4).Positions));
         Assert.Equal((5_230m, 3_400m, 230m), (At(0).Nav, At(0).Positions, At(0).Pl));
-        Assert.Equal(At(0).Nav, account.TotalNav[^1]);
+        Assert.Equal(At(0).Nav + 4_250m, account.TotalNav[^1]);
     }
 }

@@ -59,7 +59,7 @@ public sealed class PlannerMailTests
 
         var service = app.Services.GetServices<IHostedService>().OfType<PlannerReminderBackgroundService>().Single();
         await service.StartAsync(CancellationToken.None);
-        for (var wait = 0; wait < 100 && stubs.Smtp.Messages().Count < 3; wait++)
+        for (var wait = 0; wait < 100 && app.Scalar("SELECT COUNT(*) FROM planner_mail_logs") != "3"; wait++)
         {
             await Task.Delay(100);
         }
